@@ -1,0 +1,13 @@
+namespace IxsaRia.Bluetooth
+{
+    /// <summary>
+    /// Coach device variants; Undefined is the default value.
+    /// </summary>
+    public enum CoachType
+    {
+        Undefined,
+        Pi,
+        Btom,
+        BtomPlus        
+    }
+}

@@ -1,0 +1,10 @@
+namespace IxlaRo.MessagingStack.MessageData
+{
+    /// <summary>
+    /// Sent when a coach replies to an AccessRequest
+    /// </summary>
+    public class AccessStatus
+    {
+        public bool HasAccess { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace IxsaTec.Settings.EventArguments
+{
+    public class UserPermissionsChangedArgs
+    {
+        public bool HadVideoAccess { get; set; }
+    }
+}

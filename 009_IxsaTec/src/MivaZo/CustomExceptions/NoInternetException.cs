@@ -1,0 +1,13 @@
+using System;
+
+
+namespace MivaZo.CustomExceptions
+{
+    public class NoInternetException : Exception
+    {
+        public NoInternetException()
+        {
+            
+        }
+    }
+}

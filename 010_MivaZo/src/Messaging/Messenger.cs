@@ -1,0 +1,12 @@
+namespace MivaZo.Messaging
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor.
+    /// </summary>
+    class Messenger
+    {
+        public Messenger()
+        {
+        }
+    }
+}
