@@ -125,7 +125,8 @@ namespace BaseWebServer
         /// </summary>
         protected void PingHandler(object sender, EventArgs args)
         {
-            ForceCloseTimer.Cancel();
+            ForceCloseTimer?.Cancel();
+            PingTimer?.Cancel();
             this.StartControlSocketValidationProcess();
         }
 
@@ -191,6 +192,15 @@ namespace BaseWebServer
         }
 
 		public abstract void CloseConnection(string deviceId);
+
+        /// <summary>
+        /// The web server has one coach to reach, so the device is not read: the control
+        /// connection is started, and the hub session follows once it connects.
+        /// </summary>
+        public void Connect(object device, bool delay = false)
+        {
+            this.ControlSocketConnection.StartConnection();
+        }
 
         public void Restart()
         {

@@ -14,7 +14,7 @@ using IxlaRo.Interfaces;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.EventArgClasses;
 using IxlaRo.MessagingStack.MessageData;
-using IxlaRo.MessagingStack.MessagingEnums;
+using static IxlaRo.MessagingStack.MessagingEnums;
 using IxlaRo.Serializers;
 using IxsaTec;
 using IxsaTec.Helpers;

@@ -1,5 +1,5 @@
 using IxlaRo.MessagingStack;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using Logging;
 using System;
 

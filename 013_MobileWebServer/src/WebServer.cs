@@ -1,7 +1,7 @@
 using BaseWebServer;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.EventArgClasses;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using Microsoft.AspNet.SignalR.Client;
 using System;
 
@@ -82,6 +82,7 @@ namespace MobileWebServer
             }
             else if(state.NewState == ConnectionState.Connected)
             {
+                StartControlSocketValidationProcess();
                 InitiateConnection(mobileId, coachId, hashKey);
             }
 
@@ -105,6 +106,16 @@ namespace MobileWebServer
             ControlSocketConnection.Connection.StateChanged += HandleControlSocketStateChange;
             ControlSocketConnection.ConnectionProxy.On<string>(connectionCreatedFunctionName, (connectionId) => ConnectionCreated(connectionId));
             ControlSocketConnection.OnDispose += ConnectionClosed;
+        }
+
+        public override void CloseConnection(string deviceId)
+        {
+            var connection = System.Linq.Enumerable.FirstOrDefault(Connections, c => deviceId.Equals(c.DeviceId));
+            if (connection != null)
+            {
+                Connections.Remove(connection);
+                connection.Dispose();
+            }
         }
 
         private void ConnectionCreated(string connectionId)

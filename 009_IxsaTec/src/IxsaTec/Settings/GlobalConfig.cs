@@ -11,6 +11,10 @@ namespace IxsaTec.Settings
 
         private static string findWebRoot()
         {
+            // The WEB_ROOT environment setting, where set, comes first.
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WEB_ROOT"))) {
+                return Environment.GetEnvironmentVariable("WEB_ROOT");
+            }
             // The order sets priority: release, then customer staging, then debug.
             // InternalStagingMode is never consulted here.
             if (SystemSettings.ReleaseMode) {
