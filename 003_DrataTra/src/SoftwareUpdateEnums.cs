@@ -17,7 +17,12 @@ namespace DrataTra
             /// </summary>
             CoachApplication = 1,
             BtomApplication = 2,
-            BtomPlusApplication = 3
+            BtomPlusApplication = 3,
+            FennodexMobileServer = CoachApplication,
+            KCoach = BtomApplication,
+            KCoachDR4 = BtomPlusApplication,
+            Coach = CoachApplication,
+            EdgePro = BtomApplication
         }
     }
 }

@@ -20,6 +20,7 @@ using IxsaTec;
 using IxsaTec.Helpers;
 using IxsaTec.Settings;
 using IxsaTec.Util;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using MobileWebServer;
 using Xamarin.Forms;
 

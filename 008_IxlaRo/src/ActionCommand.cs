@@ -16,7 +16,15 @@ namespace IxlaRo
             HoldSwitchHeartBeat = 4,
             ToggleEnable = 5,
             JCmd = 6,
-            ACAM = 7
+            ACAM = 7,
+            Write = PressOrRelease,
+            MoveEnd = PressOrRelease,
+            ValueChange = SetValue,
+            OnValueChange = SetValue,
+            MoveLocation = SetValue,
+            BSwHeart = HoldSwitchHeartBeat,
+            PageConfig = ToggleEnable,
+            JMMI = JCmd
         }
 
         private readonly int UPPERCASE_A = 65;

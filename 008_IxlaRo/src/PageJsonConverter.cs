@@ -45,27 +45,27 @@ namespace IxlaRo
             foreach (var widget in jsonObject["BaseWidgets"])
             {
                 int widgetId = widget["BaseWidgetTypeId"].Value<int>();
-                if (widgetId == (int)BaseWidget.Widget.Button)
+                if (widgetId == (int)BaseWidgetType.Types.Button)
                 {
                     page.BaseWidgets.Add(widget.ToObject<ButtonWidget>(serializer));
                 }
-                else if (widgetId == (int)BaseWidget.Widget.Graph)
+                else if (widgetId == (int)BaseWidgetType.Types.Graph)
                 {
                     page.BaseWidgets.Add(widget.ToObject<GraphWidget>(serializer));
                 }
-                else if (widgetId == (int)BaseWidget.Widget.Image)
+                else if (widgetId == (int)BaseWidgetType.Types.Image)
                 {
                     page.BaseWidgets.Add(widget.ToObject<ImageWidget>(serializer));
                 }
-                else if (widgetId == (int)BaseWidget.Widget.Numeric)
+                else if (widgetId == (int)BaseWidgetType.Types.Numeric)
                 {
                     page.BaseWidgets.Add(widget.ToObject<NumericWidget>(serializer));
                 }
-                else if (widgetId == (int)BaseWidget.Widget.Overlay)
+                else if (widgetId == (int)BaseWidgetType.Types.Overlay)
                 {
                     page.BaseWidgets.Add(widget.ToObject<OverlayWidget>(serializer));
                 }
-                else if (widgetId == (int)BaseWidget.Widget.Video)
+                else if (widgetId == (int)BaseWidgetType.Types.Video)
                 {
                     page.BaseWidgets.Add(widget.ToObject<VideoWidget>(serializer));
                 }

@@ -10,7 +10,6 @@ using MivaZo.ViewModelInterfaces;
 using MivaZo.DependencyInterfaces;
 using SoldeVo;
 using SolreDor;
-using LoginManager;
 using Acr.UserDialogs;
 using DrataTra;
 

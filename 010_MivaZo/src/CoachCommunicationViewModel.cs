@@ -12,7 +12,6 @@ using IxlaRo.MessagingStack.MessageData;
 using IxsaTec.Settings;
 using IxsaTec.Util;
 using Acr.UserDialogs;
-using LoginManager.Services;
 using Logging;
 using MivaZo.EventArguments;
 using MivaZo.Helpers;
@@ -21,6 +20,7 @@ using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;
 using System.Linq;
+using CoachRole = DrataTra.CoachEnums.CoachRoles;
 
 namespace MivaZo
 {
@@ -255,7 +255,7 @@ namespace MivaZo
             {
                 // The permissions carry only an owner flag, so any user who is not the owner is
                 // stored as Admin.
-                SettingsAccessor.ConnectedCoachRole = (info.UserPermissions.IsOwner) ? (int)CoachRole.Owner : (int)CoachRole.Admin;
+                SettingsAccessor.ConnectedCoachRole = (info.UserPermissions.IsOwner) ? (int)CoachRole.Owner : (int)CoachRole.Guest;
                 SettingsAccessor.HasVideoAccess = info.UserPermissions.HasVideoAccess;
             }
 
@@ -366,7 +366,7 @@ namespace MivaZo
 						if (cc.IsBluetoothConnected == true)
                         {
                             // Coach is ready for use.
-                            if (info.ConfigurationState == ConfigurationStep.Ready)
+                            if (info.ConfigurationState == CoachConfigState.Configured)
                             {
                                 // The passive update prompt is offered only on Bluetooth and only
                                 // for a coach in the Ready state. An unconfigured coach goes to
@@ -441,7 +441,7 @@ namespace MivaZo
 
                                                            "Yes", "No");
 
-                        int roleId = wannaBeOwner ? (int)CoachRole.Owner : (int)CoachRole.Admin;
+                        int roleId = wannaBeOwner ? (int)CoachRole.Owner : (int)CoachRole.Guest;
 
 						UserCoachRoleUpdate update = new UserCoachRoleUpdate() { CoachRole = roleId, UserId = SettingsAccessor.GetMyUserId() };
                         Message message = new Message { Data = MessageSerializer.SerializeObject(update, false), MessageType = MessagingEnums.MessageTypes.MobileChangeUserRole };
@@ -794,7 +794,7 @@ namespace MivaZo
             if (UserProfile != null && permissionInfo.UserId.Equals(UserProfile.UserId))
             {
                 SettingsAccessor.HasVideoAccess = permissionInfo.HasVideoAccess;
-                SettingsAccessor.ConnectedCoachRole = permissionInfo.IsOwner ? (int)CoachRole.Owner : (int)CoachRole.Admin;
+                SettingsAccessor.ConnectedCoachRole = permissionInfo.IsOwner ? (int)CoachRole.Owner : (int)CoachRole.Guest;
             }
         }
 

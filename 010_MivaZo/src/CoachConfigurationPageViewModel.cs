@@ -23,6 +23,8 @@ namespace MivaZo
         public int SystemToInstall { get; protected set; } = -1;
         protected SoftwareInformation SoftwareToInstall;
         protected byte[] SoftwareZipFile;
+        // The serializer's flag (compression); messages to the coach go plain, as elsewhere.
+        private const bool _IsEncrypted = false;
         private const int SOFTWARE_SEND_INTERVAL = 5000;
         protected readonly Timer SoftwareInstallTimer;
         private int ReconnectionAttempts;
@@ -163,6 +165,8 @@ namespace MivaZo
                 }
             }
         }
+
+        public bool CanConfigure => !string.IsNullOrEmpty(Model) && !string.IsNullOrEmpty(Year) && !string.IsNullOrEmpty(UnitNumber);
 
         private bool nameStepComplete = false;
         public bool NameStepComplete

@@ -11,6 +11,7 @@ using IxlaRo;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxsaTec;
+using Settings = IxsaTec.Settings;
 using MivaZo.CustomExceptions;
 using MivaZo.Helpers;
 using MivaZo.Logic;

@@ -8,9 +8,9 @@ using IxlaRo;
 using IxlaRo.ConfigurationItems;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
-using IxsaTec.Util.ThreadRunnerAccess;
+using IxlaRo.MessagingStack.EventArgClasses;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using MivaZo.Helpers;
-using MivaZo.Interfaces;
 using MivaZo.Logic;
 using Prism.Commands;
 using Prism.Navigation;
@@ -19,6 +19,7 @@ using Xamarin.Forms;
 using static IxlaRo.MessagingStack.CommunicationServer;
 using static IxlaRo.MessagingStack.EventArgClasses.ConnectionEventArgs;
 using static IxlaRo.MessagingStack.MessagingEnums;
+using CogConfigurationTypes = DrataTra.SoftwareUpdateEnums.SofwareUpdateTypes;
 using static IxlaRo.MessagingStack.MessageData.Notification;
 
 namespace MivaZo
@@ -134,7 +135,7 @@ namespace MivaZo
                 Notification notification = MessageSerializer.DeserializeObject<Notification>(message.Data);
                 if (!string.IsNullOrEmpty(notification.CancelText))
                 {
-                    if (await DialogHelper.ShowOKCancelDialog(notification, DialogService) == NotificationQuestionResponses.OK)
+                    if (await DialogHelper.ShowOKCancelDialog(notification, DialogService) == 1)
                     {
                         // OK confirms the update on the unit and shows the overlay again; Cancel
                         // tells the unit not to go ahead and hides the overlay.

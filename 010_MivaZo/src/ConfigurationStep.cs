@@ -9,6 +9,8 @@ namespace MivaZo
         ConnectToWifi,
         InstallSoftware,
         InstallSystem,
-        Finished
+        Finished,
+        ConfigureCoach = Name,
+        CoachName = Name
     }
 }

@@ -13,7 +13,6 @@ using Prism.Services;
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
-using IxlaRo.MessagingStack.MessagingEnums;
 
 namespace MivaZo
 {

@@ -14,10 +14,12 @@ using IxlaRo.ConfigurationItems;
 using System.Threading.Tasks;
 using MivaZo.Logic;
 using SoldeVo;
+using Page = SoldeVo.Page;
+using Image = SoldeVo.Image;
 using IxsaTec.Settings;
 using Prism.Navigation;
 using Prism.Services;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using IxsaTec.Helpers;
 using SoldeVo.Enums;
 using IxlaRo;
@@ -623,7 +625,7 @@ namespace MivaZo
             // Only a fully configured coach updates visibility and loads a page. Copying is capped
             // at the shorter of the two lengths, so extra flags from the coach are dropped and
             // missing ones keep their old values.
-            if (info.ConfigurationState == CoachConfigState.FullConfiguration)
+            if (info.ConfigurationState == CoachConfigState.Configured)
             {
                 int evaluationLength = Math.Min(info.VisibilityFlags.Count, WidgetVisibility.Length );
                 for (int visibilityFlagCount = 0; visibilityFlagCount < evaluationLength; visibilityFlagCount++)

@@ -1,5 +1,6 @@
 using SolreDor;
 using SolreDor.EventArguments;
+using DeviceInformation = SolreDor.DeviceInformation;
 using IxlaRo;
 using IxsaTec;
 using MivaZo.ComponentViewModels;
@@ -108,7 +109,7 @@ namespace MivaZo
             PairedDevices.Clear();
             try
             {
-                List<DeviceInformation.AvailableDevice> pd = CommunicationCenter.GetInstance().GetAvailableDevices();
+                IEnumerable<DeviceInformation.AvailableDevice> pd = CommunicationCenter.GetInstance().GetAvailableDevices();
                 
                 foreach (DeviceInformation.AvailableDevice device in pd)
                 {

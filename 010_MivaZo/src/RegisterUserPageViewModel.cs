@@ -1,6 +1,7 @@
 using SolreDor;
 using SoldeVo;
 using IxsaTec;
+using Settings = IxsaTec.Settings;
 using MivaZo.Helpers;
 using MivaZo.Logic;
 using Newtonsoft.Json;

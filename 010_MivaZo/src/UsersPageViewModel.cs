@@ -4,7 +4,7 @@ using IxlaRo;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxsaTec.Helpers;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using MivaZo.ComponentViewModels.Users;
 using MivaZo.Helpers;
 using Prism.Commands;

@@ -10,7 +10,7 @@ namespace Logging
         private static string logFile = "Geni-system-log.txt";
         private static string folderLocation = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         private static string fullPath = System.IO.Path.Combine(folderLocation, logFile);
-        public enum LogLevels { Bluetooth_Debug, Web_Debug, Messaging_Debug };
+        public enum LogLevels { Bluetooth_Debug, Web_Debug, Messaging_Debug, DEBUG = Messaging_Debug };
         private static List<LogLevels> LogTypes = new List<LogLevels>();
 
         /// <summary>

@@ -1,5 +1,7 @@
-namespace IxsaRia.Bluetooth
+namespace SoldeVo.Enums
 {
+    public static class Coach
+    {
     /// <summary>
     /// Coach device variants; Undefined is the default value.
     /// </summary>
@@ -8,6 +10,8 @@ namespace IxsaRia.Bluetooth
         Undefined,
         Pi,
         Btom,
-        BtomPlus        
+        BtomPlus,
+        InitialTouch
+    }
     }
 }

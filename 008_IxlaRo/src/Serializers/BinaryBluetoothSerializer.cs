@@ -134,7 +134,7 @@ namespace IxlaRo.Serializers
                     //Version 2.0 Notifications
                     else if (serializedMessage.Length >= 5)
                     {
-                        notification_data = NotificationMapper.CreateNotification((MobileBinaryMessages.NotificationMapper.BinaryEncodedNotifications)serializedMessage[4]);
+                        notification_data = NotificationMapper.CreateNotification(serializedMessage[4]);
                         incomingMessage = new Message(MessagingEnums.MessageTypes.Notification, notification_data);
                     }
 
@@ -253,8 +253,8 @@ namespace IxlaRo.Serializers
                     else if (serializedMessage.Length >= 7)
                     {
                         p_data.IsDone = (serializedMessage[1] == 1) ? true : false;
-                        p_data.Message = ProcessingMapper.CreateMessage((ProcessingMapper.BinaryEncodedProcessMessages)serializedMessage[5]);
-                        p_data.Notification = NotificationMapper.CreateNotification((NotificationMapper.BinaryEncodedNotifications) serializedMessage[6]);
+                        p_data.Message = ProcessingMapper.CreateMessage(serializedMessage[5]);
+                        p_data.Notification = NotificationMapper.CreateNotification(serializedMessage[6]);
                     }
 
                     incomingMessage = new Message(MessagingEnums.MessageTypes.Processing, p_data);

@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using IxlaRo;
+using ConfigurationItems = IxlaRo.ConfigurationItems;
 
 namespace MivaZo.Logic
 {

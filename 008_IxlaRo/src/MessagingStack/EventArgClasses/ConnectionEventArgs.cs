@@ -20,14 +20,30 @@ namespace IxlaRo.MessagingStack.EventArgClasses
         {
             Web,
             Bluetooth,
-            Socket
+            Socket,
+            Internet = Web,
+            Control = Web,
+            bluetooth = Bluetooth
         }
 
         public enum ConnectionStatus
         {
             Connecting,
             Connected,
-            Fail
+            Fail,
+            Disconnected,
+            LostCommunication,
+            CONNECTING = Connecting,
+            started = Connecting,
+            CONNECTED = Connected,
+            failed = Fail,
+            DISCONNECTED = Disconnected
+        }
+
+        public enum SystemType
+        {
+            WIFIE = (int)SoldeVo.Enums.Coach.CoachType.Pi,
+            IMPRESIONE = (int)SoldeVo.Enums.Coach.CoachType.BtomPlus
         }
     }
 }

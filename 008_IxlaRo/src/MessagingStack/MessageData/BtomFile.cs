@@ -8,7 +8,8 @@ namespace IxlaRo.MessagingStack.MessageData
         public enum BtomFileTypes
         {
             BIN,
-            FW
+            FW,
+            FullCoach_FPGA_Harness = FW
         };
         public BtomFile(string name, byte[] data, BtomFileTypes type)
         {

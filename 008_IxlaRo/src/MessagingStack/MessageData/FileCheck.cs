@@ -9,7 +9,10 @@ namespace IxlaRo.MessagingStack.MessageData
         {
             FLASH,
             FC_REL,
-            MEMMAP
+            MEMMAP,
+            Flash = FLASH,
+            FeatureCode = FC_REL,
+            MemoryMap = MEMMAP
         }
         public IBridgeFileTypes FileType { get; set; }
         public short Configuration { get; set; }

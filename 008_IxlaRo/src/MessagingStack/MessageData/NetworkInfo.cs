@@ -8,7 +8,11 @@ namespace IxlaRo.MessagingStack.MessageData
         public enum NetworkAction
         {
             Connect,
-            Forget
+            Forget,
+            Add = Connect,
+            Remove = Forget,
+            Online = Connect,
+            Login = Forget
         }
 
         public NetworkInfo()

@@ -18,7 +18,18 @@ namespace IxlaRo.MessagingStack.MessageData
             NoUIError,                   // The system on this Coach does not have a Mobile UI from Studio.
             Notification,                // General notification (used for update error).
             WifiRequired,                // button to request Wi-Fi connection.
-            UiChangedNotification        // Sent when the Mobile UI changes.
+            UiChangedNotification,       // Sent when the Mobile UI changes.
+            Updating,
+            Basic,
+            ERROR,
+            INFO,
+            Standard = ConnectionError,
+            Ok = ConnectionError,
+            YesNo = Notification,
+            Alert = Notification,
+            Fatal = ERROR,
+            Warning = INFO,
+            DataChangedNotification = UiChangedNotification
         };
 
         /// <summary>

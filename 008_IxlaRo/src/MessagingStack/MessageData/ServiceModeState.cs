@@ -8,6 +8,8 @@ namespace IxlaRo.MessagingStack.MessageData
         Enter = 1,
         In = 2,
         Exit = 3,
-        Out = 4
+        Out = 4,
+        RequestServiceMode = Enter,
+        Exiting = Exit
     }
 }

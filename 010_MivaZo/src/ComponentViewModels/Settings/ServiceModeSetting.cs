@@ -1,7 +1,7 @@
 using System;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
-using IxlaRo.MessagingStack.MessagingEnums;
+using static IxlaRo.MessagingStack.MessagingEnums;
 
 namespace MivaZo.ComponentViewModels.Settings
 {

@@ -1,8 +1,8 @@
 using System;
 using IxlaRo.MessagingStack;
-using IxlaRo.MessagingStack.MessagingEnums;
+using static IxlaRo.MessagingStack.MessagingEnums;
 using Prism.Navigation;
-using static MivaZo.Logic;
+using MivaZo.Logic;
 
 namespace MivaZo.ComponentViewModels.Settings
 {

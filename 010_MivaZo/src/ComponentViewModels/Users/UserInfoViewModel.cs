@@ -83,7 +83,7 @@ namespace MivaZo.ComponentViewModels.Users
 
         public bool IsOwner()
         {
-            return UserInfo.CoachRole == (int)CoachEnums.Roles.Owner;
+            return UserInfo.CoachRole == (int)CoachEnums.CoachRoles.Owner;
         }
 
         public bool HasVideoAccess
@@ -122,12 +122,12 @@ namespace MivaZo.ComponentViewModels.Users
         /// </summary>
         public int GetNextRole()
         {
-            if(UserInfo.CoachRole == (int)CoachEnums.Roles.Owner)
+            if(UserInfo.CoachRole == (int)CoachEnums.CoachRoles.Owner)
             {
-                return (int)CoachEnums.Roles.Passenger;
+                return (int)CoachEnums.CoachRoles.Guest;
             }
 
-            return (int)CoachEnums.Roles.Owner;
+            return (int)CoachEnums.CoachRoles.Owner;
         }
 
         private string RoleAsString(int coachRole)

@@ -2,7 +2,7 @@ using MivaZo.Helpers;
 using Prism.Commands;
 using Prism.Navigation;
 using System;
-using static MivaZo.Logic;
+using MivaZo.Logic;
 
 namespace MivaZo.ComponentViewModels.Users
 {

@@ -6,7 +6,7 @@ using IxlaRo;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxsaTec.Helpers;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
 using MivaZo.Helpers;
 using MR.Gestures;
 using Prism.Commands;

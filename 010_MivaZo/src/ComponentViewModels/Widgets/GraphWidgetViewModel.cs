@@ -1,7 +1,6 @@
 using SoldeVo;
 using IxlaRo;
 using IxlaRo.MessagingStack;
-using IxlaRo.MessagingStack.MessagingEnums;
 using IxsaTec.Helpers;
 using MR.Gestures;
 using Prism.Commands;

@@ -1,6 +1,6 @@
 using IxlaRo;
 using IxlaRo.MessagingStack;
-using IxlaRo.MessagingStack.MessagingEnums;
+using static IxlaRo.MessagingStack.MessagingEnums;
 using IxsaTec.Settings;
 using MR.Gestures;
 using Xamarin.Forms;

@@ -7,7 +7,6 @@ using SoldeVo;
 using SoldeVo.Enums;
 using DrataTra;
 
-using MobileEvents = SolreDor.Messages.MessagingCenter.MobileEvents;
 
 namespace MivaZo.ComponentViewModels.Widgets
 {

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using IxlaRo;
+using IxlaRo.MessagingStack;
+using IxlaRo.MessagingStack.MessageData;
+using IxlaRo.Serializers;
+using IxsaTec.Settings;
+using SolreDor;
+using Xamarin.Forms;
+using Xunit;
+
+namespace IxsaRia.Tests
+{
+    [Collection("CommunicationCenter")]
+    public class CommunicationCenterTests
+    {
+        private readonly PlatformDouble settings;
+
+        public CommunicationCenterTests()
+        {
+            // Test doubles of the platform (Forms' services, IAppSettingsAccess and IBluetooth).
+            Device.PlatformServices = PlatformDouble.Create<Xamarin.Forms.Internals.IPlatformServices>(out var platform);
+            platform.Values["GetAssemblies"] = new System.Reflection.Assembly[0];
+            var access = PlatformDouble.Create<IAppSettingsAccess>(out settings);
+            DependencyService.RegisterSingleton(access);
+            DependencyService.RegisterSingleton(PlatformDouble.Create<IBluetooth>(out _));
+            CommunicationCenter.GetInstance().Close();
+        }
+
+        private class Below : Layer
+        {
+            public readonly List<Message> Sent = new List<Message>();
+            public override void PassDown(Message message) { lock (Sent) Sent.Add(message); }
+        }
+
+        [Fact]
+        public void HeartbeatRunsFromTheFirstHeldWidgetUntilTheLastIsReleased()
+        {
+            var center = CommunicationCenter.GetInstance();
+            var below = new Below();
+            center.Children.Add(below);
+
+            center.AddHeartbeat(7);
+            center.AddHeartbeat(9);
+            Assert.NotNull(CommunicationCenter.HeartbeatTimer);
+            CommunicationCenter.RemoveHeartbeat(7);
+            CommunicationCenter.RemoveHeartbeat(42);
+            Assert.NotNull(CommunicationCenter.HeartbeatTimer);
+
+            SpinWait.SpinUntil(() => below.Sent.Count > 0, 3000);
+            CommunicationCenter.RemoveHeartbeat(9);
+            Assert.Null(CommunicationCenter.HeartbeatTimer);
+
+            var beat = below.Sent[0];
+            Assert.Equal(MessagingEnums.MessageTypes.WIDGETHEARTBEAT, beat.MessageType);
+            Assert.Equal(new[] { 9 }, MessageSerializer.DeserializeObject<int[]>(beat.Data, false));
+        }
+
+        [Fact]
+        public void OwnerAndServiceModeRightsHoldOnlyWhileALinkIsUp()
+        {
+            var center = CommunicationCenter.GetInstance();
+            settings.Values["IsCoachOwner"] = true;
+            center.IsInServiceMode = true;
+
+            Assert.False(center.IsOwner());
+            Assert.False(center.HasServiceModeAccess());
+            Assert.False(center.CanUpdateCoachSoftware());
+
+            center.IsBluetoothConnected = true;
+            Assert.True(center.IsOwner());
+            Assert.True(center.HasServiceModeAccess());
+            Assert.True(center.CanUpdateCoachSoftware());
+
+            // Without an owner or a role, neither service mode nor an ownerless coach grants it.
+            settings.Values["IsCoachOwner"] = false;
+            center.NoCoachOwner = true;
+            Assert.False(center.HasServiceModeAccess());
+            Assert.False(center.CanUpdateCoachSoftware());
+        }
+
+        private static async Task<bool> CheckAgainst(Func<NetworkStream, Task> coach)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var answering = Task.Run(async () =>
+            {
+                using (var client = await listener.AcceptTcpClientAsync())
+                {
+                    await coach(client.GetStream());
+                }
+            });
+            var info = new InternetInformation { IpAddress = IPAddress.Loopback.GetAddressBytes(), Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+            var granted = await CommunicationCenter.GetInstance().CheckLocalNetwork(info);
+            await answering;
+            listener.Stop();
+            return granted;
+        }
+
+        private static async Task<Message> ReadRequest(NetworkStream stream)
+        {
+            var header = new byte[4];
+            await stream.ReadAsync(header, 0, 4);
+            var body = new byte[BitConverter.ToInt32(header, 0)];
+            for (int read = 0; read < body.Length;)
+            {
+                read += await stream.ReadAsync(body, read, body.Length - read);
+            }
+            return new BinaryBluetoothSerializer().ReadMessage(body);
+        }
+
+        private static Func<NetworkStream, Task> Answer(bool hasAccess, int lengthChange = 0) => async stream =>
+        {
+            var request = await ReadRequest(stream);
+            Assert.Equal(MessagingEnums.MessageTypes.NETWORKACCESSREQUEST, request.MessageType);
+            var reply = new BinaryBluetoothSerializer().WriteMessage(new Message(MessagingEnums.MessageTypes.NETWORKACCESSRESPONSE, new AccessStatus { HasAccess = hasAccess }));
+            await stream.WriteAsync(BitConverter.GetBytes(reply.Length + lengthChange), 0, 4);
+            await stream.WriteAsync(reply, 0, reply.Length);
+        };
+
+        [Fact]
+        public async Task LocalNetworkAccessIsGrantedOnlyByTheCoachsAnswer()
+        {
+            settings.Values["MobileId"] = Guid.NewGuid().ToString();
+            settings.Values["ConnectedGroupId"] = Guid.NewGuid().ToString();
+            settings.Values["GetMyUserId"] = Guid.NewGuid().ToString();
+            Assert.True(await CheckAgainst(Answer(true)));
+            Assert.False(await CheckAgainst(Answer(false)));
+            // A reply shorter than its length prefix, or none at all, refuses.
+            Assert.False(await CheckAgainst(Answer(true, 5)));
+            Assert.False(await CheckAgainst(async stream => await ReadRequest(stream)));
+        }
+    }
+}
