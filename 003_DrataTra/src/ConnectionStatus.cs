@@ -8,6 +8,10 @@ namespace DrataTra
         None = 0,
         Listen = 1,
         Connecting = 2,
-        Connected = 3
+        Connected = 3,
+        NONE = None,
+        LISTENING = Listen,
+        CONNECTING = Connecting,
+        CONNECTED = Connected
     }
 }

@@ -7,7 +7,6 @@ using MivaZo;
 using IxsaRia.Views;
 using IxlaRo;
 using SolreDor;
-using IxsaRia.Services;
 using IxsaTec;
 using System.Threading.Tasks;
 using System.Threading;

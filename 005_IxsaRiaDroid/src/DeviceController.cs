@@ -3,7 +3,7 @@ using Android.App;
 using Android.Bluetooth;
 using Android.Content;
 using Android.Views;
-using IxsaTec.SystemAccess;
+using IxsaRia.Droid.SystemAccess;
 using MivaZo.DependencyInterfaces;
 using System;
 using Xamarin.Forms;

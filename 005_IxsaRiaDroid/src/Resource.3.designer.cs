@@ -14,6 +14,18 @@ namespace IxsaRia.Droid {
 			}
 		}
 		
+		public class Raw {
+			
+			public const int buzzer1 = 2131755008;
+			public const int buzzer2 = 2131755009;
+			public const int buzzer3 = 2131755010;
+			public const int buzzer4 = 2131755011;
+			public const int buzzer5 = 2131755012;
+			public const int buzzer6 = 2131755013;
+			public const int buzzer7 = 2131755014;
+			public const int buzzer8 = 2131755015;
+		}
+		
 		public class Xml {
 			
 			public const int image_share_filepaths = 2131820544;

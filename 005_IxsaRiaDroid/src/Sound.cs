@@ -18,11 +18,11 @@ namespace IxsaRia.Droid
 		public Context Context { get; set; }
 
 		private static MediaPlayer player;
-		private static Dictionary<int, MediaPlayer> players;
+		private static Dictionary<int, MediaPlayer> players = CreatePlayers();
 		public static MediaPlayer Player { get => player; set => player = value; }
 
 		private static readonly AudioDeviceType[] ExternalDevices = new[]
-            { AudioDeviceType.Bleheadset, AudioDeviceType.Bleheadset, AudioDeviceType.Bleheadset, AudioDeviceType.Bleheadset, AudioDeviceType.BluetoothSco,
+            { AudioDeviceType.BleBroadcast, AudioDeviceType.BleHeadset, AudioDeviceType.BleSpeaker, AudioDeviceType.BluetoothA2dp, AudioDeviceType.BluetoothSco,
             AudioDeviceType.UsbAccessory, AudioDeviceType.UsbDevice, AudioDeviceType.UsbHeadset, AudioDeviceType.WiredHeadphones,
             AudioDeviceType.WiredHeadset };
 

@@ -45,6 +45,7 @@ namespace CloudServer
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, new Uri(url).Port));
             WebApplication app = builder.Build();
+            UpdateFiles.Write(dataDir);
             Map(app, new Store(dataDir));
             app.StartAsync().GetAwaiter().GetResult();
             return app;
@@ -80,6 +81,7 @@ namespace CloudServer
                 return next(context);
             });
             app.UseRouting();
+            RelayHub.Map(app, store);
 
             app.MapPost("/token", async (HttpRequest request) =>
             {
@@ -179,10 +181,10 @@ namespace CloudServer
 
             api.MapGet("/Video/Index", () => FileOr404(store, "video.json", "application/json"));
 
-            // Update data (filled by the update job's data): updates/coachtype-<type>.json,
-            // updates/software-<id>.zip, updates/files-<systemId>.zip, updates/btom-<systemId>.bin.
+            // Update data: updates/coachtype-<type>.json (in data/), updates/software-<id>.zip,
+            // updates/files-<systemId>.zip, updates/btom-<systemId>.bin (written by UpdateFiles).
             api.MapGet("/SoftwareUpdates/ByCoachV2", (string id, int coachType) =>
-                FileOr404(store, $"updates/coachtype-{coachType}.json", "application/json"));
+                Results.Text(UpdateFiles.SoftwareFor(store, id, coachType), "application/json"));
 
             api.MapGet("/SoftwareUpdates", (int id) => FileOr404(store, $"updates/software-{id}.zip", "application/zip"));
 

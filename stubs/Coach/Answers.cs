@@ -256,6 +256,9 @@ namespace Coach
                         }
                         Send(link, new Message(MessageTypes.MOBILE_APP_CAMERA_CONFIG, new CameraConfigurationData { Cameras = cameras }));
                         break;
+                    case MessageTypes.SoftwareUpdate:
+                        AnswerSoftwareUpdate(link, Read<SoftwareUpdate>(message));
+                        break;
                     case MessageTypes.RtuCommand:
                         Send(link, new Message(MessageTypes.LoadFeatureCode, FileLoadResult(ReadString(message))));
                         break;
@@ -302,7 +305,8 @@ namespace Coach
                 GroupId = groupId,
                 CoachName = name,
                 ConfigurationState = state,
-                CoachBuild = Build,
+                CoachBuild = software?.Tag ?? Build,
+                SoftwareInformation = software,
                 CoachApi = GlobalConfig.ApiUrl(GlobalConfig.ApiType()),
                 System = new DesignStudioSystem { Id = systemId },
                 VisibilityFlags = Enumerable.Repeat(true, 256).ToList(),

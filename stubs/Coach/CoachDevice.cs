@@ -84,6 +84,7 @@ namespace Coach
             _ = AcceptAsync(bleListener, ServeGattAsync);
             _ = AcceptAsync(lanListener, ServeAccessCheckAsync);
             heartbeatTimer = new Timer(_ => ReleaseWidgetsWithoutHeartbeat(), null, 1000, 1000);
+            JoinRelay();
         }
 
         public void Stop()
@@ -91,6 +92,7 @@ namespace Coach
             bleListener?.Stop();
             lanListener?.Stop();
             heartbeatTimer?.Dispose();
+            LeaveRelay();
             lock (sync)
             {
                 current?.Wire.Dispose();
@@ -141,14 +143,17 @@ namespace Coach
                         link.Wire.Send(new WireFrame { Op = WireOps.Write });
                         try
                         {
-                            Handle(link, frame.Data ?? new byte[0]);
+                            if (!TakeFilePacket(link, frame.Data ?? new byte[0]))
+                            {
+                                Handle(link, frame.Data ?? new byte[0]);
+                            }
                         }
                         catch (Exception exception) when (!(exception is IOException || exception is ObjectDisposedException))
                         {
                             Console.WriteLine("Could not answer a message: " + exception.Message);
                         }
                     }
-                    else
+                    else if (!AnswerUpdate(link, frame))
                     {
                         link.Wire.Send(Answer(link, frame));
                     }
@@ -211,8 +216,8 @@ namespace Coach
                     }
                     break;
                 case WireOps.Write:
-                    // The buttonless DFU characteristic takes the enter-bootloader request; this
-                    // coach has no bootloader to go to, so it only accepts the write.
+                    // The buttonless DFU characteristic's enter-bootloader request is taken by
+                    // AnswerUpdate (Updates.cs); other writes to it are only accepted.
                     if (dfu)
                     {
                         return new WireFrame { Op = WireOps.Write };
@@ -279,6 +284,11 @@ namespace Coach
                 return;
             }
             Console.WriteLine("-> " + message.MessageType);
+            if (link is RelayLink relayed)
+            {
+                SendToRelay(relayed, message);
+                return;
+            }
             var payload = link.Serializer.WriteMessage(message);
             if (payload == null || !link.Subscribed)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -8,6 +9,7 @@ using IxlaRo;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxlaRo.Serializers;
+using IxsaRia.Droid.SystemAccess;
 using IxsaTec.Settings;
 using SolreDor;
 using Xamarin.Forms;
@@ -18,16 +20,15 @@ namespace IxsaRia.Tests
     [Collection("CommunicationCenter")]
     public class CommunicationCenterTests
     {
-        private readonly PlatformDouble settings;
+        private readonly AppSettingsAccess settings;
 
         public CommunicationCenterTests()
         {
-            // Test doubles of the platform (Forms' services, IAppSettingsAccess and IBluetooth).
-            Device.PlatformServices = PlatformDouble.Create<Xamarin.Forms.Internals.IPlatformServices>(out var platform);
-            platform.Values["GetAssemblies"] = new System.Reflection.Assembly[0];
-            var access = PlatformDouble.Create<IAppSettingsAccess>(out settings);
-            DependencyService.RegisterSingleton(access);
-            DependencyService.RegisterSingleton(PlatformDouble.Create<IBluetooth>(out _));
+            // The app's own platform parts on the Android stand-in, with fresh preferences.
+            Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Forms.Init(Android.App.Application.Context, null);
+            DependencyService.RegisterSingleton<IAppSettingsAccess>(settings = new AppSettingsAccess());
+            DependencyService.RegisterSingleton<IBluetooth>(new IxsaRia.Droid.Bluetooth.Bluetooth());
             CommunicationCenter.GetInstance().Close();
         }
 
@@ -64,7 +65,7 @@ namespace IxsaRia.Tests
         public void OwnerAndServiceModeRightsHoldOnlyWhileALinkIsUp()
         {
             var center = CommunicationCenter.GetInstance();
-            settings.Values["IsCoachOwner"] = true;
+            settings.SetUserInformation(new SoldeVo.UserProfile { CoachRole = 2 });
             center.IsInServiceMode = true;
 
             Assert.False(center.IsOwner());
@@ -77,7 +78,7 @@ namespace IxsaRia.Tests
             Assert.True(center.CanUpdateCoachSoftware());
 
             // Without an owner or a role, neither service mode nor an ownerless coach grants it.
-            settings.Values["IsCoachOwner"] = false;
+            settings.ConnectedCoachRole = 0;
             center.NoCoachOwner = true;
             Assert.False(center.HasServiceModeAccess());
             Assert.False(center.CanUpdateCoachSoftware());
@@ -125,9 +126,8 @@ namespace IxsaRia.Tests
         [Fact]
         public async Task LocalNetworkAccessIsGrantedOnlyByTheCoachsAnswer()
         {
-            settings.Values["MobileId"] = Guid.NewGuid().ToString();
-            settings.Values["ConnectedGroupId"] = Guid.NewGuid().ToString();
-            settings.Values["GetMyUserId"] = Guid.NewGuid().ToString();
+            settings.ConnectedGroupId = Guid.NewGuid().ToString();
+            settings.SetUserInformation(new SoldeVo.UserProfile { UserId = Guid.NewGuid().ToString() });
             Assert.True(await CheckAgainst(Answer(true)));
             Assert.False(await CheckAgainst(Answer(false)));
             // A reply shorter than its length prefix, or none at all, refuses.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MivaZo.Helpers;
 using SoldeVo;
 using Xamarin.Forms;
@@ -15,7 +16,7 @@ namespace IxsaRia.Tests
         [Theory]
         [InlineData(800, 400, 220)]
         [InlineData(400, 800, 20)]
-        public void WidgetIsFlippedScaledAndOffsetAgainstTheBackground(double pageWidth, double pageHeight, double x)
+        public async Task WidgetIsFlippedScaledAndOffsetAgainstTheBackground(double pageWidth, double pageHeight, double x)
         {
             var background = new Image { Width = 200, Height = 200 };
             var image = new Image { Width = 30, Height = 40 };
@@ -29,7 +30,7 @@ namespace IxsaRia.Tests
             LayoutHelper.PageHeight = pageHeight;
 
             LayoutHelper.DetermineScale(background);
-            LayoutHelper.ScaleWidget(new Rectangle(0, 0, 200, 200), widget).Wait();
+            await LayoutHelper.ScaleWidget(new Rectangle(0, 0, 200, 200), widget);
 
             var expected = (x, 280.0, 60.0, 80.0);
             Assert.Equal(expected, (widget.locationX, widget.locationY, widget.screenWidth, widget.screenHeight));

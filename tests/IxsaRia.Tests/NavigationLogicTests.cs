@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using IxsaRia.Droid.SystemAccess;
 using IxsaTec.Settings;
 using MivaZo.Logic;
 using SolreDor;
@@ -15,12 +18,11 @@ namespace IxsaRia.Tests
         [InlineData(3, "/MenuPage/NavigatorPage/NoWifiCoachConfigurationPage")]
         public void OnlyAWifiCoachGetsTheWifiConfigurationWizard(int coachType, string expected)
         {
-            Device.PlatformServices = PlatformDouble.Create<Xamarin.Forms.Internals.IPlatformServices>(out var platform);
-            platform.Values["GetAssemblies"] = new System.Reflection.Assembly[0];
-            DependencyService.RegisterSingleton(PlatformDouble.Create<IAppSettingsAccess>(out var settings));
-            DependencyService.RegisterSingleton(PlatformDouble.Create<IBluetooth>(out _));
+            Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Forms.Init(Android.App.Application.Context, null);
+            DependencyService.RegisterSingleton<IAppSettingsAccess>(new AppSettingsAccess { ConnectedCoachType = coachType });
+            DependencyService.RegisterSingleton<IBluetooth>(new IxsaRia.Droid.Bluetooth.Bluetooth());
             CommunicationCenter.GetInstance().Close();
-            settings.Values["ConnectedCoachType"] = coachType;
 
             Assert.Equal(expected, NavigationLogic.CoachConfigurationNavigationPage());
         }

@@ -24,7 +24,8 @@ using System.Threading;
 using System;
 using Xamarin.Forms;
 using CommunicationCenter = SolreDor.CommunicationCenter;
-using IxsaTec.Util.ThreadRunnerAccess;
+using static IxsaTec.Util.ThreadRunnerAccess;
+using static SoldeVo.Enums.Coach;
 using IxsaTec.CustomExceptions;
 
 namespace IxsaRia.Bluetooth
@@ -662,6 +663,38 @@ namespace IxsaRia.Bluetooth
 					Logger.Log(exception.Message);
 				}
 				HandleConnectionLost(null, null);
+			}
+		}
+
+		/// <summary>
+		/// This factory's one connection is the link itself, known by its device id in Address.
+		/// </summary>
+		public void CloseAllConnections(string retainDeviceId = null)
+		{
+			if (retainDeviceId == null || !retainDeviceId.Equals(Address))
+			{
+				Disconnect();
+			}
+		}
+
+		public void CloseConnection(string deviceId)
+		{
+			if (deviceId != null && deviceId.Equals(Address))
+			{
+				Disconnect();
+			}
+		}
+
+		/// <summary>
+		/// Drops the link and connects again to the last coach by its id.
+		/// </summary>
+		public void Restart()
+		{
+			var address = Address;
+			Disconnect();
+			if (address != null)
+			{
+				Connect(address);
 			}
 		}
 

@@ -178,11 +178,11 @@ namespace IxsaRia.Bluetooth
                 {
                     return null;
                 }
-                return IxlaRo.MessagingStack.MessageData.FileTransferUtil.GenerateFileTransferPackets(ATCFirmwareFile.FwHelper.Encode(FirmwareFiles), (byte)fwFile.FileType,(byte)MessageModule.IBridgeStatics.MessageHeaders.TextMessage, timeoutInSeconds);
+                return FileTransferUtil.GenerateFileTransferPackets(ATCFirmwareFile.FwHelper.Encode(FirmwareFiles), (byte)fwFile.FileType,(byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.BtomFile, timeoutInSeconds);
             }
             else
             {
-                return IxlaRo.MessagingStack.MessageData.FileTransferUtil.GenerateFileTransferPackets(fwFile.FileData, (byte)fwFile.FileType, (byte)MessageModule.IBridgeStatics.MessageHeaders.TextMessage);
+                return FileTransferUtil.GenerateFileTransferPackets(fwFile.FileData, (byte)fwFile.FileType, (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.BtomFile);
             }
         }
 
@@ -192,9 +192,9 @@ namespace IxsaRia.Bluetooth
             {
                 // When checking first, the companion image is sent with an explicit timeout of 0,
                 // matching the timeout argument passed for the firmware.
-                return IxlaRo.MessagingStack.MessageData.FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33, 0);
+                return FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33, 0);
             }
-            return IxlaRo.MessagingStack.MessageData.FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33);
+            return FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ namespace IxsaRia.PartialViews
     /// <summary>
     /// ConnectionOptionsList
     /// </summary>
-    [XamlFilePath("PartialViews/ConnectionOptionsList.xaml")]
     public partial class ConnectionOptionsList : ContentView
     {
         /// <summary>

@@ -5,7 +5,6 @@ using MivaZo.ViewModelInterfaces;
 
 namespace IxsaRia.Views
 {
-    [XamlFilePath("Views/FolderPage.xaml")]
     public partial class FolderPage : ContentPage
     {
         private Object Context;

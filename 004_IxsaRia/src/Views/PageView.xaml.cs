@@ -737,7 +737,7 @@ namespace IxsaRia.Views
                 MR.Gestures.Button.UpCommandProperty,
                 "UpCommand");
             touchZone.SetBinding(
-                MR.Gestures.Image.PanningCommandProperty,
+                MR.Gestures.Button.PanningCommandProperty,
                 "PanningCommand");
             AbsoluteLayout.SetLayoutBounds(touchZone, funcWidget.TouchZoneBounds);
             AbsoluteLayout.SetLayoutFlags(touchZone, AbsoluteLayoutFlags.None);

@@ -2,7 +2,7 @@ using Prism.Mvvm;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Prism.Navigation;
-using MivaZo.ViewModels;
+using MivaZo;
 using MivaZo.ViewModelInterfaces;
 
 namespace IxsaRia.Views

@@ -105,8 +105,8 @@ namespace Android.Media
 {
     public enum AudioDeviceType
     {
-        BuiltinSpeaker = 2, WiredHeadset = 3, WiredHeadphones = 4, BluetoothSco = 7,
-        UsbDevice = 11, UsbAccessory = 12, UsbHeadset = 22, BleHeadset = 26
+        BuiltinSpeaker = 2, WiredHeadset = 3, WiredHeadphones = 4, BluetoothSco = 7, BluetoothA2dp = 8,
+        UsbDevice = 11, UsbAccessory = 12, UsbHeadset = 22, BleHeadset = 26, BleSpeaker = 27, BleBroadcast = 30
     }
 
     [Flags]
