@@ -17,7 +17,7 @@ using Xunit;
 
 namespace IxsaRia.Tests
 {
-    [Collection("CommunicationCenter")]
+    [Collection("App")]
     public class CommunicationCenterTests
     {
         private readonly AppSettingsAccess settings;

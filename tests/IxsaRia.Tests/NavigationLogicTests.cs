@@ -9,7 +9,7 @@ using Xunit;
 
 namespace IxsaRia.Tests
 {
-    [Collection("CommunicationCenter")]
+    [Collection("App")]
     public class NavigationLogicTests
     {
         [Theory]

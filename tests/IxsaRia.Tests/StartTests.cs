@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IxsaRia.Tests
 {
-    [Collection("CommunicationCenter")]
+    [Collection("App")]
     public class StartTests
     {
         private static Page Shown()

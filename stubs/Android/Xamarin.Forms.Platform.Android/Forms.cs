@@ -132,6 +132,7 @@ namespace Xamarin.Forms.Platform.Android
             Application.Current = application;
             application.DescendantAdded += (sender, e) => Show(e.Element);
             application.ModalPushed += (sender, e) => Show(e.Modal);
+            application.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(Application.MainPage)) Show(application.MainPage); };
             Show(application);
             application.SendStart();
         }

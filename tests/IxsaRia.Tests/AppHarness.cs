@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using IxsaRia.Droid;
+using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace IxsaRia.Tests
+{
+    /// <summary>
+    /// Tests that run the app share one process-wide cloud stand-in (started before any test, so
+    /// GlobalConfig's web root is WEB_ROOT) and run one at a time in this collection.
+    /// </summary>
+    [CollectionDefinition("App", DisableParallelization = true)]
+    public class AppCollection { }
+
+    public static class AppHarness
+    {
+        public static string CloudUrl { get; private set; }
+        public static WebApplication Cloud { get; private set; }
+
+        /// <summary>Each alert the app shows ("title: message"), answered with AlertAnswer.</summary>
+        public static readonly List<string> Alerts = new List<string>();
+        public static bool AlertAnswer = true;
+        public static string PromptAnswer;
+
+        [ModuleInitializer]
+        internal static void StartCloud()
+        {
+            Cloud = CloudServer.Program.Start("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "CloudServerData"));
+            CloudUrl = Cloud.Urls.First();
+            Environment.SetEnvironmentVariable("WEB_ROOT", CloudUrl);
+            Launcher.Alert += args => { lock (Alerts) Alerts.Add(args.Title + ": " + args.Message); args.SetResult(AlertAnswer); };
+            Launcher.Prompt += args => args.SetResult(PromptAnswer);
+        }
+
+        /// <summary>Starts the app as a phone with its own, new data folder.</summary>
+        public static void Launch()
+        {
+            Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixsaria-phone-" + Guid.NewGuid()));
+            IxsaTec.Settings.GlobalConfig.WebRoot = CloudUrl;
+            lock (Alerts) Alerts.Clear();
+            Launcher.Launch(typeof(MainActivity).Assembly);
+        }
+
+        /// <summary>The page the user sees: inside the menu and the navigation stack.</summary>
+        public static Page Shown()
+        {
+            Page page = null;
+            Launcher.Run(() =>
+            {
+                page = Application.Current.MainPage;
+                while (page is MasterDetailPage || page is NavigationPage)
+                {
+                    page = page is MasterDetailPage menu ? menu.Detail : ((NavigationPage)page).CurrentPage;
+                }
+            });
+            return page;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000) => SpinWait.SpinUntil(condition, milliseconds);
+
+        /// <summary>Waits for a page bound to T and returns its view model.</summary>
+        public static T ViewModel<T>(int milliseconds = 10000) where T : class
+        {
+            Assert.True(WaitFor(() => Shown()?.BindingContext is T, milliseconds), $"{typeof(T).Name} not shown; shown: {Shown()?.GetType().Name}");
+            return (T)Shown().BindingContext;
+        }
+
+        /// <summary>Runs a view model's command on the UI thread, as a tap does.</summary>
+        public static void Tap(System.Windows.Input.ICommand command, object parameter = null) => Launcher.Run(() => command.Execute(parameter));
+    }
+}
