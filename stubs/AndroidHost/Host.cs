@@ -1,8 +1,10 @@
 // Stand-in for the phone (its screen and the user's hands): the renderer of the app's Xamarin.Forms
 // pages, as text, and the touches a user makes on them. It launches the app through the Android
-// stand-in's Launcher, lays the shown pages out on the phone's screen, prints the page title, the
-// visible controls numbered and any open dialog, and sends typed touches through each control's
-// own command or event on the UI thread. Callers serialize Start, Execute and Poll.
+// stand-in's Launcher, shows pages as a renderer does (lays them out on the phone's screen, sends
+// their appearing and disappearing), prints the page title, the visible controls numbered (PageView's
+// widgets are their MR.Gestures touch zones with the images on them) and any open dialog, and sends
+// typed touches through each control's own command or event on the UI thread. Callers serialize
+// Start, Execute and Poll.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,14 +60,14 @@ namespace AndroidHost
                 switch (verb)
                 {
                     case "screen": break;
-                    case "quit": Ended = true; Launcher.Quit(); return "The app has closed.";
-                    case "sleep": Launcher.Sleep(); break;
-                    case "resume": Launcher.Resume(); break;
+                    case "quit": Ui(Launcher.Quit); Ended = true; return shown = "The app has closed.";
+                    case "sleep": Ui(Launcher.Sleep); break;
+                    case "resume": Ui(Launcher.Resume); break;
                     case "answer": Answer(rest); break;
                     case "back": if (Dialog() != null) Answer(null); else Ui(Back); break;
                     case "menu": Touch(() => Menu()); break;
                     default:
-                        var act = Action(verb, words);
+                        var act = Gesture(verb, words);
                         if (act == null) return "Unknown command \"" + verb + "\". Commands: " + Commands;
                         Touch(act);
                         break;
@@ -76,15 +78,16 @@ namespace AndroidHost
             return shown = Settle();
         }
 
-        /// <summary>The screen when it has changed since it was last returned, else null.</summary>
+        /// <summary>The screen when it has changed since it was last returned (the app may change it by itself), else null.</summary>
         public string Poll()
         {
-            var text = Render(out _);
-            if (Ended || text == shown) return null;
-            return shown = text;
+            string text;
+            try { text = Render(out _); }
+            catch (Exception e) { text = "The app threw " + e.GetType().Name + ": " + e.Message; }
+            return text == shown ? null : shown = text;
         }
 
-        Action Action(string verb, string[] w)
+        Action Gesture(string verb, string[] w)
         {
             if (w.Length < 2 || !int.TryParse(w[1], out var n)) return verb is "tap" or "press" or "release" or "pan" or "type" or "toggle" or "pick" ? () => throw new Refusal("Which control? e.g. " + verb + " 1") : null;
             var arg = w.Length > 2 ? w[2] : "";
@@ -169,15 +172,14 @@ namespace AndroidHost
             menu.IsPresented = true;
         }
 
-        /// <summary>The hardware back key: the top page handles it (a NavigationPage pops, an open menu closes), else a modal page is closed.</summary>
+        /// <summary>The hardware back key: an open menu closes, else the page handles it (a NavigationPage pops).</summary>
         static void Back()
         {
-            var navigation = Application.Current.MainPage.Navigation;
-            if (!Root().SendBackButtonPressed())
-            {
-                if (navigation.ModalStack.Count == 0) throw new Refusal("Nothing to go back to (back would leave the app).");
-                navigation.PopModalAsync();
-            }
+            var menu = Shown(Root()).OfType<MasterDetailPage>().FirstOrDefault(m => m.IsPresented);
+            if (menu != null)
+                menu.IsPresented = false;
+            else if (!Root().SendBackButtonPressed())
+                throw new Refusal("Nothing to go back to (back would leave the app).");
         }
 
         static Page Root() => Application.Current?.MainPage?.Navigation.ModalStack.LastOrDefault() ?? Application.Current?.MainPage;
@@ -191,7 +193,7 @@ namespace AndroidHost
             return path;
         }
 
-        /// <summary>Waits until the screen has stayed the same for a second with nothing busy (at most 10 s) and returns it.</summary>
+        /// <summary>Waits until the screen has stayed the same for a second with nothing busy unless a dialog is open (at most 10 s) and returns it.</summary>
         string Settle()
         {
             string text = null;
@@ -200,16 +202,52 @@ namespace AndroidHost
             {
                 Thread.Sleep(100);
                 var now = Render(out _);
-                same = now == text && !now.Contains("(busy)") ? same + 1 : 0;
+                same = now == text && (!now.Contains("(busy)") || Dialog() != null) ? same + 1 : 0;
                 text = now;
             }
             return text;
         }
 
+        List<Page> attached = new List<Page>();
+
+        /// <summary>
+        /// As the renderer does on the UI thread: the pages on the screen (a MasterDetailPage holds its
+        /// menu and its detail, a NavigationPage its top page) count as shown and are laid out on the
+        /// phone's screen; pages put on it appear, pages taken off it disappear.
+        /// </summary>
+        void Show()
+        {
+            var now = new List<Page>();
+            void Add(Page p)
+            {
+                if (p == null) return;
+                now.Add(p);
+                Enable(p);
+                var screen = new Rectangle(Point.Zero, Device.Info.ScaledScreenSize);
+                if (p is MasterDetailPage menu)
+                    ((IMasterDetailPageController)menu).MasterBounds = ((IMasterDetailPageController)menu).DetailBounds = screen;
+                p.Layout(screen);
+                if (p is MasterDetailPage m) { Add(m.Master); Add(m.Detail); }
+                else if (p is NavigationPage n) Add(n.CurrentPage);
+            }
+            Add(Root());
+            foreach (var gone in attached.Except(now).Reverse().ToList()) gone.SendDisappearing();
+            var added = now.Except(attached).ToList();
+            attached = now;
+            foreach (var page in added) page.SendAppearing();
+        }
+
+        /// <summary>What is drawn has its renderer: it counts as shown (a page then sends its dialogs).</summary>
+        static void Enable(Element e)
+        {
+            if (e is VisualElement v) v.IsPlatformEnabled = true;
+            foreach (var child in ((IElementController)e).LogicalChildren) Enable(child);
+        }
+
         string Render(out List<Control> controls)
         {
             var screen = new Screen();
-            try { Ui(screen.Draw); }
+            try { Ui(() => { Show(); screen.Draw(); }); }
             catch (Refusal refusal) { controls = new List<Control>(); return refusal.Message; }
             controls = screen.Controls;
             var dialog = Dialog();
@@ -245,14 +283,6 @@ namespace AndroidHost
                 var root = Root();
                 if (root == null) { Lines.Add("=== (no page) ==="); return; }
                 var path = Shown(root);
-                var screen = new Rectangle(Point.Zero, Device.Info.ScaledScreenSize);
-                Enable(root);
-                foreach (var page in path)
-                {
-                    if (page is MasterDetailPage menu)
-                        ((IMasterDetailPageController)menu).MasterBounds = ((IMasterDetailPageController)menu).DetailBounds = screen;
-                    page.Layout(screen);
-                }
                 var shown = path.Last();
                 Lines.Add("=== " + (string.IsNullOrEmpty(shown.Title) ? shown.GetType().Name : shown.Title) + " ===");
                 Walk(shown);
@@ -268,16 +298,9 @@ namespace AndroidHost
                 if (images.Count > 0) Lines.Add("images: " + string.Join(", ", images.Select(i => Image(i, Size.Zero))));
             }
 
-            /// <summary>What is drawn has its renderer: it counts as shown (a page then sends its dialogs).</summary>
-            static void Enable(Element e)
-            {
-                if (e is VisualElement v) v.IsPlatformEnabled = true;
-                foreach (var child in ((IElementController)e).LogicalChildren) Enable(child);
-            }
-
             /// <summary>An image by its file, with its size where it differs from its zone's (a cropped fill shows a value).</summary>
             static string Image(MR.Gestures.Image i, Size zone) =>
-                ((i.Source as FileImageSource)?.File ?? "image") + (i.Bounds.Size == zone ? "" : $" {i.Bounds.Width:0}x{i.Bounds.Height:0}");
+                System.IO.Path.GetFileName(((FileImageSource)i.Source).File) + (i.Bounds.Size == zone ? "" : $" {i.Bounds.Width:0}x{i.Bounds.Height:0}");
 
             void Walk(Element e)
             {
@@ -300,12 +323,14 @@ namespace AndroidHost
                             }
                         });
                         return;
-                    case MR.Gestures.Image image: images.Add(image); return;
+                    case MR.Gestures.Image image:
+                        if (image.Source is FileImageSource) images.Add(image);
+                        return;
                     case Button button:
                         Add("button " + Q(button.Text) + (button.IsEnabled ? "" : " (disabled)"), new Control { Tap = button.IsEnabled ? button.SendClicked : null });
                         return;
                     case Label label:
-                        var text = label.Text ?? label.FormattedText?.ToString();
+                        var text = label.Text;
                         var taps = label.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
                         if (!string.IsNullOrEmpty(text)) Add("label " + Q(text), new Control { Tap = taps.Count == 0 ? null : () => taps.ForEach(t => t.SendTapped(label)) });
                         return;
@@ -332,6 +357,7 @@ namespace AndroidHost
                         if (busy.IsRunning) Lines.Add("(busy)");
                         return;
                     case ListView list:
+                        if (list.IsRefreshing) Lines.Add("(busy)");
                         Walk(list.HeaderElement);
                         Items(list);
                         Walk(list.FooterElement);
@@ -364,15 +390,13 @@ namespace AndroidHost
             static string CellText(Cell cell) => cell switch
             {
                 TextCell t => t.Text + (string.IsNullOrEmpty(t.Detail) ? "" : " - " + t.Detail),
-                SwitchCell s => s.Text + (s.On ? " (on)" : " (off)"),
-                EntryCell e => e.Label + ": " + e.Text,
                 ViewCell v => string.Join(" ", Texts(v.View)),
                 _ => cell?.BindingContext?.ToString()
             };
 
             static IEnumerable<string> Texts(Element e) =>
                 e == null || e is VisualElement v && !v.IsVisible ? Enumerable.Empty<string>()
-                : e is Label l ? new[] { l.Text ?? l.FormattedText?.ToString() }.Where(t => !string.IsNullOrEmpty(t))
+                : e is Label l ? new[] { l.Text }.Where(t => !string.IsNullOrEmpty(t))
                 : ((IElementController)e).LogicalChildren.SelectMany(Texts);
         }
     }
