@@ -4,7 +4,7 @@
 // false; no reconnect), each request with the bearer token from /token.
 // Hub methods, called by the phone: InitiateConnection(coachId, mobileId, groupId) -> ConnectionCreated(id)
 // when a coach joined for that coach id and group id, else CloseConnection(reason);
-// EstablishConnection(id) pairs it with the coach. Called by the coach: JoinAsCoach(coachId, groupId);
+// the phone is paired with the coach then; EstablishConnection(id) confirms the id. Called by the coach: JoinAsCoach(coachId, groupId);
 // it is told ConnectionCreated(id) when a phone pairs and CloseConnection(reason) when it leaves.
 // Either side: SendMessage(json, requestLog) -> NewMessage(json) on the other side;
 // PingConnection() -> PingConnection(connectionId). A coach leaving sends its phone CloseConnection(reason).
@@ -188,14 +188,7 @@ namespace CloudServer
                         }
                         caller.OfferedId = Guid.NewGuid().ToString();
                         caller.OfferedCoach = coach;
-                        Call(caller, "ConnectionCreated", caller.OfferedId);
-                        return null;
-                    case "EstablishConnection":
-                        coach = caller.OfferedCoach;
-                        if (coach == null || caller.OfferedId != Arg(0) || !coaches.ContainsValue(coach))
-                        {
-                            return "No such connection.";
-                        }
+                        // Paired before the phone hears of it: the phone sends as soon as it does.
                         if (coach.Peer != null && coach.Peer != caller)
                         {
                             Call(coach.Peer, "CloseConnection", "Another phone has connected to the coach.");
@@ -204,7 +197,11 @@ namespace CloudServer
                         caller.Peer = coach;
                         coach.Peer = caller;
                         Call(coach, "ConnectionCreated", caller.OfferedId);
+                        Call(caller, "ConnectionCreated", caller.OfferedId);
                         return null;
+                    case "EstablishConnection":
+                        coach = caller.OfferedCoach;
+                        return coach == null || caller.OfferedId != Arg(0) || !coaches.ContainsValue(coach) ? "No such connection." : null;
                     case "SendMessage":
                         if (caller.Peer == null)
                         {

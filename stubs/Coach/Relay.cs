@@ -48,6 +48,18 @@ namespace Coach
             public int GetMinorMPV() => bluetooth.GetMinorMPV();
         }
 
+        /// <summary>Whether the coach has joined the relay (for a caller that waits for it).</summary>
+        public bool JoinedRelay
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return relay != null;
+                }
+            }
+        }
+
         /// <summary>Joins the relay in the background when WEB_ROOT is set, trying again until the cloud answers.</summary>
         private void JoinRelay()
         {
