@@ -290,22 +290,9 @@ namespace Coach
                 return;
             }
             var payload = link.Serializer.WriteMessage(message);
-            if (payload == null || !link.Subscribed)
+            if (payload != null)
             {
-                return;
-            }
-            var length = BitConverter.GetBytes(payload.Length);
-            try
-            {
-                lock (link)
-                {
-                    link.Outgoing.Enqueue(length.Concat(payload).ToArray());
-                    link.Wire.Send(new WireFrame { Op = WireOps.Notify, Service = mainService, Characteristic = WriteCharacteristic, Data = length });
-                }
-            }
-            catch (Exception)
-            {
-                // The link has dropped; its reader ends it.
+                SendRaw(link, payload);
             }
         }
 

@@ -173,7 +173,7 @@ namespace Coach
             Send(link, new Message(MessageTypes.Processing, new Processing { IsDone = true }));
         }
 
-        /// <summary>Queues a hand-made payload for reading and notifies its length, as Send does for a serialized one.</summary>
+        /// <summary>Queues a payload for reading and notifies its 4-byte length on the write characteristic.</summary>
         private void SendRaw(Link link, byte[] payload)
         {
             if (!link.Subscribed)
