@@ -42,10 +42,35 @@ namespace IxsaRia.Tests
         /// <summary>Starts the app as a phone with its own, new data folder.</summary>
         public static void Launch()
         {
+            CloseLeftoverHub();
             Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixsaria-phone-" + Guid.NewGuid()));
             IxsaTec.Settings.GlobalConfig.WebRoot = CloudUrl;
             lock (Alerts) Alerts.Clear();
             Launcher.Launch(typeof(MainActivity).Assembly);
+        }
+
+        /// <summary>Closes the app (and the coach): a reconnect still pending would reach the next test's coach.</summary>
+        public static void End(Coach.CoachDevice coach = null)
+        {
+            AlertAnswer = true;
+            PromptAnswer = null;
+            SolreDor.CommunicationCenter.GetInstance().StopReconnectBluetoothTimer();
+            Launcher.Quit();
+            coach?.Stop();
+            Thread.Sleep(500);
+            CloseLeftoverHub();
+        }
+
+        /// <summary>
+        /// The link hub is one per process and survives the app: late callbacks of a closed app make
+        /// a new one holding that app's Bluetooth and UI thread, so a new phone starts without it.
+        /// </summary>
+        static void CloseLeftoverHub()
+        {
+            if (Forms.Context != null && DependencyService.Get<SolreDor.IBluetooth>() != null)
+            {
+                SolreDor.CommunicationCenter.GetInstance().Close();
+            }
         }
 
         /// <summary>The page the user sees: inside the menu and the navigation stack.</summary>
@@ -70,6 +95,20 @@ namespace IxsaRia.Tests
         {
             Assert.True(WaitFor(() => Shown()?.BindingContext is T, milliseconds), $"{typeof(T).Name} not shown; shown: {Shown()?.GetType().Name}");
             return (T)Shown().BindingContext;
+        }
+
+        /// <summary>ViewModel&lt;T&gt;, then the pages on the screen appear (menu, detail, top page), as the renderer makes them.</summary>
+        public static T Open<T>(int milliseconds = 10000) where T : class
+        {
+            var viewModel = ViewModel<T>(milliseconds);
+            Launcher.Run(() =>
+            {
+                for (Page page = Application.Current.MainPage; page != null; page = page is MasterDetailPage menu ? menu.Detail : (page as NavigationPage)?.CurrentPage)
+                {
+                    page.SendAppearing();
+                }
+            });
+            return viewModel;
         }
 
         /// <summary>Runs a view model's command on the UI thread, as a tap does.</summary>

@@ -56,7 +56,7 @@ namespace IxsaRia.Tests
         {
             Launch();
             try { job(); }
-            finally { Launcher.Quit(); }
+            finally { End(); }
         }
 
         [Fact]

@@ -30,6 +30,8 @@ namespace IxsaRia.Tests
             DependencyService.RegisterSingleton<IAppSettingsAccess>(settings = new AppSettingsAccess());
             DependencyService.RegisterSingleton<IBluetooth>(new IxsaRia.Droid.Bluetooth.Bluetooth());
             CommunicationCenter.GetInstance().Close();
+            // No one signed in (an earlier test may have left a user with a role).
+            IxsaTec.HttpRestService.Instance.CredentialsManager = null;
         }
 
         private class Below : Layer

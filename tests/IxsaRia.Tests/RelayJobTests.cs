@@ -41,9 +41,7 @@ namespace IxsaRia.Tests
             Tap(Coach().SelectCommand);
             // The coach's first user is its owner, who is offered the cloud's coach software: "Wait", so the coach does not restart.
             AlertAnswer = false;
-            var pages = ViewModel<PageViewViewModel>(15000);
-            // The harness draws nothing, so the page is told it appears as the renderer would (AndroidHost does the same).
-            Launcher.Run(() => Shown().SendAppearing());
+            var pages = Open<PageViewViewModel>(15000);
             Assert.True(WaitFor(() => pages.Page?.PageNumber == 1 && OnUi(() => pages.Widgets.Count) > 0, 15000), "the boot page did not open; alerts: " + string.Join(" | ", Alerts));
             return pages;
         }
@@ -88,9 +86,7 @@ namespace IxsaRia.Tests
             }
             finally
             {
-                AlertAnswer = true;
-                Launcher.Quit();
-                coach.Stop();
+                End(coach);
             }
         }
     }

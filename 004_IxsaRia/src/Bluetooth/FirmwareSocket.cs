@@ -87,7 +87,7 @@ namespace IxsaRia.Bluetooth
 
             byte[] buffer = new byte[1];
             buffer[0] = ENTER_DFU_MODE;
-            await prepareCharacteristic.WriteAsync(buffer);
+            await (prepareCharacteristic?.WriteAsync(buffer) ?? Task.CompletedTask);
         }
 
         void ReadNotifyMessage(object sender, CharacteristicUpdatedEventArgs args)

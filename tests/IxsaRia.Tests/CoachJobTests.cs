@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using Coach;
+using IxsaTec.Settings;
+using MivaZo;
+using MivaZo.ComponentViewModels;
+using MivaZo.ComponentViewModels.Widgets;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using static IxsaRia.Tests.AppHarness;
+
+namespace IxsaRia.Tests
+{
+    /// <summary>The coach jobs: the app's own code over the Plugin.BLE stand-in to a coach stand-in.</summary>
+    [Collection("App")]
+    public class CoachJobTests
+    {
+        private static CoachDevice StartCoach(string name, bool configured = true)
+        {
+            var coach = new CoachDevice(new CoachOptions { Type = 1, Name = name, Configured = configured, SystemId = 1, BlePort = 0, LanPort = 0, UiFolder = Path.Combine(AppContext.BaseDirectory, "CloudServerData", "ui") });
+            coach.Start();
+            Environment.SetEnvironmentVariable("BLE_PERIPHERALS", $"{IPAddress.Loopback}:{coach.BlePort}");
+            return coach;
+        }
+
+        private static T OnUi<T>(Func<T> read)
+        {
+            T value = default;
+            Launcher.Run(() => value = read());
+            return value;
+        }
+
+        private static IAppSettingsAccess Settings => DependencyService.Get<IAppSettingsAccess>();
+
+        /// <summary>
+        /// Signs in, finds the coach on PairedDevicesPage (the app scans when nothing is paired; else
+        /// the user taps Add) and selects it. A software update offered on connecting is put off.
+        /// </summary>
+        private static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123")
+        {
+            Launch();
+            var login = ViewModel<LoginPageViewModel>();
+            login.Email = user;
+            login.Password = password;
+            Tap(login.Login);
+            var devices = Open<PairedDevicesPageViewModel>();
+            AvailableDeviceViewModel Coach() => OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).FirstOrDefault(d => d.Name == coachName));
+            Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.Count) > 0, 15000), "no device list");
+            if (Coach() == null)
+            {
+                Tap(devices.DiscoverCommand);
+                Assert.True(WaitFor(() => Coach() != null && !devices.IsBusy, 15000), "the scan did not find " + coachName);
+            }
+            AlertAnswer = false;
+            Tap(Coach().SelectCommand);
+            Open<PageViewViewModel>(15000);
+        }
+
+        private static PageViewViewModel BootPage()
+        {
+            var pages = Open<PageViewViewModel>(15000);
+            Assert.True(WaitFor(() => pages.Page?.PageNumber == 1 && !pages.IsBusy, 15000), $"the boot page did not open: page {pages.Page?.PageNumber}, busy {pages.IsBusy}, updating {pages.IsUpdating}, {pages.UserMessage}; alerts: " + string.Join(" | ", Alerts));
+            return pages;
+        }
+
+        [Fact]
+        public void ConnectingToAScannedCoachGetsItsDetailsAndOpensTheDownloadedBootPage()
+        {
+            var coach = StartCoach("23-COACH-1");
+            try
+            {
+                SignInAndConnect("23-COACH-1");
+                var pages = BootPage();
+                Assert.Equal("23-COACH-1", Settings.ConnectedCoachName);
+                Assert.Equal(1, Settings.CurrentUIId);
+                Assert.False(string.IsNullOrEmpty(Settings.GetPage(2)));
+                Assert.NotEmpty(OnUi(() => pages.Widgets.ToList()));
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void APressOnAButtonTogglesItOnTheCoachAndThePageStatusBringsBackTheCount()
+        {
+            var coach = StartCoach("23-COACH-2");
+            try
+            {
+                SignInAndConnect("23-COACH-2");
+                var pages = BootPage();
+                var button = OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
+                var counter = OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
+                // The page status brings the coach's count: the hold switch's press on loading counted once.
+                Assert.True(WaitFor(() => counter.Value == 1 && !button.IsOn), $"counter {counter.Value}, on {button.IsOn}");
+
+                // Each press counts on the coach and toggles the button; the page status and the
+                // state request after the release bring both back.
+                for (int presses = 1; presses <= 2; presses++)
+                {
+                    Tap(button.DownCommand);
+                    Tap(button.UpCommand);
+                    Assert.True(WaitFor(() => counter.Value == 1 + presses && button.IsOn == (presses == 1) && !button.IgnoreUpdates), $"counter {counter.Value}, on {button.IsOn}");
+                }
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void ANewCoachIsNamedThenJoinsAWifiNetworkAfterAWrongPassword()
+        {
+            var coach = StartCoach("23-NEWCOACH-3", configured: false);
+            var prompts = 0;
+            Action<PromptArguments> secondTry = args => { prompts++; PromptAnswer = "shop5678"; };
+            try
+            {
+                SignInAndConnect("23-NEWCOACH-3", "driver@example.com", "driver123");
+                var wizard = Open<CoachConfigurationPageViewModel>(15000);
+                Tap(wizard.NextStep);
+                var naming = Open<CoachNamePageViewModel>();
+                Assert.True(WaitFor(() => naming.YearOptions?.Count > 0), "no years");
+                Launcher.Run(() => naming.YearSelectedItem = naming.YearOptions[0]);
+                Launcher.Run(() => naming.ModelSelectedItem = naming.ModelOptions[0]);
+                Launcher.Run(() => { if (naming.ShowOption) naming.OptionSelectedItem = naming.OptionOptions[0]; });
+                Launcher.Run(() => naming.UnitNumber = "7");
+                Assert.True(naming.NameReady, naming.CoachName);
+                Tap(naming.SetName);
+
+                wizard = Open<CoachConfigurationPageViewModel>(15000);
+                Assert.Equal("Connect to Network", wizard.ButtonText);
+                Tap(wizard.NextStep);
+                var wifi = Open<AvailableWifiNetworksPageViewModel>();
+                NetworkViewModel Network(string name) => OnUi(() => wifi.AvailableNetworks.FirstOrDefault(n => n.Name == name));
+                Assert.True(WaitFor(() => Network("Workshop") != null), "no network list");
+                Assert.Equal(new[] { "CoachNet", "Workshop", "Guest" }, OnUi(() => wifi.AvailableNetworks.Select(n => n.Name).ToArray()));
+
+                PromptAnswer = "wrong";
+                Launcher.Prompt += secondTry;
+                Tap(Network("Workshop").SelectCommand);
+
+                // The coach refuses the wrong password, the app asks again, the right one joins and
+                // the wizard goes on.
+                wizard = Open<CoachConfigurationPageViewModel>(15000);
+                Assert.Equal("Install Software", wizard.ButtonText);
+                Assert.Equal(2, prompts);
+                Assert.Equal("Workshop", SolreDor.CommunicationCenter.GetInstance().CoachInternetInformation.WifiName);
+            }
+            finally
+            {
+                Launcher.Prompt -= secondTry;
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void TheUsersListShowsTheOwnerWhoGivesUpTheOwnerRole()
+        {
+            var coach = StartCoach("23-COACH-4");
+            try
+            {
+                SignInAndConnect("23-COACH-4");
+                BootPage();
+                var menu = OnUi(() => (MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
+                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Users").NavigationCommand));
+                var users = Open<UsersPageViewModel>();
+                Assert.True(WaitFor(() => !users.IsBusy && OnUi(() => users.Users.Any(u => u.Username == "admin@example.com"))), "no users");
+                var admin = OnUi(() => users.Users.Single());
+                Assert.Equal("Owner", admin.CoachRole);
+
+                Tap(admin.UserPage);
+                var user = Open<UserPageViewModel>();
+                Assert.True(user.OwnerRole);
+                Launcher.Run(() => user.OwnerRole = false);
+                Assert.True(WaitFor(() => !SolreDor.CommunicationCenter.GetInstance().IsOwner()), "the coach did not confirm the role");
+
+                Tap(user.BackToUsers);
+                users = Open<UsersPageViewModel>();
+                Assert.True(WaitFor(() => OnUi(() => users.Users.FirstOrDefault(u => u.Username == "admin@example.com")?.CoachRole) == "Guest"), "the role did not change on the coach");
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+    }
+}
