@@ -111,6 +111,14 @@ namespace IxsaRia.Tests
             return viewModel;
         }
 
+        /// <summary>Reads app state on the UI thread.</summary>
+        public static T OnUi<T>(Func<T> read)
+        {
+            T value = default;
+            Launcher.Run(() => value = read());
+            return value;
+        }
+
         /// <summary>Runs a view model's command on the UI thread, as a tap does.</summary>
         public static void Tap(System.Windows.Input.ICommand command, object parameter = null) => Launcher.Run(() => command.Execute(parameter));
     }

@@ -27,13 +27,6 @@ namespace IxsaRia.Tests
             return coach;
         }
 
-        private static T OnUi<T>(Func<T> read)
-        {
-            T value = default;
-            Launcher.Run(() => value = read());
-            return value;
-        }
-
         private static IAppSettingsAccess Settings => DependencyService.Get<IAppSettingsAccess>();
 
         /// <summary>

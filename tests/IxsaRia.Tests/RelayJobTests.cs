@@ -16,13 +16,6 @@ namespace IxsaRia.Tests
     [Collection("App")]
     public class RelayJobTests
     {
-        private static T OnUi<T>(Func<T> read)
-        {
-            T value = default;
-            Launcher.Run(() => value = read());
-            return value;
-        }
-
         /// <summary>Signs in, selects the coach on PairedDevicesPage and waits for its boot page.</summary>
         private static PageViewViewModel SignInAndConnect(string coachName)
         {
