@@ -18,6 +18,13 @@ namespace MivaZo
         {
             base.OnNavigatedTo(parameters);
 
+            // The widget cache is kept in memory only: the stored pages fill it before the cached
+            // coach's page is built.
+            foreach (SoldeVo.Page page in SettingsAccessor.GetPages())
+            {
+                PageViewViewModel.CacheWidgets(page);
+            }
+
             if (SettingsAccessor.GetUserInformation() != null)
             {
                 try

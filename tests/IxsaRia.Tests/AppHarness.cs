@@ -39,11 +39,14 @@ namespace IxsaRia.Tests
             Launcher.Prompt += args => args.SetResult(PromptAnswer);
         }
 
-        /// <summary>Starts the app as a phone with its own, new data folder.</summary>
-        public static void Launch()
+        /// <summary>Starts the app as a phone with its own, new data folder, or again on the last one.</summary>
+        public static void Launch(bool newPhone = true)
         {
             CloseLeftoverHub();
-            Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixsaria-phone-" + Guid.NewGuid()));
+            if (newPhone)
+            {
+                Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", Path.Combine(Path.GetTempPath(), "ixsaria-phone-" + Guid.NewGuid()));
+            }
             IxsaTec.Settings.GlobalConfig.WebRoot = CloudUrl;
             lock (Alerts) Alerts.Clear();
             Launcher.Launch(typeof(MainActivity).Assembly);

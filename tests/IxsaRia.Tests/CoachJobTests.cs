@@ -19,7 +19,7 @@ namespace IxsaRia.Tests
     [Collection("App")]
     public class CoachJobTests
     {
-        private static CoachDevice StartCoach(string name, bool configured = true)
+        internal static CoachDevice StartCoach(string name, bool configured = true)
         {
             var coach = new CoachDevice(new CoachOptions { Type = 1, Name = name, Configured = configured, SystemId = 1, BlePort = 0, LanPort = 0, UiFolder = Path.Combine(AppContext.BaseDirectory, "CloudServerData", "ui") });
             coach.Start();
@@ -33,7 +33,7 @@ namespace IxsaRia.Tests
         /// Signs in, finds the coach on PairedDevicesPage (the app scans when nothing is paired; else
         /// the user taps Add) and selects it. A software update offered on connecting is put off.
         /// </summary>
-        private static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123")
+        internal static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123")
         {
             Launch();
             var login = ViewModel<LoginPageViewModel>();
@@ -53,7 +53,7 @@ namespace IxsaRia.Tests
             Open<PageViewViewModel>(15000);
         }
 
-        private static PageViewViewModel BootPage()
+        internal static PageViewViewModel BootPage()
         {
             var pages = Open<PageViewViewModel>(15000);
             Assert.True(WaitFor(() => pages.Page?.PageNumber == 1 && !pages.IsBusy, 15000), $"the boot page did not open: page {pages.Page?.PageNumber}, busy {pages.IsBusy}, updating {pages.IsUpdating}, {pages.UserMessage}; alerts: " + string.Join(" | ", Alerts));

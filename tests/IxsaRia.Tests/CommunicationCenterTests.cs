@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaRo;
 using IxlaRo.MessagingStack;
+using IxlaRo.MessagingStack.EventArgClasses;
 using IxlaRo.MessagingStack.MessageData;
 using IxlaRo.Serializers;
 using IxsaRia.Droid.SystemAccess;
 using IxsaTec.Settings;
+using Android.OS;
 using SolreDor;
 using Xamarin.Forms;
 using Xunit;
@@ -38,6 +42,45 @@ namespace IxsaRia.Tests
         {
             public readonly List<Message> Sent = new List<Message>();
             public override void PassDown(Message message) { lock (Sent) Sent.Add(message); }
+        }
+
+        private class Above : Layer
+        {
+            public readonly List<Message> Received = new List<Message>();
+            public override void PassUp(Message message) { lock (Received) Received.Add(message); }
+        }
+
+        private class PiLink : IxsaRia.Droid.Bluetooth.Bluetooth
+        {
+            public PiLink() { serializer = new JsonBluetoothSerializer(); }
+        }
+
+        [Fact]
+        public void MessagesArrivingBackToBackWhileTheUiThreadIsBusyAreEachHandledOnceInOrder()
+        {
+            AppHarness.Launch();
+            try
+            {
+                var link = new PiLink();
+                var above = new Above();
+                link.Parent = above;
+                var received = typeof(IxsaRia.Bluetooth.BleConnection).GetMethod("MainSocketMessageReceived", BindingFlags.NonPublic | BindingFlags.Instance);
+                var sent = new[] { MessagingEnums.MessageTypes.InternetInformation, MessagingEnums.MessageTypes.VersionCheck, MessagingEnums.MessageTypes.PageView };
+                var busy = new ManualResetEventSlim();
+                new Handler(Looper.MainLooper).Post(() => busy.Wait());
+                foreach (var type in sent)
+                {
+                    received.Invoke(link, new object[] { null, new RawMessageEventArgs { Message = new JsonBluetoothSerializer().WriteMessage(new Message(type, "x")) } });
+                }
+                busy.Set();
+                Assert.True(AppHarness.WaitFor(() => above.Received.Count >= sent.Length));
+                Thread.Sleep(300);
+                Assert.Equal(sent, above.Received.Select(m => m.MessageType));
+            }
+            finally
+            {
+                AppHarness.End();
+            }
         }
 
         [Fact]

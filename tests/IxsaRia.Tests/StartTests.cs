@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using IxsaRia.Droid;
 using IxsaRia.Views;
 using IxsaTec.Settings;
+using MivaZo;
+using MivaZo.ComponentViewModels.Widgets;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -45,6 +48,37 @@ namespace IxsaRia.Tests
             cloud.Stop();
             Assert.True(SpinWait.SpinUntil(() => Shown() is LoginPage, 5000));
             Launcher.Quit();
+        }
+
+        [Fact]
+        public void ASecondStartSignsInAgainAndShowsTheCachedCoachsPage()
+        {
+            var coach = CoachJobTests.StartCoach("23-COACH-5");
+            try
+            {
+                CoachJobTests.SignInAndConnect("23-COACH-5");
+                var first = CoachJobTests.BootPage();
+                var zones = AppHarness.OnUi(() => first.Widgets.Count);
+                Launcher.Quit();
+
+                // A new process on the same data: the widget cache in memory starts empty.
+                PageViewViewModel.CachedWidgets.Clear();
+                PageViewViewModel.CachedWidgetGroups.Clear();
+                AppHarness.Launch(newPhone: false);
+                var pages = CoachJobTests.BootPage();
+                Assert.Equal(zones, AppHarness.OnUi(() => pages.Widgets.Count));
+                var button = AppHarness.OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
+                var counter = AppHarness.OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
+                Assert.True(AppHarness.WaitFor(() => counter.Value > 0), "no page status");
+                var count = counter.Value;
+                AppHarness.Tap(button.DownCommand);
+                AppHarness.Tap(button.UpCommand);
+                Assert.True(AppHarness.WaitFor(() => counter.Value == count + 1), $"counter {counter.Value}");
+            }
+            finally
+            {
+                AppHarness.End(coach);
+            }
         }
     }
 }

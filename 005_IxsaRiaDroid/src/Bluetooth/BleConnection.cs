@@ -73,39 +73,45 @@ namespace IxsaRia.Droid.Bluetooth
 
 		public override void ProcessMessages()
 		{
-			if (readQueue.Count > 0 && readyToRead)
+			// The read thread and the posted handler both call this: the check and the claim of
+			// readyToRead are one step, taken before the post, so a message is posted only once.
+			lock (communicationHandler)
 			{
-				// The item is only peeked here. It stays in readQueue until its handler has run,
-				// so Count still includes the message being processed.
-				if (readQueue.TryPeek(out var serializedMessage))
+				if (readQueue.Count > 0 && readyToRead)
 				{
-					communicationHandler.Post(() =>
+					// The item is only peeked here. It stays in readQueue until its handler has run,
+					// so Count still includes the message being processed.
+					if (readQueue.TryPeek(out var serializedMessage))
 					{
 						readyToRead = false;
-						// A message that fails to deserialize, or whose PassUp throws, is dropped.
-						// The dequeue below still runs, so one bad entry cannot stall the queue.
-						try
+						communicationHandler.Post(() =>
 						{
-							//Construct message from a serialized structure
-							var message = serializer.ReadMessage(serializedMessage);
-							//Pass read message up the stack
-							if (message != null)
-								PassUp(message);
-						}
-						catch (Exception)
-						{
-						}
+							// A message that fails to deserialize, or whose PassUp throws, is dropped.
+							// The dequeue below still runs, so one bad entry cannot stall the queue.
+							try
+							{
+								//Construct message from a serialized structure
+								var message = serializer.ReadMessage(serializedMessage);
+								//Pass read message up the stack
+								if (message != null)
+									PassUp(message);
+							}
+							catch (Exception)
+							{
+							}
 
-						//Dequeue last processed item
-						readQueue.TryDequeue(out _);
-						// The next message is posted only after this one finishes, which keeps
-						// delivery in order.
-						readyToRead = true;
+							//Dequeue last processed item
+							readQueue.TryDequeue(out _);
+							// The next message is posted only after this one finishes, which keeps
+							// delivery in order.
+							lock (communicationHandler)
+								readyToRead = true;
 
-						//Continue reading until queue is empty
-						if (readQueue.Count > 0)
-							ProcessMessages();
-					});
+							//Continue reading until queue is empty
+							if (readQueue.Count > 0)
+								ProcessMessages();
+						});
+					}
 				}
 			}
 		}
