@@ -85,7 +85,7 @@ namespace MivaZo
             set => SetProperty(ref optionOptions, value);
         }
 
-        private int manufacturerSelectedIndex;
+        private int manufacturerSelectedIndex = -1;
         public int ManufacturerSelectedIndex
         {
             get => manufacturerSelectedIndex;

@@ -452,7 +452,9 @@ namespace MivaZo
             }
             else
             {
-                if (!isConnected)
+                // A reconnect already under way (the app's restart after the sleep disconnect)
+                // makes the link; a second connect would open another one.
+                if (!isConnected && !CommunicationCenter.GetInstance().IsReconnectingToCoach)
                 {
                     string ip = SettingsAccessor.GetCachedDevice();
                     if (!string.IsNullOrEmpty(ip))

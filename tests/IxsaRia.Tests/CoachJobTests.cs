@@ -115,10 +115,13 @@ namespace IxsaRia.Tests
             Action<PromptArguments> secondTry = args => { prompts++; PromptAnswer = "shop5678"; };
             try
             {
-                SignInAndConnect("23-NEWCOACH-3", "driver@example.com", "driver123");
+                SignInAndConnect("23-NEWCOACH-3");
                 var wizard = Open<CoachConfigurationPageViewModel>(15000);
                 Tap(wizard.NextStep);
                 var naming = Open<CoachNamePageViewModel>();
+                // An Admin picks the manufacturer first: the first in the list.
+                Assert.True(WaitFor(() => naming.ManufacturerOptions?.Count > 0), "no manufacturers");
+                Launcher.Run(() => naming.ManufacturerSelectedIndex = 0);
                 Assert.True(WaitFor(() => naming.YearOptions?.Count > 0), "no years");
                 Launcher.Run(() => naming.YearSelectedItem = naming.YearOptions[0]);
                 Launcher.Run(() => naming.ModelSelectedItem = naming.ModelOptions[0]);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using IxsaRia.Droid;
 using IxsaRia.Views;
@@ -74,6 +75,40 @@ namespace IxsaRia.Tests
                 AppHarness.Tap(button.DownCommand);
                 AppHarness.Tap(button.UpCommand);
                 Assert.True(AppHarness.WaitFor(() => counter.Value == count + 1), $"counter {counter.Value}");
+            }
+            finally
+            {
+                AppHarness.End(coach);
+            }
+        }
+
+        [Fact]
+        public void ResumingAfterTheSleepDisconnectMakesOneLink()
+        {
+            var coach = CoachJobTests.StartCoach("23-COACH-6");
+            try
+            {
+                CoachJobTests.SignInAndConnect("23-COACH-6");
+                CoachJobTests.BootPage();
+                Launcher.Run(() => typeof(App).GetField("StopDelay", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Application.Current, 500));
+                Launcher.Sleep();
+                Assert.True(AppHarness.WaitFor(() => !SolreDor.CommunicationCenter.GetInstance().IsBluetoothConnected), "the sleep did not disconnect");
+                Thread.Sleep(500);
+                lock (AppHarness.Alerts) AppHarness.Alerts.Clear();
+
+                Launcher.Resume();
+                var pages = CoachJobTests.BootPage();
+                var button = AppHarness.OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
+                var counter = AppHarness.OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
+                Assert.True(AppHarness.WaitFor(() => counter.Value > 0 && !button.IgnoreUpdates), "no page status");
+                Thread.Sleep(1000);
+                var count = counter.Value;
+                AppHarness.Tap(button.DownCommand);
+                AppHarness.Tap(button.UpCommand);
+                Assert.True(AppHarness.WaitFor(() => counter.Value > count), "the press did not reach the coach");
+                Thread.Sleep(1000);
+                Assert.Equal(count + 1, counter.Value);
+                Assert.True(AppHarness.Alerts.Count(alert => alert.StartsWith("Software update ready")) <= 1, string.Join(" | ", AppHarness.Alerts));
             }
             finally
             {
