@@ -185,6 +185,8 @@ namespace MivaZo
                         }
                         break;
                     }
+                // The coach is back after its update: its page takes over the link.
+                case ConnectionStatus.Connected:
                 case ConnectionStatus.LostCommunication:
                     {
                         // our coach has automatically restarted BT server, we should disconnect
@@ -205,7 +207,7 @@ namespace MivaZo
         private void HandleBluetoothError(ConnectionEventArgs args)
         {
             // Old units drop Bluetooth during the update itself. Before completion the device is
-            // only remembered; after completion the reconnect is scheduled.
+            // only remembered; after completion the reconnect to the lost device is scheduled.
             bool IsOldProduct = SettingsAccessor.ConnectedCoachType == (int)CogConfigurationTypes.Coach || SettingsAccessor.ConnectedCoachType == (int)CogConfigurationTypes.EdgePro;
             if (TrackingProgress && IsOldProduct)
             {
@@ -215,7 +217,7 @@ namespace MivaZo
                 }
                 else 
                 {
-                    ConnectToCoach(Coach, RECONNECT_DELAY);
+                    ConnectToCoach(args.Device, RECONNECT_DELAY);
                 }
                 
             }

@@ -41,7 +41,7 @@ namespace Coach
 
             coach.Start();
             Console.WriteLine("Coach {0} (type {1}) on 127.0.0.1:{2}, LAN port {3}", options.Name, options.Type, coach.BlePort, coach.LanPort);
-            Console.WriteLine("Type: claim owner | remove access | service end | home PAGE | ui SYSTEM | out of range | back in range | quit");
+            Console.WriteLine("Type: claim owner | remove access | service end | home PAGE | ui SYSTEM | install SOFTWARE-ID TAG | out of range | back in range | quit");
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -58,6 +58,7 @@ namespace Coach
                 else if (command == "service end") sent = coach.EndServiceMode();
                 else if (words.Length == 2 && words[0] == "home" && int.TryParse(words[1], out var page)) sent = coach.ChangeHomePage(page);
                 else if (words.Length == 2 && words[0] == "ui" && int.TryParse(words[1], out var system)) sent = coach.ChangeUi(system);
+                else if (words.Length == 3 && words[0] == "install" && int.TryParse(words[1], out var software)) sent = coach.PushInstall(software, words[2]);
                 else if (command == "out of range") coach.GoOutOfRange();
                 else if (command == "back in range") coach.ComeBackInRange();
                 else if (command.Length > 0) Console.WriteLine("Unknown command.");

@@ -1,6 +1,6 @@
 // Stands in for a coach device (plain stand-in): its side of the three update paths. A Pi coach (type 1)
-// answers the software message, restarts (drops the link for a while) and comes back running that
-// software. A Btom coach (types 2, 3) answers the system install's file checks with the parts it holds,
+// answers the software message (or pushes an internet install itself), reports its download's progress
+// until Complete, restarts (drops the link for a while) and comes back running that software. A Btom coach (types 2, 3) answers the system install's file checks with the parts it holds,
 // acknowledges every 134-byte packet, installs the ATC firmware set (read with the project's FwHelper)
 // and the BTOM image (its first 4 bytes name the system), then reports Processing done; and for its
 // Bluetooth module it takes the buttonless DFU entry, comes back as "DfuTarg" with the Nordic Secure
@@ -51,7 +51,7 @@ namespace Coach
         private int dfuObjectStart;
 
         /// <summary>The software message (21): a Pi coach refuses (Id 0) the software it already runs,
-        /// else takes it and restarts; a Btom coach echoes it and waits for the DFU.</summary>
+        /// else takes it and installs it; a Btom coach echoes it and waits for the DFU.</summary>
         private void AnswerSoftwareUpdate(Link link, SoftwareUpdate update)
         {
             var info = update?.SoftwareInfo;
@@ -69,8 +69,37 @@ namespace Coach
             Send(link, new Message(MessageTypes.SoftwareUpdate, new SoftwareUpdate { SoftwareInfo = held ? new SoftwareInformation() : info }));
             if (!held)
             {
-                _ = RestartWithAsync(info);
+                _ = InstallAsync(link, info);
             }
+        }
+
+        /// <summary>A coach-pushed internet install: tells the phone (SendInternetInstallInfo), then installs.</summary>
+        public bool PushInstall(int softwareId, string tag)
+        {
+            var info = new SoftwareInformation { Id = softwareId, Tag = tag };
+            Link link;
+            lock (sync)
+            {
+                link = current;
+            }
+            Send(link, new Message(MessageTypes.SendInternetInstallInfo, new SoftwareUpdate { SoftwareInfo = info }));
+            if (link != null)
+            {
+                _ = InstallAsync(link, info);
+            }
+            return link != null;
+        }
+
+        /// <summary>Downloads the software (its progress as ProgressUpdate steps, then Complete) and restarts running it.</summary>
+        private async Task InstallAsync(Link link, SoftwareInformation info)
+        {
+            for (int step = 0; step < 3; step++)
+            {
+                await Task.Delay(500).ConfigureAwait(false);
+                Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 25 }));
+            }
+            Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 5, Complete = true }));
+            await RestartWithAsync(info).ConfigureAwait(false);
         }
 
         private async Task RestartWithAsync(SoftwareInformation info)

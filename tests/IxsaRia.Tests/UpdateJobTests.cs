@@ -38,7 +38,7 @@ namespace IxsaRia.Tests
 
         /// <summary>Signs in, finds the coach by name (scanning when it is not listed) and connects; a new
         /// coach opens the configuration wizard, a configured one offers its software update (put off: alerts are answered No until the caller says otherwise).</summary>
-        static void SignInAndConnect(string name, bool configured = false)
+        static void SignInAndConnect(string name, bool configured = false, bool install = false)
         {
             var login = ViewModel<LoginPageViewModel>();
             login.Email = "driver@example.com";
@@ -56,7 +56,7 @@ namespace IxsaRia.Tests
                 Tap(devices.DiscoverCommand);
             }
             Assert.True(WaitFor(Listed, 15000), name + " not found");
-            AlertAnswer = false;
+            AlertAnswer = install;
             Tap(found.SelectCommand);
             Open<PageViewViewModel>();
             if (configured)
@@ -123,6 +123,23 @@ namespace IxsaRia.Tests
                 Tap(wizard.NextStep);
                 ReconnectSoon();
                 Assert.True(WaitFor(() => wizard.ConfigStep == ConfigurationStep.InstallSystem && wizard.SoftwareStepComplete, 15000), wizard.ErrorLabel);
+            });
+        }
+
+        [Fact]
+        public void InstallNowOnAPiCoachsOfferEndsBackOnItsPageWithTheNewBuild()
+        {
+            var coach = StartCoach(1, "23-PIOFFER-1", true, 1);
+            Run(coach, () =>
+            {
+                SignInAndConnect("23-PIOFFER-1", true, install: true);
+                ViewModel<CoachSoftwareUpdatingViewModel>();
+                // The coach downloads, restarts and comes back; the page's own reconnect ends on the coach page.
+                var page = Open<PageViewViewModel>(30000);
+                var settings = CommunicationCenter.GetInstance().SettingsAccessor;
+                Assert.True(WaitFor(() => page.Page?.PageNumber == 1 && settings.ConnectedCoachBuild == "1.1.1", 15000), settings.ConnectedCoachBuild + string.Join("\n", Alerts));
+                System.Threading.Thread.Sleep(2000);
+                lock (Alerts) Assert.Single(Alerts, a => a.StartsWith("Software update ready to install"));
             });
         }
 
