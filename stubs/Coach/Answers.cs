@@ -82,10 +82,12 @@ namespace Coach
             systemId = options.SystemId;
             LoadUi();
 
-            // The Wi-Fi networks in the coach's reach; a configured coach is on the first one.
+            // The Wi-Fi networks in the coach's reach; a configured coach is on the first one. It
+            // remembers one more, out of reach.
             AddNetwork("CoachNet", "coach1234", 80, options.Configured);
             AddNetwork("Workshop", "shop5678", 55, false);
             AddNetwork("Guest", "", 30, false);
+            AddNetwork("Depot", "depot4321", 0, false, remembered: true);
         }
 
         public static bool IsValidName(string name)
@@ -101,9 +103,9 @@ namespace Coach
             }
         }
 
-        private void AddNetwork(string ssid, string password, uint strength, bool connected)
+        private void AddNetwork(string ssid, string password, uint strength, bool connected, bool remembered = false)
         {
-            networks.Add(new NetworkInfo { Name = ssid, Strength = strength, Available = strength > 0, Remembered = connected, Connected = connected });
+            networks.Add(new NetworkInfo { Name = ssid, Strength = strength, Available = strength > 0, Remembered = connected || remembered, Connected = connected });
             networkPasswords[ssid] = password;
         }
 
@@ -258,6 +260,9 @@ namespace Coach
                         break;
                     case MessageTypes.SoftwareUpdate:
                         AnswerSoftwareUpdate(link, Read<SoftwareUpdate>(message));
+                        break;
+                    case MessageTypes.COACH_UPDATE:
+                        _ = InstallSystemAsync(link, Read<CoachUpdate>(message)?.SystemId ?? systemId);
                         break;
                     case MessageTypes.RtuCommand:
                         Send(link, new Message(MessageTypes.LoadFeatureCode, FileLoadResult(ReadString(message))));
@@ -517,6 +522,17 @@ namespace Coach
             {
                 Send(link, new Message(MessageTypes.InternetInformation, Internet()));
             }
+            if (network != null && network.Connected && !wasConnected)
+            {
+                _ = ReachServerAsync(link);
+            }
+        }
+
+        /// <summary>A coach that has joined a network reaches the cloud a moment later and says so.</summary>
+        private async Task ReachServerAsync(Link link)
+        {
+            await Task.Delay(2000).ConfigureAwait(false);
+            Send(link, new Message(MessageTypes.NOTIFICATION, new Notification { Title = ApplicationMessages.ServerConnectedTitle, OkText = "Ok" }));
         }
 
         private async Task UpdateVbusAsync(Link link)

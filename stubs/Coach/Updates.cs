@@ -16,6 +16,7 @@ using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using Plugin.BLE.Wire;
 using SoldeVo;
+using SoldeVo.Enums;
 using MessageTypes = IxlaRo.MessagingStack.MessagingEnums.MessageTypes;
 
 namespace Coach
@@ -193,11 +194,30 @@ namespace Coach
                 }
                 return;
             }
-            if (data.Length >= 4)
+            InstalledSystem(link, data.Length >= 4 ? BitConverter.ToInt32(data, 0) : systemId);
+        }
+
+        /// <summary>A Pi coach's system install (COACH_UPDATE): it fetches the system itself, reporting progress.</summary>
+        private async Task InstallSystemAsync(Link link, int id)
+        {
+            for (int step = 0; step < 3; step++)
             {
-                systemId = BitConverter.ToInt32(data, 0);
-                LoadUi();
+                await Task.Delay(500).ConfigureAwait(false);
+                Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 30 }));
             }
+            lock (sync)
+            {
+                InstalledSystem(link, id);
+            }
+        }
+
+        /// <summary>The coach switches to the installed system and, its name, software and system in place,
+        /// is configured; it reports Processing done.</summary>
+        private void InstalledSystem(Link link, int id)
+        {
+            systemId = id;
+            LoadUi();
+            state = CoachConfigState.Configured;
             Console.WriteLine("Installed system {0}.", systemId);
             Send(link, new Message(MessageTypes.Processing, new Processing { IsDone = true }));
         }

@@ -138,6 +138,13 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => Network("Workshop") != null), "no network list");
                 Assert.Equal(new[] { "CoachNet", "Workshop", "Guest" }, OnUi(() => wifi.AvailableNetworks.Select(n => n.Name).ToArray()));
 
+                // A remembered network out of reach is forgotten on the coach.
+                var depot = OnUi(() => wifi.RememberedNetworks.Single());
+                Assert.Equal("Depot", depot.Name);
+                AlertAnswer = true;
+                Tap(depot.SelectCommand);
+                Assert.True(WaitFor(() => OnUi(() => wifi.RememberedNetworks.Count) == 0), "Depot is still remembered");
+
                 PromptAnswer = "wrong";
                 Launcher.Prompt += secondTry;
                 Tap(Network("Workshop").SelectCommand);
@@ -146,12 +153,40 @@ namespace IxsaRia.Tests
                 // the wizard goes on.
                 wizard = Open<CoachConfigurationPageViewModel>(15000);
                 Assert.Equal("Install Software", wizard.ButtonText);
+                // The wizard waits until the coach reaches the server.
+                Assert.True(WaitFor(() => wizard.IsReady && wizard.MessageLabel == ""), wizard.MessageLabel);
                 Assert.Equal(2, prompts);
                 Assert.Equal("Workshop", SolreDor.CommunicationCenter.GetInstance().CoachInternetInformation.WifiName);
             }
             finally
             {
                 Launcher.Prompt -= secondTry;
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void WithLocationOffTheScanAsksToTurnItOnAndThenFindsTheCoach()
+        {
+            var coach = StartCoach("23-COACH-7");
+            Environment.SetEnvironmentVariable("ANDROID_LOCATION", "off");
+            try
+            {
+                Launch();
+                var login = ViewModel<LoginPageViewModel>();
+                login.Email = "admin@example.com";
+                login.Password = "admin123";
+                Tap(login.Login);
+                Tap(Open<PairedDevicesPageViewModel>().DiscoverCommand);
+                var location = Open<EnableLocationViewModel>();
+                Tap(location.EnableLocationCommand);
+                var devices = Open<PairedDevicesPageViewModel>();
+                Tap(devices.DiscoverCommand);
+                Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).Any(d => d.Name == "23-COACH-7")), 15000), "the scan did not find the coach");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ANDROID_LOCATION", null);
                 End(coach);
             }
         }

@@ -143,14 +143,18 @@ namespace IxsaRia.Tests
             });
         }
 
-        [Fact]
-        public void InstallingASystemFromSystemUpdatesLeavesTheCoachOnItAndLoadsItsPage()
+        /// <summary>On a new coach: the Pi installs the system itself, the Btom through the file transfer;
+        /// either one is configured after it, so Go to Coach opens its page.</summary>
+        [Theory]
+        [InlineData(1, "23-PISYS-1")]
+        [InlineData(2, "23-BTSYS-2")]
+        public void InstallingASystemFromSystemUpdatesLeavesTheCoachOnItAndLoadsItsPage(int type, string name)
         {
-            var coach = StartCoach(2, "23-BTSYS-2", true, 2);
+            var coach = StartCoach(type, name, false, 2);
             Run(coach, () =>
             {
-                SignInAndConnect("23-BTSYS-2", true);
-                var wizard = Wizard<NoWifiCoachConfigurationPageViewModel>(new NavigationParameters { { ParameterKeys.ConfigurationStep, ConfigurationStep.InstallSystem } });
+                SignInAndConnect(name);
+                var wizard = Wizard<CoachConfigurationPageViewModel>(new NavigationParameters { { ParameterKeys.ConfigurationStep, ConfigurationStep.InstallSystem } });
                 Assert.True(WaitFor(() => wizard.ButtonText == "Install System"));
                 Tap(wizard.NextStep);
                 var folders = ViewModel<FolderPageViewModel>();
@@ -158,7 +162,7 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => (system = folders.AvailableSystems.FirstOrDefault(s => s.DataModel.Id == 1)) != null));
                 AlertAnswer = true;
                 Tap(system.SaveFolderCommand);
-                var done = ViewModel<NoWifiCoachConfigurationPageViewModel>(30000);
+                var done = ViewModel<CoachConfigurationPageViewModel>(30000);
                 Assert.True(WaitFor(() => done.ButtonText == "Go to Coach"));
                 Tap(done.NextStep);
                 // The coach now reports system 1, whose UI the page downloads and opens.

@@ -103,8 +103,15 @@ namespace Android.Content
         internal static string DataDir => Environment.GetEnvironmentVariable("ANDROID_DATA_DIR")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), App.Application.Context.PackageName);
 
-        /// <summary>The system screens (settings, enable Bluetooth) are not on the host, so the request is not shown.</summary>
-        public virtual void StartActivity(Intent intent) { }
+        /// <summary>The system screens (settings, enable Bluetooth) are not on the host, so the request is not
+        /// shown; on the location settings screen the user turns location on.</summary>
+        public virtual void StartActivity(Intent intent)
+        {
+            if (intent.Action == Provider.Settings.ActionLocationSourceSettings)
+            {
+                Environment.SetEnvironmentVariable("ANDROID_LOCATION", "on");
+            }
+        }
     }
 
     [Flags]

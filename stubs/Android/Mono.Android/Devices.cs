@@ -96,8 +96,9 @@ namespace Android.Locations
     {
         public const string GpsProvider = "gps";
 
-        /// <summary>Location is on.</summary>
-        public virtual bool IsProviderEnabled(string provider) => true;
+        /// <summary>Location is on, unless the setting ANDROID_LOCATION=off started the phone with it off
+        /// (the location settings screen turns it on).</summary>
+        public virtual bool IsProviderEnabled(string provider) => Environment.GetEnvironmentVariable("ANDROID_LOCATION") != "off";
     }
 }
 
