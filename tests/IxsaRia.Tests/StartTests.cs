@@ -54,27 +54,39 @@ namespace IxsaRia.Tests
         [Fact]
         public void ASecondStartSignsInAgainAndShowsTheCachedCoachsPage()
         {
-            var coach = CoachJobTests.StartCoach("23-COACH-5");
-            try
+            // Each start is a new process: the widget cache in memory starts empty.
+            void NewProcess()
             {
-                CoachJobTests.SignInAndConnect("23-COACH-5");
-                var first = CoachJobTests.BootPage();
-                var zones = AppHarness.OnUi(() => first.Widgets.Count);
-                Launcher.Quit();
-
-                // A new process on the same data: the widget cache in memory starts empty.
                 PageViewViewModel.CachedWidgets.Clear();
                 PageViewViewModel.CachedWidgetGroups.Clear();
-                AppHarness.Launch(newPhone: false);
-                var pages = CoachJobTests.BootPage();
-                Assert.Equal(zones, AppHarness.OnUi(() => pages.Widgets.Count));
-                var button = AppHarness.OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
-                var counter = AppHarness.OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
-                Assert.True(AppHarness.WaitFor(() => counter.Value > 0), "no page status");
-                var count = counter.Value;
+            }
+            // A press on button 101 counts on the coach; numeric 104 shows the count.
+            void Press(PageViewViewModel page, double count)
+            {
+                var button = AppHarness.OnUi(() => page.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
+                var counter = AppHarness.OnUi(() => page.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
                 AppHarness.Tap(button.DownCommand);
                 AppHarness.Tap(button.UpCommand);
                 Assert.True(AppHarness.WaitFor(() => counter.Value == count + 1), $"counter {counter.Value}");
+            }
+            var coach = CoachJobTests.StartCoach("23-COACH-5");
+            try
+            {
+                NewProcess();
+                CoachJobTests.SignInAndConnect("23-COACH-5");
+                var first = CoachJobTests.BootPage();
+                var zones = AppHarness.OnUi(() => first.Widgets.Count);
+                Thread.Sleep(1000);
+                var count = AppHarness.OnUi(() => first.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104).Value);
+                Press(first, count);
+                Launcher.Quit();
+
+                NewProcess();
+                AppHarness.Launch(newPhone: false);
+                var pages = CoachJobTests.BootPage();
+                Assert.Equal(zones, AppHarness.OnUi(() => pages.Widgets.Count));
+                Assert.True(AppHarness.WaitFor(() => AppHarness.OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().FirstOrDefault(w => w.Widget.Id == 104)?.Value) == count + 1), "no page status");
+                Press(pages, count + 1);
             }
             finally
             {
