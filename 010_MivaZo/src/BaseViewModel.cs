@@ -301,6 +301,10 @@ namespace MivaZo
             // Determine if system is equipped with video player.
             bool systemHasVideo = false;
 
+            // The keypad's Enter widgets read these page ids when the widgets are cached below.
+            SettingsAccessor.IdSetupPageId = data.IdSetupPageId;
+            SettingsAccessor.FeatureCodePageId = data.FeatureCodePageId;
+
             // Iterate through all pages to update cache and store in local database.
             foreach (KeyValuePair<int, string> pageData in data.Pages)
             {
@@ -342,8 +346,6 @@ namespace MivaZo
             SettingsAccessor.CurrentSystemHasVideo = systemHasVideo;
             SettingsAccessor.CurrentUIId = data.UIId;
             SettingsAccessor.BootPageId = data.BootPageId;
-            SettingsAccessor.IdSetupPageId = data.IdSetupPageId;
-            SettingsAccessor.FeatureCodePageId = data.FeatureCodePageId;
             SettingsAccessor.CacheTimers(data.TimeoutTimers);
             SettingsAccessor.CacheLockoutTimers(data.LockoutTimers);
 

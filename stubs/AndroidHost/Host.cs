@@ -2,7 +2,8 @@
 // pages, as text, and the touches a user makes on them. It launches the app through the Android
 // stand-in's Launcher, shows pages as a renderer does (lays them out on the phone's screen, sends
 // their appearing and disappearing), prints the page title, the visible controls numbered (PageView's
-// widgets are their MR.Gestures touch zones with the images on them) and any open dialog, and sends
+// widgets are their MR.Gestures touch zones with the images on them, a video view its player's state
+// and media) and any open dialog, and sends
 // typed touches through each control's own command or event on the UI thread. Callers serialize
 // Start, Execute and Poll.
 using System;
@@ -325,6 +326,10 @@ namespace AndroidHost
                         return;
                     case MR.Gestures.Image image:
                         if (image.Source is FileImageSource) images.Add(image);
+                        return;
+                    case LibVLCSharp.Forms.Shared.VideoView video:
+                        var player = video.MediaPlayer;
+                        Lines.Add($"video {video.Bounds.X:0},{video.Bounds.Y:0} {video.Bounds.Width:0}x{video.Bounds.Height:0}: " + (player == null ? "no player" : player.State + " " + player.Media?.Mrl));
                         return;
                     case Button button:
                         Add("button " + Q(button.Text) + (button.IsEnabled ? "" : " (disabled)"), new Control { Tap = button.IsEnabled ? button.SendClicked : null });

@@ -50,6 +50,8 @@ namespace Coach
         private readonly Dictionary<string, string> networkPasswords = new Dictionary<string, string>();
         private List<CameraInformation> cameras = new List<CameraInformation>();
         private readonly Dictionary<int, Widget> widgets = new Dictionary<int, Widget>();
+        /// <summary>The widget visibility flags: four banks of 64, all shown at first.</summary>
+        private readonly List<bool> visibility = Enumerable.Repeat(true, 256).ToList();
 
         private class Widget
         {
@@ -57,6 +59,7 @@ namespace Coach
             public int PageId;
             public int Type;            // BaseWidgetTypeId when the UI is known: 1 button, 2 numeric, 3 graph, 5 overlay; 0 unknown
             public int ActionOrPage;
+            public int Visible = 1;
             public int Value;
             public bool On;
             public bool Pressed;
@@ -127,7 +130,7 @@ namespace Coach
                 var type = (int)widget["BaseWidgetTypeId"];
                 if (type == 1 || type == 2 || type == 3 || type == 5)
                 {
-                    widgets[(int)widget["Id"]] = new Widget { Id = (int)widget["Id"], PageId = (int)widget["PageId"], Type = type, ActionOrPage = (int?)widget["actionOrPage"] ?? 0 };
+                    widgets[(int)widget["Id"]] = new Widget { Id = (int)widget["Id"], PageId = (int)widget["PageId"], Type = type, ActionOrPage = (int?)widget["actionOrPage"] ?? 0, Visible = (int?)widget["visible"] ?? 1 };
                 }
             }
         }
@@ -314,7 +317,8 @@ namespace Coach
                 SoftwareInformation = software,
                 CoachApi = GlobalConfig.ApiUrl(GlobalConfig.ApiType()),
                 System = new DesignStudioSystem { Id = systemId },
-                VisibilityFlags = Enumerable.Repeat(true, 256).ToList(),
+                VisibilityFlags = visibility.ToList(),
+                Passcode = options.Passcode,
                 TimeoutTimers = Timeouts,
                 LockoutTimers = Lockouts,
                 HomePageId = homePageId,
@@ -410,7 +414,8 @@ namespace Coach
 
         /// <summary>
         /// A press toggles a button and counts up the numeric widgets on its page; a set value is
-        /// kept; an ACAM press switches the video to its camera. The page's status follows.
+        /// kept; an ACAM press switches the video to its camera; a configuration widget flips a
+        /// visibility flag. The page's status follows.
         /// </summary>
         private void AnswerCommand(Link link, ActionCommand command)
         {
@@ -443,6 +448,16 @@ namespace Coach
                     break;
                 case ActionCommand.Action.HoldSwitchHeartBeat:
                     widget.Pressed = true;
+                    return;
+                case ActionCommand.Action.PageConfig:
+                    // A configuration widget flips the visibility flag its "visible" names (ids 0-63,
+                    // 256-319, 512-575, 768-831 are the four banks) and tells the phone the flags.
+                    int flag = widget.Visible % 256 < 64 && widget.Visible < 1024 ? widget.Visible / 256 * 64 + widget.Visible % 256 : -1;
+                    if (flag >= 0)
+                    {
+                        visibility[flag] = !visibility[flag];
+                    }
+                    Send(link, new Message(MessageTypes.WidgetVisibilityChanged, new WidgetVisibilityDetails { VisibilityFlags = visibility.ToList() }));
                     return;
                 case ActionCommand.Action.RequestStatus:
                     Send(link, new Message(MessageTypes.ActionCommand, StatusOf(widget)));

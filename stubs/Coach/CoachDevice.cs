@@ -35,6 +35,8 @@ namespace Coach
         /// <summary>Optional folder of &lt;systemId&gt;.json system UIs (as the cloud stand-in serves them),
         /// from which the coach knows its pages' widgets.</summary>
         public string UiFolder { get; set; }
+        /// <summary>The system passcode the keypad's Enter widgets compare with.</summary>
+        public int Passcode { get; set; } = 123;
     }
 
     public partial class CoachDevice

@@ -1,7 +1,7 @@
 // Stands in for a coach device (plain stand-in): starts one CoachDevice from its arguments and takes
 // typed lines for what a coach does on its own.
 // Usage: Coach --type 1|2|3 --name 23-COACH-1 --state configured|new --system 1
-//              --ble-port 7001 --lan-port 7101 [--ui stubs/CloudServer/data/ui]
+//              --ble-port 7001 --lan-port 7101 [--ui stubs/CloudServer/data/ui] [--passcode 123]
 using System;
 using System.Threading;
 
@@ -27,6 +27,7 @@ namespace Coach
                         case "--ble-port": options.BlePort = int.Parse(value); break;
                         case "--lan-port": options.LanPort = int.Parse(value); break;
                         case "--ui": options.UiFolder = value; break;
+                        case "--passcode": options.Passcode = int.Parse(value); break;
                         default: throw new ArgumentException("Unknown argument " + args[i]);
                     }
                 }
@@ -35,7 +36,7 @@ namespace Coach
             catch (Exception exception) when (exception is ArgumentException || exception is FormatException)
             {
                 Console.Error.WriteLine(exception.Message);
-                Console.Error.WriteLine("Usage: Coach --type 1|2|3 --name NN-NAME-N --state configured|new --system ID --ble-port PORT --lan-port PORT [--ui FOLDER]");
+                Console.Error.WriteLine("Usage: Coach --type 1|2|3 --name NN-NAME-N --state configured|new --system ID --ble-port PORT --lan-port PORT [--ui FOLDER] [--passcode N]");
                 return 2;
             }
 

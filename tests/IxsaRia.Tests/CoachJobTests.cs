@@ -177,11 +177,10 @@ namespace IxsaRia.Tests
                 login.Email = "admin@example.com";
                 login.Password = "admin123";
                 Tap(login.Login);
-                Tap(Open<PairedDevicesPageViewModel>().DiscoverCommand);
-                var location = Open<EnableLocationViewModel>();
+                // Nothing is paired, so the app scans at once.
+                var location = Open<EnableLocationViewModel>(15000);
                 Tap(location.EnableLocationCommand);
                 var devices = Open<PairedDevicesPageViewModel>();
-                Tap(devices.DiscoverCommand);
                 Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).Any(d => d.Name == "23-COACH-7")), 15000), "the scan did not find the coach");
             }
             finally
