@@ -190,6 +190,128 @@ namespace IxsaRia.Tests
             }
         }
 
+        /// <summary>Presses a widget of the shown coach page by its id, as a touch does.</summary>
+        private static void Press(PageViewViewModel pages, int id)
+        {
+            var widget = OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == id));
+            Tap(widget.DownCommand);
+            Tap(widget.UpCommand);
+        }
+
+        [Fact]
+        public void TheKeypadsPasscodeOpensTheIdSetupPageAndAWrongOneIsRefused()
+        {
+            var coach = StartCoach("23-COACH-8");
+            try
+            {
+                SignInAndConnect("23-COACH-8");
+                var pages = BootPage();
+                // Keys 2 (123), then Enter (106): not the coach's passcode.
+                Press(pages, 123);
+                Press(pages, 106);
+                Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Invalid Passcode!")); }), string.Join(" | ", Alerts));
+                // Keys 1 (105), 2, 3 (124), Enter: the ID-setup page (2).
+                foreach (var id in new[] { 105, 123, 124, 106 })
+                {
+                    Press(pages, id);
+                }
+                Assert.True(WaitFor(() => pages.Page?.PageNumber == 2), $"page {pages.Page?.PageNumber}");
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void AMemoryMapLoadWaitsForTheCoachsAnswerAndComesBackToThePage()
+        {
+            var coach = StartCoach("23-COACH-9");
+            try
+            {
+                SignInAndConnect("23-COACH-9");
+                var pages = BootPage();
+                // Key 4 (118), then the memory-map load (126): "fload 1 4".
+                Press(pages, 118);
+                Press(pages, 126);
+                Assert.True(WaitFor(() => pages.IsUpdating), "the load did not wait for the coach");
+                Assert.True(WaitFor(() => !pages.IsUpdating && pages.Page?.PageNumber == 1), "the page did not come back");
+                lock (Alerts) Assert.DoesNotContain(Alerts, a => a.StartsWith("Response from coach"));
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void TheConfigurationWidgetHidesAndShowsTheJcmdButtonWhosePressCountsOnTheCoach()
+        {
+            var coach = StartCoach("23-COACH-10");
+            try
+            {
+                SignInAndConnect("23-COACH-10");
+                var pages = BootPage();
+                var counter = OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
+                Assert.True(WaitFor(() => counter.Value > 0), "no page status");
+                var count = counter.Value;
+                Press(pages, 117);
+                Assert.True(WaitFor(() => counter.Value == count + 1), $"counter {counter.Value}");
+
+                // The coach keeps the flag and sends it back; the page is built again without the button.
+                bool Shown() => OnUi(() => pages.Widgets.Any(w => w.Widget.Id == 117 && w.IsDisplayed));
+                Press(pages, 121);
+                Assert.True(WaitFor(() => !Shown()), "the JCMD button is still shown");
+                Press(pages, 121);
+                Assert.True(WaitFor(Shown), "the JCMD button is not shown again");
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        private static LibVLCSharp.Forms.Shared.VideoView Video(Element element) =>
+            element as LibVLCSharp.Forms.Shared.VideoView ?? ((IElementController)element).LogicalChildren.Select(Video).FirstOrDefault(v => v != null);
+
+        [Fact]
+        public void ACameraSavedForAcam1PlaysWhenItsButtonIsPressed()
+        {
+            var coach = StartCoach("23-COACH-11");
+            try
+            {
+                SignInAndConnect("23-COACH-11");
+                BootPage();
+                var menu = OnUi(() => (MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
+                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Settings").NavigationCommand));
+                var settings = Open<SettingsPageViewModel>();
+                Tap(OnUi(() => settings.Settings.Items.SelectMany(group => group).First(item => item.Name == "Video Source Configuration").SelectCommand));
+                var camera = Open<CameraPageViewModel>();
+                var url = new Uri(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "logo.png")).AbsoluteUri;
+                Assert.True(WaitFor(() => camera.VideoConfigurationOptions?.Any(o => o.IsCustom) == true), "no converters");
+                Launcher.Run(() =>
+                {
+                    camera.Action = "ACAM 1";
+                    camera.SelectedVideoConfiguration = camera.VideoConfigurationOptions.First(o => o.IsCustom);
+                    camera.Url = url;
+                });
+                Tap(camera.SaveCommand);
+                Open<VideoConfigurationPageViewModel>();
+
+                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Coach Pages").NavigationCommand));
+                var pages = BootPage();
+                Press(pages, 102);
+                Assert.True(WaitFor(() => pages.Page?.PageNumber == 2 && pages.HasLocalVideoAccess), "page 2 without video access");
+                Press(pages, 202);
+                Assert.True(WaitFor(() => OnUi(() => Video(AppHarness.Shown())?.MediaPlayer?.State) == LibVLCSharp.Shared.VLCState.Playing, 15000), "the camera does not play");
+                Assert.Equal(url, OnUi(() => Video(AppHarness.Shown()).MediaPlayer.Media.Mrl));
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
         [Fact]
         public void TheUsersListShowsTheOwnerWhoGivesUpTheOwnerRole()
         {
