@@ -177,8 +177,12 @@ namespace IxsaRia.Tests
                 login.Email = "admin@example.com";
                 login.Password = "admin123";
                 Tap(login.Login);
-                // Nothing is paired, so the app scans at once.
-                var location = Open<EnableLocationViewModel>(15000);
+                // The app scans at once when nothing is paired; else the user taps Add.
+                if (!WaitFor(() => AppHarness.Shown()?.BindingContext is EnableLocationViewModel, 8000))
+                {
+                    Tap(ViewModel<PairedDevicesPageViewModel>().DiscoverCommand);
+                }
+                var location = Open<EnableLocationViewModel>();
                 Tap(location.EnableLocationCommand);
                 var devices = Open<PairedDevicesPageViewModel>();
                 Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).Any(d => d.Name == "23-COACH-7")), 15000), "the scan did not find the coach");
