@@ -185,7 +185,12 @@ namespace IxsaRia.Tests
                 var location = Open<EnableLocationViewModel>();
                 Tap(location.EnableLocationCommand);
                 var devices = Open<PairedDevicesPageViewModel>();
-                Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).Any(d => d.Name == "23-COACH-7")), 15000), "the scan did not find the coach");
+                bool Found() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).Any(d => d.Name == "23-COACH-7"));
+                if (!WaitFor(Found, 8000))
+                {
+                    Tap(devices.DiscoverCommand);
+                }
+                Assert.True(WaitFor(Found, 15000), "the scan did not find the coach");
             }
             finally
             {

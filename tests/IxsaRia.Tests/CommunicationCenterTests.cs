@@ -97,12 +97,14 @@ namespace IxsaRia.Tests
             CommunicationCenter.RemoveHeartbeat(42);
             Assert.NotNull(CommunicationCenter.HeartbeatTimer);
 
-            SpinWait.SpinUntil(() => below.Sent.Count > 0, 3000);
+            // Only the heartbeats count: a widget of an earlier app run may still send its command here.
+            Message Beat() { lock (below.Sent) return below.Sent.FirstOrDefault(m => m.MessageType == MessagingEnums.MessageTypes.WIDGETHEARTBEAT); }
+            SpinWait.SpinUntil(() => Beat() != null, 3000);
             CommunicationCenter.RemoveHeartbeat(9);
             Assert.Null(CommunicationCenter.HeartbeatTimer);
 
-            var beat = below.Sent[0];
-            Assert.Equal(MessagingEnums.MessageTypes.WIDGETHEARTBEAT, beat.MessageType);
+            var beat = Beat();
+            Assert.NotNull(beat);
             Assert.Equal(new[] { 9 }, MessageSerializer.DeserializeObject<int[]>(beat.Data, false));
         }
 
