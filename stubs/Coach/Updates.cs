@@ -91,14 +91,20 @@ namespace Coach
             return link != null;
         }
 
+        /// <summary>A Pi coach's download: three steps of half a second, each reported as that much progress.</summary>
+        private async Task DownloadAsync(Link link, double step)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                await Task.Delay(500).ConfigureAwait(false);
+                Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = step }));
+            }
+        }
+
         /// <summary>Downloads the software (its progress as ProgressUpdate steps, then Complete) and restarts running it.</summary>
         private async Task InstallAsync(Link link, SoftwareInformation info)
         {
-            for (int step = 0; step < 3; step++)
-            {
-                await Task.Delay(500).ConfigureAwait(false);
-                Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 25 }));
-            }
+            await DownloadAsync(link, 25).ConfigureAwait(false);
             Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 5, Complete = true }));
             await RestartWithAsync(info).ConfigureAwait(false);
         }
@@ -200,11 +206,7 @@ namespace Coach
         /// <summary>A Pi coach's system install (COACH_UPDATE): it fetches the system itself, reporting progress.</summary>
         private async Task InstallSystemAsync(Link link, int id)
         {
-            for (int step = 0; step < 3; step++)
-            {
-                await Task.Delay(500).ConfigureAwait(false);
-                Send(link, new Message(MessageTypes.ProgressUpdate, new ProgressStatusUpdate { ProgressAmount = 30 }));
-            }
+            await DownloadAsync(link, 30).ConfigureAwait(false);
             lock (sync)
             {
                 InstalledSystem(link, id);

@@ -200,7 +200,7 @@ namespace IxsaRia.Tests
         }
 
         /// <summary>Presses a widget of the shown coach page by its id, as a touch does.</summary>
-        private static void Press(PageViewViewModel pages, int id)
+        internal static void Press(PageViewViewModel pages, int id)
         {
             var widget = OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == id));
             Tap(widget.DownCommand);

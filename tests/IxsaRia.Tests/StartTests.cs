@@ -63,10 +63,8 @@ namespace IxsaRia.Tests
             // A press on button 101 counts on the coach; numeric 104 shows the count.
             void Press(PageViewViewModel page, double count)
             {
-                var button = AppHarness.OnUi(() => page.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
                 var counter = AppHarness.OnUi(() => page.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
-                AppHarness.Tap(button.DownCommand);
-                AppHarness.Tap(button.UpCommand);
+                CoachJobTests.Press(page, 101);
                 Assert.True(AppHarness.WaitFor(() => counter.Value == count + 1), $"counter {counter.Value}");
             }
             var coach = CoachJobTests.StartCoach("23-COACH-5");
@@ -115,8 +113,7 @@ namespace IxsaRia.Tests
                 Assert.True(AppHarness.WaitFor(() => counter.Value > 0 && !button.IgnoreUpdates), "no page status");
                 Thread.Sleep(1000);
                 var count = counter.Value;
-                AppHarness.Tap(button.DownCommand);
-                AppHarness.Tap(button.UpCommand);
+                CoachJobTests.Press(pages, 101);
                 Assert.True(AppHarness.WaitFor(() => counter.Value > count), "the press did not reach the coach");
                 Thread.Sleep(1000);
                 Assert.Equal(count + 1, counter.Value);
