@@ -33,9 +33,12 @@ namespace IxsaRia.Tests
         /// Signs in, finds the coach on PairedDevicesPage (the app scans when nothing is paired; else
         /// the user taps Add) and selects it. A software update offered on connecting is put off.
         /// </summary>
-        internal static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123")
+        internal static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123", bool newPhone = true)
         {
-            Launch();
+            if (newPhone)
+            {
+                Launch();
+            }
             var login = ViewModel<LoginPageViewModel>();
             login.Email = user;
             login.Password = password;
@@ -314,6 +317,27 @@ namespace IxsaRia.Tests
                 Press(pages, 202);
                 Assert.True(WaitFor(() => OnUi(() => Video(AppHarness.Shown())?.MediaPlayer?.State) == LibVLCSharp.Shared.VLCState.Playing, 15000), "the camera does not play");
                 Assert.Equal(url, OnUi(() => Video(AppHarness.Shown()).MediaPlayer.Media.Mrl));
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void AfterTheCoachRemovesAccessTheNextSignInOpensConnectToSystemAndTheCoachTakesTheUserAgain()
+        {
+            var coach = StartCoach("23-COACH-12");
+            try
+            {
+                SignInAndConnect("23-COACH-12");
+                BootPage();
+                Assert.True(coach.RemovePhoneAccess());
+                Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Access Removed")); }), string.Join(" | ", Alerts));
+                ViewModel<LoginPageViewModel>();
+                // The coach has no users left, so it takes the user on again.
+                SignInAndConnect("23-COACH-12", newPhone: false);
+                BootPage();
             }
             finally
             {

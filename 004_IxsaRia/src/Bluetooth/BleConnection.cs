@@ -638,6 +638,11 @@ namespace IxsaRia.Bluetooth
 
 		public void Disconnect(bool unpair = false)
 		{
+			// Unpairing forgets the app's coach, so the next sign-in does not connect to it again.
+			if (unpair)
+			{
+				CommunicationCenter.GetInstance().SettingsAccessor.SetCachedDevice(null);
+			}
 			// During an update, the coach's reboot into update mode must not tear down the sockets
 			// or report a lost connection, so Disconnect does nothing.
 			if (!PerformingSoftwareUpdate)
