@@ -1049,9 +1049,9 @@ namespace MivaZo
             MobileCacheLogic.ClearWidgetCache();
         }
 
-        private void CleanUpHeartBeat()
+        internal static void CleanUpHeartBeat()
         {
-            foreach (WidgetViewModel viewModel in Widgets)
+            foreach (WidgetViewModel viewModel in CachedWidgets.Values)
             {
                 ButtonWidgetViewModel button = viewModel as ButtonWidgetViewModel;
                 if (button != null)

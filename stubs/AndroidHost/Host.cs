@@ -296,7 +296,7 @@ namespace AndroidHost
                     images.RemoveAll(on.Contains);
                     Lines[line] += $" {b.X:0},{b.Y:0} {b.Width:0}x{b.Height:0}: " + string.Join(", ", on.Select(i => Image(i, b.Size)));
                 }
-                if (images.Count > 0) Lines.Add("images: " + string.Join(", ", images.Select(i => Image(i, Size.Zero))));
+                if (images.Count > 0) Lines.Add("images: " + string.Join(", ", images.Select(i => Image(i, Size.Zero) + $" at {i.Bounds.X:0},{i.Bounds.Y:0}")));
             }
 
             /// <summary>An image by its file, with its size where it differs from its zone's (a cropped fill shows a value).</summary>

@@ -1,7 +1,8 @@
 // Stand-in for the app's cloud backend (its update files): writes, when the server starts, the files
 // the update endpoints serve from the data folder's updates/ (beside the committed coachtype-<type>.json
 // software information): software-<id>.zip, the Nordic DFU package of each software (a .dat init
-// packet and a .bin image of placeholder bytes); files-<systemId>.zip, each system's ATC firmware set
+// packet and a .bin image of placeholder bytes that begins with the software's Tag, ASCII and
+// NUL-ended, the build a coach reports after it); files-<systemId>.zip, each system's ATC firmware set
 // (flash, memory-map and feature-code parts packed with the project's FwHelper.Encode); and
 // btom-<systemId>.bin, each system's BTOM image, whose first 4 bytes are the system id (Int32,
 // little-endian), so the coach stand-in knows which system it was given.
@@ -26,8 +27,11 @@ namespace CloudServer
             Directory.CreateDirectory(updates);
             foreach (string info in Directory.GetFiles(updates, "coachtype-*.json"))
             {
-                int id = (int)JObject.Parse(File.ReadAllText(info))["Id"];
-                File.WriteAllBytes(Path.Combine(updates, $"software-{id}.zip"), Zip(("app.dat", Placeholder(64, id)), ("app.bin", Placeholder(5000, id))));
+                JObject software = JObject.Parse(File.ReadAllText(info));
+                int id = (int)software["Id"];
+                byte[] app = Placeholder(5000, id);
+                Encoding.ASCII.GetBytes((string)software["Tag"] + "\0").CopyTo(app, 0);
+                File.WriteAllBytes(Path.Combine(updates, $"software-{id}.zip"), Zip(("app.dat", Placeholder(64, id)), ("app.bin", app)));
             }
 
             var manufacturers = JsonConvert.DeserializeObject<List<Manufacturer>>(File.ReadAllText(Path.Combine(dataDir, "manufacturers.json")));

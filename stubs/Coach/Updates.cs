@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using ATCFirmwareFile;
 using Force.Crc32;
@@ -405,9 +406,14 @@ namespace Coach
                 inBootloader = false;
                 software = announcedSoftware ?? software;
                 announcedSoftware = null;
+                // The image begins with its build (the software's Tag), which the binary software message lacks.
+                if (software != null)
+                {
+                    software.Tag = Encoding.ASCII.GetString(dfuImage.TakeWhile(b => b != 0).ToArray());
+                }
                 link.Wire.Dispose();
             }
-            Console.WriteLine("Restarted with software {0}.", software?.Id);
+            Console.WriteLine("Restarted with software {0} ({1}).", software?.Id, software?.Tag);
         }
     }
 }

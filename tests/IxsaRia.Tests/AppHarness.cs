@@ -122,6 +122,13 @@ namespace IxsaRia.Tests
             return value;
         }
 
+        /// <summary>Taps the menu's item of that title.</summary>
+        public static void Menu(string title)
+        {
+            var menu = OnUi(() => (MivaZo.MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
+            Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == title).NavigationCommand));
+        }
+
         /// <summary>Runs a view model's command on the UI thread, as a tap does.</summary>
         public static void Tap(System.Windows.Input.ICommand command, object parameter = null) => Launcher.Run(() => command.Execute(parameter));
     }

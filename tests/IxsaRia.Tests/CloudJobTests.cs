@@ -44,9 +44,7 @@ namespace IxsaRia.Tests
 
         static SettingsPageViewModel OpenSettings()
         {
-            MenuPageViewModel menu = null;
-            Launcher.Run(() => menu = (MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
-            Tap(menu.MenuItems.Items.SelectMany(g => g).First(i => i.Title == "Settings").NavigationCommand);
+            Menu("Settings");
             return ViewModel<SettingsPageViewModel>();
         }
 

@@ -19,9 +19,9 @@ namespace IxsaRia.Tests
     [Collection("App")]
     public class CoachJobTests
     {
-        internal static CoachDevice StartCoach(string name, bool configured = true)
+        internal static CoachDevice StartCoach(string name, bool configured = true, int passcode = 123)
         {
-            var coach = new CoachDevice(new CoachOptions { Type = 1, Name = name, Configured = configured, SystemId = 1, BlePort = 0, LanPort = 0, UiFolder = Path.Combine(AppContext.BaseDirectory, "CloudServerData", "ui") });
+            var coach = new CoachDevice(new CoachOptions { Type = 1, Name = name, Configured = configured, SystemId = 1, Passcode = passcode, BlePort = 0, LanPort = 0, UiFolder = Path.Combine(AppContext.BaseDirectory, "CloudServerData", "ui") });
             coach.Start();
             Environment.SetEnvironmentVariable("BLE_PERIPHERALS", $"{IPAddress.Loopback}:{coach.BlePort}");
             return coach;
@@ -211,26 +211,52 @@ namespace IxsaRia.Tests
         }
 
         [Fact]
-        public void TheKeypadsPasscodeOpensTheIdSetupPageAndAWrongOneIsRefused()
+        public void TheKeypadsPasscodeIsTheConnectedCoachsAndOpensTheIdSetupPage()
         {
+            var other = StartCoach("23-COACH-13", passcode: 789);
             var coach = StartCoach("23-COACH-8");
-            try
+            Environment.SetEnvironmentVariable("BLE_PERIPHERALS", $"{IPAddress.Loopback}:{coach.BlePort},{IPAddress.Loopback}:{other.BlePort}");
+            // The boot page once the page status has filled the keypad's numeric (104).
+            PageViewViewModel Ready()
             {
-                SignInAndConnect("23-COACH-8");
                 var pages = BootPage();
-                // Keys 2 (123), then Enter (106): not the coach's passcode.
-                Press(pages, 123);
-                Press(pages, 106);
-                Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Invalid Passcode!")); }), string.Join(" | ", Alerts));
-                // Keys 1 (105), 2, 3 (124), Enter: the ID-setup page (2).
-                foreach (var id in new[] { 105, 123, 124, 106 })
+                Assert.True(WaitFor(() => OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104).Value) > 0), "no page status");
+                return pages;
+            }
+            // Keys 1 (105), 2 (123), 3 (124) or 7, 8, 9 (114-116), then Enter (106).
+            void Enter(PageViewViewModel pages, params int[] keys)
+            {
+                foreach (var id in keys.Append(106))
                 {
                     Press(pages, id);
                 }
+            }
+            try
+            {
+                SignInAndConnect("23-COACH-8");
+                var pages = Ready();
+                Enter(pages, 105, 123, 124);
+                Assert.True(WaitFor(() => pages.Page?.PageNumber == 2), $"page {pages.Page?.PageNumber}");
+
+                // A second coach of the same system, on the widgets cached from the first.
+                Menu("Connect to System");
+                var devices = Open<PairedDevicesPageViewModel>();
+                AvailableDeviceViewModel Other() => OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).FirstOrDefault(d => d.Name == "23-COACH-13"));
+                AlertAnswer = true;
+                Tap(devices.DiscoverCommand);
+                Assert.True(WaitFor(() => Other() != null && !devices.IsBusy, 15000), "the scan did not find the second coach");
+                AlertAnswer = false;
+                Tap(Other().SelectCommand);
+                pages = Ready();
+                Assert.True(WaitFor(() => Settings.GetSystemPasscode() == 789), "no details from the second coach");
+                Enter(pages, 105, 123, 124);
+                Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Invalid Passcode!")); }), string.Join(" | ", Alerts));
+                Enter(pages, 114, 115, 116);
                 Assert.True(WaitFor(() => pages.Page?.PageNumber == 2), $"page {pages.Page?.PageNumber}");
             }
             finally
             {
+                other.Stop();
                 End(coach);
             }
         }
@@ -283,8 +309,51 @@ namespace IxsaRia.Tests
             }
         }
 
-        private static LibVLCSharp.Forms.Shared.VideoView Video(Element element) =>
-            element as LibVLCSharp.Forms.Shared.VideoView ?? ((IElementController)element).LogicalChildren.Select(Video).FirstOrDefault(v => v != null);
+        private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+            ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        private static LibVLCSharp.Forms.Shared.VideoView Video(Element element) => Descendants(element).OfType<LibVLCSharp.Forms.Shared.VideoView>().FirstOrDefault();
+
+        [Fact]
+        public void TheImageWidgetIsDrawnWithItsImageAtItsPlaceAndSize()
+        {
+            var coach = StartCoach("23-COACH-14");
+            try
+            {
+                SignInAndConnect("23-COACH-14");
+                var pages = BootPage();
+                var widget = OnUi(() => pages.Widgets.OfType<ImageWidgetViewModel>().Single(w => w.Widget.Id == 108));
+                var image = OnUi(() => Descendants(AppHarness.Shown()).OfType<MR.Gestures.Image>().Single(i => i.BindingContext == widget.Image));
+                Assert.Equal("logo.png", Path.GetFileName(OnUi(() => ((FileImageSource)image.Source).File)));
+                Assert.Equal(new Rectangle(widget.Widget.locationX, widget.Widget.locationY, widget.Widget.screenWidth, widget.Widget.screenHeight), OnUi(() => AbsoluteLayout.GetLayoutBounds(image)));
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
+
+        [Fact]
+        public void ANewUiFromTheCoachStopsTheHeartbeatsOfTheHoldSwitchesItDrops()
+        {
+            var coach = StartCoach("23-COACH-15");
+            try
+            {
+                SignInAndConnect("23-COACH-15");
+                var pages = BootPage();
+                ButtonWidgetViewModel Hold() => OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().Single(w => w.Widget.Id == 103));
+                var old = Hold();
+                Assert.True(coach.ChangeUi(1));
+                Assert.True(WaitFor(() => old.Source.IsCancellationRequested, 15000), "the old hold switch still beats");
+                pages = BootPage();
+                Assert.NotSame(old, Hold());
+                Assert.False(Hold().Source.IsCancellationRequested);
+            }
+            finally
+            {
+                End(coach);
+            }
+        }
 
         [Fact]
         public void ACameraSavedForAcam1PlaysWhenItsButtonIsPressed()
@@ -294,12 +363,12 @@ namespace IxsaRia.Tests
             {
                 SignInAndConnect("23-COACH-11");
                 BootPage();
-                var menu = OnUi(() => (MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
-                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Settings").NavigationCommand));
+                Menu("Settings");
                 var settings = Open<SettingsPageViewModel>();
                 Tap(OnUi(() => settings.Settings.Items.SelectMany(group => group).First(item => item.Name == "Video Source Configuration").SelectCommand));
                 var camera = Open<CameraPageViewModel>();
-                var url = new Uri(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "logo.png")).AbsoluteUri;
+                // The app saves the UI's images in its own files folder, in the phone's data folder.
+                var url = new Uri(Path.Combine(Environment.GetEnvironmentVariable("ANDROID_DATA_DIR"), "files", ".local", "share", "logo.png")).AbsoluteUri;
                 Assert.True(WaitFor(() => camera.VideoConfigurationOptions?.Any(o => o.IsCustom) == true), "no converters");
                 Launcher.Run(() =>
                 {
@@ -310,7 +379,7 @@ namespace IxsaRia.Tests
                 Tap(camera.SaveCommand);
                 Open<VideoConfigurationPageViewModel>();
 
-                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Coach Pages").NavigationCommand));
+                Menu("Coach Pages");
                 var pages = BootPage();
                 Press(pages, 102);
                 Assert.True(WaitFor(() => pages.Page?.PageNumber == 2 && pages.HasLocalVideoAccess), "page 2 without video access");
@@ -353,8 +422,7 @@ namespace IxsaRia.Tests
             {
                 SignInAndConnect("23-COACH-4");
                 BootPage();
-                var menu = OnUi(() => (MenuPageViewModel)((MasterDetailPage)Application.Current.MainPage).Master.BindingContext);
-                Tap(OnUi(() => menu.MenuItems.Items.SelectMany(group => group).First(item => item.Title == "Users").NavigationCommand));
+                Menu("Users");
                 var users = Open<UsersPageViewModel>();
                 Assert.True(WaitFor(() => !users.IsBusy && OnUi(() => users.Users.Any(u => u.Username == "admin@example.com"))), "no users");
                 var admin = OnUi(() => users.Users.Single());

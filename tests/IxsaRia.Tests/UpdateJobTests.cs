@@ -143,8 +143,8 @@ namespace IxsaRia.Tests
             });
         }
 
-        /// <summary>On a new coach: the Pi installs the system itself, the Btom through the file transfer;
-        /// either one is configured after it, so Go to Coach opens its page.</summary>
+        /// <summary>On a new coach: the Pi installs system 1 itself, the Btom system 2 through the file
+        /// transfer; either one is configured after it, so Go to Coach opens that system's page.</summary>
         [Theory]
         [InlineData(1, "23-PISYS-1")]
         [InlineData(2, "23-BTSYS-2")]
@@ -159,16 +159,16 @@ namespace IxsaRia.Tests
                 Tap(wizard.NextStep);
                 var folders = ViewModel<FolderPageViewModel>();
                 FolderViewModel system = null;
-                Assert.True(WaitFor(() => (system = folders.AvailableSystems.FirstOrDefault(s => s.DataModel.Id == 1)) != null));
+                Assert.True(WaitFor(() => (system = folders.AvailableSystems.FirstOrDefault(s => s.DataModel.Id == type)) != null));
                 AlertAnswer = true;
                 Tap(system.SaveFolderCommand);
                 var done = ViewModel<CoachConfigurationPageViewModel>(30000);
                 Assert.True(WaitFor(() => done.ButtonText == "Go to Coach"));
                 Tap(done.NextStep);
-                // The coach now reports system 1, whose UI the page downloads and opens.
+                // The coach now reports the system, whose UI the page downloads and opens.
                 var page = Open<PageViewViewModel>();
                 Assert.True(WaitFor(() => page.Page != null && page.Widgets.Count > 0, 15000), string.Join("\n", Alerts));
-                Assert.Equal(1, CommunicationCenter.GetInstance().SettingsAccessor.CurrentSystemId);
+                Assert.Equal(type, CommunicationCenter.GetInstance().SettingsAccessor.CurrentSystemId);
             });
         }
 
@@ -187,6 +187,12 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => { lock (seen) return seen.Any(m => m.MessageType == MessagingEnums.MessageTypes.GoProgress && MessageSerializer.DeserializeObject<ProgressStatusUpdate>(m.Data).Complete); }, 40000));
                 ReconnectSoon();
                 Assert.True(WaitFor(() => wizard.ConfigStep == ConfigurationStep.InstallSystem, 15000), wizard.ErrorLabel);
+                // Back from its DFU, the coach reports the build of the software it installed; the
+                // coach page takes its details.
+                Menu("Coach Pages");
+                Open<PageViewViewModel>();
+                var settings = CommunicationCenter.GetInstance().SettingsAccessor;
+                Assert.True(WaitFor(() => settings.ConnectedCoachBuild == "1.1.2"), settings.ConnectedCoachBuild);
             });
         }
 

@@ -23,6 +23,8 @@ namespace MivaZo.Logic
             // The flag is set before the caches are emptied so that PageViewViewModel rebuilds its
             // widgets instead of reusing them.
             PageViewViewModel.IsCacheUpdate = true;
+            // The hold switches of the dropped widgets stop their heartbeats.
+            PageViewViewModel.CleanUpHeartBeat();
             PageViewViewModel.CachedWidgets.Clear();
             PageViewViewModel.CachedWidgetGroups.Clear();
         }

@@ -2,6 +2,7 @@
 // it runs the UI thread (the main looper), launches the app's MainLauncher activity and drives its
 // lifecycle, and hands the app's alerts, action sheets, prompts and opened links to the host.
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -32,6 +33,15 @@ namespace Xamarin.Forms.Platform.Android
         {
             var type = app.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             global::Android.App.Application.AppAssembly = app;
+            // As on a phone, the app's home is its own files folder in its data folder, so its
+            // LocalApplicationData (.local/share) and MyDocuments (Documents) resolve there.
+            var data = global::Android.Content.Context.DataDir;
+            Environment.SetEnvironmentVariable("ANDROID_DATA_DIR", data);
+            var files = Path.Combine(data, "files");
+            Directory.CreateDirectory(Path.Combine(files, ".local", "share"));
+            Directory.CreateDirectory(Path.Combine(files, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", files);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             using (var ready = new ManualResetEventSlim())
             {
                 new Thread(() => { Looper.PrepareMainLooper(); ready.Set(); Looper.Loop(); }) { Name = "main", IsBackground = true }.Start();

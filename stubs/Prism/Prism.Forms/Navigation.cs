@@ -1,7 +1,8 @@
 // Stand-in for Prism.Forms' navigation (Prism is not served here): navigation parameters,
 // INavigationAware, and a navigation service over Xamarin.Forms pages. "/A/B/C" makes A the app's
 // MainPage, B the Detail of A (a MasterDetailPage) or pushed on A (a NavigationPage), and so on;
-// a name without the leading "/" goes onto the current NavigationPage.
+// a name without the leading "/" goes onto the current NavigationPage. A NavigationPage popped by
+// the system back notifies the view models as GoBackAsync does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -53,6 +54,8 @@ namespace Prism.Navigation
     public class PageNavigationService : INavigationService
     {
         readonly Page page;
+        // Set while GoBackAsync pops: its own pop notifies once; any other pop is the system back.
+        static bool goingBack;
 
         /// <param name="page">The page whose view model gets this service; null for the application's.</param>
         public PageNavigationService(Page page)
@@ -70,6 +73,12 @@ namespace Prism.Navigation
         {
             List<Page> pages = name.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(ContainerRegistryExtensions.CreatePage).ToList();
+            foreach (NavigationPage created in pages.OfType<NavigationPage>())
+                created.Popped += (sender, e) =>
+                {
+                    if (!goingBack)
+                        Notify(new List<Page> { e.Page }, ActivePath(((NavigationPage)sender).CurrentPage), null);
+                };
             for (int i = 1; i < pages.Count; i++)
             {
                 if (pages[i - 1] is MasterDetailPage menu)
@@ -96,7 +105,10 @@ namespace Prism.Navigation
         public async Task GoBackAsync(INavigationParameters parameters)
         {
             NavigationPage stack = Stack();
-            Page left = await stack.PopAsync();
+            goingBack = true;
+            Page left;
+            try { left = await stack.PopAsync(); }
+            finally { goingBack = false; }
             if (left != null)
                 Notify(new List<Page> { left }, ActivePath(stack.CurrentPage), parameters);
         }

@@ -77,13 +77,12 @@ namespace MivaZo.ComponentViewModels.Widgets
             // ACAM and compass ranges and is not the configuration page id. A value of zero or
             // below is never a page jump.
             isPageJump = (buttonWidget.actionOrPage > 0) && !isJCmd && !IsAcam && !isCompass && !(buttonWidget.actionOrPage == GlobalConfig.ConfigurationPageId);
-            // A hold switch is held on for as long as the view model lives. It starts its
-            // heartbeat loop, sends one heartbeat now, and sends a pressed command once at
+            // A hold switch is held on for as long as the view model lives. It sends one heartbeat
+            // now, which starts its heartbeat loop, and sends a pressed command once at
             // construction. Source must exist before StartHeartBeat reads its token.
             if (IsHoldSwitch)
             {
                 Source = new CancellationTokenSource();
-                StartHeartBeat();
                 HeartBeat();
                 var message = CreateCommand(true);
                 SendCommand(message);

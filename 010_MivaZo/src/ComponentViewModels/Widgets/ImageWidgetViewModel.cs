@@ -1,3 +1,4 @@
+using System.Linq;
 using SoldeVo;
 
 namespace MivaZo.ComponentViewModels.Widgets
@@ -12,6 +13,8 @@ namespace MivaZo.ComponentViewModels.Widgets
         /// </summary>
         public ImageWidgetViewModel(BaseWidget widget) : base(widget)
         {
+            Image = new ImageViewModel(widget.Images.FirstOrDefault(ci => ci.Image != null)?.Image, this);
+            Images.Add(Image);
         }
 
         /// <summary>

@@ -27,7 +27,11 @@ namespace MivaZo.ComponentViewModels.Widgets
         private readonly int PageToJumpTo = -1;
         private readonly string CommandToExecute = string.Empty;
         private readonly int ValueToFill = -1;
-        private readonly int SystemPasscode = -1;
+        /// <summary>
+        /// The connected coach's passcode, read when Enter is released: the view model is cached
+        /// across coaches.
+        /// </summary>
+        private int SystemPasscode => DependencyService.Get<IAppSettingsAccess>().GetSystemPasscode();
 
         public InputLinkedButtonWidgetViewModel(SoldeVo.ButtonWidget widget) : base(widget, false)
         {
@@ -39,13 +43,11 @@ namespace MivaZo.ComponentViewModels.Widgets
                 SpecialAction = PressActionType.PageJump;
                 
                 PageToJumpTo = settings.IdSetupPageId;
-                SystemPasscode = settings.GetSystemPasscode();
             }
             else if (widget.actionOrPage == GlobalConfig.FEATURE_CODE_ENTER)
             {
                 SpecialAction = PressActionType.PageJump;
                 PageToJumpTo = settings.FeatureCodePageId;
-                SystemPasscode = settings.GetSystemPasscode();
             }
             else if (widget.actionOrPage == GlobalConfig.MEMORY_MAP_LOAD)
             {
