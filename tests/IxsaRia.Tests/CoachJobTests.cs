@@ -378,9 +378,17 @@ namespace IxsaRia.Tests
                 });
                 Tap(camera.SaveCommand);
                 Open<VideoConfigurationPageViewModel>();
+                // The system back leaves the page, whose view model then stops taking the coach's
+                // messages: the coach page's device information shows the update offer once.
+                Launcher.Run(() => Application.Current.MainPage.SendBackButtonPressed());
+                Open<SettingsPageViewModel>();
+                lock (Alerts) Alerts.Clear();
 
                 Menu("Coach Pages");
                 var pages = BootPage();
+                Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Software update ready")); }), "no offer");
+                System.Threading.Thread.Sleep(1000);
+                lock (Alerts) Assert.Single(Alerts, a => a.StartsWith("Software update ready"));
                 Press(pages, 102);
                 Assert.True(WaitFor(() => pages.Page?.PageNumber == 2 && pages.HasLocalVideoAccess), "page 2 without video access");
                 Press(pages, 202);
