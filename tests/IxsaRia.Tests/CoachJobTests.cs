@@ -29,10 +29,7 @@ namespace IxsaRia.Tests
 
         private static IAppSettingsAccess Settings => DependencyService.Get<IAppSettingsAccess>();
 
-        /// <summary>
-        /// Signs in, finds the coach on PairedDevicesPage (the app scans when nothing is paired; else
-        /// the user taps Add) and selects it. A software update offered on connecting is put off.
-        /// </summary>
+        /// <summary>Signs in, then connects to the coach as Connect does.</summary>
         internal static void SignInAndConnect(string coachName, string user = "admin@example.com", string password = "admin123", bool newPhone = true)
         {
             if (newPhone)
@@ -43,11 +40,22 @@ namespace IxsaRia.Tests
             login.Email = user;
             login.Password = password;
             Tap(login.Login);
+            Connect(coachName);
+        }
+
+        /// <summary>
+        /// Finds the coach on PairedDevicesPage (the app scans when nothing is paired; else the user
+        /// taps Add and confirms pairing mode) and selects it. A software update offered on
+        /// connecting is put off.
+        /// </summary>
+        internal static void Connect(string coachName)
+        {
             var devices = Open<PairedDevicesPageViewModel>();
             AvailableDeviceViewModel Coach() => OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).FirstOrDefault(d => d.Name == coachName));
             Assert.True(WaitFor(() => !devices.IsBusy && OnUi(() => devices.BluetoothDevices.Items.Count) > 0, 15000), "no device list");
             if (Coach() == null)
             {
+                AlertAnswer = true;
                 Tap(devices.DiscoverCommand);
                 Assert.True(WaitFor(() => Coach() != null && !devices.IsBusy, 15000), "the scan did not find " + coachName);
             }
@@ -240,13 +248,7 @@ namespace IxsaRia.Tests
 
                 // A second coach of the same system, on the widgets cached from the first.
                 Menu("Connect to System");
-                var devices = Open<PairedDevicesPageViewModel>();
-                AvailableDeviceViewModel Other() => OnUi(() => devices.BluetoothDevices.Items.SelectMany(group => group).FirstOrDefault(d => d.Name == "23-COACH-13"));
-                AlertAnswer = true;
-                Tap(devices.DiscoverCommand);
-                Assert.True(WaitFor(() => Other() != null && !devices.IsBusy, 15000), "the scan did not find the second coach");
-                AlertAnswer = false;
-                Tap(Other().SelectCommand);
+                Connect("23-COACH-13");
                 pages = Ready();
                 Assert.True(WaitFor(() => Settings.GetSystemPasscode() == 789), "no details from the second coach");
                 Enter(pages, 105, 123, 124);
