@@ -39,13 +39,16 @@ namespace IxsaRia.Droid
 		public void ShowLoadingOverlay(bool trackProgress = false)
 		{
 			// A new dialog is made when the mode changes, because determinate and indeterminate
-			// progress need a different dialog setup.
+			// progress need a different dialog setup; the old one is hidden first.
 			if (Progress == null || trackProgress != trackingProgress)
+			{
+				Progress?.Hide();
 				Progress = UserDialogs.Instance.Progress(new ProgressDialogConfig
 				{
 					Title = string.Empty,
 					IsDeterministic = trackProgress
 				});
+			}
 
 			trackingProgress = trackProgress;
 

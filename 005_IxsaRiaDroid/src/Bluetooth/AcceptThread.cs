@@ -79,8 +79,9 @@ namespace IxsaRia.Droid.Bluetooth
             Name = "AcceptThread";
             BluetoothSocket socket = null;
 
-            // Keep listening until canceled or successful connection
-            while (Service.Status != ConnectionStatus.CONNECTED)
+            // Keep listening until canceled or successful connection; a failed listen (already
+            // reported) has no server socket to accept on.
+            while (ServerSocket != null && Service.Status != ConnectionStatus.CONNECTED)
             {
                 // Accept blocks until a device connects or the server socket is closed. Cancel
                 // closes the server socket, so a cancel also ends up in the catch below and is
@@ -151,7 +152,7 @@ namespace IxsaRia.Droid.Bluetooth
             // Closing the server socket is what releases a blocked Accept in Run.
             try
             {
-                ServerSocket.Close();
+                ServerSocket?.Close();
             }
             catch (IOException e)
             {

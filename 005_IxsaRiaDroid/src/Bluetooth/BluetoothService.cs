@@ -181,9 +181,9 @@ namespace IxsaRia.Droid.Bluetooth
             if (ConnectedThread != null)
             {
                 ConnectedThread.Cancel();
-                // Closing the socket makes the old read loop call ConnectionLost, which sets
-                // LISTENING and clears the thread references. This 500 ms pause runs before
-                // ConnectThread is replaced, and the service lock is held during the pause.
+                // Closing the socket ends the old read loop, which reports no loss for a Cancel.
+                // This 500 ms pause runs before ConnectThread is replaced, and the service lock
+                // is held during the pause.
                 Thread.Sleep(500);
                 ConnectedThread = null;
             }
@@ -301,14 +301,15 @@ namespace IxsaRia.Droid.Bluetooth
         /// <summary>
         /// Displays an error when the connection is lost.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ConnectionLost(bool displayError)
         {
-            // The status changes before the clean-up, so the accept loop and SendMessage already
-            // see LISTENING.
+            // Under the service lock, like Connect and Connected, so a loss never clears the
+            // threads or status of a connection being made.
             Status = ConnectionStatus.LISTENING;
             CleanUpThreads();
-            // ConnectedThread passes false after its own Cancel, so deliberate disconnects show no
-            // dialog.
+            // ConnectedThread reports no loss after its own Cancel, so deliberate disconnects
+            // show no dialog.
             if (displayError)
             {
 				var errorMsg = Notification.ConnectionErrorMsg;

@@ -79,7 +79,10 @@ namespace IxsaRia.Droid.Bluetooth
 			// Connect blocks until the link is up, the attempt fails, or Cancel closes the socket.
 			try
 			{
-				// Initiate a socket connection, blocking call!
+				// Initiate a socket connection, blocking call! A socket that could not be created
+				// fails the same way.
+				if (Socket == null)
+					throw new Java.IO.IOException(ConnectedThread.ConnectionSetupFail);
 				Socket.Connect();
 			}
 			catch (Java.IO.IOException)
@@ -90,7 +93,7 @@ namespace IxsaRia.Droid.Bluetooth
 				try
 				{
 					// Close socket
-					Socket.Close();
+					Socket?.Close();
 				}
 				catch (Java.IO.IOException e2)
 				{
@@ -129,7 +132,7 @@ namespace IxsaRia.Droid.Bluetooth
 			try
 			{
 				// Closing the socket releases a blocked Connect in Run.
-				Socket.Close();
+				Socket?.Close();
 			}
 			catch (Java.IO.IOException e)
 			{

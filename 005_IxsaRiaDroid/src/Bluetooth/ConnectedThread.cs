@@ -115,17 +115,20 @@ namespace IxsaRia.Droid.Bluetooth
             //Loop forever as we will need to read infinitely
             while (true)
             {
-                // Each pass reads the 4-byte length header. A short read is skipped, and those
-                // bytes are not retried. A null result is reported with the header in hex, for
-                // example "00-00-00-10".
+                // Each pass reads the 4-byte length header, over several reads if it arrives in
+                // parts; the end of the stream ends the loop as a lost link. A null result is
+                // reported with the header in hex, for example "00-00-00-10".
                 try
                 {
                     //Read packet from buffer
-                    var bytesRead = InStream.Read(buffer, 0, 4);
+                    var bytesRead = 0;
+                    int read;
+                    while (bytesRead < 4 && (read = InStream.Read(buffer, bytesRead, 4 - bytesRead)) > 0)
+                        bytesRead += read;
 
                     //Ensure a minimum read length of 4 for the 4 byte int containing the message length
                     if (bytesRead < 4)
-                        continue;
+                        throw new Java.IO.IOException(ConnectionSetupFail);
 
                     //Pass packet to be split as needed
                     var message = serializer.ReadFullMessage(buffer);
@@ -145,11 +148,13 @@ namespace IxsaRia.Droid.Bluetooth
                             Message = string.Format(PacketError, BitConverter.ToString(buffer)) });
                     }
                 }
-                catch (Java.IO.IOException)
+                catch (Exception e) when (e is Java.IO.IOException || e is System.IO.IOException)
                 {
-                    // Closing the socket, or losing the link, ends the loop here. No error is
-                    // shown when Cancel caused it.
-                    Service.ConnectionLost(!canceling);
+                    // Closing the socket, or losing the link, ends the loop here (the stream
+                    // wrapper throws .NET's IOException). A Cancel comes from the service, which
+                    // has cleaned up already, so only a lost link is reported.
+                    if (!canceling)
+                        Service.ConnectionLost(true);
                     // Errors other than IOException are ignored below, and reading continues.
                     break;
                 }
@@ -172,7 +177,7 @@ namespace IxsaRia.Droid.Bluetooth
                 var output = serializer.SplitMessage(buffer);
                 OutStream.Write(output, 0, output.Length);
             }
-			catch (Java.IO.IOException e)
+			catch (Exception e) when (e is Java.IO.IOException || e is System.IO.IOException)
 			{
 				Service.DisplayError(new BluetoothEventArgs
 				{
