@@ -173,15 +173,15 @@ namespace BaseWebServer
             //close any connections if they currently exist
             int skip = 0;
 
-            // Only index 0 is read: a kept item stays at the front and raises skip, so with one
-            // match the loop stops once just that item is left.
+            // Kept items stay at the front and raise skip, so the next item to look at is always
+            // at index skip.
             while(this.Connections.Count > skip)
             {
-                var dispose = this.Connections[0];
+                var dispose = this.Connections[skip];
 
                 if(retainConnectionId == null || !retainConnectionId.Equals(dispose.DeviceId))
                 {
-                    this.Connections.RemoveAt(0);
+                    this.Connections.RemoveAt(skip);
                     dispose.Dispose();
                 }
                 else
