@@ -37,9 +37,10 @@ namespace IxsaRia
             // A pending token means the delayed disconnect has not fired yet, so cancelling it
             // keeps the current connection. With no token, either Stop never ran or the disconnect
             // already happened, so reconnect.
-            if (this.DisconnectToken != null)
+            var token = this.DisconnectToken;
+            if (token != null)
             {
-                this.DisconnectToken.Cancel();
+                token.Cancel();
             }
             else
             {
@@ -49,13 +50,15 @@ namespace IxsaRia
 
         public void Stop()
         {
-            // Each call starts a new delayed disconnect that fires after StopDelay milliseconds.
-            DisconnectToken = new CancellationTokenSource();
+            // Each call starts a new delayed disconnect that fires after StopDelay milliseconds,
+            // and cancels the one still pending.
+            DisconnectToken?.Cancel();
+            var token = DisconnectToken = new CancellationTokenSource();
             DisconnectFromCoach = Task.Run(async () =>
             {
                 // When Restart cancels the token, this delay throws and the rest of the task is
                 // skipped, so no disconnect happens. The exception stays inside the stored task.
-                await Task.Delay(StopDelay, DisconnectToken.Token);
+                await Task.Delay(StopDelay, token.Token);
                 CommunicationCenter.GetInstance().DisconnectFromCoach();
                 // Clearing the token marks the disconnect as done, so a later Restart reconnects
                 // instead of cancelling.

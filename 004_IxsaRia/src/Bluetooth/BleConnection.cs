@@ -398,10 +398,10 @@ namespace IxsaRia.Bluetooth
 				// Checks to see if we are already doing a software update. If so, we need to connect to the DFU socket instead of the main socket.
 				if (this.PerformingSoftwareUpdate && (device.Name.Equals(this.BTOM_DFU_NAME) || device.Name.Equals(this.ATCBTOM_DFU_NAME)))
 				{
-					await this.SetupDfuSocket(device);
+					var dfuReady = await this.SetupDfuSocket(device);
 
 					// Send software update data.
-					if (this.DfuSocket != null)
+					if (dfuReady)
 					{
 						setup = true;
 						this.DfuSocket.SendMessage(this.SoftwareUpdateFile, BleAccessType.DfuTransfer);

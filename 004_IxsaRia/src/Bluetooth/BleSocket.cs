@@ -174,6 +174,7 @@ namespace IxsaRia.Bluetooth
             bool readFinished = false;
             bool badRead = false;
             List<byte> serializedMessage = new List<byte>();
+            int prefixLeft = 4;
 
             try
             {
@@ -199,16 +200,13 @@ namespace IxsaRia.Bluetooth
                         List<byte> valuesList = new List<byte>(valuesRead);
 
                         //First read is the message length
-                        if (serializedMessage.Count == 0)
+                        if (prefixLeft > 0)
                         {
-                            // A first chunk shorter than its prefix cancels the message and
-                            // nothing is raised.
-                            if (valuesList.Count < 4)
-                            {
-                                badRead = true;
-                                break;
-                            }
-                            valuesList.RemoveRange(0, 4);
+                            // The prefix may come split over chunks (a short chunk or leftover),
+                            // so only the part of it still unread is dropped.
+                            int prefixBytes = Math.Min(prefixLeft, valuesList.Count);
+                            valuesList.RemoveRange(0, prefixBytes);
+                            prefixLeft -= prefixBytes;
                         }
 
                         if (serializedMessage.Count + valuesList.Count > messageLength)
@@ -258,8 +256,10 @@ namespace IxsaRia.Bluetooth
         private async void HandleBleComms()
         {
             BleJob currentlyProcessingJob = null;
+            // A later Setup starts a new loop; this one then ends at its next pass.
+            var worker = bleThread;
 
-            while(communicate)
+            while(communicate && worker == bleThread)
             {
                 if (communicationQueue.Count > 0)
                 {
@@ -267,8 +267,8 @@ namespace IxsaRia.Bluetooth
                     BleJob jobToProcess = null;
 
                     // Comparing against the job last started keeps a failed job from being retried
-                    // forever. A failed write is never dequeued and the characteristic stays
-                    // marked busy, so the queue stalls.
+                    // forever. A failed write is dropped and the characteristic freed, so the
+                    // jobs after it still go out.
                     if (communicationQueue.TryPeek(out jobToProcess) && jobToProcess != currentlyProcessingJob)
                     {
                         if(jobToProcess.JobType == BleAccessType.Read) 
@@ -301,6 +301,8 @@ namespace IxsaRia.Bluetooth
                                 catch (Exception exception)
                                 {
                                     Logging.Logger.Log(exception);
+                                    communicationQueue.TryDequeue(out tmpJob);
+                                    characteristicAvailable = true;
                                     OnWriteFailed(exception);
                                 }
                             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -81,7 +82,7 @@ namespace IxsaRia.Bluetooth
         /// thread sets it, and ReadNotifyMessage only enqueues.
         /// </summary>
         private bool characteristicAvailable = true;
-        private Queue<BleJob> communicationQueue;
+        private ConcurrentQueue<BleJob> communicationQueue;
         private bool communicate = false;
         private Thread bleThread;
 
@@ -91,7 +92,7 @@ namespace IxsaRia.Bluetooth
             this.dataGuid = dataGuid;
             this.controlGuid = controlGuid;
 
-            communicationQueue = new Queue<BleJob>();
+            communicationQueue = new ConcurrentQueue<BleJob>();
         }
 
 
@@ -208,10 +209,9 @@ namespace IxsaRia.Bluetooth
                                 using (Stream stream = entry.Open())
                                 {
                                     firmwareFile = new byte[entry.Length];
-                                    // Only a read of zero bytes counts as a failure. A single Read
-                                    // may return fewer bytes than the entry length, and the rest
-                                    // of the buffer stays zero.
-                                    if (stream.Read(firmwareFile, 0, (int)entry.Length) <= 0)
+                                    // Only a read of zero bytes counts as a failure. Reads go on
+                                    // until the entry is whole.
+                                    if (ReadAll(stream, firmwareFile) <= 0)
                                     {
                                         passed = false;
                                     }
@@ -222,7 +222,7 @@ namespace IxsaRia.Bluetooth
                                 using (Stream stream = entry.Open())
                                 {
                                     initFile = new byte[entry.Length];
-                                    if (stream.Read(initFile, 0, (int)entry.Length) <= 0)
+                                    if (ReadAll(stream, initFile) <= 0)
                                     {
                                         passed = false;
                                     }
@@ -232,8 +232,8 @@ namespace IxsaRia.Bluetooth
                     }
                 }
 
-                //-- it all went well, continue with sending the firmware update
-                if (passed == true)
+                //-- it all went well (both files found), continue with sending the firmware update
+                if (passed == true && firmwareFile != null && initFile != null)
                 {
                     byte[] selectInfoMessage = new byte[] { SELECT_COMMAND, INIT_PACKET };
                     BleJob job = new BleJob
@@ -292,27 +292,30 @@ namespace IxsaRia.Bluetooth
 
         /// <summary>
         /// Worker loop. A job is peeked first and dequeued only after it is handled. A Write that
-        /// throws stays at the head of the queue, and so does a failed init transfer, because it
-        /// does not dequeue.
+        /// throws, or a failed init transfer, ends the transfer, and OnWriteFailed empties the
+        /// queue.
         /// </summary>
         private async void HandleBleComms()
         {
+            // A transfer started again (a retry) runs a new loop; this one then ends at its next
+            // pass.
+            var worker = bleThread;
             // Gives the connection time to settle before the first job runs.
             await Task.Delay(2000);
 
-            while (communicate == true)
+            while (communicate == true && worker == bleThread)
             {
                 if (communicationQueue.Count > 0)
                 {
 
-                    BleJob nextJob = communicationQueue.Peek();
+                    communicationQueue.TryPeek(out BleJob nextJob);
                     if (nextJob.JobType == BleAccessType.Read)
                     {
                         if (characteristicAvailable == true)
                         {
                             characteristicAvailable = false;
                             OnMessageReceived((byte[])nextJob.Job);
-                            communicationQueue.Dequeue();
+                            communicationQueue.TryDequeue(out _);
                             characteristicAvailable = true;
 
                         }
@@ -328,7 +331,7 @@ namespace IxsaRia.Bluetooth
                             {
                                 characteristicAvailable = false;
                                 await controlCharacteristic.WriteAsync(serializedMessage);
-                                communicationQueue.Dequeue();
+                                communicationQueue.TryDequeue(out _);
                                 characteristicAvailable = true;
 
                             }
@@ -358,7 +361,7 @@ namespace IxsaRia.Bluetooth
                                 }
                                 else
                                 {
-                                    communicationQueue.Dequeue();
+                                    communicationQueue.TryDequeue(out _);
                                     characteristicAvailable = true;
                                     State = DfuState.CheckInitFile;
 
@@ -381,11 +384,19 @@ namespace IxsaRia.Bluetooth
                                     byte[] setPacketSize = new byte[6];
                                     setPacketSize[0] = CREATE_COMMAND;
                                     setPacketSize[1] = DATA_PACKET;
-                                    BitConverter.GetBytes(chunkLength).CopyTo(setPacketSize, 2);
+                                    // The last object holds only the rest of the image.
+                                    BitConverter.GetBytes(dataObjectsSent + 1 == dataObjectsToSend ? lastChuckSize : firmwareDataSize).CopyTo(setPacketSize, 2);
 
-                                    await controlCharacteristic.WriteAsync(setPacketSize);
-                                    communicationQueue.Dequeue();
-                                    characteristicAvailable = true;
+                                    try
+                                    {
+                                        await controlCharacteristic.WriteAsync(setPacketSize);
+                                        communicationQueue.TryDequeue(out _);
+                                        characteristicAvailable = true;
+                                    }
+                                    catch (Exception)
+                                    {
+                                        OnWriteFailed();
+                                    }
                                 }
                                 else if (FileTransferState == FirmwareTransferState.SendDataChunk)
                                 {
@@ -403,7 +414,7 @@ namespace IxsaRia.Bluetooth
                                         OnWriteFailed();
                                     }
 
-                                    communicationQueue.Dequeue();
+                                    communicationQueue.TryDequeue(out _);
                                     characteristicAvailable = true;
 
                                 }
@@ -428,6 +439,17 @@ namespace IxsaRia.Bluetooth
 
         }
 
+
+        /// <summary>
+        /// Reads the stream until the buffer is full or the stream ends, and returns the count.
+        /// </summary>
+        private static int ReadAll(Stream stream, byte[] buffer)
+        {
+            int read = 0, count;
+            while (read < buffer.Length && (count = stream.Read(buffer, read, buffer.Length - read)) > 0)
+                read += count;
+            return read;
+        }
 
         /// <summary>
         /// Streams the whole init file to the data characteristic in packetSize pieces. The last
@@ -826,6 +848,10 @@ namespace IxsaRia.Bluetooth
         private void OnWriteFailed()
         {
             StopBleThread();
+            // The failed job and the replies still queued belong to the failed transfer, so a
+            // retry starts from an empty queue.
+            while (communicationQueue.TryDequeue(out _)) { }
+            characteristicAvailable = true;
 
             if (WriteFailed != null)
             {

@@ -78,8 +78,8 @@ namespace IxsaRia.Bluetooth
         }
 
         /// <summary>
-        /// Waits 2 s and then writes the enter command. This runs on its own thread, so an
-        /// exception from the write is not seen by the caller.
+        /// Waits 2 s and then writes the enter command. This runs on its own thread, so a write
+        /// that throws is reported through WriteFailed.
         /// </summary>
         private async void SendLater()
         {
@@ -87,7 +87,14 @@ namespace IxsaRia.Bluetooth
 
             byte[] buffer = new byte[1];
             buffer[0] = ENTER_DFU_MODE;
-            await (prepareCharacteristic?.WriteAsync(buffer) ?? Task.CompletedTask);
+            try
+            {
+                await (prepareCharacteristic?.WriteAsync(buffer) ?? Task.CompletedTask);
+            }
+            catch (Exception)
+            {
+                OnWriteFailed();
+            }
         }
 
         void ReadNotifyMessage(object sender, CharacteristicUpdatedEventArgs args)

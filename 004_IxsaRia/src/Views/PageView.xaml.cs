@@ -34,6 +34,15 @@ namespace IxsaRia.Views
         private static Dictionary<int, AbsoluteLayout> pageLayouts = new Dictionary<int, AbsoluteLayout>();
         private PageViewViewModel context;
         private AbsoluteLayout widgetContent;
+        /// <summary>
+        /// The widgets this view is subscribed to. On a Reset the view model's list already holds
+        /// the next page's widgets, so these are the ones to unsubscribe.
+        /// </summary>
+        private List<WidgetViewModel> subscribedWidgets = new List<WidgetViewModel>();
+        /// <summary>
+        /// One LibVLC instance serves every player.
+        /// </summary>
+        private static LibVLC libVLC;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PageView"/> class.
@@ -247,7 +256,8 @@ namespace IxsaRia.Views
                 }
                 else if (subview is Frame frame)
                 {
-                    frame.IsVisible = widget.IsDisplayed;
+                    // The fallback frame stays hidden over a video that has a source.
+                    frame.IsVisible = widget.IsDisplayed && string.IsNullOrEmpty(((VideoWidgetViewModel)widget).Source);
                 }
             }
         }
@@ -351,8 +361,8 @@ namespace IxsaRia.Views
 
         private void ReloadWidget(WidgetViewModel widgetToReload)
         {
-            // This unsubscribes before BuildWidgetView subscribes again, so the handler is not
-            // attached twice. VisibilityChanged and ImagesReplaced are not detached here.
+            // This unsubscribes (here and in RemoveWidget) before BuildWidgetView subscribes
+            // again, so no handler is attached twice.
             widgetToReload.Images.CollectionChanged -= this.ImageCollectionChanged;
             this.RemoveWidget(widgetToReload);
             this.BuildWidgetView(widgetToReload);
@@ -385,6 +395,10 @@ namespace IxsaRia.Views
 
         private void RemoveWidget(WidgetViewModel widget)
         {
+            widget.Images.CollectionChanged -= this.ImageCollectionChanged;
+            widget.VisibilityChanged -= this.VisibilityChanged;
+            widget.ImagesReplaced -= this.ImageReferenceChanged;
+            this.subscribedWidgets.Remove(widget);
             foreach (var image in widget.Images)
             {
                 image.PropertyChanged -= this.UpdateBounds;
@@ -426,6 +440,12 @@ namespace IxsaRia.Views
                             viewsToDelete.Add(subview);
                         }
                     }
+                }
+                else if (subview.BindingContext == widget)
+                {
+                    // A video widget's view and fallback frame carry the widget itself.
+                    (subview as VideoView)?.MediaPlayer?.Stop();
+                    viewsToDelete.Add(subview);
                 }
             }
 
@@ -476,6 +496,7 @@ namespace IxsaRia.Views
                     widget.Images.CollectionChanged += this.ImageCollectionChanged;
                     widget.VisibilityChanged += this.VisibilityChanged;
                     widget.ImagesReplaced += this.ImageReferenceChanged;
+                    this.subscribedWidgets.Add(widget);
                 }
             }
 
@@ -500,7 +521,7 @@ namespace IxsaRia.Views
             {
                 // The widgets are unsubscribed only when a layout exists, because AddHandlers and
                 // BuildWidgetView are the only places that subscribe them.
-                foreach (var widget in this.context.Widgets)
+                foreach (var widget in this.subscribedWidgets)
                 {
                     if (widget != null)
                     {
@@ -510,6 +531,7 @@ namespace IxsaRia.Views
                     }
                 }
 
+                this.subscribedWidgets.Clear();
                 foreach (var view in this.widgetContent.Children)
                 {
                     if (view is CropImage)
@@ -533,6 +555,7 @@ namespace IxsaRia.Views
             // Video widgets subscribe to visibility and source changes only. Their Images
             // collection is never watched.
             widget.VisibilityChanged += this.VisibilityChanged;
+            this.subscribedWidgets.Add(widget);
             if (!(widget is VideoWidgetViewModel))
             {
                 widget.Images.CollectionChanged += this.ImageCollectionChanged;
@@ -554,16 +577,16 @@ namespace IxsaRia.Views
                 var videoWidget = widget as VideoWidgetViewModel;
                 videoWidget.SourceChanged += this.VideoSourceChanged;
 
-                VideoView videoView = new VideoView();
+                VideoView videoView = new VideoView { BindingContext = videoWidget };
                 try
                 {
                     var source = videoWidget.Source;
                     if (!string.IsNullOrEmpty(source))
                     {
-                        // A LibVLC instance is created for each player. If the source is empty, or
+                        // One LibVLC instance serves every player. If the source is empty, or
                         // the URI fails to parse, MediaPlayer stays null and the fallback frame
                         // stays visible.
-                        var libVLC = new LibVLC();
+                        libVLC = libVLC ?? new LibVLC();
                         var media = new Media(libVLC, new Uri(source));
                         videoView.MediaPlayer = new MediaPlayer(media);
                     }
@@ -586,6 +609,7 @@ namespace IxsaRia.Views
                 // only while a player exists.
                 var backupFrame = new Frame()
                 {
+                    BindingContext = videoWidget,
                     BackgroundColor = Color.Black,
                     Content = new Label()
                     {
@@ -650,7 +674,7 @@ namespace IxsaRia.Views
                     var position = this.widgetContent.Children.IndexOf(videoView);
                     this.widgetContent.Children.Remove(videoView);
 
-                    VideoView newVideoView = new VideoView();
+                    VideoView newVideoView = new VideoView { BindingContext = videoView.BindingContext };
                     newVideoView.BackgroundColor = Color.Black;
                     var rect = new Rect(videoView.X, videoView.Y, videoView.Width, videoView.Height);
                     AbsoluteLayout.SetLayoutBounds(newVideoView, rect);
@@ -660,7 +684,7 @@ namespace IxsaRia.Views
                     this.widgetContent.Children.Insert(position, newVideoView);
                     try
                     {
-                        var libVLC = new LibVLC();
+                        libVLC = libVLC ?? new LibVLC();
                         var media = new Media(libVLC, new Uri(newSource));
 
                         newVideoView.MediaPlayer = new MediaPlayer(media);
