@@ -112,7 +112,8 @@ namespace IxlaRo
             byteMessage.RemoveRange(0, HeaderSize);
             int length = BitConverter.ToInt32(bLength, 0);
 
-            ReadLongMessage(byteMessage, length);
+            // Payload bytes already in the buffer are not read again.
+            ReadLongMessage(byteMessage, Math.Max(0, length - byteMessage.Count));
 
             byteMessage.RemoveRange(length, byteMessage.Count() - length);
 

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace IxlaRo
@@ -31,7 +32,7 @@ namespace IxlaRo
             page.ScreenOrientation = (int)jsonObject["ScreenOrientation"];
             page.TimeoutAction = (int)jsonObject["TimeoutAction"];
             page.TimeoutId = (int)jsonObject["TimeoutId"];
-            page.TimeStamp = DateTime.ParseExact((string)jsonObject["TimeStamp"], "MM/dd/yyyy HH:mm:ss", null);
+            page.TimeStamp = DateTime.ParseExact((string)jsonObject["TimeStamp"], "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
             page.UpdatePeriod = (int)jsonObject["UpdatePeriod"];
             page.Version = (int)jsonObject["Version"];
 

@@ -91,6 +91,16 @@ namespace IxsaRia.Tests
         }
 
         [Fact]
+        public void WidgetVisibilityOfMoreThan128WidgetsKeepsEveryFlag()
+        {
+            var flags = Enumerable.Range(0, 200).Select(i => i % 7 == 0).ToList();
+            var (f, back) = Trip(T.WidgetVisibilityChanged, new WidgetVisibilityDetails { VisibilityFlags = flags });
+
+            Assert.Equal(33, f.Length);
+            Assert.Equal(flags, Data<WidgetVisibilityDetails>(back).VisibilityFlags.Take(200));
+        }
+
+        [Fact]
         public void VersionCheckCarriesTheUiIdOrTheSystemWithTimers()
         {
             var (f, back) = Trip(T.UpdateData, new UpdateData { UIId = 4242 });

@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using IxlaRo;
+using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using SoldeVo;
 using Xunit;
@@ -32,6 +35,20 @@ namespace IxsaRia.Tests
             Assert.Equal(ud.Pages, back.Pages);
             Assert.Equal(ud.TimeoutTimers, back.TimeoutTimers);
             Assert.Equal(ud.LockoutTimers, back.LockoutTimers);
+        }
+
+        [Fact]
+        public void AFrameWhoseFirstReadHoldsPartOfThePayloadIsReadWholeAndLeavesTheNextFrame()
+        {
+            var serializer = new MessageSerializer();
+            var one = serializer.SplitMessage(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.UpdateHomePage, 41), false));
+            var two = serializer.SplitMessage(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.UpdateHomePage, 42), false));
+            serializer.InStream = new MemoryStream(one.Skip(10).Concat(two).ToArray());
+
+            Assert.Equal(41, MessageSerializer.DeserializeObject<int>(serializer.ReadFullMessage(one.Take(10).ToArray()).Data));
+            var header = new byte[4];
+            serializer.InStream.Read(header, 0, 4);
+            Assert.Equal(42, MessageSerializer.DeserializeObject<int>(serializer.ReadFullMessage(header).Data));
         }
     }
 }

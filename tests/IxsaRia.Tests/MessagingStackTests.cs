@@ -37,7 +37,14 @@ namespace IxsaRia.Tests
             var link = new LoopConnection { Serializer = binary ? (IBluetoothSerializer)new BinaryBluetoothSerializer() : new JsonBluetoothSerializer() };
             server.Children.Add(link);
             var received = new List<Message>();
-            server.OnReceivedExternalMessage += (s, e) => { received.Add(e.Message); return System.Threading.Tasks.Task.CompletedTask; };
+            // The first message is answered at once, on the sending thread.
+            server.OnReceivedExternalMessage += (s, e) =>
+            {
+                received.Add(e.Message);
+                if (received.Count == 1)
+                    server.SendMessage(new Message(T.UpdateHomePage, 42));
+                return System.Threading.Tasks.Task.CompletedTask;
+            };
 
             var first = new Message(T.UpdateHomePage, 41);
             var second = new Message(T.WIDGETHEARTBEAT, new HashSet<int> { 5, 6 });
@@ -45,9 +52,10 @@ namespace IxsaRia.Tests
             server.SendMessage(second);
 
             Assert.Same(server, link.Parent);
-            Assert.Equal(2, link.Sent.Count);
-            Assert.Equal(new[] { T.HomePageChanged, T.Heartbeat }, new[] { received[0].MessageType, received[1].MessageType });
-            Assert.Equal(41, MessageSerializer.DeserializeObject<int>(received[0].Data));
+            Assert.Equal(3, link.Sent.Count);
+            Assert.Equal(new[] { T.HomePageChanged, T.HomePageChanged, T.Heartbeat }, received.ConvertAll(m => m.MessageType));
+            Assert.Equal(new[] { 41, 42 }, new[] { MessageSerializer.DeserializeObject<int>(received[0].Data), MessageSerializer.DeserializeObject<int>(received[1].Data) });
+            received.RemoveAt(1);
             Assert.Equal(new HashSet<int> { 5, 6 }, MessageSerializer.DeserializeObject<HashSet<int>>(received[1].Data));
         }
     }

@@ -22,6 +22,12 @@ namespace IxlaRo.MessagingStack
 
         protected ObservableCollection<Message> Messages = new ObservableCollection<Message>();
 
+        /// <summary>
+        /// Set while SendMessage runs; a message queued meanwhile on the same thread waits for the
+        /// removal of the one being sent.
+        /// </summary>
+        private bool sending;
+
         public Connection() : base()
         {
             // A message is sent from the CollectionChanged handler, so every Add, and also every
@@ -75,7 +81,7 @@ namespace IxlaRo.MessagingStack
         {
             lock (Messages)
             {
-                if (Messages.Count == 0)
+                if (Messages.Count == 0 || sending)
                 {
                     return;
                 }
@@ -83,7 +89,15 @@ namespace IxlaRo.MessagingStack
                 Message message = Messages.First();
                 // The message is sent before it is removed. If SendMessage throws, it stays at the
                 // head of the queue.
-                SendMessage(message);
+                sending = true;
+                try
+                {
+                    SendMessage(message);
+                }
+                finally
+                {
+                    sending = false;
+                }
             
                 if (Messages.Count > 0)
                 {

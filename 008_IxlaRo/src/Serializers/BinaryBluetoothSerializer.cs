@@ -1044,7 +1044,7 @@ namespace IxlaRo.Serializers
 
                 case MessagingEnums.MessageTypes.WidgetVisibility:
                     WidgetVisibilityDetails visibilityDetails = MessageSerializer.DeserializeObject<WidgetVisibilityDetails>(message.Data);
-                    int replySize = visibilityDetails.VisibilityFlags.Count >= 256 ? 32 : 16;
+                    int replySize = visibilityDetails.VisibilityFlags.Count > 128 ? 32 : 16;
                     serializedMessage = new byte[replySize + 1];
                     byte[] bitmask = BinaryParserHelper.GetArrayFromVisibilityList(visibilityDetails.VisibilityFlags, replySize);
                     Array.Copy(bitmask, 0, serializedMessage, 1, replySize);

@@ -13,9 +13,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
         {
             byte[] bytes = new byte[MessageSize];
 
-            // This writes the AccessRequest id as the type byte, the same id used by the request
-            // message.
-            bytes[0] = (byte)Enums.FENNODEX_BinaryMessageId.AccessRequest;
+            bytes[0] = (byte)MessagingStack.MessagingEnums.MessageTypes.AccessStatus;
             bytes[1] = (byte)(accessStatus.HasAccess ? 1 : 0);
 
             return bytes;

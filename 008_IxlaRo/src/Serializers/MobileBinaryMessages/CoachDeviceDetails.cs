@@ -171,7 +171,8 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 lengthPayload[(int)Enums.CoachDetailByteOrder.CoachBuildMinorStart] = (byte)versionInts[1];
                 lengthPayload[(int)Enums.CoachDetailByteOrder.CoachBuildMicroStart] = (byte)versionInts[2];
                 // 95-110 Group ID
-                System.Guid groupId = new System.Guid(deviceInfo.GroupId);
+                // An older coach's short details carry no group id (empty); it is written as zeros.
+                System.Guid groupId = string.IsNullOrEmpty(deviceInfo.GroupId) ? System.Guid.Empty : new System.Guid(deviceInfo.GroupId);
                 groupId.ToByteArray().CopyTo(lengthPayload, (int)Enums.CoachDetailByteOrder.GroupIDStart);
                 // 111 Coach sub-minor version
                 lengthPayload[(int)Enums.CoachDetailByteOrder.CoachBuildSubMinorVersion] = (byte)versionInts[3];
