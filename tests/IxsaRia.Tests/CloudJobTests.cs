@@ -120,5 +120,15 @@ namespace IxsaRia.Tests
             Assert.True(WaitFor(() => !string.IsNullOrEmpty(login.MessageLabel)));
             Assert.Equal("Incorrect email or password.", login.MessageLabel);
         });
+
+        [Fact]
+        public void AnErrorReplyWhoseBodyIsNotFlatJsonStillBecomesAnApiException()
+        {
+            foreach (var body in new[] { "<html>Bad Gateway</html>", "{\"Message\":\"m\",\"Detail\":{\"Code\":1}}" })
+            {
+                var reply = new HttpResponseMessage(System.Net.HttpStatusCode.BadGateway) { Content = new StringContent(body) };
+                Assert.Equal(System.Net.HttpStatusCode.BadGateway, IxsaTec.HttpRestService.CreateApiException(reply).StatusCode);
+            }
+        }
     }
 }

@@ -12,6 +12,17 @@ namespace IxsaRia.Tests
         private class Item : EventArgs { public int N; }
 
         [Fact]
+        public void ATimerStartedAgainRightAfterACancelStillRunsItsCallback()
+        {
+            int runs = 0;
+            var timer = new IxsaTec.Helpers.CustomTimer(200, () => Interlocked.Increment(ref runs));
+            timer.Start();
+            timer.Cancel();
+            timer.Start();
+            Assert.True(SpinWait.SpinUntil(() => runs == 1, 3000));
+        }
+
+        [Fact]
         public void FirstItemRunsAtOnceAndTheRestInOrderEachADelayLater()
         {
             var queue = new DelayQueue<Item>(100);

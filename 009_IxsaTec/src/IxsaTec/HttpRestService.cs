@@ -173,7 +173,10 @@ namespace IxsaTec
                 ModelState = new Dictionary<string, string[]>()
             };
              
-            var jsonResult = JsonConvert.DeserializeAnonymousType(json_string, default_); //result
+            // A body that is not such JSON (an HTML error page, nested objects) reads as nothing,
+            // so the ApiException still reaches the caller.
+            var lenient = new JsonSerializerSettings { Error = (sender, args) => args.ErrorContext.Handled = true };
+            var jsonResult = JsonConvert.DeserializeAnonymousType(json_string, default_, lenient); //result
             var resultsException = new ApiException(response); //create exception
             // ModelState errors are stored under 0, 1, 2 and so on, each key's messages joined
             // with ". ". For example {"Name":["Required","Too long"]} gives Data[0] = "Required.
@@ -191,7 +194,7 @@ namespace IxsaTec
             {
                 // Without ModelState the body is read as a flat string-to-string object and copied
                 // key by key, so "Message" lands under "Message". An empty body leaves Data empty.
-                var errors = JsonConvert.DeserializeObject<Dictionary<string, string>>(json_string); //add content
+                var errors = JsonConvert.DeserializeObject<Dictionary<string, string>>(json_string, lenient); //add content
                 if (errors != null)
                 {
                     foreach (var item in errors)

@@ -32,8 +32,10 @@ namespace IxsaTec.Helpers
         public async void Start()
         {
             // This is set before the Running check, so calling Start while it is already running
-            // restarts the countdown rather than starting a second loop.
+            // restarts the countdown rather than starting a second loop, and a Start after a
+            // Cancel lets that loop run the callback again.
             remaining = Duration;
+            block = false;
 
             if (!Running) {
                 this.Running = true;
