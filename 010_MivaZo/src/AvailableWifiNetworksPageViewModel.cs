@@ -402,7 +402,7 @@ namespace MivaZo
                 }
                 else
                 {
-                    destination = new Uri(navigationDestination);
+                    destination = new Uri(navigationDestination, UriKind.Relative);
                 }
 
                 // Add any required parameters.

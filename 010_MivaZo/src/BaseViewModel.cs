@@ -257,15 +257,16 @@ namespace MivaZo
         /// </summary>
         protected virtual async Task UpdateData(UpdateData data)
         {
+            int systemId = data.System != null ? data.System.Id : 0;
             // Determine if cached UI data for different coach is present on device.
-            if (SettingsAccessor.CurrentUIId != -1)
+            if (SettingsAccessor.CurrentUIId != -1 && (systemId.Equals(0) || CrossConnectivity.Current.IsConnected))
             {
-                // A CurrentUIId other than -1 means a UI is cached. It is cleared before any
-                // check, so even an early return below leaves the cache empty.
+                // A CurrentUIId other than -1 means a UI is cached. It is cleared before the
+                // download, and for a coach with no system, but kept when there is no Internet
+                // to load the new one.
                 ClearCache();
             }
 
-            int systemId = data.System != null ? data.System.Id : 0;
             // With no system id there is nothing to download. IsProcessing is cleared so waiting
             // processes can continue.
             if (systemId.Equals(0))
@@ -357,7 +358,8 @@ namespace MivaZo
 
             #endregion Store Metadata
 
-            // IsProcessing is cleared only on success here. An exception above leaves it set.
+            // IsProcessing is cleared here on success; after an exception above, the caller
+            // clears it.
             IsProcessing = false;
         }
 

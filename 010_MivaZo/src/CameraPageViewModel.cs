@@ -156,7 +156,7 @@ namespace MivaZo
                 //find the selected item
                 foreach (VideoConverter vConverter in VideoConfigurationOptions)
                 {
-                    if (vConverter.Id == cameraInfo.ConfigurationId)
+                    if (vConverter.Id == cameraInfo?.ConfigurationId)
                     {
                         currentVideoConverterConfig = vConverter;
                     }

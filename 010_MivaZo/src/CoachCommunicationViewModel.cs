@@ -326,6 +326,7 @@ namespace MivaZo
 						catch(Exception ex)
 						{
 						    Logger.Log("Exception in HandleCoachMessage: " + ex.Message + "\n" + ex.StackTrace);
+						    IsProcessing = false;
                             ShowErrorDialog(new Notification() { NotificationType = Notification.NotificationTypes.Standard, Message = pageBuildFail});
 						}
 
@@ -536,7 +537,7 @@ namespace MivaZo
 						// here. A time already passed, or under a minute away, gives zero whole
 						// minutes and leaves out the remaining-time clause.
 						var timeout = response.Until.Value - DateTime.Now;
-						if (timeout.TotalMinutes > 0)
+						if (timeout.TotalMinutes >= 1)
 						{
 							notice += string.Format (" and will be for another {0} minutes", (int)timeout.TotalMinutes);
 						}

@@ -55,11 +55,8 @@ namespace MivaZo
             ProgressUpdateTimer.AutoReset = true;
             ProgressUpdateTimer.Enabled = false;
             CoachDetailsCheckTimer = new Timer(COACH_DETAILS_TIMEOUT);
-            // This handler sets the error text and stops only the progress timer; it leaves
-            // CoachDetailsCheckTimer itself running.
+            // This handler sets the error text and stops the progress timer and this timer.
             CoachDetailsCheckTimer.Elapsed += MarkSoftwareInstallFailed;
-            // AutoReset is true, so unless a COACH_DEVICE message, a config-state failure or
-            // another path stops this timer, the failure handler repeats every 20 s.
             CoachDetailsCheckTimer.AutoReset = true;
             CoachDetailsCheckTimer.Enabled = false;
         }
@@ -110,6 +107,7 @@ namespace MivaZo
             MessageLabel = "";
             IsReady = true;
             ProgressUpdateTimer.Stop();
+            CoachDetailsCheckTimer.Stop();
             DeviceController.HideLoadingOverlay();
         }
 

@@ -295,6 +295,10 @@ namespace MivaZo
                 else
                 {
                     ErrorLabel = "Unable to set name on coach.  Please try again.";
+                    // The pickers were in use when the name was sent, so they open again.
+                    yearEnabled = true;
+                    modelEnabled = true;
+                    optionEnabled = ShowOption;
                     IsReady = true;
                     // Rebuilding sets NameReady again, because it was cleared when the name was
                     // sent.
@@ -451,12 +455,8 @@ namespace MivaZo
                 // KeyNotFoundException.
                 List<string> optionSource = YearsDictionary[year];
 
-                // An empty model list leaves the earlier models in place, yet the picker is still
-                // enabled.
-                if (optionSource.Count > 0)
-                {
-                    ModelOptions = optionSource;
-                }
+                // An empty model list replaces the earlier models too.
+                ModelOptions = optionSource;
                 ModelEnabled = true;
             }
             BuildName();

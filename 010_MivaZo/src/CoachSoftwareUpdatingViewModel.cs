@@ -98,10 +98,10 @@ namespace MivaZo
 
         private void UpdateProgress(object sender, ElapsedEventArgs e)
         {
-            // The Elapsed event runs on a thread-pool thread, not the UI thread.
+            // The Elapsed event runs on a thread-pool thread, so the bar is moved on the UI thread.
             if (TrackingProgress)
             {
-                DeviceController.UpdateProgress(ProgressStep);
+                Device.BeginInvokeOnMainThread(() => DeviceController.UpdateProgress(ProgressStep));
             }
         }
 
@@ -111,6 +111,7 @@ namespace MivaZo
             // Unsubscribing matters, because CommunicationCenter is a singleton and would
             // otherwise keep calling this page after it is left.
             CommunicationCenter.GetInstance().OnConnectionStatusChange -= HandleConnectionStatusChange;
+            ProgressUpdateTimer.Stop();
         }
 
         public override void OnNavigatedTo(INavigationParameters parameters)
@@ -158,7 +159,7 @@ namespace MivaZo
                 {
                     if (TrackingProgress)
                     {
-                        DeviceController.UpdateProgress(update.ProgressAmount);
+                        Device.BeginInvokeOnMainThread(() => DeviceController.UpdateProgress(update.ProgressAmount));
 
                         if (update.Complete)
                         {
@@ -191,12 +192,17 @@ namespace MivaZo
                     {
                         // our coach has automatically restarted BT server, we should disconnect
                         NavigationParameters CoachConnectionParameters = new NavigationParameters();
-                        if (TrackingProgress)
+                        // Raised on the connection event's thread, so the UI work is moved to the
+                        // UI thread, as on the error path.
+                        Device.BeginInvokeOnMainThread(() =>
                         {
-                            DeviceController.HideLoadingOverlay();
-                            ProgressUpdateTimer.Stop();
-                        }
-                        NavigationService.NavigateAsync(NavigationLogic.PageViewNavigation, CoachConnectionParameters);
+                            if (TrackingProgress)
+                            {
+                                DeviceController.HideLoadingOverlay();
+                                ProgressUpdateTimer.Stop();
+                            }
+                            NavigationService.NavigateAsync(NavigationLogic.PageViewNavigation, CoachConnectionParameters);
+                        });
                         break;
                     }
             }

@@ -503,7 +503,7 @@ namespace MivaZo
             {
                 if (failedNavigations > 2)
                 {
-                    DialogService.DisplayActionSheetAsync("Error!", "The interface for the coach cannot be loaded currently.  Please close the application and try again.", "Ok");
+                    DialogService.DisplayAlertAsync("Error!", "The interface for the coach cannot be loaded currently.  Please close the application and try again.", "Ok");
                 }
                 else
                 {

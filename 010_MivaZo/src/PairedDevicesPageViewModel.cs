@@ -282,8 +282,8 @@ namespace MivaZo
 
         public static bool ValidDeviceName(string name)
         {
-            // A null name throws here; callers pass device names directly.
-            if (name.Length > MaxNameLength)
+            // Callers pass device names directly; a device with no name is not listed.
+            if (name == null || name.Length > MaxNameLength)
             {
                 return false;
             }

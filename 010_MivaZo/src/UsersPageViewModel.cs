@@ -106,6 +106,8 @@ namespace MivaZo
             {
                 ReadOnly = true;
             }
+            // A pairing wait cut short by leaving the page runs again, so the pair button opens.
+            pairingTimer?.Start();
             PopulateUsers();
         }
         protected override async Task HandleCoachMessage(object sender, MessageEventArgs e)
@@ -166,7 +168,8 @@ namespace MivaZo
             };
             ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(message);
             // If no UsersRequest reply arrives within 8 seconds, clears busy and tells the user. A
-            // new request replaces this field, so only the newest timer is cancelled on arrival.
+            // new request cancels and replaces the earlier timer.
+            userRequestTimeout?.Cancel();
             userRequestTimeout = new CustomTimer(timeoutDurationMilliseconds, () =>
             {
                 IsBusy = false;
@@ -185,7 +188,7 @@ namespace MivaZo
             Message request = new Message(MessagingEnums.MessageTypes.PairingModeCommand, true);
             ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(request);
             // Disables the pair button for pairingDuration (60 s). Leaving the page cancels the
-            // timer and the flag stays false for this instance.
+            // timer, and coming back starts it again.
             PairingAllowed = false;
             pairingTimer = new CustomTimer(pairingDuration, () =>
             {

@@ -157,9 +157,8 @@ namespace MivaZo
 
         private void SaveConfiguration()
         {
-            // An empty list is never sent, so removing the last camera leaves the coach's copy
-            // unchanged.
-            if (Cameras.Count() > 0)
+            // An empty list is sent too, so removing the last camera removes it on the coach.
+            if (Cameras != null)
             {
                 MessageData.CameraConfigurationData cameraConfigurationData = new MessageData.
                     CameraConfigurationData
@@ -302,9 +301,8 @@ namespace MivaZo
                 int cameraId = 0;
                 if (Cameras.Count > 0)
                 {
-                    // The new Id is one more than the last camera's Id, not the largest, e.g. Ids
-                    // 3, 7, 2 give a new Id of 3, which matches an existing camera.
-                    cameraId = Cameras.Last().CameraDetails.Id;
+                    // The new Id is one more than the largest, e.g. Ids 3, 7, 2 give 8.
+                    cameraId = Cameras.Max(c => c.CameraDetails.Id);
                 }
                 CameraInformation cameraDetails = new CameraInformation
                 {

@@ -130,8 +130,9 @@ namespace MivaZo.Helpers
         {
             lock (timerLock)
             {
-                timer.Stop();
-                timer.Dispose();
+                // A late tick after the cycle ended finds no timer.
+                timer?.Stop();
+                timer?.Dispose();
                 timer = null;
             }
         }

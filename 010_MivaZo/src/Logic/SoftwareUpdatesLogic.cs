@@ -61,8 +61,8 @@ namespace MivaZo.Logic
                 string api_uri = $"{softwareUpdateUri}/{queryString}";
 
                 HttpResponseMessage response = await HttpRestService.Instance.GetDataResponse(api_uri);
-                // The response body is read without checking the status code, so an error page
-                // would be passed on as the zip.
+                // An error status throws in GetDataResponse, so only a success body is passed on
+                // as the zip.
                 byte[] zipResponse = await response.Content.ReadAsByteArrayAsync();
                 software = new MessageData.SoftwareUpdate
                 {

@@ -302,7 +302,7 @@ namespace MivaZo.ComponentViewModels.Widgets
                 SendCommand(m);
 
                 // A touch off the handle jumps the value straight to the touched point.
-                if (!HandleTouched)
+                if (!HandleTouched && args.Touches != null && args.Touches.Length > 0)
                 {
                     this.UpdateValue(args.ViewPosition, args.Touches[0]);
                 }
