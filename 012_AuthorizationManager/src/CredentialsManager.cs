@@ -157,8 +157,8 @@ namespace AuthorizationManager
         private void StartRefreshTimer()
         {
             refreshCancellationSource = new CancellationTokenSource();
-            // The cancellation token only applies if cancelled before Start; once the delegate
-            // runs, the delay and login are not tied to the token.
+            var token = refreshCancellationSource.Token;
+            // A later sign-in cancels the token, which ends this delay without a sign-in.
             refreshLogin = new Task(async () =>
             {
                 // With expiry at 10:00 and a 5 minute lead, the refresh is due at 9:55; a time
@@ -169,13 +169,20 @@ namespace AuthorizationManager
                 {
                     dueTime = TimeSpan.Zero;
                 }
-                // The delay is passed as whole milliseconds through an int cast.
-                await Task.Delay((int)dueTime.TotalMilliseconds);
+                // The delay is passed as whole milliseconds through an int cast, so one past the
+                // int range (about 24.8 days) is cut to it and the token is renewed early.
                 try
                 {
-                    // The task returned here is not awaited, so the surrounding try only catches
-                    // exceptions thrown before its first await.
-                    Login();
+                    await Task.Delay((int)Math.Min(dueTime.TotalMilliseconds, int.MaxValue), token);
+                }
+                catch (TaskCanceledException)
+                {
+                    return;
+                }
+                try
+                {
+                    // A failed refresh is dropped; the next GetAccessToken signs in again.
+                    await Login();
                 }
                 catch { }
             }, refreshCancellationSource.Token);
