@@ -56,7 +56,7 @@ namespace ATCFirmwareFile
             var fd = new System.Collections.Generic.List<byte>();
             fd.AddRange(this.FileData);
             var fileBytes = fd.ToArray();
-            if (this.Properties.Extension.Equals(".hex") )
+            if (this.Properties.Extension.Equals(".hex", System.StringComparison.OrdinalIgnoreCase) )
             {
                 return FileUtility.GetHexBytes( fileBytes );
             }

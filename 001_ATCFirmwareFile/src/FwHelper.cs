@@ -81,6 +81,8 @@ namespace ATCFirmwareFile
 
                 files.Add( file );
             }
+            // Encode stores the files in reverse order.
+            files.Reverse();
             return files;
         }
 
@@ -98,7 +100,9 @@ namespace ATCFirmwareFile
             List<byte> buffer = new List<byte>();
 
             // for sanity/self-consistancy, reverse order is easier to decode since the next
-            // size is always know.
+            // size is always know. The caller's list is left as it is, and Decode restores the
+            // order.
+            files = new List<FwFile>(files);
             files.Reverse();
 
             foreach (var file in files)

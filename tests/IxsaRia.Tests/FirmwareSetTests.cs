@@ -12,12 +12,16 @@ namespace IxsaRia.Tests
         {
             var hex = System.Text.Encoding.ASCII.GetBytes(":0400000001020304F2\n:00000001FF\n");
             var fc = new byte[] { 9, 8, 7, 6, 5 };
-            var set = FwHelper.Encode(new List<FwFile> { new FwFile(hex, "1234-Coach_3v17.hex"), new FwFile(fc, "FC7-Features_2ver4.fc") });
+            var input = new List<FwFile> { new FwFile(hex, "1234-Coach_3v17.hex"), new FwFile(fc, "FC7-Features_2ver4.fc") };
+            var set = FwHelper.Encode(input);
 
             Assert.Equal(0, set.Length % 128);
-            var files = FwHelper.Decode(set).OrderBy(f => f.Filename).ToList();
+            var files = FwHelper.Decode(set);
 
+            // The caller's list and the decoded one keep the order, so a decoded set encodes back the same.
+            Assert.Equal(new[] { "1234-Coach_3v17.hex", "FC7-Features_2ver4.fc" }, input.Select(f => f.Filename));
             Assert.Equal(new[] { "1234-Coach_3v17.hex", "FC7-Features_2ver4.fc" }, files.Select(f => f.Filename));
+            Assert.Equal(set, FwHelper.Encode(files));
             Assert.Equal(hex, files[0].FileData);
             Assert.Equal(fc, files[1].FileData);
 
