@@ -393,16 +393,20 @@ namespace SolreDor
         
         private void HeartbeatCallback(object sender, EventArgs args)
         {
-            // Runs on a timer thread without the lock. The empty check covers a tick that arrives
-            // just after the last widget is released.
-            if (pressedWidgets.Count <= 0)
+            // Runs on a timer thread; the ids are copied under the lock that presses and releases
+            // take. The empty check covers a tick that arrives just after the last widget is
+            // released.
+            HashSet<int> heldWidgets;
+            lock (pressedWidgets)
             {
-                return;
+                if (pressedWidgets.Count <= 0)
+                {
+                    return;
+                }
+                heldWidgets = new HashSet<int>(pressedWidgets);
             }
 
-            // The live set is passed, not a copy, so ids added or removed later appear in whatever
-            // is sent.
-            var message = new Message(MessageTypes.WIDGETHEARTBEAT, pressedWidgets);
+            var message = new Message(MessageTypes.WIDGETHEARTBEAT, heldWidgets);
 
             PassDown(message);
         }
@@ -450,7 +454,8 @@ namespace SolreDor
             
             try 
             {
-                var client = new TcpClient();
+                // Disposed on every way out of the try, the connection's socket with it.
+                using var client = new TcpClient();
                 client.ReceiveTimeout = 5000;
                 client.SendTimeout = 5000;
 
@@ -490,11 +495,13 @@ namespace SolreDor
                 stream.Write(data, 0, data.Length); 
 
                 var header = new byte[4]; 
-                // A single read may return fewer than 4 bytes, which would leave part of the
-                // header unfilled.
-                var bytesRead = stream.Read(header, 0, 4);
+                // A header that arrives in parts is read until all 4 bytes are in.
+                var bytesRead = 0;
+                int headerRead;
+                while (bytesRead < 4 && (headerRead = stream.Read(header, bytesRead, 4 - bytesRead)) > 0)
+                    bytesRead += headerRead;
 
-                if (bytesRead > 0)
+                if (bytesRead == 4)
                 {
                     var messageLength = BitConverter.ToInt32(header, 0);
 
