@@ -67,6 +67,10 @@ namespace IxsaRia.Tests
             Assert.Equal(new byte[] { 127, 0, 0, 1 }, r.InternetInformation.IpAddress);
             Assert.Equal(8080, r.InternetInformation.Port);
             Assert.True(r.UserPermissions.HasVideoAccess && r.UserPermissions.IsOwner && r.HasOwner == true);
+
+            // An older coach's details carry no group id; they encode with zeros there.
+            cdi.GroupId = string.Empty;
+            Assert.Equal(new byte[16], Trip(T.CoachDeviceInformation, cdi).frame.Skip(95).Take(16));
         }
 
         [Fact]

@@ -161,12 +161,18 @@ namespace IxsaRia.Tests
             return new BinaryBluetoothSerializer().ReadMessage(body);
         }
 
-        private static Func<NetworkStream, Task> Answer(bool hasAccess, int lengthChange = 0) => async stream =>
+        private static Func<NetworkStream, Task> Answer(bool hasAccess, int lengthChange = 0, bool splitHeader = false) => async stream =>
         {
             var request = await ReadRequest(stream);
             Assert.Equal(MessagingEnums.MessageTypes.NETWORKACCESSREQUEST, request.MessageType);
             var reply = new BinaryBluetoothSerializer().WriteMessage(new Message(MessagingEnums.MessageTypes.NETWORKACCESSRESPONSE, new AccessStatus { HasAccess = hasAccess }));
-            await stream.WriteAsync(BitConverter.GetBytes(reply.Length + lengthChange), 0, 4);
+            var header = BitConverter.GetBytes(reply.Length + lengthChange);
+            await stream.WriteAsync(header, 0, splitHeader ? 2 : 4);
+            if (splitHeader)
+            {
+                await Task.Delay(200);
+                await stream.WriteAsync(header, 2, 2);
+            }
             await stream.WriteAsync(reply, 0, reply.Length);
         };
 
@@ -176,6 +182,7 @@ namespace IxsaRia.Tests
             settings.ConnectedGroupId = Guid.NewGuid().ToString();
             settings.SetUserInformation(new SoldeVo.UserProfile { UserId = Guid.NewGuid().ToString() });
             Assert.True(await CheckAgainst(Answer(true)));
+            Assert.True(await CheckAgainst(Answer(true, splitHeader: true)));
             Assert.False(await CheckAgainst(Answer(false)));
             // A reply shorter than its length prefix, or none at all, refuses.
             Assert.False(await CheckAgainst(Answer(true, 5)));
