@@ -396,6 +396,24 @@ namespace IxsaRia.Tests
                 Press(pages, 202);
                 Assert.True(WaitFor(() => OnUi(() => Video(AppHarness.Shown())?.MediaPlayer?.State) == LibVLCSharp.Shared.VLCState.Playing, 15000), "the camera does not play");
                 Assert.Equal(url, OnUi(() => Video(AppHarness.Shown()).MediaPlayer.Media.Mrl));
+
+                // Deleting the only camera deletes it on the coach too: its list comes back empty,
+                // which opens a new camera's setup.
+                void OpenVideoSources()
+                {
+                    Menu("Settings");
+                    var shown = Open<SettingsPageViewModel>();
+                    Tap(OnUi(() => shown.Settings.Items.SelectMany(group => group).First(item => item.Name == "Video Source Configuration").SelectCommand));
+                }
+                OpenVideoSources();
+                var list = Open<VideoConfigurationPageViewModel>();
+                Assert.True(WaitFor(() => OnUi(() => list.Cameras.Count) == 1 && !list.IsBusy), "the camera is not listed");
+                Tap(OnUi(() => list.Cameras.Single().CameraPage));
+                AlertAnswer = true;
+                Tap(Open<CameraPageViewModel>().DeleteCommand);
+                Assert.True(WaitFor(() => OnUi(() => list.Cameras.Count) == 0 && Shown()?.BindingContext == list), "the camera is still listed");
+                OpenVideoSources();
+                Open<CameraPageViewModel>();
             }
             finally
             {
