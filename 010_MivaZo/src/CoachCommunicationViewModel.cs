@@ -83,17 +83,22 @@ namespace MivaZo
 
             // Unsubscribing here pairs with the subscription in OnNavigatedTo, so only the visible
             // page handles coach messages and a page no longer shown does not keep reacting to
-            // them.
-            CommunicationCenter.GetInstance ().OnReceivedExternalMessage -= HandleCoachMessage;
-            CommunicationCenter.GetInstance ().OnConnectionStatusChange -= HandleConnectionStatusChange;
+            // them. A sign-out closes the hub before it navigates, so the page leaves the hub it
+            // joined, not the new one GetInstance would make.
+            var center = subscribedCenter ?? CommunicationCenter.GetInstance ();
+            center.OnReceivedExternalMessage -= HandleCoachMessage;
+            center.OnConnectionStatusChange -= HandleConnectionStatusChange;
         }
+
+        private CommunicationCenter subscribedCenter;
 
 		public override void OnNavigatedTo (INavigationParameters parameters)
 		{
 			base.OnNavigatedTo (parameters);
 
-            CommunicationCenter.GetInstance ().OnReceivedExternalMessage += HandleCoachMessage;
-            CommunicationCenter.GetInstance ().OnConnectionStatusChange += HandleConnectionStatusChange;
+            subscribedCenter = CommunicationCenter.GetInstance ();
+            subscribedCenter.OnReceivedExternalMessage += HandleCoachMessage;
+            subscribedCenter.OnConnectionStatusChange += HandleConnectionStatusChange;
         }
 
         /// <summary>
