@@ -496,10 +496,7 @@ namespace SolreDor
 
                 var header = new byte[4]; 
                 // A header that arrives in parts is read until all 4 bytes are in.
-                var bytesRead = 0;
-                int headerRead;
-                while (bytesRead < 4 && (headerRead = stream.Read(header, bytesRead, 4 - bytesRead)) > 0)
-                    bytesRead += headerRead;
+                var bytesRead = MessageSerializer.ReadAll(stream, header);
 
                 if (bytesRead == 4)
                 {

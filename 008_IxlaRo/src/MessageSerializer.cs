@@ -120,6 +120,17 @@ namespace IxlaRo
             return DeserializeObject<Message>(byteMessage.ToArray());
         }
 
+        /// <summary>
+        /// Reads the stream until the buffer is full or the stream ends, and returns the count.
+        /// </summary>
+        public static int ReadAll(Stream stream, byte[] buffer)
+        {
+            int read = 0, count;
+            while (read < buffer.Length && (count = stream.Read(buffer, read, buffer.Length - read)) > 0)
+                read += count;
+            return read;
+        }
+
         public void ReadLongMessage(List<byte> byteMessage, int length)
         {
             if (length < 0)

@@ -158,34 +158,31 @@ namespace MivaZo
         private void SaveConfiguration()
         {
             // An empty list is sent too, so removing the last camera removes it on the coach.
-            if (Cameras != null)
+            MessageData.CameraConfigurationData cameraConfigurationData = new MessageData.
+                CameraConfigurationData
             {
-                MessageData.CameraConfigurationData cameraConfigurationData = new MessageData.
-                    CameraConfigurationData
+                Cameras = new List<CameraInformation>()
+            };
+            foreach (CameraViewModel camera in this.Cameras)
+            {
+                // Sends field-by-field copies so the message does not share objects with the
+                // view models.
+                cameraConfigurationData.Cameras.Add(new CameraInformation
                 {
-                    Cameras = new List<CameraInformation>()
-                };
-                foreach (CameraViewModel camera in this.Cameras)
-                {
-                    // Sends field-by-field copies so the message does not share objects with the
-                    // view models.
-                    cameraConfigurationData.Cameras.Add(new CameraInformation
-                    {
-                        Id = camera.CameraDetails.Id,
-                        Name = camera.CameraDetails.Name,
-                        Action = camera.CameraDetails.Action,
-                        Ip = camera.CameraDetails.Ip,
-                        URL = camera.CameraDetails.URL,
-                        Port = camera.CameraDetails.Port,
-                        Protocol = camera.CameraDetails.Protocol,
-                        ConfigurationId = camera.CameraDetails.ConfigurationId,
-                        StreamName = camera.CameraDetails.StreamName
-                    });
-                }
-                var message = new Message(MessagingEnums.MessageTypes.MOBILE_APP_CAMERA_CONFIG,
-                    cameraConfigurationData);
-                CommunicationCenter.GetInstance().SendMessage(message);
+                    Id = camera.CameraDetails.Id,
+                    Name = camera.CameraDetails.Name,
+                    Action = camera.CameraDetails.Action,
+                    Ip = camera.CameraDetails.Ip,
+                    URL = camera.CameraDetails.URL,
+                    Port = camera.CameraDetails.Port,
+                    Protocol = camera.CameraDetails.Protocol,
+                    ConfigurationId = camera.CameraDetails.ConfigurationId,
+                    StreamName = camera.CameraDetails.StreamName
+                });
             }
+            var message = new Message(MessagingEnums.MessageTypes.MOBILE_APP_CAMERA_CONFIG,
+                cameraConfigurationData);
+            CommunicationCenter.GetInstance().SendMessage(message);
         }
 
         /// <summary>

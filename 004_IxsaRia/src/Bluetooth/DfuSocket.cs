@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using Force.Crc32;
+using IxlaRo;
 using IxlaRo.MessagingStack.EventArgClasses;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
@@ -211,7 +212,7 @@ namespace IxsaRia.Bluetooth
                                     firmwareFile = new byte[entry.Length];
                                     // Only a read of zero bytes counts as a failure. Reads go on
                                     // until the entry is whole.
-                                    if (ReadAll(stream, firmwareFile) <= 0)
+                                    if (MessageSerializer.ReadAll(stream, firmwareFile) <= 0)
                                     {
                                         passed = false;
                                     }
@@ -222,7 +223,7 @@ namespace IxsaRia.Bluetooth
                                 using (Stream stream = entry.Open())
                                 {
                                     initFile = new byte[entry.Length];
-                                    if (ReadAll(stream, initFile) <= 0)
+                                    if (MessageSerializer.ReadAll(stream, initFile) <= 0)
                                     {
                                         passed = false;
                                     }
@@ -439,17 +440,6 @@ namespace IxsaRia.Bluetooth
 
         }
 
-
-        /// <summary>
-        /// Reads the stream until the buffer is full or the stream ends, and returns the count.
-        /// </summary>
-        private static int ReadAll(Stream stream, byte[] buffer)
-        {
-            int read = 0, count;
-            while (read < buffer.Length && (count = stream.Read(buffer, read, buffer.Length - read)) > 0)
-                read += count;
-            return read;
-        }
 
         /// <summary>
         /// Streams the whole init file to the data characteristic in packetSize pieces. The last

@@ -361,9 +361,8 @@ namespace IxsaRia.Views
 
         private void ReloadWidget(WidgetViewModel widgetToReload)
         {
-            // This unsubscribes (here and in RemoveWidget) before BuildWidgetView subscribes
-            // again, so no handler is attached twice.
-            widgetToReload.Images.CollectionChanged -= this.ImageCollectionChanged;
+            // RemoveWidget unsubscribes before BuildWidgetView subscribes again, so no handler is
+            // attached twice.
             this.RemoveWidget(widgetToReload);
             this.BuildWidgetView(widgetToReload);
         }

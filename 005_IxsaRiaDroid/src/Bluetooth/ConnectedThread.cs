@@ -121,10 +121,7 @@ namespace IxsaRia.Droid.Bluetooth
                 try
                 {
                     //Read packet from buffer
-                    var bytesRead = 0;
-                    int read;
-                    while (bytesRead < 4 && (read = InStream.Read(buffer, bytesRead, 4 - bytesRead)) > 0)
-                        bytesRead += read;
+                    var bytesRead = MessageSerializer.ReadAll(InStream, buffer);
 
                     //Ensure a minimum read length of 4 for the 4 byte int containing the message length
                     if (bytesRead < 4)
