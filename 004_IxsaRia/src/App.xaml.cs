@@ -22,6 +22,7 @@ namespace IxsaRia
 
         private Task DisconnectFromCoach;
         private CancellationTokenSource DisconnectToken;
+        private readonly object disconnectLock = new object();
         public event EventHandler<EventArgs> StopCompleted;
 
         private int StopDelay = 120000; // 2 minutes
@@ -36,15 +37,18 @@ namespace IxsaRia
         {
             // A pending token means the delayed disconnect has not fired yet, so cancelling it
             // keeps the current connection. With no token, either Stop never ran or the disconnect
-            // already happened, so reconnect.
-            var token = this.DisconnectToken;
-            if (token != null)
+            // already happened, so reconnect. The lock keeps the disconnect from landing between
+            // the check and the cancel.
+            lock (disconnectLock)
             {
-                token.Cancel();
-            }
-            else
-            {
-                CommunicationCenter.GetInstance().ReconnectToCoach();
+                if (this.DisconnectToken != null)
+                {
+                    this.DisconnectToken.Cancel();
+                }
+                else
+                {
+                    CommunicationCenter.GetInstance().ReconnectToCoach();
+                }
             }
         }
 
@@ -52,17 +56,27 @@ namespace IxsaRia
         {
             // Each call starts a new delayed disconnect that fires after StopDelay milliseconds,
             // and cancels the one still pending.
-            DisconnectToken?.Cancel();
-            var token = DisconnectToken = new CancellationTokenSource();
+            CancellationTokenSource token;
+            lock (disconnectLock)
+            {
+                DisconnectToken?.Cancel();
+                token = DisconnectToken = new CancellationTokenSource();
+            }
             DisconnectFromCoach = Task.Run(async () =>
             {
                 // When Restart cancels the token, this delay throws and the rest of the task is
                 // skipped, so no disconnect happens. The exception stays inside the stored task.
                 await Task.Delay(StopDelay, token.Token);
-                CommunicationCenter.GetInstance().DisconnectFromCoach();
-                // Clearing the token marks the disconnect as done, so a later Restart reconnects
-                // instead of cancelling.
-                DisconnectToken = null;
+                lock (disconnectLock)
+                {
+                    // A cancel that came after the delay ended still keeps the connection.
+                    if (token.IsCancellationRequested)
+                        return;
+                    CommunicationCenter.GetInstance().DisconnectFromCoach();
+                    // Clearing the token marks the disconnect as done, so a later Restart
+                    // reconnects instead of cancelling.
+                    DisconnectToken = null;
+                }
                 if (StopCompleted != null)
                     StopCompleted(this, new EventArgs());
             });

@@ -154,7 +154,7 @@ namespace AuthorizationManager
             UserCredentials = credentials;
             await Login();
         }
-        private void StartRefreshTimer()
+        private void StartRefreshTimer(TimeSpan retryDelay = default(TimeSpan))
         {
             refreshCancellationSource = new CancellationTokenSource();
             var token = refreshCancellationSource.Token;
@@ -162,12 +162,12 @@ namespace AuthorizationManager
             refreshLogin = new Task(async () =>
             {
                 // With expiry at 10:00 and a 5 minute lead, the refresh is due at 9:55; a time
-                // already past clamps to zero and refreshes at once.
+                // already past clamps to the retry delay (zero unless a refresh failed).
                 var timeToRefresh = SecurityToken.expires.AddMinutes(-1 * refreshLeadTime);
                 var dueTime = timeToRefresh - DateTime.Now;
-                if (dueTime < TimeSpan.Zero)
+                if (dueTime < retryDelay)
                 {
-                    dueTime = TimeSpan.Zero;
+                    dueTime = retryDelay;
                 }
                 // The delay is passed as whole milliseconds through an int cast, so one past the
                 // int range (about 24.8 days) is cut to it and the token is renewed early.
@@ -181,10 +181,16 @@ namespace AuthorizationManager
                 }
                 try
                 {
-                    // A failed refresh is dropped; the next GetAccessToken signs in again.
                     await Login();
                 }
-                catch { }
+                catch
+                {
+                    // A failed refresh is tried again a minute later while the token still holds.
+                    if (SecurityToken.expires > DateTime.Now)
+                    {
+                        StartRefreshTimer(TimeSpan.FromMinutes(1));
+                    }
+                }
             }, refreshCancellationSource.Token);
             try
             {
