@@ -110,8 +110,11 @@ namespace IxsaRia
         {
             // Cancelling a pending delayed disconnect keeps it from firing after the connection is
             // closed.
-            if (DisconnectToken != null)
-                DisconnectToken.Cancel();
+            lock (disconnectLock)
+            {
+                if (DisconnectToken != null)
+                    DisconnectToken.Cancel();
+            }
 
             CommunicationCenter.GetInstance().Close(false);
         }
