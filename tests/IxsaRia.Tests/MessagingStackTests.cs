@@ -55,8 +55,7 @@ namespace IxsaRia.Tests
             Assert.Equal(3, link.Sent.Count);
             Assert.Equal(new[] { T.HomePageChanged, T.HomePageChanged, T.Heartbeat }, received.ConvertAll(m => m.MessageType));
             Assert.Equal(new[] { 41, 42 }, new[] { MessageSerializer.DeserializeObject<int>(received[0].Data), MessageSerializer.DeserializeObject<int>(received[1].Data) });
-            received.RemoveAt(1);
-            Assert.Equal(new HashSet<int> { 5, 6 }, MessageSerializer.DeserializeObject<HashSet<int>>(received[1].Data));
+            Assert.Equal(new HashSet<int> { 5, 6 }, MessageSerializer.DeserializeObject<HashSet<int>>(received[2].Data));
         }
     }
 }
