@@ -573,7 +573,9 @@ namespace MivaZo
 		private async Task<bool> CheckMessageProtocolVersion(int coachMajor, int coachMinor)
 		{
 			bool installedNewSoftwareOnCoach = false;
-			var cc = CommunicationCenter.GetInstance ();
+			// The hub that brought the coach's versions: a sign-out or a close during the awaits
+			// before this call closes it, and the new hub GetInstance would make has no versions.
+			var cc = subscribedCenter ?? CommunicationCenter.GetInstance ();
 
 			// A major mismatch in either direction always counts, while a minor mismatch counts
 			// only once its absolute distance reaches the allowance. With an allowance of 2,
