@@ -233,9 +233,15 @@ namespace Plugin.BLE
 
         internal async Task ConnectAsync(CancellationToken cancellationToken)
         {
-            if (Link != null)
+            // A link the app has closed may still be ending; a connect waits for that and opens a new one.
+            var current = Link;
+            if (current != null)
             {
-                return;
+                if (!current.ClosedHere)
+                {
+                    return;
+                }
+                await current.Closed;
             }
 
             var cancelled = Task.Delay(Timeout.Infinite, cancellationToken);
@@ -327,6 +333,11 @@ namespace Plugin.BLE
 
         /// <summary>Completes once the link has closed and the device's close event was raised.</summary>
         public Task Closed { get; }
+
+        public bool ClosedHere
+        {
+            get { lock (this) return closedHere; }
+        }
 
         public void Close()
         {

@@ -78,6 +78,8 @@ namespace IxsaRia.Tests
                 var count = AppHarness.OnUi(() => first.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104).Value);
                 Press(first, count);
                 Launcher.Quit();
+                // The release still queued goes out before the next start closes the leftover hub.
+                Thread.Sleep(500);
 
                 NewProcess();
                 AppHarness.Launch(newPhone: false);
@@ -107,6 +109,7 @@ namespace IxsaRia.Tests
                 lock (AppHarness.Alerts) AppHarness.Alerts.Clear();
 
                 Launcher.Resume();
+                Assert.True(AppHarness.WaitFor(() => SolreDor.CommunicationCenter.GetInstance().IsBluetoothConnected), "the resume did not connect");
                 var pages = CoachJobTests.BootPage();
                 var button = AppHarness.OnUi(() => pages.Widgets.OfType<ButtonWidgetViewModel>().First(w => w.Widget.Id == 101));
                 var counter = AppHarness.OnUi(() => pages.Widgets.OfType<NumericWidgetViewModel>().First(w => w.Widget.Id == 104));
