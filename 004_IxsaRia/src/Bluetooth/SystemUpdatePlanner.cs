@@ -47,9 +47,9 @@ namespace IxsaRia.Bluetooth
             if (checkFirst)
             {
                 FirmwareFiles = FwHelper.Decode(fwFile.FileData);
-                FeatureCodeFile = FindFwFile(FileProperties.FileTypes.FeatureCode);
-                MemoryMapFile = FindFwFile(FileProperties.FileTypes.MemoryMap);
-                FlashFile = FindFwFile(FileProperties.FileTypes.Flash);
+                FeatureCodeFile = FindFwFile(FileProperties.FileTypes.FC_RELEASE);
+                MemoryMapFile = FindFwFile(FileProperties.FileTypes.MEMMAP);
+                FlashFile = FindFwFile(FileProperties.FileTypes.FLASH);
             }
             btomData = await SystemUpdateUtil.GetBTOMSystem(systemID);
             // A missing part counts as acceptable; only a present part without a CRC fails the
@@ -157,19 +157,19 @@ namespace IxsaRia.Bluetooth
                 uint timeoutInSeconds = 7;
                 if (!SendFlashFile)
                 {
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.Flash);
+                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.FLASH);
                     timeoutInSeconds--;
                 }
                 if (!SendMemoryMapFile)
                 {
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.MemoryMap);
+                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.MEMMAP);
                     timeoutInSeconds -= 4;
                 }
                 if (!SendFeatureCodeFile)
                 {
                     // Skipping the feature code also drops configuration parts.
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.Configuration 
-                        || fwFile.Properties.FileType == FileProperties.FileTypes.FeatureCode);
+                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.FC 
+                        || fwFile.Properties.FileType == FileProperties.FileTypes.FC_RELEASE);
                     timeoutInSeconds -= 2;
                 }
                 // Returns null when the device already holds every part, so the caller sends only

@@ -27,7 +27,7 @@ namespace ATCFirmwareFile
 
             if (this.properties != null)
             {
-                this.CRC = CrcHelper.Crc2(this.getCRCFileBtyes());
+                this.CRC = CrcHelper.Crc2(this.GetCrcFileBytes());
             }
         }
 
@@ -51,18 +51,15 @@ namespace ATCFirmwareFile
             }
         }
 
-        private byte[] getCRCFileBtyes()
+        private byte[] GetCrcFileBytes()
         {
-            var fd = new System.Collections.Generic.List<byte>();
-            fd.AddRange(this.FileData);
-            var fileBytes = fd.ToArray();
             if (this.Properties.Extension.Equals(".hex", System.StringComparison.OrdinalIgnoreCase) )
             {
-                return FileUtility.GetHexBytes( fileBytes );
+                return FileUtility.GetHexBytes( this.FileData );
             }
             else
             {
-                return fileBytes;
+                return this.FileData;
             }
         }
     }

@@ -41,7 +41,6 @@ namespace ATCFirmwareFile
             var rBytes = File.ReadAllBytes(inPath);
             this.SetSeed(INITIAL_SEED_VALUE);
 
-            this.seed = INITIAL_SEED_VALUE;
             for (int i = 0; i < rBytes.Length; i++)
             {
                 rBytes[i] = this.DecryptByte(rBytes[i]);
@@ -53,14 +52,14 @@ namespace ATCFirmwareFile
 
         public byte[] EncryptBlock(byte[] inBytes)
         {
-            var outBton = new byte[inBytes.Length];
+            var outBytes = new byte[inBytes.Length];
 
             for (int i = 0; i < inBytes.Length; i++)
             {
-                outBton[i] = this.EncryptByte(inBytes[i]);
+                outBytes[i] = this.EncryptByte(inBytes[i]);
             }
 
-            return outBton;
+            return outBytes;
         }
 
         public bool EncryptFile(string inPath, string outPath)

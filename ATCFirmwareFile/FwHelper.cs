@@ -64,15 +64,15 @@ namespace ATCFirmwareFile
                 var name = Encoding.ASCII.GetString(fileName.ToArray());
                 i++;
                 // next, get the firmware length
-                uint fleLen = DecryptedData[i++];
-                fleLen *= 256;
-                fleLen += DecryptedData[i++];
-                fleLen *= 256;
-                fleLen += DecryptedData[i++];
-                fleLen *= 256;
-                fleLen += DecryptedData[i++];
+                uint fileLength = DecryptedData[i++];
+                fileLength *= 256;
+                fileLength += DecryptedData[i++];
+                fileLength *= 256;
+                fileLength += DecryptedData[i++];
+                fileLength *= 256;
+                fileLength += DecryptedData[i++];
 
-                for (int j = 0; j < fleLen; j++)
+                for (int j = 0; j < fileLength; j++)
                 {
                     fileBytes.Add(DecryptedData[i++]);
                 }
@@ -108,7 +108,7 @@ namespace ATCFirmwareFile
             foreach (var file in files)
             {
                 buffer.AddRange( Encoding.ASCII.GetBytes( file.Filename ) );
-                buffer.Add((byte)0);
+                buffer.Add(0);
                 var fileSize = BitConverter.GetBytes(file.FileData.Length);
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse( fileSize );
@@ -117,27 +117,27 @@ namespace ATCFirmwareFile
             }
 
             // add nil termination if not 0 zero
-            buffer.Add((byte)0);
+            buffer.Add(0);
 
             // pad to 128 with ascii eof 0x1a
             while (0 != ( buffer.Count % 128 ))
             {
-                buffer.Add((byte)0x1a);
+                buffer.Add(0x1a);
             }
 
-            var dataToDecrypt = buffer.ToArray();
+            var dataToEncrypt = buffer.ToArray();
 
             //  Encrypt the select range of the file
             Seed8 seed = new Seed8();
             seed.SetSeed(Seed8.INITIAL_SEED_VALUE);
 
             // then byte encode for increased obsifucation
-            for (int i = 0; i < dataToDecrypt.Length; i++)
+            for (int i = 0; i < dataToEncrypt.Length; i++)
             {
-                dataToDecrypt[i] = seed.EncryptByte(dataToDecrypt[i]);
+                dataToEncrypt[i] = seed.EncryptByte(dataToEncrypt[i]);
             }
 
-            return dataToDecrypt;
+            return dataToEncrypt;
         }
     }
 }

@@ -13,8 +13,8 @@ namespace ATCFirmwareFile
                 }
                 else
                 {
-                    var crc = (CRC & 0x8000) == 0 ? 0 : 1;
-                    CRC = (ushort)((CRC << 1) + data[i] + crc);
+                    var carry = (CRC & 0x8000) == 0 ? 0 : 1;
+                    CRC = (ushort)((CRC << 1) + data[i] + carry);
                 }
                 i++;
             }

@@ -12,10 +12,6 @@ namespace ATCFirmwareFile
             MEMMAP,
             FC,
             OTHER,
-            Flash = FLASH,
-            FeatureCode = FC_RELEASE,
-            MemoryMap = MEMMAP,
-            Configuration = FC,
         }
 
         public FileTypes FileType
