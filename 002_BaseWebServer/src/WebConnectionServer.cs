@@ -30,8 +30,8 @@ namespace BaseWebServer
         /// the force close therefore fires one minute after a ping that gets no reply.
         /// </summary>
         int ControlSocketReconnectTimeoutMilliseconds = 60_000;
-        int PingControlSocketTimoutMili = 300_000;
-        int ForceCloseTimoutMili = 360_000;
+        int PingControlSocketTimeoutMilliseconds = 300_000;
+        int ForceCloseTimeoutMilliseconds = 360_000;
 
         public AuthorizationManager.UserCredentials UserInfo { get; set; }
 
@@ -101,7 +101,7 @@ namespace BaseWebServer
 		/// </summary>
 		protected void StartControlSocketValidationProcess()
         {
-            this.ForceCloseTimer = new CustomTimer(this.ForceCloseTimoutMili, () =>
+            this.ForceCloseTimer = new CustomTimer(this.ForceCloseTimeoutMilliseconds, () =>
             {
                 // Stopping the control connection raises its state change, which the subclass
                 // handles.
@@ -110,7 +110,7 @@ namespace BaseWebServer
             });
             this.ForceCloseTimer.Start();
 
-            this.PingTimer = new CustomTimer(PingControlSocketTimoutMili, () =>
+            this.PingTimer = new CustomTimer(PingControlSocketTimeoutMilliseconds, () =>
             {
                 ControlSocketConnection.CheckConnection();
             });
