@@ -8,10 +8,6 @@ namespace DrataTra
         None = 0,
         Listen = 1,
         Connecting = 2,
-        Connected = 3,
-        NONE = None,
-        LISTENING = Listen,
-        CONNECTING = Connecting,
-        CONNECTED = Connected
+        Connected = 3
     }
 }

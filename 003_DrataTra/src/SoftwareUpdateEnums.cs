@@ -9,7 +9,7 @@ namespace DrataTra
         /// BtomApplication - Betriebssystem von Datenbrillen
         /// BtomPlusApplication App f b2's 
         /// </summary>
-        public enum SofwareUpdateTypes
+        public enum SoftwareUpdateTypes
         {
             /// <summary>
             /// Values start at 1 and are explicit, so 0 is no valid update type and must never be
@@ -17,12 +17,7 @@ namespace DrataTra
             /// </summary>
             CoachApplication = 1,
             BtomApplication = 2,
-            BtomPlusApplication = 3,
-            FennodexMobileServer = CoachApplication,
-            KCoach = BtomApplication,
-            KCoachDR4 = BtomPlusApplication,
-            Coach = CoachApplication,
-            EdgePro = BtomApplication
+            BtomPlusApplication = 3
         }
     }
 }

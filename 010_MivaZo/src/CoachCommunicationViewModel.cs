@@ -225,7 +225,7 @@ namespace MivaZo
             communicationCenter.CoachMinorMPVBinary = info.MinorMPVBinary;
 
             // MobileCanAttemptInternetConnection uses reconnect logic so, we need to save this value.
-            communicationCenter.AttemptInternetConnection = info.CoachType == (int)SoftwareUpdateEnums.SofwareUpdateTypes.FennodexMobileServer || info.CoachType == (int)SoftwareUpdateEnums.SofwareUpdateTypes.KCoachDR4;
+            communicationCenter.AttemptInternetConnection = info.CoachType == (int)SoftwareUpdateEnums.SoftwareUpdateTypes.CoachApplication || info.CoachType == (int)SoftwareUpdateEnums.SoftwareUpdateTypes.BtomPlusApplication;
 
             SettingsAccessor.ConnectedCoachId = info.CoachId;
             SettingsAccessor.ConnectedCoachType = info.CoachType;
@@ -827,19 +827,19 @@ namespace MivaZo
                 if (doUpdate)
                 {
                     // if this comes back false even the did update result will also be false and thereby we only need this one result.
-                    didUpdate = await SendSoftwareToCoach(update, (SoftwareUpdateEnums.SofwareUpdateTypes)SettingsAccessor.ConnectedCoachType);
+                    didUpdate = await SendSoftwareToCoach(update, (SoftwareUpdateEnums.SoftwareUpdateTypes)SettingsAccessor.ConnectedCoachType);
                 }
             }
             return didUpdate;
         }
 
-        private async Task<StatusResponse> SendSoftwareToCoach(SoftwareInformation update, SoftwareUpdateEnums.SofwareUpdateTypes coachType)
+        private async Task<StatusResponse> SendSoftwareToCoach(SoftwareInformation update, SoftwareUpdateEnums.SoftwareUpdateTypes coachType)
         {
             // The payload stays null for coach types that fetch the software themselves.
             byte[] filestream = null;   // Internet update assumes relay has the software so, we don't send it.
 
             // Only pull the zip for the file when WE can communicate with the coach.
-            if (coachType == SoftwareUpdateEnums.SofwareUpdateTypes.KCoach || coachType == SoftwareUpdateEnums.SofwareUpdateTypes.KCoachDR4)
+            if (coachType == SoftwareUpdateEnums.SoftwareUpdateTypes.BtomApplication || coachType == SoftwareUpdateEnums.SoftwareUpdateTypes.BtomPlusApplication)
             {
                 var cc = CommunicationCenter.GetInstance();
 

@@ -19,7 +19,6 @@ using Xamarin.Forms;
 using static IxlaRo.MessagingStack.CommunicationServer;
 using static IxlaRo.MessagingStack.EventArgClasses.ConnectionEventArgs;
 using static IxlaRo.MessagingStack.MessagingEnums;
-using CogConfigurationTypes = DrataTra.SoftwareUpdateEnums.SofwareUpdateTypes;
 using static IxlaRo.MessagingStack.MessageData.Notification;
 
 namespace MivaZo
@@ -214,7 +213,7 @@ namespace MivaZo
         {
             // Old units drop Bluetooth during the update itself. Before completion the device is
             // only remembered; after completion the reconnect to the lost device is scheduled.
-            bool IsOldProduct = SettingsAccessor.ConnectedCoachType == (int)CogConfigurationTypes.Coach || SettingsAccessor.ConnectedCoachType == (int)CogConfigurationTypes.EdgePro;
+            bool IsOldProduct = SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.CoachApplication || SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.BtomApplication;
             if (TrackingProgress && IsOldProduct)
             {
                 if (!UpdateFinished)

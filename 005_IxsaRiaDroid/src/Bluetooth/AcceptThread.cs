@@ -81,7 +81,7 @@ namespace IxsaRia.Droid.Bluetooth
 
             // Keep listening until canceled or successful connection; a failed listen (already
             // reported) has no server socket to accept on.
-            while (ServerSocket != null && Service.Status != ConnectionStatus.CONNECTED)
+            while (ServerSocket != null && Service.Status != ConnectionStatus.Connected)
             {
                 // Accept blocks until a device connects or the server socket is closed. Cancel
                 // closes the server socket, so a cancel also ends up in the catch below and is
@@ -114,15 +114,15 @@ namespace IxsaRia.Droid.Bluetooth
                         // Status is read again here because it can change while Accept is blocked.
                         switch (Service.Status)
                         {
-                            case ConnectionStatus.LISTENING:
-                            case ConnectionStatus.CONNECTING:
+                            case ConnectionStatus.Listen:
+                            case ConnectionStatus.Connecting:
                                 // Accepting services are ready or connecting, start
                                 Service.Connected(socket, socket.RemoteDevice);
                                 break;
                             // A link that arrives while the service is stopped, or already has a
                             // session, is refused by closing the accepted socket.
-                            case ConnectionStatus.NONE:
-                            case ConnectionStatus.CONNECTED:
+                            case ConnectionStatus.None:
+                            case ConnectionStatus.Connected:
                                 // When service is not ready or already connected, close new socket.
                                 try
                                 {

@@ -43,10 +43,10 @@ namespace IxsaRia.Droid.Bluetooth
         public BluetoothService(Bluetooth bluetooth)
         {
             Bluetooth = bluetooth;
-            Status = ConnectionStatus.NONE;
+            Status = ConnectionStatus.None;
             // DefaultAdapter is null on hardware without Bluetooth.
             Adapter = BluetoothAdapter.DefaultAdapter;
-            // The constructor leaves the service in LISTENING.
+            // The constructor leaves the service in Listen.
             Start();
         }
 
@@ -151,7 +151,7 @@ namespace IxsaRia.Droid.Bluetooth
 
             // Start cancels only the outgoing and the connected threads. AcceptThread is left as
             // it is.
-            Status = ConnectionStatus.LISTENING;
+            Status = ConnectionStatus.Listen;
         }
 
         /// <summary>
@@ -162,14 +162,14 @@ namespace IxsaRia.Droid.Bluetooth
         public void Connect(BluetoothDevice device, bool paired = false)
         {
             Paired = paired;
-            // A stopped service is first reset to LISTENING, which also cancels any leftover
+            // A stopped service is first reset to Listen, which also cancels any leftover
             // threads.
-            if (Status == ConnectionStatus.NONE)
+            if (Status == ConnectionStatus.None)
             {
                 Start();
             }
 
-            if (Status == ConnectionStatus.CONNECTING)
+            if (Status == ConnectionStatus.Connecting)
             {
                 if (ConnectThread != null)
                 {
@@ -197,9 +197,9 @@ namespace IxsaRia.Droid.Bluetooth
             ConnectThread = new ConnectThread(device, this);
             ConnectThread.Start();
             // The new thread cannot complete through Connected until this method returns, because
-            // both are synchronized on the service. So this CONNECTING value cannot overwrite a
-            // later CONNECTED.
-            Status = ConnectionStatus.CONNECTING;
+            // both are synchronized on the service. So this Connecting value cannot overwrite a
+            // later Connected.
+            Status = ConnectionStatus.Connecting;
         }
 
         /// <summary>
@@ -221,8 +221,8 @@ namespace IxsaRia.Droid.Bluetooth
             ConnectedThread.Start();
 
             // SendMessage drops messages until this point, and the AcceptThread loop stops once it
-            // sees CONNECTED.
-            Status = ConnectionStatus.CONNECTED;
+            // sees Connected.
+            Status = ConnectionStatus.Connected;
 
             Name = device.Name;
 
@@ -240,7 +240,7 @@ namespace IxsaRia.Droid.Bluetooth
         public void Stop()
         {
             CleanUpThreads();
-            Status = ConnectionStatus.NONE;
+            Status = ConnectionStatus.None;
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace IxsaRia.Droid.Bluetooth
             // Synchronize a copy of the ConnectedThread
             lock (this)
             {
-                if (Status != ConnectionStatus.CONNECTED)
+                if (Status != ConnectionStatus.Connected)
                 {
                     // Messages sent while not connected are dropped without any error.
                     return;
@@ -292,7 +292,7 @@ namespace IxsaRia.Droid.Bluetooth
         {
             // Threads are not cleaned up here. ConnectThread closes its own socket and calls Start
             // after this.
-            Status = ConnectionStatus.LISTENING;
+            Status = ConnectionStatus.Listen;
             var errorMsg = Notification.ConnectionErrorMsg;
 			var args = new BluetoothEventArgs { Message = errorMsg, Notification = null, EventType = 1, Device = Device };
             DisplayError(args);
@@ -306,7 +306,7 @@ namespace IxsaRia.Droid.Bluetooth
         {
             // Under the service lock, like Connect and Connected, so a loss never clears the
             // threads or status of a connection being made.
-            Status = ConnectionStatus.LISTENING;
+            Status = ConnectionStatus.Listen;
             CleanUpThreads();
             // ConnectedThread reports no loss after its own Cancel, so deliberate disconnects
             // show no dialog.
