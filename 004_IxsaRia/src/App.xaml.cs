@@ -17,10 +17,10 @@ namespace IxsaRia
 {
     public partial class App : PrismApplication
     {
-        public static bool BlutoothEnabled;
+        public static bool BluetoothEnabled;
         public static bool LoggedIn;
 
-        private Task DisconnectFromCoach;
+        private Task disconnectTask;
         private CancellationTokenSource DisconnectToken;
         private readonly object disconnectLock = new object();
         public event EventHandler<EventArgs> StopCompleted;
@@ -62,7 +62,7 @@ namespace IxsaRia
                 DisconnectToken?.Cancel();
                 token = DisconnectToken = new CancellationTokenSource();
             }
-            DisconnectFromCoach = Task.Run(async () =>
+            disconnectTask = Task.Run(async () =>
             {
                 // When Restart cancels the token, this delay throws and the rest of the task is
                 // skipped, so no disconnect happens. The exception stays inside the stored task.

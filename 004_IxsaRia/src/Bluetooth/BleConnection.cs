@@ -173,7 +173,7 @@ namespace IxsaRia.Bluetooth
 				notification.Message = exception.Message;
 				notification.NotificationType = MessageData.Notification.NotificationTypes.Ok;
 
-				OnBluetoothError(new BluetoothEventArgs { EventType = 3, Exception = exception, Message = exception.Message, Notification = notification, Device = device, ForceSwitch = true });
+				OnBluetoothError(new BluetoothEventArgs { EventType = (int)BluetoothEventArgs.EventTypes.PairingCleared, Exception = exception, Message = exception.Message, Notification = notification, Device = device, ForceSwitch = true });
 			}
 			catch (TaskCanceledException exception)
 			{
@@ -186,7 +186,7 @@ namespace IxsaRia.Bluetooth
 				notification.Message = exception.Message;
 				notification.NotificationType = MessageData.Notification.NotificationTypes.Ok;
 
-				OnBluetoothError(new BluetoothEventArgs { EventType = 1, Exception = exception, Message = exception.Message, Notification = notification, Device = device, ForceSwitch = true });
+				OnBluetoothError(new BluetoothEventArgs { EventType = (int)BluetoothEventArgs.EventTypes.ConnectionFailed, Exception = exception, Message = exception.Message, Notification = notification, Device = device, ForceSwitch = true });
 			}
 			catch (Exception exception)
 			{
@@ -196,7 +196,7 @@ namespace IxsaRia.Bluetooth
 				notification.Message = exception.Message;
 				notification.NotificationType = MessageData.Notification.NotificationTypes.Ok;
 
-				OnBluetoothError(new BluetoothEventArgs { EventType = 1, Exception = exception, Message = exception.Message, Notification = notification, Device = device });
+				OnBluetoothError(new BluetoothEventArgs { EventType = (int)BluetoothEventArgs.EventTypes.ConnectionFailed, Exception = exception, Message = exception.Message, Notification = notification, Device = device });
 			}
 		}
 
@@ -314,10 +314,10 @@ namespace IxsaRia.Bluetooth
 			// the type stays Undefined.
 			foreach (var coachService in mainServices)
 			{
-				var btomService = await device.GetServiceAsync(coachService.Value);
-				if (btomService != null)
+				var mainService = await device.GetServiceAsync(coachService.Value);
+				if (mainService != null)
 				{
-					BleSocket = new BleSocket(btomService, readCharacteristicGuid, writeCharacteristicGuid);
+					BleSocket = new BleSocket(mainService, readCharacteristicGuid, writeCharacteristicGuid);
 					if (!await BleSocket.Setup())
 					{
 						break;
@@ -625,13 +625,13 @@ namespace IxsaRia.Bluetooth
 		}
 
 		/// <summary>
-		/// EventType 2 marks a lost connection. Connect uses 3 for a device connection failure and
-		/// 1 for other failures.
+		/// ConnectionLost marks a lost connection. Connect uses PairingCleared for a device connection
+		/// failure and ConnectionFailed for other failures.
 		/// </summary>
 		private void OnConnectionLost(bool forceSwitch = false)
 		{
 			var error = MessageData.Notification.ConnectionErrorMsg;
-			var args = new BluetoothEventArgs { Message = error, Notification = null, EventType = 2, Device = this.Address, ForceSwitch = forceSwitch };
+			var args = new BluetoothEventArgs { Message = error, Notification = null, EventType = (int)BluetoothEventArgs.EventTypes.ConnectionLost, Device = this.Address, ForceSwitch = forceSwitch };
 
 			OnBluetoothError(args);
 		}

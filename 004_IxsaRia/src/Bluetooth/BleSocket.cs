@@ -102,7 +102,7 @@ namespace IxsaRia.Bluetooth
 
         public bool Teardown()
         {
-            bool e = true;
+            bool success = true;
 
             // Clearing this flag stops the loop after its current pass; jobs still queued are left
             // in place.
@@ -118,7 +118,7 @@ namespace IxsaRia.Bluetooth
             writeCharacteristic = null;
             readCharacteristic = null;
 
-            return e;
+            return success;
         }
 
         public void SendMessage(byte[] serializedMessage, BleAccessType jobType)
@@ -144,11 +144,11 @@ namespace IxsaRia.Bluetooth
 
                 if (valuesList.Count == 4)
                 {
-                    byte[] intTypeBytes = valuesList.GetRange(0, 4).ToArray();
+                    byte[] lengthBytes = valuesList.GetRange(0, 4).ToArray();
                     BleJob readJob = new BleJob
                     {
                         JobType = BleAccessType.Read,
-                        Job = BitConverter.ToInt32(intTypeBytes, 0)
+                        Job = BitConverter.ToInt32(lengthBytes, 0)
                     };
 
                     communicationQueue.Enqueue(readJob);
@@ -193,8 +193,7 @@ namespace IxsaRia.Bluetooth
                         }
                         else
                         {
-                            var tmpTuple = await readCharacteristic.ReadAsync();
-                            valuesRead = tmpTuple.Item1;
+                            valuesRead = (await readCharacteristic.ReadAsync()).Item1;
                         }
 
                         List<byte> valuesList = new List<byte>(valuesRead);
@@ -263,7 +262,6 @@ namespace IxsaRia.Bluetooth
             {
                 if (communicationQueue.Count > 0)
                 {
-                    BleJob tmpJob;
                     BleJob jobToProcess = null;
 
                     // Comparing against the job last started keeps a failed job from being retried
@@ -279,7 +277,7 @@ namespace IxsaRia.Bluetooth
                                 characteristicAvailable = false;
                                 int expectedDataLength = (int)jobToProcess.Job;
                                 await ReadEntireMessage(expectedDataLength);
-                                communicationQueue.TryDequeue(out tmpJob);
+                                communicationQueue.TryDequeue(out _);
                                 characteristicAvailable = true;
                             }
 
@@ -295,13 +293,13 @@ namespace IxsaRia.Bluetooth
                                 {
                                     characteristicAvailable = false;
                                     await writeCharacteristic.WriteAsync(messageToWrite);
-                                    communicationQueue.TryDequeue(out tmpJob);
+                                    communicationQueue.TryDequeue(out _);
                                     characteristicAvailable = true;
                                 }
                                 catch (Exception exception)
                                 {
                                     Logging.Logger.Log(exception);
-                                    communicationQueue.TryDequeue(out tmpJob);
+                                    communicationQueue.TryDequeue(out _);
                                     characteristicAvailable = true;
                                     OnWriteFailed(exception);
                                 }
@@ -314,11 +312,11 @@ namespace IxsaRia.Bluetooth
                             // Only a FileTransfer job whose payload is at least 5 bytes, starts
                             // with 3 and arrives while no transfer is running starts a transfer.
                             // Any other such job stays at the head and blocks the queue.
-                            if (InFileTransferMode == false && fileTransferData.Length >= 5 && fileTransferData[0] == 3)
+                            if (InFileTransferMode == false && fileTransferData.Length >= 5 && fileTransferData[0] == (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.FolderStructure)
                             {
                                 currentlyProcessingJob = jobToProcess;
                                 await StartFileTransfer(fileTransferData);
-                                communicationQueue.TryDequeue(out tmpJob);
+                                communicationQueue.TryDequeue(out _);
                             }
                         }
                     }
@@ -414,7 +412,7 @@ namespace IxsaRia.Bluetooth
             }
         }
 
-        private void FileTransferTimerEllapsed()
+        private void FileTransferTimerElapsed()
         {
             ClearFileTransfer(false, "Failed with error timeout exceeded");
         }
@@ -427,7 +425,7 @@ namespace IxsaRia.Bluetooth
         {
             if (FileTransferTimer == null)
             {
-                FileTransferTimer = new CustomTimer(FileTransferUtil.TimeoutTime, FileTransferTimerEllapsed);
+                FileTransferTimer = new CustomTimer(FileTransferUtil.TimeoutTime, FileTransferTimerElapsed);
                 FileTransferTimer.Start();
             }
             FileTransferTimer.Restart();
@@ -446,7 +444,7 @@ namespace IxsaRia.Bluetooth
                 // Messages with first byte 33 (packet ack) and 37 (file check result) are used
                 // here and not forwarded. Nothing is handled at all unless MessageReceived has a
                 // subscriber.
-                if(message[0] == 33)
+                if(message[0] == (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.BtomFile)
                 {
                     if (FileList == null || FileTransferPlanner == null)
                     {
@@ -456,7 +454,7 @@ namespace IxsaRia.Bluetooth
                     HandleBTOMFileMessage(message);
                     return;
                 }
-                else if(message[0] == 37)
+                else if(message[0] == (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.FileCheck)
                 {
                     if (FileList == null || FileTransferPlanner == null)
                     {
@@ -563,11 +561,11 @@ namespace IxsaRia.Bluetooth
                     FileListIndex = 0;
                     FileListPacketIndex = 0;
                     int numPackets = 0;
-                    foreach(List<byte[]> lbyte in FileList)
+                    foreach(List<byte[]> filePackets in FileList)
                     {
-                        numPackets += lbyte.Count;
+                        numPackets += filePackets.Count;
                     }
-                    ProgressStep = (92.0 / ((double)numPackets)) * PACKETS_TO_SEND_BETWEEN_STATUS_UPDATES;
+                    ProgressStep = (92.0 / numPackets) * PACKETS_TO_SEND_BETWEEN_STATUS_UPDATES;
                 }
                 else
                 {
@@ -596,7 +594,7 @@ namespace IxsaRia.Bluetooth
             // Progress message layout: byte 0 is 36, bytes 1 to 8 hold the double step, byte 9 is
             // 0. It is raised locally as if it came from the device.
             byte[] ftProgress = new byte[10];
-            ftProgress[0] = 36;
+            ftProgress[0] = (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.ProgressUpdate;
             BitConverter.GetBytes(progressStep).CopyTo(ftProgress, 1);
             ftProgress[9] = 0;
 

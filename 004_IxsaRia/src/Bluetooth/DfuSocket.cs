@@ -65,7 +65,7 @@ namespace IxsaRia.Bluetooth
         private int packetSize = 20;
         private readonly int PACKET_HEADER_SIZE = 3;
         private int chunkLength;
-        private int lastChuckSize;
+        private int lastChunkSize;
         private int dataObjectsToSend;
         private int dataObjectsSent;
         /// <summary>
@@ -236,11 +236,11 @@ namespace IxsaRia.Bluetooth
                 //-- it all went well (both files found), continue with sending the firmware update
                 if (passed == true && firmwareFile != null && initFile != null)
                 {
-                    byte[] selectInfoMessage = new byte[] { SELECT_COMMAND, INIT_PACKET };
+                    byte[] selectInitCommand = new byte[] { SELECT_COMMAND, INIT_PACKET };
                     BleJob job = new BleJob
                     {
                         JobType = BleAccessType.Write,
-                        Job = selectInfoMessage
+                        Job = selectInitCommand
                     };
 
                     communicationQueue.Enqueue(job);
@@ -368,8 +368,8 @@ namespace IxsaRia.Bluetooth
 
                                     // When the init file has been streamed, the device is asked
                                     // for its CRC, and the reply is checked in CheckInitFile.
-                                    byte[] checkInitProgress = { CALCULATE_CRC_COMMAND };
-                                    SendMessage(checkInitProgress, BleAccessType.Write);
+                                    byte[] calculateCrcCommand = { CALCULATE_CRC_COMMAND };
+                                    SendMessage(calculateCrcCommand, BleAccessType.Write);
 
                                 }
 
@@ -382,15 +382,15 @@ namespace IxsaRia.Bluetooth
                                 {
                                     // Create command: opcode, object type, then the object size as
                                     // a 4 byte little-endian int.
-                                    byte[] setPacketSize = new byte[6];
-                                    setPacketSize[0] = CREATE_COMMAND;
-                                    setPacketSize[1] = DATA_PACKET;
+                                    byte[] createDataObjectCommand = new byte[6];
+                                    createDataObjectCommand[0] = CREATE_COMMAND;
+                                    createDataObjectCommand[1] = DATA_PACKET;
                                     // The last object holds only the rest of the image.
-                                    BitConverter.GetBytes(dataObjectsSent + 1 == dataObjectsToSend ? lastChuckSize : firmwareDataSize).CopyTo(setPacketSize, 2);
+                                    BitConverter.GetBytes(dataObjectsSent + 1 == dataObjectsToSend ? lastChunkSize : firmwareDataSize).CopyTo(createDataObjectCommand, 2);
 
                                     try
                                     {
-                                        await controlCharacteristic.WriteAsync(setPacketSize);
+                                        await controlCharacteristic.WriteAsync(createDataObjectCommand);
                                         communicationQueue.TryDequeue(out _);
                                         characteristicAvailable = true;
                                     }
@@ -501,7 +501,7 @@ namespace IxsaRia.Bluetooth
             int fileLength = firmwareFile.Length;
 
             dataObjectsToSend = fileLength / firmwareDataSize + 1;
-            lastChuckSize = fileLength % firmwareDataSize;
+            lastChunkSize = fileLength % firmwareDataSize;
             chunkLength = firmwareDataSize;
 
             fileByteIndex = 0;
@@ -526,7 +526,7 @@ namespace IxsaRia.Bluetooth
 
                     if (dataObjectsSent + 1 == dataObjectsToSend)
                     {
-                        chunkLength = lastChuckSize;
+                        chunkLength = lastChunkSize;
                     }
 
 
@@ -577,7 +577,7 @@ namespace IxsaRia.Bluetooth
             // CreateDataObject uses chunkLength as it stands.
             if (dataObjectsSent + 1 == dataObjectsToSend)
             {
-                chunkLength = lastChuckSize;
+                chunkLength = lastChunkSize;
             }
 
             return sent;
@@ -621,11 +621,6 @@ namespace IxsaRia.Bluetooth
                     {
                         State = DfuState.DisablePRN;
 
-                        byte[] offsetBytes = new byte[4];
-
-                        Array.Copy(message, 3, offsetBytes, 0, 4);
-
-                        int offset = BitConverter.ToInt32(offsetBytes, 0);
 
 
                         SendPrnDisable();
@@ -717,16 +712,15 @@ namespace IxsaRia.Bluetooth
 
                         // The first int of the data select reply is used as the largest size of
                         // one data object.
-                        int maxSize = BitConverter.ToInt32(maxSizeBytes, 0);
-                        firmwareDataSize = maxSize;
+                        firmwareDataSize = BitConverter.ToInt32(maxSizeBytes, 0);
                         InitializeFirmwareTransfer();
 
-                        var mess = new RawMessageEventArgs();
-                        mess.Message = new byte[8];
+                        var progressArgs = new RawMessageEventArgs();
+                        progressArgs.Message = new byte[8];
                         // Progress goes out as an 8 byte double in Message. This first report is
                         // 5.0, and each executed object later adds ProgressStep.
-                        BitConverter.GetBytes(5.0).CopyTo(mess.Message, 0);
-                        MessageReceived(this, mess);
+                        BitConverter.GetBytes(5.0).CopyTo(progressArgs.Message, 0);
+                        MessageReceived(this, progressArgs);
 
                         SendMessage(null, BleAccessType.FileTransfer);
 
@@ -800,10 +794,10 @@ namespace IxsaRia.Bluetooth
                             if(DoneSending == false)
                             {
                                 FileTransferState = FirmwareTransferState.CreateDataObject;
-                                var mess = new RawMessageEventArgs();
-                                mess.Message = new byte[8];
-                                BitConverter.GetBytes(ProgressStep).CopyTo(mess.Message, 0);
-                                MessageReceived(this, mess);
+                                var progressArgs = new RawMessageEventArgs();
+                                progressArgs.Message = new byte[8];
+                                BitConverter.GetBytes(ProgressStep).CopyTo(progressArgs.Message, 0);
+                                MessageReceived(this, progressArgs);
                                 SendMessage(null, BleAccessType.FileTransfer);
                             }
                             else
@@ -869,16 +863,16 @@ namespace IxsaRia.Bluetooth
 
         private void SendCreateInitPacket()
         {
-            byte[] selectInitPacket = new byte[6];
-            selectInitPacket[0] = CREATE_COMMAND;
-            selectInitPacket[1] = INIT_PACKET;
+            byte[] createInitPacket = new byte[6];
+            createInitPacket[0] = CREATE_COMMAND;
+            createInitPacket[1] = INIT_PACKET;
             // The object size is the init file length as a 4 byte little-endian int.
-            BitConverter.GetBytes(initFile.Length).CopyTo(selectInitPacket, 2);
+            BitConverter.GetBytes(initFile.Length).CopyTo(createInitPacket, 2);
 
             BleJob job = new BleJob
             {
                 JobType = BleAccessType.Write,
-                Job = selectInitPacket
+                Job = createInitPacket
             };
 
             communicationQueue.Enqueue(job);
@@ -914,11 +908,11 @@ namespace IxsaRia.Bluetooth
         /// <summary>
         /// Splits a file into 134 byte packets: message type, file type, a 4 byte sequence number,
         /// and 128 payload bytes, with the last packet padded using SUB. A header packet with the
-        /// packet count goes first, and ExtaInfo is added when it is given. For example, 300 bytes
+        /// packet count goes first, and timeoutInSeconds is added when it is given. For example, 300 bytes
         /// gives 3 data packets and a header of count 3. Empty data gives only the header, with a
         /// count of 0.
         /// </summary>
-        public static List<byte[]> GenerateFileTransferPackets(byte[] fileData, byte fileType, byte messageType, uint? ExtaInfo = null)
+        public static List<byte[]> GenerateFileTransferPackets(byte[] fileData, byte fileType, byte messageType, uint? timeoutInSeconds = null)
         {
             List<byte[]> fileSet = new List<byte[]>();
 
@@ -966,15 +960,15 @@ namespace IxsaRia.Bluetooth
             }
 
             //-- the first packet is always size, this goes at the top of the list
-            byte[] firstMessage = new byte[ExtaInfo == null ? 6 : 10];
+            byte[] firstMessage = new byte[timeoutInSeconds == null ? 6 : 10];
             firstMessage[0] = messageType;
             firstMessage[1] = fileType;
 
             BitConverter.GetBytes(fileSet.Count).CopyTo(firstMessage, 2);
 
-            if (ExtaInfo != null)
+            if (timeoutInSeconds != null)
             {
-                BitConverter.GetBytes((uint)ExtaInfo).CopyTo(firstMessage, 6);
+                BitConverter.GetBytes((uint)timeoutInSeconds).CopyTo(firstMessage, 6);
             }
 
             fileSet.Insert(0, firstMessage);
@@ -1044,7 +1038,7 @@ namespace IxsaRia.Bluetooth
         {
             byte[] buffer = new byte[8];
 
-            buffer[0] = 0x25;
+            buffer[0] = (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.FileCheck;
             buffer[1] = (byte)fileCheck.FileType;
 
             BitConverter.GetBytes(fileCheck.Configuration).CopyTo(buffer, 2);

@@ -1,8 +1,6 @@
 using System;
-using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
-using Force.Crc32;
 using IxlaRo.MessagingStack.EventArgClasses;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
@@ -119,7 +117,7 @@ namespace IxsaRia.Bluetooth
             {
                 // The expected reply is 0x20, the echoed opcode 0x01, and status 0x01. Anything
                 // else raises WriteFailed.
-                if (message.Length == 3 && message[0] == RESPONSE_CODE && message[1] == STATUS_OK && message[2] == STATUS_OK)
+                if (message.Length == 3 && message[0] == RESPONSE_CODE && message[1] == ENTER_DFU_MODE && message[2] == STATUS_OK)
                 {
                     byte[] buffer = new byte[1];
                     buffer[0] = STATUS_OK;
@@ -145,11 +143,6 @@ namespace IxsaRia.Bluetooth
             {
                 WriteFailed(this, null);
             }
-        }
-
-        private string ThreadDetails()
-        {
-            return string.Format("{0} - ", Thread.CurrentThread.ManagedThreadId);
         }
     }
 }

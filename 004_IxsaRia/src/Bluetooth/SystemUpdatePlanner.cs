@@ -62,10 +62,10 @@ namespace IxsaRia.Bluetooth
         /// </summary>
         private ATCFirmwareFile.FwFile FindFwFile(FileProperties.FileTypes fileType)
         {
-            foreach (var fwFile in FirmwareFiles)
+            foreach (var part in FirmwareFiles)
             {
-                if (fwFile.Properties.FileType == fileType)
-                    return fwFile;
+                if (part.Properties.FileType == fileType)
+                    return part;
             }
             return null;
         }
@@ -157,19 +157,19 @@ namespace IxsaRia.Bluetooth
                 uint timeoutInSeconds = 7;
                 if (!SendFlashFile)
                 {
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.FLASH);
+                    FirmwareFiles.RemoveAll(part => part.Properties.FileType == FileProperties.FileTypes.FLASH);
                     timeoutInSeconds--;
                 }
                 if (!SendMemoryMapFile)
                 {
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.MEMMAP);
+                    FirmwareFiles.RemoveAll(part => part.Properties.FileType == FileProperties.FileTypes.MEMMAP);
                     timeoutInSeconds -= 4;
                 }
                 if (!SendFeatureCodeFile)
                 {
                     // Skipping the feature code also drops configuration parts.
-                    FirmwareFiles.RemoveAll(fwFile => fwFile.Properties.FileType == FileProperties.FileTypes.FC 
-                        || fwFile.Properties.FileType == FileProperties.FileTypes.FC_RELEASE);
+                    FirmwareFiles.RemoveAll(part => part.Properties.FileType == FileProperties.FileTypes.FC 
+                        || part.Properties.FileType == FileProperties.FileTypes.FC_RELEASE);
                     timeoutInSeconds -= 2;
                 }
                 // Returns null when the device already holds every part, so the caller sends only
@@ -192,9 +192,9 @@ namespace IxsaRia.Bluetooth
             {
                 // When checking first, the companion image is sent with an explicit timeout of 0,
                 // matching the timeout argument passed for the firmware.
-                return FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33, 0);
+                return FileTransferUtil.GenerateFileTransferPackets(btomData, (byte)BtomFile.BtomFileTypes.BIN, (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.BtomFile, 0);
             }
-            return FileTransferUtil.GenerateFileTransferPackets(btomData, 0, 33);
+            return FileTransferUtil.GenerateFileTransferPackets(btomData, (byte)BtomFile.BtomFileTypes.BIN, (byte)IxlaRo.MessagingStack.MessagingEnums.MessageTypes.BtomFile);
         }
 
         /// <summary>

@@ -18,12 +18,8 @@ namespace IxsaRia.CustomRenderers
             set => SetValue(CropProperty, value);
         }
 
-        /// <summary>
-        /// Registered under the name "Horizontal", so property-changed notifications for this value
-        /// report "Horizontal" rather than "Direction".
-        /// </summary>
         public static readonly BindableProperty DirectionProperty =
-            BindableProperty.Create("Horizontal", typeof(int), typeof(CropImage), default(int), BindingMode.OneWay);
+            BindableProperty.Create(nameof(Direction), typeof(int), typeof(CropImage), default(int), BindingMode.OneWay);
 
         public int Direction
         {

@@ -27,12 +27,12 @@ namespace IxsaRia.Views
 
         protected override void OnAppearing()
         {
-            ((IPageNavigationAware)context).HandleOnAppearing();
+            context.HandleOnAppearing();
         }
 
         protected override void OnDisappearing()
         {
-            ((IPageNavigationAware)context).HandleOnDisappearing();
+            context.HandleOnDisappearing();
         }
     }
 }

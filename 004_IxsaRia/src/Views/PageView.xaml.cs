@@ -71,7 +71,7 @@ namespace IxsaRia.Views
         /// </summary>
         protected override void OnAppearing()
         {
-            ((IPageNavigationAware)this.context).HandleOnAppearing();
+            this.context.HandleOnAppearing();
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace IxsaRia.Views
         protected override void OnDisappearing()
         {
             this.RemoveHandlers();
-            ((IPageNavigationAware)this.context).HandleOnDisappearing();
+            this.context.HandleOnDisappearing();
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace IxsaRia.Views
                     {
                         this.widgetContent = PageView.pageLayouts[this.context.Page.Id];
                         this.ResetVideos();
-                        this.UpdateWidgetContextVisibilty(this.widgetContent);
+                        this.UpdateWidgetContextVisibility(this.widgetContent);
                         this.AddHandlers();
                     }
                     else
@@ -178,7 +178,7 @@ namespace IxsaRia.Views
         /// The visibility of images and touch zones is refreshed from IsDisplayed, because widgets
         /// may have been shown or hidden while this cached layout was off screen.
         /// </summary>
-        private void UpdateWidgetContextVisibilty(AbsoluteLayout widgetContent)
+        private void UpdateWidgetContextVisibility(AbsoluteLayout widgetContent)
         {
             foreach (var subview in this.widgetContent.Children)
             {
@@ -505,7 +505,7 @@ namespace IxsaRia.Views
                 {
                     if (view is CropImage)
                     {
-                        if ((view as CropImage).BindingContext is ImageViewModel image)
+                        if (view.BindingContext is ImageViewModel image)
                         {
                             image.PropertyChanged += this.UpdateBounds;
                         }
@@ -535,7 +535,7 @@ namespace IxsaRia.Views
                 {
                     if (view is CropImage)
                     {
-                        if ((view as CropImage).BindingContext is ImageViewModel image)
+                        if (view.BindingContext is ImageViewModel image)
                         {
                             image.PropertyChanged -= this.UpdateBounds;
                         }
