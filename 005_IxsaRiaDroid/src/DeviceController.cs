@@ -3,7 +3,6 @@ using Android.App;
 using Android.Bluetooth;
 using Android.Content;
 using Android.Views;
-using IxsaRia.Droid.SystemAccess;
 using MivaZo.DependencyInterfaces;
 using System;
 using Xamarin.Forms;

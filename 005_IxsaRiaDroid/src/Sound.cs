@@ -49,7 +49,7 @@ namespace IxsaRia.Droid
 		/// </summary>
 		private static Dictionary<int, MediaPlayer> CreatePlayers()
 		{
-			var player = new Dictionary<int, MediaPlayer>();
+			var buzzerPlayers = new Dictionary<int, MediaPlayer>();
 			for (int i = 0; i < 8; i++)
 			{
 				try
@@ -60,13 +60,13 @@ namespace IxsaRia.Droid
 					// Preparing fires the prepared handler, which starts playback at zero volume;
 					// later seeks then play it audibly.
 					buzzer.Prepare();
-					player.Add(i, buzzer);
+					buzzerPlayers.Add(i, buzzer);
 				}
 				catch (Exception)
 				{
 				}
 			}
-			return player;
+			return buzzerPlayers;
 		}
 
 		public void PlayBuzzer(int buzzerId)

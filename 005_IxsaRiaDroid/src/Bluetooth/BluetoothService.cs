@@ -86,7 +86,7 @@ namespace IxsaRia.Droid.Bluetooth
         }
 
         /// <summary>
-        /// Check to see if we've shipped this device already. Used to determine if we create an insecureRFComm or a server socket
+        /// Check to see if we've paired this device already. Used to determine if we create an insecureRFComm or a server socket
         /// </summary>
         /// <value><c>true</c> if paired; otherwise, <c>false</c>.</value>
         public bool Paired { get; set; }
@@ -294,7 +294,7 @@ namespace IxsaRia.Droid.Bluetooth
             // after this.
             Status = ConnectionStatus.Listen;
             var errorMsg = Notification.ConnectionErrorMsg;
-			var args = new BluetoothEventArgs { Message = errorMsg, Notification = null, EventType = 1, Device = Device };
+			var args = new BluetoothEventArgs { Message = errorMsg, Notification = null, EventType = (int)BluetoothEventArgs.EventTypes.ConnectionFailed, Device = Device };
             DisplayError(args);
         }
 
@@ -313,7 +313,7 @@ namespace IxsaRia.Droid.Bluetooth
             if (displayError)
             {
 				var errorMsg = Notification.ConnectionErrorMsg;
-				var args = new BluetoothEventArgs { Message = errorMsg, Notification = null, EventType = 2, Device = Address };
+				var args = new BluetoothEventArgs { Message = errorMsg, Notification = null, EventType = (int)BluetoothEventArgs.EventTypes.ConnectionLost, Device = Address };
                 DisplayError(args);
             }
         }
@@ -356,8 +356,7 @@ namespace IxsaRia.Droid.Bluetooth
         /// <summary>
         /// Closes out the threads if they are not null.
         /// </summary>
-        /// <param name="cancelAcceptThread">If set to <c>true</c>, cancels accept thread.</param>
-        private void CleanUpThreads(bool cancelAcceptThread = false)
+        private void CleanUpThreads()
         {
             if (ConnectThread != null)
             {

@@ -33,10 +33,6 @@ namespace IxsaRia.Droid.Bluetooth
 		/// </summary>
 		public static string CleanUpError = "An error occurred while sending a message to the device.";
 
-		/// <summary>
-        /// The maximum length of the buffer.
-        /// </summary>
-        private static int maxBufferLength = 1024;
 
 		/// <summary>
 		/// Whether the thread is being canceled.
@@ -111,7 +107,7 @@ namespace IxsaRia.Droid.Bluetooth
 		public override void Run()
         {
             //Store the 4 byte int containing the message length
-            var buffer = new byte[4];
+            var buffer = new byte[MessageSerializer.HeaderSize];
             //Loop forever as we will need to read infinitely
             while (true)
             {
@@ -124,7 +120,7 @@ namespace IxsaRia.Droid.Bluetooth
                     var bytesRead = MessageSerializer.ReadAll(InStream, buffer);
 
                     //Ensure a minimum read length of 4 for the 4 byte int containing the message length
-                    if (bytesRead < 4)
+                    if (bytesRead < MessageSerializer.HeaderSize)
                         throw new Java.IO.IOException(ConnectionSetupFail);
 
                     //Pass packet to be split as needed

@@ -15,7 +15,7 @@ namespace IxsaRia.Droid.CustomRenderers
     /// </summary>
     public class CropImageRenderer : ImageRenderer
     {
-        #region Mehtods
+        #region Methods
 
         /// <summary>
         /// Overriding the onelementchanged method to allow for the crop functionality.
@@ -59,14 +59,14 @@ namespace IxsaRia.Droid.CustomRenderers
             int width = image.MeasuredWidth - image.PaddingLeft - image.PaddingRight;
             int height = image.MeasuredHeight - image.PaddingTop - image.PaddingBottom;
 
-            float intWidth = 1.0f;
-            float intHeight = 1.0f;
+            float intrinsicWidth = 1.0f;
+            float intrinsicHeight = 1.0f;
             if (image.Drawable != null)
             {
                 // IntrinsicWidth and IntrinsicHeight are -1 for drawables that have no size of
                 // their own. Keeping 1 avoids a negative scale.
-                intWidth = image.Drawable.IntrinsicWidth != -1 ? image.Drawable.IntrinsicWidth : intWidth;
-                intHeight = image.Drawable.IntrinsicHeight != -1 ? image.Drawable.IntrinsicHeight : intHeight;
+                intrinsicWidth = image.Drawable.IntrinsicWidth != -1 ? image.Drawable.IntrinsicWidth : intrinsicWidth;
+                intrinsicHeight = image.Drawable.IntrinsicHeight != -1 ? image.Drawable.IntrinsicHeight : intrinsicHeight;
             }
 
             float scale;
@@ -75,11 +75,11 @@ namespace IxsaRia.Droid.CustomRenderers
             // 300/400 = 0.75. The crop is then 533.3 image pixels wide and all 400 pixels high.
             if (direction == 2 || direction == 0)
             { 
-                scale = height / (float)intHeight;
+                scale = height / intrinsicHeight;
             }
             else
             {
-                scale = width / (float)intWidth;
+                scale = width / intrinsicWidth;
             }
             float cropVirtualWidth = width / scale;
             float cropVirtualHeight = height / scale;
@@ -98,8 +98,8 @@ namespace IxsaRia.Droid.CustomRenderers
                 fx = 1.0f;
             }
 
-            float dx = fx * (intWidth - cropVirtualWidth);
-            float dy = fy * (intHeight - cropVirtualHeight);
+            float dx = fx * (intrinsicWidth - cropVirtualWidth);
+            float dy = fy * (intrinsicHeight - cropVirtualHeight);
 
             RectF crop = new RectF(dx, dy, dx + cropVirtualWidth, dy + cropVirtualHeight);
             RectF view = new RectF(0, 0, width, height);

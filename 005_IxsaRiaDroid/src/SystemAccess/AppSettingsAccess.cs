@@ -308,7 +308,7 @@ namespace IxsaRia.Droid.SystemAccess
 				{
 					userInfo.PermissionVideoAccess = value;
 					SetUserInformation(userInfo);
-					RaiseOnCoachPermissionChange();
+					RaiseOnUserPermissionChange();
 				}
 			}
 		}
@@ -323,18 +323,18 @@ namespace IxsaRia.Droid.SystemAccess
 
 		public List<Page> GetPages()
 		{
-			List<Page> HomePages = new List<Page>();
+			List<Page> pages = new List<Page>();
 			foreach (var prop in preferences.All)
 			{
 				// Matches any key containing the page prefix, not just keys starting with it, so
 				// other keys holding that text would also be parsed as pages.
 				if (prop.Key.Contains(AppSettingsKeys.PageKeyPrefix))
 				{
-					string pageJson = (string)preferences.GetString(prop.Key, null);
-					HomePages.Add(JsonConvert.DeserializeObject<Page>(pageJson, new PageJsonConverter()));
+					string pageJson = preferences.GetString(prop.Key, null);
+					pages.Add(JsonConvert.DeserializeObject<Page>(pageJson, new PageJsonConverter()));
 				}
 			}
-			return HomePages;
+			return pages;
 		}
 
 		public void CachePage(int id, string page)
@@ -368,7 +368,7 @@ namespace IxsaRia.Droid.SystemAccess
 			var timer = preferences.GetInt(AppSettingsKeys.TimeoutTimerPrefix + id.ToString(), FunctionalWidgetViewModel.DefaultTimerDuration);
 			// A missing, zero or negative stored value falls back to the default duration; for
 			// example a stored 0 returns the default.
-			return (timer > 0) ? timer : FunctionalWidgetViewModel.DefaultTimerDuration; ;
+			return (timer > 0) ? timer : FunctionalWidgetViewModel.DefaultTimerDuration;
 		}
 
 		public void CacheLockoutTimers(List<int> timers)
@@ -416,8 +416,7 @@ namespace IxsaRia.Droid.SystemAccess
 		{
 			get
 			{
-				// Role 2 is the value treated as owner.
-				return (ConnectedCoachRole == 2);
+				return (ConnectedCoachRole == (int)DrataTra.CoachEnums.CoachRoles.Owner);
 			}
 		}
 
@@ -484,7 +483,7 @@ namespace IxsaRia.Droid.SystemAccess
 			OnCoachNameChange?.Invoke(this, EventArgs.Empty);
 		}
 		
-		private void RaiseOnCoachPermissionChange()
+		private void RaiseOnUserPermissionChange()
 		{
 			if (OnUserPermissionChange != null)
 			{
@@ -565,12 +564,12 @@ namespace IxsaRia.Droid.SystemAccess
 
 			foreach (var pair in preferences.All)
 			{
-				if (pair.Key.ToString().Contains(AppSettingsKeys.BluetoothDevicePrefix))
+				if (pair.Key.Contains(AppSettingsKeys.BluetoothDevicePrefix))
 				{
 					// Strips the prefix length from the key, assuming it starts with the prefix.
 					// The bare prefix key used for the cached device gives an empty address and is
 					// skipped.
-					var bluetoothAddress = pair.Key.ToString().Remove(0, AppSettingsKeys.BluetoothDevicePrefix.Length);
+					var bluetoothAddress = pair.Key.Remove(0, AppSettingsKeys.BluetoothDevicePrefix.Length);
 					if (!string.IsNullOrEmpty(bluetoothAddress))
 					{
 						coaches.Add(bluetoothAddress, pair.Value.ToString());

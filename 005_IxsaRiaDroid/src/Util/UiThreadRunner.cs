@@ -17,20 +17,18 @@ namespace IxsaRia.Droid.Util
             // then throws.
             var context = Forms.Context as Android.App.Activity;
             context.RunOnUiThread(() => function(message));
-            return;
         }
 
         public void Run<T>(Action<T> function, T param)
         {
             var context = Forms.Context as Android.App.Activity;
             context.RunOnUiThread(() => function(param));
-            return;
         }
 
         /// <summary>
         /// Always throws, so callers cannot get a return value through this runner.
         /// </summary>
-        public U Run<T, U>(Func<T, U> funtion, T param)
+        public U Run<T, U>(Func<T, U> function, T param)
         {
             throw new NotImplementedException();
         }

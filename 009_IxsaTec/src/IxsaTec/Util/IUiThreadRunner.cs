@@ -9,7 +9,7 @@ namespace IxsaTec.Util
     public interface IUiThreadRunner
     {
         void Run<T>(Action<T> function, T param);
-        U Run<T, U>(Func<T, U> funtion, T param);
+        U Run<T, U>(Func<T, U> function, T param);
         void RunOnUiThread(ThreadRunnerAccess.FunctionToRunOnUI function, object message);
     }
 }

@@ -9,7 +9,6 @@ namespace IxsaRia.Droid {
     ///   aapt tool from the resource data it found. It
     ///   should not be modified by hand.
     /// </summary>
-    // [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")] (written once, on the part in Resource.Designer.cs)
     public partial class Resource {
         
         public partial class Style {

@@ -146,8 +146,7 @@ namespace IxsaRia.Droid.Bluetooth
 			LocationManager lm = (LocationManager)Application.Context.GetSystemService(Context.LocationService);
 			// Only the GPS provider is checked, so a device with network-only location counts as
 			// disabled.
-			bool gps_enabled = lm.IsProviderEnabled(LocationManager.GpsProvider);
-			return gps_enabled;
+			return lm.IsProviderEnabled(LocationManager.GpsProvider);
         }
 
         public override void OpenSystemLocationSetting()
