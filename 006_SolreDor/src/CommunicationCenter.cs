@@ -309,13 +309,13 @@ namespace SolreDor
                 {
                     if (pressedWidgets.Count == 0)
                     {
-                        StoptHeartbeatTimer();
+                        StopHeartbeatTimer();
                     }
                 }
             }
         }
 
-        private static void StoptHeartbeatTimer()
+        private static void StopHeartbeatTimer()
         {
             if (HeartbeatTimer != null)
             {
@@ -467,19 +467,18 @@ namespace SolreDor
                 // ConnectAsync has no timeout of its own, so the 5 s delay races it.
                 if (await Task.WhenAny(connectTask, Task.Delay(5000)) != connectTask)
                 {
-                    client.Dispose();
                     return status;
                 }
 
                 var stream = client.GetStream();
 
-                var settingAccesor = GetInstance().SettingsAccessor;
+                var settingsAccessor = GetInstance().SettingsAccessor;
 
                 var request = new AccessRequest()
                 {
-                    UserId = settingAccesor.GetMyUserId(),
-                    GroupId = settingAccesor.ConnectedGroupId,
-                    MobileId = settingAccesor.MobileId
+                    UserId = settingsAccessor.GetMyUserId(),
+                    GroupId = settingsAccessor.ConnectedGroupId,
+                    MobileId = settingsAccessor.MobileId
                 };
 
                 var m = new Message(MessageTypes.NETWORKACCESSREQUEST, request);
@@ -494,17 +493,16 @@ namespace SolreDor
                 // Write data
                 stream.Write(data, 0, data.Length); 
 
-                var header = new byte[4]; 
+                var header = new byte[MessageSerializer.HeaderSize]; 
                 // A header that arrives in parts is read until all 4 bytes are in.
                 var bytesRead = MessageSerializer.ReadAll(stream, header);
 
-                if (bytesRead == 4)
+                if (bytesRead == MessageSerializer.HeaderSize)
                 {
                     var messageLength = BitConverter.ToInt32(header, 0);
 
                     if (messageLength < 0)
                     {
-                        client.Dispose();
                         return status;
                     }
 
@@ -595,9 +593,9 @@ namespace SolreDor
 
             // Builds a stack only the first time a given connection is seen, so reconnects do not
             // duplicate layers.
-            if (!Children.Contains((Layer) e.Connection))
+            if (!Children.Contains(e.Connection))
             {
-                createStack(new List<Layer>() {(Layer) e.Connection});
+                createStack(new List<Layer>() {e.Connection});
             }
 
             // A non-null address marks a Bluetooth link; internet connections carry none.
