@@ -32,8 +32,6 @@ namespace SoldeVo
         public const int GroupSyncSwitchIdCount = GroupSyncSwitchIdEnd - GroupSyncSwitchIdStart + 1;
 
 
-        private static int invalidValue = -1;
-
         public int Id { get; set; }
         public string Name { get; set; }
         public int PageNumber { get; set; }

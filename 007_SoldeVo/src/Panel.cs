@@ -15,7 +15,7 @@ namespace SoldeVo
         public int Configuration { get; set; }
         public int Version { get; set; }
         /// <summary>
-        /// Holds a file name or contents; the shown code never reads it.
+        /// Holds a file name or contents; nothing in the app reads it.
         /// </summary>
         public string ConfigurationFile { get; set; }
         public virtual ICollection<Folder> Folders { get; set; }

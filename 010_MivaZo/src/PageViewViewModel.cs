@@ -953,10 +953,10 @@ namespace MivaZo
             if (viewModel != null)
             {
                 FunctionalWidgetViewModel functionalViewModel = viewModel as FunctionalWidgetViewModel;
-                // Members of an exclusive sync group ignore coach commands here; the group handles
-                // their state.
+                // Reactors of a sync group ignore coach commands here; the group handles their
+                // state.
                 if (functionalViewModel != null && functionalViewModel.syncGroupViewModel != null
-                    && functionalViewModel.Widget.GroupSyncType() == GroupSyncTypeEnum.ExclusiveGroup)
+                    && functionalViewModel.Widget.GroupSyncType() == GroupSyncTypeEnum.Reactor)
                 {
                     return;
                 }
@@ -1231,7 +1231,7 @@ namespace MivaZo
             }
 
             SyncGroupViewModel groupSync = null;
-            if (widget.GroupSyncType() != GroupSyncTypeEnum.NotPartOfGroup)
+            if (widget.GroupSyncType() != GroupSyncTypeEnum.None)
             {
                 if (!widgetSyncGroups.ContainsKey(widget.GroupSyncId()))
                 {

@@ -5,6 +5,6 @@ namespace SoldeVo.Enums
     /// </summary>
     public enum GroupSyncTypeEnum
     {
-        Actor, Reactor, None, Actee = Reactor, ExclusiveGroup = Reactor, NotPartOfGroup = None
+        Actor, Reactor, None
     }
 }

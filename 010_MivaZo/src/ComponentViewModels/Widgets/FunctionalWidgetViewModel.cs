@@ -238,8 +238,8 @@ namespace MivaZo.ComponentViewModels.Widgets
         public Message CreateCommand(bool pressed, int value = 0, ActionCommand.Action action = ActionCommand.Action.Write)
         {
             int id = Widget.Id;
-            // An actee sends its commands under the actor's widget id, but keeps its own page id.
-            if (syncGroupViewModel != null && syncGroupViewModel.Actor != null && Widget.GroupSyncType() == GroupSyncTypeEnum.Actee)
+            // A reactor sends its commands under the actor's widget id, but keeps its own page id.
+            if (syncGroupViewModel != null && syncGroupViewModel.Actor != null && Widget.GroupSyncType() == GroupSyncTypeEnum.Reactor)
             {
                 id = syncGroupViewModel.Actor.Widget.Id;
             }
