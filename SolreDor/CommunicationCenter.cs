@@ -61,9 +61,9 @@ namespace SolreDor
             // Only the two internet-capable system types turn internet connection attempts on; any
             // other stored type leaves them off.
             AttemptInternetConnection = SettingsAccessor.ConnectedCoachType ==
-                                        (int)ConnectionEventArgs.SystemType.WIFIE ||
+                                        (int)SoldeVo.Enums.Coach.CoachType.Pi ||
                                         SettingsAccessor.ConnectedCoachType ==
-                                        (int)ConnectionEventArgs.SystemType.IMPRESIONE;
+                                        (int)SoldeVo.Enums.Coach.CoachType.BtomPlus;
 
             HasConnectedToCoach = false;
 
@@ -260,8 +260,8 @@ namespace SolreDor
 
             var connectingStatus = new ConnectionEventArgs()
             {
-                Status = ConnectionEventArgs.ConnectionStatus.CONNECTING,
-                Type = ConnectionEventArgs.ConnectionType.Internet
+                Status = ConnectionEventArgs.ConnectionStatus.Connecting,
+                Type = ConnectionEventArgs.ConnectionType.Web
             };
 
             RaiseOnConnectionStatusChange(connectingStatus);
@@ -287,7 +287,7 @@ namespace SolreDor
             {
                 // A disconnect reported while the retry timer runs ends the reconnecting state, so
                 // the UI stops showing a reconnect.
-                if (args.Status == ConnectionEventArgs.ConnectionStatus.DISCONNECTED && restartBluetoothTimer.Running)
+                if (args.Status == ConnectionEventArgs.ConnectionStatus.Disconnected && restartBluetoothTimer.Running)
                 {
                     IsReconnectingToCoach = false;
                 }
@@ -406,7 +406,7 @@ namespace SolreDor
                 heldWidgets = new HashSet<int>(pressedWidgets);
             }
 
-            var message = new Message(MessageTypes.WIDGETHEARTBEAT, heldWidgets);
+            var message = new Message(MessageTypes.Heartbeat, heldWidgets);
 
             PassDown(message);
         }
@@ -481,7 +481,7 @@ namespace SolreDor
                     MobileId = settingsAccessor.MobileId
                 };
 
-                var m = new Message(MessageTypes.NETWORKACCESSREQUEST, request);
+                var m = new Message(MessageTypes.AccessRequest, request);
                 var data = serializer.WriteMessage(m);
                 
                 // Length prefix in native byte order, usually little-endian, such as 4 bytes 10 00
@@ -526,7 +526,7 @@ namespace SolreDor
                         // Convert bytes to specific message format
                         var message = serializer.ReadMessage(received.ToArray());
 
-                        if (message.MessageType == MessageTypes.NETWORKACCESSRESPONSE)
+                        if (message.MessageType == MessageTypes.AccessStatus)
                         {
                             var accessStatus = MessageSerializer.DeserializeObject<AccessStatus>(message.Data, false);
                             status = accessStatus.HasAccess;
@@ -589,7 +589,7 @@ namespace SolreDor
         protected override void HandleConnectionCreated(object sender, ConnectionCreatedEventArgs e)
         {
             HasConnectedToCoach = true;
-            var args = new ConnectionEventArgs() {Status = ConnectionEventArgs.ConnectionStatus.CONNECTED};
+            var args = new ConnectionEventArgs() {Status = ConnectionEventArgs.ConnectionStatus.Connected};
 
             // Builds a stack only the first time a given connection is seen, so reconnects do not
             // duplicate layers.
@@ -616,7 +616,7 @@ namespace SolreDor
                 // Internet connection
                 IsInternetConnected = true;
                 isConnectingToInternet = false;
-                args.Type = ConnectionEventArgs.ConnectionType.Internet;
+                args.Type = ConnectionEventArgs.ConnectionType.Web;
                 UpdateMPV(false);
             }
 
@@ -642,7 +642,7 @@ namespace SolreDor
 
             var args = new ConnectionEventArgs()
             {
-                Status = ConnectionEventArgs.ConnectionStatus.DISCONNECTED,
+                Status = ConnectionEventArgs.ConnectionStatus.Disconnected,
                 Type = ConnectionEventArgs.ConnectionType.Bluetooth,
                 Device = e.Device,
                 ForceSwitch = e.ForceSwitch
@@ -658,8 +658,8 @@ namespace SolreDor
 
             var e = new ConnectionEventArgs()
             {
-                Status = ConnectionEventArgs.ConnectionStatus.DISCONNECTED,
-                Type = ConnectionEventArgs.ConnectionType.Internet
+                Status = ConnectionEventArgs.ConnectionStatus.Disconnected,
+                Type = ConnectionEventArgs.ConnectionType.Web
             };
 
             RemoveWebServer();

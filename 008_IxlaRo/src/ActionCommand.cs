@@ -19,12 +19,8 @@ namespace IxlaRo
             ACAM = 7,
             Write = PressOrRelease,
             MoveEnd = PressOrRelease,
-            ValueChange = SetValue,
-            OnValueChange = SetValue,
             MoveLocation = SetValue,
-            BSwHeart = HoldSwitchHeartBeat,
-            PageConfig = ToggleEnable,
-            JMMI = JCmd
+            PageConfig = ToggleEnable
         }
 
         private readonly int UPPERCASE_A = 65;

@@ -445,7 +445,7 @@ namespace MivaZo
             // Receiving family for connections.
             switch (connectionResult.Action)
             {
-                case (NetworkInfo.NetworkAction.Remove):
+                case (NetworkInfo.NetworkAction.Forget):
                     // After a Remove, a network still marked Remembered means the coach did not
                     // forget it.
                     if (connectionResult.Remembered)

@@ -140,7 +140,7 @@ namespace MivaZo
                 CommunicationCenter.GetInstance().IsReconnectingToCoach = false;
                 IsProcessing = false;
 
-                if (e.Type == ConnectionEventArgs.ConnectionType.Internet)
+                if (e.Type == ConnectionEventArgs.ConnectionType.Web)
                 {
                     HandleInternetConnectionError();
                 }
@@ -290,7 +290,7 @@ namespace MivaZo
 			Message msg = e.Message;
 			switch(msg.MessageType)
 			{
-                case MessagingEnums.MessageTypes.ProcessIndicator:
+                case MessagingEnums.MessageTypes.Processing:
                     {
                         var processingInfo = MessageSerializer.DeserializeObject<Processing>(msg.Data, false);
                         IsProcessing = !processingInfo.IsDone;
@@ -340,7 +340,7 @@ namespace MivaZo
 						return;
 					}
 
-                case MessagingEnums.MessageTypes.DeviceInformation:
+                case MessagingEnums.MessageTypes.CoachDeviceDetails:
                     {
                         var info = MessageSerializer.DeserializeObject<CoachDeviceInformation>(msg.Data, false);
 
@@ -490,7 +490,7 @@ namespace MivaZo
                         alertAndLogout();
                     }
                     break;
-                case MessagingEnums.MessageTypes.WidgetVisibilityChanged:
+                case MessagingEnums.MessageTypes.WidgetVisibility:
                     var visibilityChange = MessageSerializer.DeserializeObject<WidgetVisibilityDetails>(msg.Data, false);
                     if (visibilityChange != null)
                     {
@@ -516,7 +516,7 @@ namespace MivaZo
                     }
                     break;
 
-                case MessagingEnums.MessageTypes.UpdateHomePage:
+                case MessagingEnums.MessageTypes.HomePageChanged:
                     var homePageId = MessageSerializer.DeserializeObject<int>(msg.Data, false);
                     SettingsAccessor.SetHomePage (homePageId);
                     break;
@@ -527,7 +527,7 @@ namespace MivaZo
                     temp.CoachInternetInformation = internetInfo;
 					break;
 
-				case MessagingEnums.MessageTypes.ServiceModeStatus:
+				case MessagingEnums.MessageTypes.ServiceMode:
 				{
 					var response = MessageSerializer.DeserializeObject<ServiceModeData> (msg.Data, false);
 
@@ -549,7 +549,7 @@ namespace MivaZo
 
 						notice += ".";
 					}
-					else if (response.State == ServiceModeState.Exiting)
+					else if (response.State == ServiceModeState.Exit)
 					{
 						cc.IsInServiceMode = false;
 						notice = "The coach is now exiting service mode.";
@@ -691,7 +691,7 @@ namespace MivaZo
 		{
 			if (SettingsAccessor.IsCoachOwner)
 			{
-	            Message netInfoMessage = new Message (MessagingEnums.MessageTypes.NetworkInformation, null);
+	            Message netInfoMessage = new Message (MessagingEnums.MessageTypes.InternetInformation, null);
 				// Assign the controller to the server it was just created from.
 				CommunicationCenter.GetInstance().SendMessage(netInfoMessage);
 			}
@@ -876,7 +876,7 @@ namespace MivaZo
 			}
 
 			SoftwareUpdate info = new SoftwareUpdate() { SoftwareInfo = update, SoftwareUpdateZip = filestream };
-			var message = new Message() { Data = MessageSerializer.SerializeObject(info, false), MessageType = MessagingEnums.MessageTypes.SendSoftwareUpdate };
+			var message = new Message() { Data = MessageSerializer.SerializeObject(info, false), MessageType = MessagingEnums.MessageTypes.CoachSoftwareUpdate };
 
             // Sending runs off the UI thread because the payload may be a whole software zip.
             await Task.Run(() =>

@@ -420,7 +420,7 @@ namespace MivaZo
         {
             await base.HandleCoachMessage(sender, e);
 
-            if (e.Message.MessageType == MessagingEnums.MessageTypes.COACH_DEVICE)
+            if (e.Message.MessageType == MessagingEnums.MessageTypes.CoachDeviceDetails)
             {
                 // A COACH_DEVICE message is only taken as the install result while on the
                 // InstallSoftware step. It counts as success when either the software Id or the
@@ -498,7 +498,7 @@ namespace MivaZo
                     DeviceController.UpdateProgress(3);
                 }
             }
-            else if (e.Message.MessageType == MessagingEnums.MessageTypes.BACKGROUND_PROCESS_STATUS)
+            else if (e.Message.MessageType == MessagingEnums.MessageTypes.Processing)
             {
                 Processing processing = MessageSerializer.DeserializeObject<Processing>(e.Message.Data, _IsEncrypted);
                 if (processing.IsDone)
@@ -522,7 +522,7 @@ namespace MivaZo
                     DeviceController.HideLoadingOverlay();
                 }
             }
-            else if (e.Message.MessageType == MessagingEnums.MessageTypes.NOTIFICATION)
+            else if (e.Message.MessageType == MessagingEnums.MessageTypes.Notification)
             {
                 Notification notification = MessageSerializer.DeserializeObject<Notification>(e.Message.Data, _IsEncrypted);
                 // Losing internet sends the flow back to the Wi-Fi step from wherever it was.
@@ -557,7 +557,7 @@ namespace MivaZo
                     }
                 }
             }
-            else if (e.Message.MessageType == MessagingEnums.MessageTypes.PROGRESS_STATUS_UPDATE)
+            else if (e.Message.MessageType == MessagingEnums.MessageTypes.ProgressUpdate)
             {
                 ProgressStatusUpdate update = MessageSerializer.DeserializeObject<ProgressStatusUpdate>(e.Message.Data, _IsEncrypted);
                 if (update != null)

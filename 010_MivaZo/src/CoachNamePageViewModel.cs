@@ -389,15 +389,15 @@ namespace MivaZo
             }
             catch (WebException)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Fatal, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.ERROR, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (NoInternetException)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Warning, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.INFO, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (Exception)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Fatal, Message = HttpRestService.FailedToRetrieveDataMessage, Title = HttpRestService.UnableToRetrieveTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.ERROR, Message = HttpRestService.FailedToRetrieveDataMessage, Title = HttpRestService.UnableToRetrieveTitle });
             }
             // Any failure above leaves manufacturers null, so the lists are kept as they were and
             // the picker stays hidden.
@@ -522,15 +522,15 @@ namespace MivaZo
             }
             catch (WebException)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Fatal, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.ERROR, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (NoInternetException)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Warning, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.INFO, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (Exception)
             {
-                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.Fatal, Message = HttpRestService.FailedToRetrieveDataMessage, Title = HttpRestService.UnableToRetrieveTitle });
+                ShowErrorDialog(new Notification { NotificationType = NotificationTypes.ERROR, Message = HttpRestService.FailedToRetrieveDataMessage, Title = HttpRestService.UnableToRetrieveTitle });
             }
             UnpackFolders(systemsWithFolders);
         }

@@ -130,7 +130,7 @@ namespace MivaZo
         {
             Message message = args.Message;
 
-            if (args.Message.MessageType == MessageTypes.DisplayNotification)
+            if (args.Message.MessageType == MessageTypes.Notification)
             {
                 Notification notification = MessageSerializer.DeserializeObject<Notification>(message.Data);
                 if (!string.IsNullOrEmpty(notification.CancelText))
@@ -273,7 +273,7 @@ namespace MivaZo
         private async void ShowConnectionErrorDialog(object args)
         {
             DeviceController.HideLoadingOverlay();
-            await DialogHelper.ShowErrorDialog(new Notification { Title = ApplicationMessages.ConnectionLostTitle, Message = ApplicationMessages.ReenablePairingMessage, OkText = "Ok", NotificationType = NotificationTypes.Warning }, DialogService);
+            await DialogHelper.ShowErrorDialog(new Notification { Title = ApplicationMessages.ConnectionLostTitle, Message = ApplicationMessages.ReenablePairingMessage, OkText = "Ok", NotificationType = NotificationTypes.INFO }, DialogService);
             await NavigationService.NavigateAsync(NavigationLogic.PairedDevicesViewNavigation);
         }
     }

@@ -64,15 +64,15 @@ namespace MivaZo
             }
             catch (WebException)
             {
-                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.Fatal, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.ERROR, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (NoInternetException)
             {
-                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.Warning, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
+                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.INFO, Message = HttpRestService.UnableToConnectMessage, Title = HttpRestService.UnableToConnectTitle });
             }
             catch (Exception)
             {
-                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.Fatal, Message = DataError, Title = HttpRestService.UnableToRetrieveTitle });
+                ShowErrorDialog(new Notification { NotificationType = Notification.NotificationTypes.ERROR, Message = DataError, Title = HttpRestService.UnableToRetrieveTitle });
             }
         }
 
@@ -97,7 +97,7 @@ namespace MivaZo
         {
             await base.HandleCoachMessage(sender, e);
 
-            if (e.Message.MessageType == MessagingEnums.MessageTypes.PROGRESS_STATUS_UPDATE)
+            if (e.Message.MessageType == MessagingEnums.MessageTypes.ProgressUpdate)
             {
                 ProgressStatusUpdate update = MessageSerializer.DeserializeObject<ProgressStatusUpdate>(e.Message.Data, false);
                 if (update != null)
@@ -105,7 +105,7 @@ namespace MivaZo
                     DeviceController.UpdateProgress(update.ProgressAmount);
                 }
             }
-            else if (e.Message.MessageType == MessagingEnums.MessageTypes.BACKGROUND_PROCESS_STATUS)
+            else if (e.Message.MessageType == MessagingEnums.MessageTypes.Processing)
             {
                 Processing processing = MessageSerializer.DeserializeObject<Processing>(e.Message.Data, false);
                 if (processing.IsDone)

@@ -682,7 +682,7 @@ namespace MivaZo
 
             if (!matchedLocal)
             {
-                DialogHelper.ShowErrorDialog(new Notification { Message = "System configuration has changed.  Updating the UI.", Title = "UI Update", NotificationType = Notification.NotificationTypes.DataChangedNotification }, DialogService);
+                DialogHelper.ShowErrorDialog(new Notification { Message = "System configuration has changed.  Updating the UI.", Title = "UI Update", NotificationType = Notification.NotificationTypes.UiChangedNotification }, DialogService);
             }
             DeviceController.ShowLoadingOverlay(false);
             IsCacheUpdate = true;
@@ -738,7 +738,7 @@ namespace MivaZo
             await base.HandleCoachMessage(sender, e);
             Message coachMessage = e.Message;
 
-            if (coachMessage.MessageType == MessagingEnums.MessageTypes.ActionCommand)
+            if (coachMessage.MessageType == MessagingEnums.MessageTypes.Command)
             {
                 ActionCommand command = MessageSerializer.DeserializeObject<ActionCommand>(coachMessage.Data);
                 HandleCommandFromCoach(command);
@@ -791,7 +791,7 @@ namespace MivaZo
                                 // value of 0.
                                 if (nonImageWidget.BaseWidgetTypeId == 1 || nonImageWidget.BaseWidgetTypeId == 5)
                                 {
-                                    ActionCommand cmd = new ActionCommand { MobileCommand = ActionCommand.Action.OnValueChange, Id = nonImageWidget.Id, PageId = nonImageWidget.PageId, Value = 0 };
+                                    ActionCommand cmd = new ActionCommand { MobileCommand = ActionCommand.Action.SetValue, Id = nonImageWidget.Id, PageId = nonImageWidget.PageId, Value = 0 };
                                     cmd.On = value == nonImageWidget.valueCompare;
                                     HandleCommandFromCoach(cmd);
                                 }
@@ -812,7 +812,7 @@ namespace MivaZo
                                     // previous value of 0.
                                     if (Math.Abs(previousValue - value) >= nonImageWidget.hysteresis || nonImageWidget.hysteresis == byte.MaxValue)
                                     {
-                                        ActionCommand cmd = new ActionCommand { MobileCommand = ActionCommand.Action.ValueChange, Id = nonImageWidget.Id, PageId = nonImageWidget.PageId, Value = value };
+                                        ActionCommand cmd = new ActionCommand { MobileCommand = ActionCommand.Action.SetValue, Id = nonImageWidget.Id, PageId = nonImageWidget.PageId, Value = value };
                                         cmd.On = value == nonImageWidget.valueCompare;
                                         HandleCommandFromCoach(cmd);
                                     }
@@ -903,7 +903,7 @@ namespace MivaZo
                     }
                 }
             }
-            else if (coachMessage.MessageType == MessagingEnums.MessageTypes.VideoInformation)
+            else if (coachMessage.MessageType == MessagingEnums.MessageTypes.VideoAvailable)
             {
                 VideoInformation videoInformation = MessageSerializer.DeserializeObject<VideoInformation>(coachMessage.Data);
                 // Camera numbers start at 1, and the matching button action is offset from

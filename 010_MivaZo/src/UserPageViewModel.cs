@@ -110,7 +110,7 @@ namespace MivaZo
         {
             Message message = new Message
             {
-                MessageType = MessagingEnums.MessageTypes.UserPermissions,
+                MessageType = MessagingEnums.MessageTypes.UserCoachPermissions,
                 Data = MessageSerializer.SerializeObject(new UserPermissions
                 {
                     UserId = UserInfo.UserId,
@@ -203,7 +203,7 @@ namespace MivaZo
             {
                 Message message = new Message
                 {
-                    MessageType = MessagingEnums.MessageTypes.UserRemove,
+                    MessageType = MessagingEnums.MessageTypes.RemoveLinkedUser,
                     Data = MessageSerializer.SerializeObject(UserInfo.UserInfo, false)
                 };
 

@@ -148,7 +148,7 @@ namespace MivaZo
                 }
                 IsBusy = false;
             }
-            else if (message.MessageType == MessagingEnums.MessageTypes.PairingModeCommand)
+            else if (message.MessageType == MessagingEnums.MessageTypes.PairingMode)
             {
                 bool enableCoachPairing = MessageSerializer.DeserializeObject<bool>(message.Data, false);
                 if (enableCoachPairing)
@@ -185,7 +185,7 @@ namespace MivaZo
         private void SendPairingCommand()
         {
             // Disable the pairing button for some amount of time to prevent pairing spamming
-            Message request = new Message(MessagingEnums.MessageTypes.PairingModeCommand, true);
+            Message request = new Message(MessagingEnums.MessageTypes.PairingMode, true);
             ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(request);
             // Disables the pair button for pairingDuration (60 s). Leaving the page cancels the
             // timer, and coming back starts it again.

@@ -138,7 +138,7 @@ namespace MivaZo
         {
             await base.HandleCoachMessage(sender, e);
             Message message = e.Message;
-            if (message.MessageType == MessagingEnums.MessageTypes.MOBILE_APP_CAMERA_CONFIG)
+            if (message.MessageType == MessagingEnums.MessageTypes.CameraConfiguration)
             {
                 if (message.Data != null)
                 {
@@ -180,7 +180,7 @@ namespace MivaZo
                     StreamName = camera.CameraDetails.StreamName
                 });
             }
-            var message = new Message(MessagingEnums.MessageTypes.MOBILE_APP_CAMERA_CONFIG,
+            var message = new Message(MessagingEnums.MessageTypes.CameraConfiguration,
                 cameraConfigurationData);
             CommunicationCenter.GetInstance().SendMessage(message);
         }
@@ -196,7 +196,7 @@ namespace MivaZo
             IsWaitingForCameras = true;
             this.IsLoadingData = true;
             Cameras.Clear();
-            Message message = new Message(MessagingEnums.MessageTypes.MOBILE_APP_CAMERA_CONFIG, null);
+            Message message = new Message(MessagingEnums.MessageTypes.CameraConfiguration, null);
             CommunicationCenter.GetInstance().SendMessage(message);
         }
         private void ProcessData()

@@ -132,11 +132,11 @@ namespace IxsaRia.Bluetooth
 
 			if (isBluetoothEnabled != true)
 			{
-				MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.failed, device);
+				MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.Fail, device);
 				return;
 			}
 
-			MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.started, device);
+			MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.Connecting, device);
 
 			try
 			{
@@ -159,7 +159,7 @@ namespace IxsaRia.Bluetooth
 					CoachType = CoachType.Undefined;
 					BleSocket?.Teardown();
 					FirmwareSocket?.Teardown();
-					MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.failed, device);
+					MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus.Fail, device);
 				}
 			}
 			catch (DeviceConnectionException exception)
@@ -202,7 +202,7 @@ namespace IxsaRia.Bluetooth
 
 		private void MakeAndRaiseConnectingStatus(ConnectionEventArgs.ConnectionStatus status, object device)
 		{
-			var cea = new ConnectionEventArgs { Status = status, Type = ConnectionEventArgs.ConnectionType.bluetooth, Device = device };
+			var cea = new ConnectionEventArgs { Status = status, Type = ConnectionEventArgs.ConnectionType.Bluetooth, Device = device };
 			RaiseOnConnecting(cea);
 		}
 
@@ -615,7 +615,7 @@ namespace IxsaRia.Bluetooth
 				softwareUpdateProgress.Complete = false;
 			}
 
-			var message = new MessagingStackClasses.Message(MessagingEnums.MessageTypes.GoProgress, softwareUpdateProgress);
+			var message = new MessagingStackClasses.Message(MessagingEnums.MessageTypes.ProgressUpdate, softwareUpdateProgress);
 			UiThreadRunner.RunOnUiThread(PassUpWrapper, message);
 		}
 
@@ -905,7 +905,7 @@ namespace IxsaRia.Bluetooth
 		{
 			// A coach that reports a binary major protocol version above zero switches this link
 			// to the binary serializer before the message goes further up.
-			if (message.MessageType == MessagingEnums.MessageTypes.CoachDeviceInformation)
+			if (message.MessageType == MessagingEnums.MessageTypes.CoachDeviceDetails)
 			{
 				var coachDeviceInfo = MessageSerializer.DeserializeObject<MessageData.CoachDeviceInformation>(message.Data);
 				if ((coachDeviceInfo != null) && (coachDeviceInfo.MajorMPVBinary > 0))
@@ -927,7 +927,7 @@ namespace IxsaRia.Bluetooth
 			// The firmware image is taken out of the SoftwareUpdate message, so only the small
 			// descriptor goes over the main socket. The image is kept in SoftwareUpdateFile and
 			// written later, once the coach comes back as its update-mode device.
-			if (message.MessageType == MessagingEnums.MessageTypes.SoftwareUpdate)
+			if (message.MessageType == MessagingEnums.MessageTypes.CoachSoftwareUpdate)
 			{
 				var softwareUpdateMessage = MessageSerializer.DeserializeObject<MessageData.SoftwareUpdate>(message.Data);
 				if (softwareUpdateMessage.SoftwareUpdateZip != null)
@@ -937,7 +937,7 @@ namespace IxsaRia.Bluetooth
 					messageToSend = new Message
 					{
 						Data = MessageSerializer.SerializeObject(softwareUpdateMessage),
-						MessageType = MessagingEnums.MessageTypes.SoftwareUpdate
+						MessageType = MessagingEnums.MessageTypes.CoachSoftwareUpdate
 					};
 				}
 			}
@@ -969,7 +969,7 @@ namespace IxsaRia.Bluetooth
 				FirmwareSocket.SendMessage(null, BleAccessType.DfuTransfer);
 			}
 
-			if (message.MessageType == MessagingEnums.MessageTypes.MobileDeviceInformation)
+			if (message.MessageType == MessagingEnums.MessageTypes.MobileDeviceDetails)
 			{
 				var mobileDeviceInfoMessage = MessageSerializer.DeserializeObject<MessageData.MobileDeviceInformation>(message.Data);
 

@@ -79,11 +79,11 @@ namespace IxsaRia.Bluetooth
             var fileCheck = FileTransferUtil.DecodeFileCheck(message);
             if (fileCheck != null)
             {
-                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.Flash && ValidFile(fileCheck, FlashFile))
+                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.FLASH && ValidFile(fileCheck, FlashFile))
                     SendFlashFile = false;
-                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.MemoryMap && ValidFile(fileCheck, MemoryMapFile))
+                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.MEMMAP && ValidFile(fileCheck, MemoryMapFile))
                     SendMemoryMapFile = false;
-                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.FeatureCode && ValidFile(fileCheck, FeatureCodeFile))
+                if (fileCheck.FileType == FileCheck.IBridgeFileTypes.FC_REL && ValidFile(fileCheck, FeatureCodeFile))
                     SendFeatureCodeFile = false;
             }
         }
@@ -113,7 +113,7 @@ namespace IxsaRia.Bluetooth
                     Configuration = (short)FlashFile.Properties.Configuration, 
                     Version = (short)FlashFile.Properties.Version,
                     CRC = FlashFile.CRC.Value, 
-                    FileType = FileCheck.IBridgeFileTypes.Flash
+                    FileType = FileCheck.IBridgeFileTypes.FLASH
                 };
                 var packet = new List<byte[]>();
                 packet.Add(FileTransferUtil.EncodeFileCheck(fileCheck));
@@ -126,7 +126,7 @@ namespace IxsaRia.Bluetooth
                     Configuration = (short)FeatureCodeFile.Properties.Configuration,
                     Version = (short)FeatureCodeFile.Properties.Version,
                     CRC = FeatureCodeFile.CRC.Value,
-                    FileType = FileCheck.IBridgeFileTypes.FeatureCode
+                    FileType = FileCheck.IBridgeFileTypes.FC_REL
                 };
                 var packet = new List<byte[]>();
                 packet.Add(FileTransferUtil.EncodeFileCheck(fileCheck));
@@ -139,7 +139,7 @@ namespace IxsaRia.Bluetooth
                     Configuration = (short)MemoryMapFile.Properties.Configuration,
                     Version = (short)MemoryMapFile.Properties.Version,
                     CRC = MemoryMapFile.CRC.Value,
-                    FileType = FileCheck.IBridgeFileTypes.MemoryMap
+                    FileType = FileCheck.IBridgeFileTypes.MEMMAP
                 };
                 var packet = new List<byte[]>();
                 packet.Add(FileTransferUtil.EncodeFileCheck(fileCheck));

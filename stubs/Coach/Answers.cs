@@ -162,7 +162,7 @@ namespace Coach
             {
                 switch (message.MessageType)
                 {
-                    case MessageTypes.MobileDeviceInformation:
+                    case MessageTypes.MobileDeviceDetails:
                         AnswerMobileDetails(link, Read<MobileDeviceInformation>(message));
                         break;
                     case MessageTypes.UpdateData:
@@ -178,12 +178,12 @@ namespace Coach
                         break;
                     case MessageTypes.StateRequest:
                         var query = Read<Query>(message);
-                        Send(link, new Message(MessageTypes.ActionCommand, StatusOf(WidgetFor(query.Id, query.ParentId))));
+                        Send(link, new Message(MessageTypes.Command, StatusOf(WidgetFor(query.Id, query.ParentId))));
                         break;
-                    case MessageTypes.ActionCommand:
+                    case MessageTypes.Command:
                         AnswerCommand(link, Read<ActionCommand>(message));
                         break;
-                    case MessageTypes.WIDGETHEARTBEAT:
+                    case MessageTypes.Heartbeat:
                         foreach (var id in Read<HashSet<int>>(message) ?? new HashSet<int>())
                         {
                             WidgetFor(id, 0).HeartbeatDue = DateTime.UtcNow.AddSeconds(3);
@@ -213,16 +213,16 @@ namespace Coach
                     case MessageTypes.UsersRequest:
                         Send(link, new Message(MessageTypes.UsersRequest, new CoachLinkInformation { coachId = coachId, Users = users.ToList() }));
                         break;
-                    case MessageTypes.PairingModeCommand:
+                    case MessageTypes.PairingMode:
                         var pairing = Read<bool>(message);
                         pairingUntil = pairing ? DateTime.UtcNow.AddSeconds(60) : DateTime.MinValue;
-                        Send(link, new Message(MessageTypes.PairingModeCommand, pairing));
+                        Send(link, new Message(MessageTypes.PairingMode, pairing));
                         break;
                     case MessageTypes.MobileChangeUserRole:
                         var roleUpdate = Read<UserCoachRoleUpdate>(message);
                         AnswerPermissions(link, FindUser(roleUpdate.UserId), user => SetRole(user, roleUpdate.CoachRole));
                         break;
-                    case MessageTypes.UserPermissions:
+                    case MessageTypes.UserCoachPermissions:
                         var permissions = Read<UserPermissions>(message);
                         AnswerPermissions(link, FindUser(permissions.UserId), user =>
                         {
@@ -233,12 +233,12 @@ namespace Coach
                             }
                         });
                         break;
-                    case MessageTypes.UserRemove:
+                    case MessageTypes.RemoveLinkedUser:
                         var removed = FindUser(Read<UserProfile>(message)?.UserId);
                         users.Remove(removed);
                         break;
                     case MessageTypes.ServiceMode:
-                        if (Read<ServiceModeData>(message)?.State == ServiceModeState.RequestServiceMode)
+                        if (Read<ServiceModeData>(message)?.State == ServiceModeState.Enter)
                         {
                             serviceUntil = DateTime.Now.AddMinutes(30);
                         }
@@ -246,22 +246,22 @@ namespace Coach
                         {
                             serviceUntil = null;
                         }
-                        Send(link, new Message(MessageTypes.ServiceModeStatus, serviceUntil == null
+                        Send(link, new Message(MessageTypes.ServiceMode, serviceUntil == null
                             ? new ServiceModeData { State = ServiceModeState.Out }
                             : new ServiceModeData { State = ServiceModeState.In, Until = serviceUntil }));
                         break;
                     case MessageTypes.VbusUpdateStartRequest:
                         _ = UpdateVbusAsync(link);
                         break;
-                    case MessageTypes.MOBILE_APP_CAMERA_CONFIG:
+                    case MessageTypes.CameraConfiguration:
                         // With data it is the phone's new list; without, a request for the list.
                         if (message.Data != null)
                         {
                             cameras = Read<CameraConfigurationData>(message)?.Cameras ?? new List<CameraInformation>();
                         }
-                        Send(link, new Message(MessageTypes.MOBILE_APP_CAMERA_CONFIG, new CameraConfigurationData { Cameras = cameras }));
+                        Send(link, new Message(MessageTypes.CameraConfiguration, new CameraConfigurationData { Cameras = cameras }));
                         break;
-                    case MessageTypes.SoftwareUpdate:
+                    case MessageTypes.CoachSoftwareUpdate:
                         AnswerSoftwareUpdate(link, Read<SoftwareUpdate>(message));
                         break;
                     case MessageTypes.COACH_UPDATE:
@@ -307,7 +307,7 @@ namespace Coach
                 link.User = user;
             }
 
-            Send(link, new Message(MessageTypes.DeviceInformation, new CoachDeviceInformation
+            Send(link, new Message(MessageTypes.CoachDeviceDetails, new CoachDeviceInformation
             {
                 CoachId = coachId,
                 GroupId = groupId,
@@ -444,7 +444,7 @@ namespace Coach
                         acam.On = false;
                     }
                     widget.On = true;
-                    Send(link, new Message(MessageTypes.VideoInformation, VideoOf(widget)));
+                    Send(link, new Message(MessageTypes.VideoAvailable, VideoOf(widget)));
                     break;
                 case ActionCommand.Action.HoldSwitchHeartBeat:
                     widget.Pressed = true;
@@ -457,10 +457,10 @@ namespace Coach
                     {
                         visibility[flag] = !visibility[flag];
                     }
-                    Send(link, new Message(MessageTypes.WidgetVisibilityChanged, new WidgetVisibilityDetails { VisibilityFlags = visibility.ToList() }));
+                    Send(link, new Message(MessageTypes.WidgetVisibility, new WidgetVisibilityDetails { VisibilityFlags = visibility.ToList() }));
                     return;
                 case ActionCommand.Action.RequestStatus:
-                    Send(link, new Message(MessageTypes.ActionCommand, StatusOf(widget)));
+                    Send(link, new Message(MessageTypes.Command, StatusOf(widget)));
                     return;
                 default:
                     return;
@@ -495,7 +495,7 @@ namespace Coach
                 {
                     widget.Pressed = false;
                     widget.HeartbeatDue = null;
-                    Send(current, new Message(MessageTypes.ActionCommand, StatusOf(widget)));
+                    Send(current, new Message(MessageTypes.Command, StatusOf(widget)));
                 }
             }
         }
@@ -547,14 +547,14 @@ namespace Coach
         private async Task ReachServerAsync(Link link)
         {
             await Task.Delay(2000).ConfigureAwait(false);
-            Send(link, new Message(MessageTypes.NOTIFICATION, new Notification { Title = ApplicationMessages.ServerConnectedTitle, OkText = "Ok" }));
+            Send(link, new Message(MessageTypes.Notification, new Notification { Title = ApplicationMessages.ServerConnectedTitle, OkText = "Ok" }));
         }
 
         private async Task UpdateVbusAsync(Link link)
         {
-            Send(link, new Message(MessageTypes.ProcessIndicator, new Processing { IsDone = false, Message = ApplicationMessages.ProcessingMessage }));
+            Send(link, new Message(MessageTypes.Processing, new Processing { IsDone = false, Message = ApplicationMessages.ProcessingMessage }));
             await Task.Delay(2000).ConfigureAwait(false);
-            Send(link, new Message(MessageTypes.ProcessIndicator, new Processing { IsDone = true }));
+            Send(link, new Message(MessageTypes.Processing, new Processing { IsDone = true }));
         }
 
         /// <summary>"fload 1 n" loads memory map n, "fload 2 n" feature code n; 136 is a wrong file type, 129 a file not found.</summary>

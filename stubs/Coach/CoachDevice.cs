@@ -318,7 +318,7 @@ namespace Coach
 
                     var serializer = new BinaryBluetoothSerializer();
                     var request = serializer.ReadMessage(body);
-                    if (request == null || request.MessageType != MessageTypes.NETWORKACCESSREQUEST)
+                    if (request == null || request.MessageType != MessageTypes.AccessRequest)
                     {
                         return;
                     }
@@ -328,7 +328,7 @@ namespace Coach
                     {
                         known = FindUser(access.UserId) != null;
                     }
-                    var reply = serializer.WriteMessage(new Message(MessageTypes.NETWORKACCESSRESPONSE, new AccessStatus { HasAccess = known }));
+                    var reply = serializer.WriteMessage(new Message(MessageTypes.AccessStatus, new AccessStatus { HasAccess = known }));
                     var bytes = BitConverter.GetBytes(reply.Length).Concat(reply).ToArray();
                     await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
                 }
@@ -373,7 +373,7 @@ namespace Coach
             lock (sync)
             {
                 serviceUntil = null;
-                Send(current, new Message(MessageTypes.ServiceModeStatus, new ServiceModeData { State = ServiceModeState.Exiting }));
+                Send(current, new Message(MessageTypes.ServiceMode, new ServiceModeData { State = ServiceModeState.Exit }));
                 return current != null;
             }
         }
@@ -383,7 +383,7 @@ namespace Coach
             lock (sync)
             {
                 homePageId = pageId;
-                Send(current, new Message(MessageTypes.UpdateHomePage, pageId));
+                Send(current, new Message(MessageTypes.HomePageChanged, pageId));
                 return current != null;
             }
         }

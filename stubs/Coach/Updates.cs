@@ -64,11 +64,11 @@ namespace Coach
             if (options.Type != 1)
             {
                 announcedSoftware = info;
-                Send(link, new Message(MessageTypes.SoftwareUpdate, new SoftwareUpdate { SoftwareInfo = info }));
+                Send(link, new Message(MessageTypes.CoachSoftwareUpdate, new SoftwareUpdate { SoftwareInfo = info }));
                 return;
             }
             bool held = software != null && software.Id == info.Id;
-            Send(link, new Message(MessageTypes.SoftwareUpdate, new SoftwareUpdate { SoftwareInfo = held ? new SoftwareInformation() : info }));
+            Send(link, new Message(MessageTypes.CoachSoftwareUpdate, new SoftwareUpdate { SoftwareInfo = held ? new SoftwareInformation() : info }));
             if (!held)
             {
                 _ = InstallAsync(link, info);
@@ -191,9 +191,9 @@ namespace Coach
                     FileCheck.IBridgeFileTypes type;
                     switch (file.Properties.FileType)
                     {
-                        case FileProperties.FileTypes.FLASH: type = FileCheck.IBridgeFileTypes.Flash; break;
-                        case FileProperties.FileTypes.MEMMAP: type = FileCheck.IBridgeFileTypes.MemoryMap; break;
-                        case FileProperties.FileTypes.FC_RELEASE: type = FileCheck.IBridgeFileTypes.FeatureCode; break;
+                        case FileProperties.FileTypes.FLASH: type = FileCheck.IBridgeFileTypes.FLASH; break;
+                        case FileProperties.FileTypes.MEMMAP: type = FileCheck.IBridgeFileTypes.MEMMAP; break;
+                        case FileProperties.FileTypes.FC_RELEASE: type = FileCheck.IBridgeFileTypes.FC_REL; break;
                         default: continue;
                     }
                     systemParts[type] = new FileCheck { FileType = type, Configuration = (short)file.Properties.Configuration, Version = (short)file.Properties.Version, CRC = file.CRC.Value };

@@ -42,7 +42,7 @@ namespace IxsaRia.Tests
                 InternetInformation = new InternetInformation { IpAddress = new byte[] { 127, 0, 0, 1 }, Port = 8080 },
                 UserPermissions = new UserPermissions { HasVideoAccess = true, IsOwner = true }, HasOwner = true,
             };
-            var (f, back) = Trip(T.CoachDeviceInformation, cdi);
+            var (f, back) = Trip(T.CoachDeviceDetails, cdi);
 
             Assert.Equal(144, f.Length);
             Assert.Equal(11, f[0]);
@@ -70,7 +70,7 @@ namespace IxsaRia.Tests
 
             // An older coach's details carry no group id; they encode with zeros there.
             cdi.GroupId = string.Empty;
-            Assert.Equal(new byte[16], Trip(T.CoachDeviceInformation, cdi).frame.Skip(95).Take(16));
+            Assert.Equal(new byte[16], Trip(T.CoachDeviceDetails, cdi).frame.Skip(95).Take(16));
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace IxsaRia.Tests
                 MobileDeviceId = G3, Reconnect = true, MajorMPV = 1, MinorMPV = 1,
                 UserInfo = new UserProfile { UserId = G1, FirstName = "Ann", LastName = "Lee", UserName = "ann@example.test", Password = "secret", CoachRole = 2 },
             };
-            var (f, back) = Trip(T.MobileDeviceInformation, info);
+            var (f, back) = Trip(T.MobileDeviceDetails, info);
 
             Assert.Equal(181, f.Length);
             Assert.Equal(14, f[0]);
@@ -98,7 +98,7 @@ namespace IxsaRia.Tests
         public void WidgetVisibilityOfMoreThan128WidgetsKeepsEveryFlag()
         {
             var flags = Enumerable.Range(0, 200).Select(i => i % 7 == 0).ToList();
-            var (f, back) = Trip(T.WidgetVisibilityChanged, new WidgetVisibilityDetails { VisibilityFlags = flags });
+            var (f, back) = Trip(T.WidgetVisibility, new WidgetVisibilityDetails { VisibilityFlags = flags });
 
             Assert.Equal(33, f.Length);
             Assert.Equal(flags, Data<WidgetVisibilityDetails>(back).VisibilityFlags.Take(200));
@@ -127,8 +127,8 @@ namespace IxsaRia.Tests
         [Fact]
         public void CommandAndPageStatusCarryEveryWidgetField()
         {
-            var ac = new ActionCommand { MobileCommand = ActionCommand.Action.BSwHeart, Value = -3, Id = 17, PageId = 5, IsPressed = true, On = true };
-            var (f, back) = Trip(T.ActionCommand, ac);
+            var ac = new ActionCommand { MobileCommand = ActionCommand.Action.HoldSwitchHeartBeat, Value = -3, Id = 17, PageId = 5, IsPressed = true, On = true };
+            var (f, back) = Trip(T.Command, ac);
             Assert.Equal(16, f.Length);
             Assert.Equal(new byte[] { 0, 4 }, f.Take(2));
             var c = Data<ActionCommand>(back);
@@ -177,7 +177,7 @@ namespace IxsaRia.Tests
             Assert.Equal(nets.Select(n => (n.Name, n.Remembered, n.Available, n.Connected, n.Strength)),
                 Data<List<NetworkInfo>>(back).Select(n => (n.Name, n.Remembered, n.Available, n.Connected, n.Strength)));
 
-            foreach (var action in new[] { NetworkInfo.NetworkAction.Add, NetworkInfo.NetworkAction.Remove })
+            foreach (var action in new[] { NetworkInfo.NetworkAction.Connect, NetworkInfo.NetworkAction.Forget })
             {
                 var net = new NetworkInfo { Name = "home", Password = "pass word", Remembered = true, Connected = true, Strength = 55, Action = action };
                 (f, back) = Trip(T.WifiNetwork, net);
@@ -194,24 +194,24 @@ namespace IxsaRia.Tests
             var cams = new List<CameraInformation> {
                 new CameraInformation { Id = 1, Action = "ACAM 3", Port = 554, ConfigurationId = 2, Name = "Dock", Ip = "cam1.local", StreamName = "main", URL = "rtsp://cam1.local/main", Protocol = "rtsp" },
                 new CameraInformation { Id = 2, Action = CameraInformation.CONVERTER_NAME, Port = 80, ConfigurationId = 3, Name = "Rear", Ip = "", StreamName = "s", URL = "u", Protocol = "http" } };
-            var (f, back) = Trip(T.MOBILE_APP_CAMERA_CONFIG, new CameraConfigurationData { Cameras = cams });
+            var (f, back) = Trip(T.CameraConfiguration, new CameraConfigurationData { Cameras = cams });
 
             Assert.Equal(new byte[] { 38, 2 }, f.Take(2));
             Assert.Equal(3, BitConverter.ToUInt16(f, 2 + 6));
             Assert.Equal(cams.Select(c => (c.Id, c.Action, c.Port, c.ConfigurationId, c.Name, c.Ip, c.StreamName, c.URL, c.Protocol)),
                 Data<CameraConfigurationData>(back).Cameras.Select(c => (c.Id, c.Action, c.Port, c.ConfigurationId, c.Name, c.Ip, c.StreamName, c.URL, c.Protocol)));
-            Assert.Equal(new byte[] { 38 }, Trip(T.MOBILE_APP_CAMERA_CONFIG, null).frame);
+            Assert.Equal(new byte[] { 38 }, Trip(T.CameraConfiguration, null).frame);
         }
 
         [Fact]
         public void NotificationAndProcessingTravelAsMapperCodes()
         {
-            var (f, back) = Trip(T.NOTIFICATION, new Notification { Message = Notification.WifiRequiredMsg });
+            var (f, back) = Trip(T.Notification, new Notification { Message = Notification.WifiRequiredMsg });
             Assert.Equal(new byte[] { 1, 0, 0, 0, 8 }, f);
             Assert.Equal(Notification.WifiRequiredTitle, Data<Notification>(back).Title);
 
             var p = new Processing { IsDone = false, Message = ApplicationMessages.UpdatingCoachMessage, Notification = new Notification { NotificationType = Notification.NotificationTypes.NoUIError } };
-            (f, back) = Trip(T.BACKGROUND_PROCESS_STATUS, p);
+            (f, back) = Trip(T.Processing, p);
             Assert.Equal(new byte[] { 8, 0, 0, 0, 0, 1, 3 }, f);
             var r = Data<Processing>(back);
             Assert.Equal((false, ApplicationMessages.UpdatingCoachMessage, Notification.NotificationTypes.NoUIError), (r.IsDone, r.Message, r.Notification.NotificationType));
@@ -221,14 +221,14 @@ namespace IxsaRia.Tests
         public void ServiceModeAndSoftwareUpdateRoundTrip()
         {
             var until = new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            var (f, back) = Trip(T.ServiceModeStatus, new ServiceModeData { State = ServiceModeState.RequestServiceMode, Until = until });
+            var (f, back) = Trip(T.ServiceMode, new ServiceModeData { State = ServiceModeState.Enter, Until = until });
             Assert.Equal(new byte[] { 44, 1 }, f.Take(2));
             Assert.Equal(10, f.Length);
             var s = Data<ServiceModeData>(back);
             Assert.Equal((ServiceModeState.Enter, until), (s.State, s.Until.Value));
 
             var sw = new SoftwareUpdate { SoftwareInfo = new SoftwareInformation { Id = 300, Version = 2, Configuration = 3, SoftwareUpdateNumber = 4 } };
-            (f, back) = Trip(T.SendSoftwareUpdate, sw);
+            (f, back) = Trip(T.CoachSoftwareUpdate, sw);
             Assert.Equal(new byte[] { 21, 0x2C, 0x01, 2, 3, 4 }, f);
             var i = Data<SoftwareUpdate>(back).SoftwareInfo;
             Assert.Equal((300, 2, 3, 4), (i.Id, i.Version, i.Configuration, i.SoftwareUpdateNumber));

@@ -98,7 +98,7 @@ namespace IxsaRia.Tests
             Assert.NotNull(CommunicationCenter.HeartbeatTimer);
 
             // Only the heartbeats count: a widget of an earlier app run may still send its command here.
-            Message Beat() { lock (below.Sent) return below.Sent.FirstOrDefault(m => m.MessageType == MessagingEnums.MessageTypes.WIDGETHEARTBEAT); }
+            Message Beat() { lock (below.Sent) return below.Sent.FirstOrDefault(m => m.MessageType == MessagingEnums.MessageTypes.Heartbeat); }
             SpinWait.SpinUntil(() => Beat() != null, 3000);
             CommunicationCenter.RemoveHeartbeat(9);
             Assert.Null(CommunicationCenter.HeartbeatTimer);
@@ -164,8 +164,8 @@ namespace IxsaRia.Tests
         private static Func<NetworkStream, Task> Answer(bool hasAccess, int lengthChange = 0, bool splitHeader = false) => async stream =>
         {
             var request = await ReadRequest(stream);
-            Assert.Equal(MessagingEnums.MessageTypes.NETWORKACCESSREQUEST, request.MessageType);
-            var reply = new BinaryBluetoothSerializer().WriteMessage(new Message(MessagingEnums.MessageTypes.NETWORKACCESSRESPONSE, new AccessStatus { HasAccess = hasAccess }));
+            Assert.Equal(MessagingEnums.MessageTypes.AccessRequest, request.MessageType);
+            var reply = new BinaryBluetoothSerializer().WriteMessage(new Message(MessagingEnums.MessageTypes.AccessStatus, new AccessStatus { HasAccess = hasAccess }));
             var header = BitConverter.GetBytes(reply.Length + lengthChange);
             await stream.WriteAsync(header, 0, splitHeader ? 2 : 4);
             if (splitHeader)

@@ -17,8 +17,8 @@ namespace IxsaRia.Tests
     {
         public static IEnumerable<object[]> PiMessages() => new[]
         {
-            new object[] { T.MOBILE_APP_DEVICE_INFORMATION, 14, new MobileDeviceInformation { MobileDeviceId = "m1", UserInfo = new UserProfile { UserId = "u1", UserName = "ann" }, MajorMPV = 1, MinorMPV = 3 } },
-            new object[] { T.COACH_DEVICE, 11, new CoachDeviceInformation { CoachId = "c1", CoachName = "23-COACH-1", CoachBuild = "1.2.3", MajorMPV = 1, MinorMPV = 3 } },
+            new object[] { T.MobileDeviceDetails, 14, new MobileDeviceInformation { MobileDeviceId = "m1", UserInfo = new UserProfile { UserId = "u1", UserName = "ann" }, MajorMPV = 1, MinorMPV = 3 } },
+            new object[] { T.CoachDeviceDetails, 11, new CoachDeviceInformation { CoachId = "c1", CoachName = "23-COACH-1", CoachBuild = "1.2.3", MajorMPV = 1, MinorMPV = 3 } },
             new object[] { T.UpdateData, 7, new UpdateData { UIId = 12, Pages = new Dictionary<int, string> { [1] = "{}" } } },
             new object[] { T.AvailableNetworks, 13, new List<NetworkInfo> { new NetworkInfo { Name = "home", Strength = 3 } } },
             new object[] { T.ConnectionResult, 12, new NetworkInfo { Name = "home", Connected = true } },

@@ -42,12 +42,12 @@ namespace IxsaRia.Tests
             {
                 received.Add(e.Message);
                 if (received.Count == 1)
-                    server.SendMessage(new Message(T.UpdateHomePage, 42));
+                    server.SendMessage(new Message(T.HomePageChanged, 42));
                 return System.Threading.Tasks.Task.CompletedTask;
             };
 
-            var first = new Message(T.UpdateHomePage, 41);
-            var second = new Message(T.WIDGETHEARTBEAT, new HashSet<int> { 5, 6 });
+            var first = new Message(T.HomePageChanged, 41);
+            var second = new Message(T.Heartbeat, new HashSet<int> { 5, 6 });
             server.SendMessage(first);
             server.SendMessage(second);
 

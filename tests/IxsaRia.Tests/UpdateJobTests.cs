@@ -184,7 +184,7 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => wizard.IsReady && wizard.ButtonText == "Install Software"));
                 Tap(wizard.NextStep);
                 // The app reports the update complete only when the coach's last checksum is the image's CRC32.
-                Assert.True(WaitFor(() => { lock (seen) return seen.Any(m => m.MessageType == MessagingEnums.MessageTypes.GoProgress && MessageSerializer.DeserializeObject<ProgressStatusUpdate>(m.Data).Complete); }, 40000));
+                Assert.True(WaitFor(() => { lock (seen) return seen.Any(m => m.MessageType == MessagingEnums.MessageTypes.ProgressUpdate && MessageSerializer.DeserializeObject<ProgressStatusUpdate>(m.Data).Complete); }, 40000));
                 ReconnectSoon();
                 Assert.True(WaitFor(() => wizard.ConfigStep == ConfigurationStep.InstallSystem, 15000), wizard.ErrorLabel);
                 // Back from its DFU, the coach reports the build of the software it installed; the

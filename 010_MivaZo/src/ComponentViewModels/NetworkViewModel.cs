@@ -166,7 +166,7 @@ namespace MivaZo.ComponentViewModels
                 if (attemptConnection)
                 {
                     wifiParent.ManagingNetwork(NetworkOperation.Connect, true);
-                    Network.Action = NetworkAction.Add;
+                    Network.Action = NetworkAction.Connect;
                     SendConnectionRequest(Network);
                     // The password is cleared once the request has been sent.
                     Network.Password = null;

@@ -99,7 +99,7 @@ namespace MivaZo.Logic
             };
             Message msg = new Message
             {
-                MessageType = MessagingEnums.MessageTypes.MOBILE_APP_DEVICE_INFORMATION,
+                MessageType = MessagingEnums.MessageTypes.MobileDeviceDetails,
                 Data = MessageSerializer.SerializeObject(info)
             };
             cc.PassDown(msg);

@@ -21,9 +21,7 @@ namespace IxlaRo.MessagingStack.EventArgClasses
             Web,
             Bluetooth,
             Socket,
-            Internet = Web,
-            Control = Web,
-            bluetooth = Bluetooth
+            Control = Web
         }
 
         public enum ConnectionStatus
@@ -32,18 +30,7 @@ namespace IxlaRo.MessagingStack.EventArgClasses
             Connected,
             Fail,
             Disconnected,
-            LostCommunication,
-            CONNECTING = Connecting,
-            started = Connecting,
-            CONNECTED = Connected,
-            failed = Fail,
-            DISCONNECTED = Disconnected
-        }
-
-        public enum SystemType
-        {
-            WIFIE = (int)SoldeVo.Enums.Coach.CoachType.Pi,
-            IMPRESIONE = (int)SoldeVo.Enums.Coach.CoachType.BtomPlus
+            LostCommunication
         }
     }
 }

@@ -9,10 +9,7 @@ namespace IxlaRo.MessagingStack.MessageData
         {
             FLASH,
             FC_REL,
-            MEMMAP,
-            Flash = FLASH,
-            FeatureCode = FC_REL,
-            MemoryMap = MEMMAP
+            MEMMAP
         }
         public IBridgeFileTypes FileType { get; set; }
         public short Configuration { get; set; }

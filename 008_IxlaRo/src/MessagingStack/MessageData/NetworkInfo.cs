@@ -8,11 +8,7 @@ namespace IxlaRo.MessagingStack.MessageData
         public enum NetworkAction
         {
             Connect,
-            Forget,
-            Add = Connect,
-            Remove = Forget,
-            Online = Connect,
-            Login = Forget
+            Forget
         }
 
         public NetworkInfo()

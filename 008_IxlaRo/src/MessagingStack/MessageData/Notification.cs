@@ -26,10 +26,7 @@ namespace IxlaRo.MessagingStack.MessageData
             Standard = ConnectionError,
             Ok = ConnectionError,
             YesNo = Notification,
-            Alert = Notification,
-            Fatal = ERROR,
-            Warning = INFO,
-            DataChangedNotification = UiChangedNotification
+            Alert = Notification
         };
 
         /// <summary>

@@ -8,8 +8,6 @@ namespace IxlaRo.MessagingStack.MessageData
         Enter = 1,
         In = 2,
         Exit = 3,
-        Out = 4,
-        RequestServiceMode = Enter,
-        Exiting = Exit
+        Out = 4
     }
 }

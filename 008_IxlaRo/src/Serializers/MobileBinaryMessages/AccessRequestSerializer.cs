@@ -19,7 +19,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
         {
             byte[] bytes = new byte[MessageSize];
 
-            bytes[0] = (byte)Enums.FENNODEX_BinaryMessageId.AccessRequest;
+            bytes[0] = (byte)MessagingStack.MessagingEnums.MessageTypes.AccessRequest;
 
             // Parse the guid as hex.
             System.Guid mobileId = new System.Guid(message.MobileId);

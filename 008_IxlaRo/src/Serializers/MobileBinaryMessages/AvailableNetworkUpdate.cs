@@ -66,7 +66,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 // For example, 3 networks give 8 + 3 * 37 = 119 bytes.
                 payload = new byte[8 + (networks.Count * NETWORK_INFO_PACKET_SIZE)];
 
-                payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.AvailableNetworkList;
+                payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.AvailableNetworkUpdate;
                 int key = 1;
                  
                 System.BitConverter.GetBytes(key).CopyTo(payload, (int)Enums.AvailableNetworkByteOrder.SequenceKey);

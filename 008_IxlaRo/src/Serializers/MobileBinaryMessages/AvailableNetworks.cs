@@ -42,7 +42,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             {
                 result = new byte[1];
             }
-            result[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.AvailableNetworks;
+            result[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.AvailableNetworks;
 
             return result;
         }

@@ -61,7 +61,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             }
 
             byte[] payload = new byte[messageSize];
-            payload[(int)Enums.CameraConfigByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.CameraConfig;
+            payload[(int)Enums.CameraConfigByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.CameraConfiguration;
             // The count is cast to a byte, so more than 255 cameras would wrap and disagree with
             // the records written.
             payload[(int)Enums.CameraConfigByteOrder.TotalInformationsByte] = (byte)cameraBytes.Count;

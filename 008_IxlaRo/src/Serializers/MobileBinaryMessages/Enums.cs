@@ -1,22 +1,10 @@
 namespace IxlaRo.Serializers.MobileBinaryMessages
 {
     /// <summary>
-    /// Tables of the binary frames. Message ids equal MessagingEnums.MessageTypes, which
-    /// WriteMessage writes over byte 0 anyway.
+    /// Tables of the binary frames.
     /// </summary>
     public static class Enums
     {
-        public enum FENNODEX_BinaryMessageId
-        {
-            AvailableNetworkList = 10,
-            AvailableNetworkConnect = 12,
-            AvailableNetworks = 13,
-            MobileInfo = 14,
-            CameraConfig = 38,
-            AccessRequest = 42,
-            InternetInformation = 45
-        }
-
         public enum BluetoothByteOrder { Type = 0 }
 
         public enum BoolValue { False = 0, True = 1 }

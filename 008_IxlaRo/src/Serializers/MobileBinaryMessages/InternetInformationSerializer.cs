@@ -27,7 +27,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             // Ten fixed bytes: type, flags, four of IP, four of port; the name follows.
             byte[] result = new byte[10 + nameBytes.Length];
 
-            result[(int)Enums.BluetoothByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.InternetInformation;
+            result[(int)Enums.BluetoothByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.InternetInformation;
             // Bit 0 is the internet connection and bit 1 the Azure connection.
             result[BoolsByte] =
                 (byte)((message.InterentConnected ? 1 : 0) +

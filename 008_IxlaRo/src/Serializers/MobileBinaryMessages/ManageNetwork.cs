@@ -26,14 +26,14 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 result.Remembered = (flags & (int)Enums.AvailableNetworkByteOrder.RememberedFlag) == (int)Enums.AvailableNetworkByteOrder.RememberedFlag;
                 result.Available = (flags & (int)Enums.AvailableNetworkByteOrder.AvailableFlag) == (int)Enums.AvailableNetworkByteOrder.AvailableFlag;
                 result.Connected = (flags & (int)Enums.AvailableNetworkByteOrder.ConnectedFlag) == (int)Enums.AvailableNetworkByteOrder.ConnectedFlag;
-                // Any action byte other than Online is read as Login.
-                result.Action = (bytes[UnderAction] == (int)NetworkInfo.NetworkAction.Online ? NetworkInfo.NetworkAction.Online : NetworkInfo.NetworkAction.Login);
+                // Any action byte other than Connect is read as Forget.
+                result.Action = (bytes[UnderAction] == (int)NetworkInfo.NetworkAction.Connect ? NetworkInfo.NetworkAction.Connect : NetworkInfo.NetworkAction.Forget);
                 result.Name = BinaryParserHelper.GetStringFromArray(bytes, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameStart, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameSize);
                 result.Strength = BitConverter.ToUInt32(bytes, (int)Enums.AvailableNetworkByteOrder.NetworkInfoStrengthStart);
              }
 
             // The password is read only from a full-length message of at least 102 bytes.
-            if (bytes.Length >= (62 + 40))
+            if (bytes.Length >= (int)MessageSizes.WifiConnect_BYTES)
             {
                 result.Password = BinaryParserHelper.GetStringFromArray(bytes, 39, (int)MessageSizes.NetworkPasscode);
             }
@@ -44,7 +44,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
         {
             byte[] payload = new byte[(int)MessageSizes.WifiConnect_BYTES];
 
-            payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.AvailableNetworkConnect;
+            payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.ManageNetwork;
 
             //Encode name
             byte[] encodedName = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.Name, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameSize);
@@ -64,9 +64,9 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             //Encode Strength
             System.BitConverter.GetBytes(info.Strength).CopyTo(payload, (int)Enums.AvailableNetworkByteOrder.NetworkInfoStrengthStart);
 
-            // The cast binds before the comparison, so an action of 0 is sent as Online and any
-            // other as Login.
-            payload[UnderAction] = (byte)(int)info.Action == 0 ? (byte)NetworkInfo.NetworkAction.Online : (byte)NetworkInfo.NetworkAction.Login;
+            // The cast binds before the comparison, so an action of 0 is sent as Connect and any
+            // other as Forget.
+            payload[UnderAction] = (byte)info.Action == (byte)NetworkInfo.NetworkAction.Connect ? (byte)NetworkInfo.NetworkAction.Connect : (byte)NetworkInfo.NetworkAction.Forget;
 
             byte[] encodedPass = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.Password, (int)MessageSizes.NetworkPasscode);
             encodedPass.CopyTo(payload, 39);

@@ -41,7 +41,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             MobileDeviceInformation info = MessageSerializer.DeserializeObject<MobileDeviceInformation>(message.Data, false);
 
             byte[] payload = new byte[(int)MessageSizes.MobileInfo_BYTES];
-            payload[(int)Enums.MobileDetailsByteOrder.Type] = (byte)Enums.FENNODEX_BinaryMessageId.MobileInfo;
+            payload[(int)Enums.MobileDetailsByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.MobileDeviceDetails;
 
             System.Guid userId = new System.Guid(info.UserInfo.UserId);
             userId.ToByteArray().CopyTo(payload, (int)Enums.MobileDetailsByteOrder.UserIdStart);

@@ -40,7 +40,7 @@ namespace MivaZo.ComponentViewModels.Settings
 
             // The state is only a request. Whether the coach enters service mode is left to the
             // receiving side.
-            ServiceModeData data = new ServiceModeData { State = ServiceModeState.RequestServiceMode };
+            ServiceModeData data = new ServiceModeData { State = ServiceModeState.Enter };
 
             Message message = new Message(MessageTypes.ServiceMode, data);
             ((CommunicationServer)SolreDor.CommunicationCenter.GetInstance()).SendMessage(message);

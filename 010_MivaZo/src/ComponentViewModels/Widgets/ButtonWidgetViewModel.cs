@@ -247,7 +247,7 @@ namespace MivaZo.ComponentViewModels.Widgets
 
             base.OnUp(args);
 
-            var commandAction = isJCmd ? ActionCommand.Action.JMMI : ActionCommand.Action.Write;
+            var commandAction = isJCmd ? ActionCommand.Action.JCmd : ActionCommand.Action.Write;
 
             var message = CreateCommand(false, 0, commandAction);
 
@@ -343,7 +343,7 @@ namespace MivaZo.ComponentViewModels.Widgets
             // heartbeat, because their release sends nothing.
             if (!IsAcam || Parent.HasLocalVideoAccess)
             {
-                var commandAction = isJCmd ? ActionCommand.Action.JMMI : IsAcam ? ActionCommand.Action.ACAM : ActionCommand.Action.Write;
+                var commandAction = isJCmd ? ActionCommand.Action.JCmd : IsAcam ? ActionCommand.Action.ACAM : ActionCommand.Action.Write;
 
                 var message = CreateCommand(true, 0, commandAction);
 
@@ -391,7 +391,7 @@ namespace MivaZo.ComponentViewModels.Widgets
             ActionCommand actionCommand = new IxlaRo.ActionCommand()
             {
                 Id = this.Widget.Id,
-                MobileCommand = IxlaRo.ActionCommand.Action.BSwHeart
+                MobileCommand = IxlaRo.ActionCommand.Action.HoldSwitchHeartBeat
             };
 
             IxlaRo.MessagingStack.Message message = new IxlaRo.MessagingStack.Message()
