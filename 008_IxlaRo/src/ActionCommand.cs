@@ -42,8 +42,7 @@ namespace IxlaRo
             encodedCommand += Id.ToString("X8");
             encodedCommand += PageId.ToString("X8");
 
-            int tempCmd = (int)MobileCommand;
-            encodedCommand += tempCmd.ToString("X2");
+            encodedCommand += ((int)MobileCommand).ToString("X2");
 
             encodedCommand += Value.ToString("X8");
 
@@ -70,13 +69,11 @@ namespace IxlaRo
 
         public void Decode(string encodedCommand)
         {
-            string idString = encodedCommand;
             const int idLength = 8;
-            idString = idString.Substring(0, idLength);
-            string pageIdString = encodedCommand;
+            string idString = encodedCommand.Substring(0, idLength);
 
             const int pageIdLength = 8;
-            pageIdString = pageIdString.Substring(idLength, pageIdLength);
+            string pageIdString = encodedCommand.Substring(idLength, pageIdLength);
 
             const int commandLength = 2;
             string commandString = encodedCommand.Substring(idLength + pageIdLength, commandLength);
@@ -90,8 +87,7 @@ namespace IxlaRo
             Id = Convert.ToInt32(idString, 16);
             PageId = Convert.ToInt32(pageIdString, 16);
 
-            int temp = Convert.ToInt32(commandString, 16);
-            MobileCommand = (Action)temp;
+            MobileCommand = (Action)Convert.ToInt32(commandString, 16);
             Value = Convert.ToInt32(valueString, 16);
 
             DecodeBools(boolSection);
@@ -101,8 +97,7 @@ namespace IxlaRo
         {
             if (encodedCommand.Length >= COMMAND_LENGTH_BINARY)     // 4+4+1+2+4
             {
-                int cmd = (int)encodedCommand[0];
-                MobileCommand = (Action)cmd;
+                MobileCommand = (Action)encodedCommand[0];
                 Value = BitConverter.ToInt16(encodedCommand, 1);
                 Id = BitConverter.ToInt32(encodedCommand, 3);
                 PageId = BitConverter.ToInt32(encodedCommand, 7);
@@ -127,21 +122,19 @@ namespace IxlaRo
 
             convert_bool += bool_section;
 
-            char boolSection = (char)convert_bool;
-
-            return boolSection;
+            return (char)convert_bool;
         }
 
         // Pulls bits out of character starting from A
         private void DecodeBools(string boolSection)
         {
-            int bool_section = (int)boolSection[0];
+            int bool_section = boolSection[0];
             bool_section = bool_section - UPPERCASE_A;
 
-            IsPressed = ((bool_section >> 3 & 1) == 1 ? 1 : 0) == 1;
-            IsSliding = ((bool_section >> 2 & 1) == 1 ? 1 : 0) == 1;
-            On = ((bool_section >> 1 & 1) == 1 ? 1 : 0) == 1;
-            Fault = ((bool_section & 1) == 1 ? 1 : 0) == 1;
+            IsPressed = (bool_section >> 3 & 1) == 1;
+            IsSliding = (bool_section >> 2 & 1) == 1;
+            On = (bool_section >> 1 & 1) == 1;
+            Fault = (bool_section & 1) == 1;
         }
     }
 }

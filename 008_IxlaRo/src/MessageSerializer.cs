@@ -47,9 +47,7 @@ namespace IxlaRo
 
         public static string SerializeObjectToJson(object obj)
         {
-            var settings = new JsonSerializerSettings();
-            string serializedString = JsonConvert.SerializeObject(obj);
-            return serializedString;
+            return JsonConvert.SerializeObject(obj);
         }
 
         public static byte[] ReserializeMessageWithCompression(Message message)
@@ -97,9 +95,9 @@ namespace IxlaRo
             return inputObject;
         }
 
-        public byte[] SplitMessage(byte[] buffer)
+        public byte[] AddLengthHeader(byte[] buffer)
         {
-            int buffLen = Convert.ToInt32(buffer.Length);
+            int buffLen = buffer.Length;
             byte[] buffLenBytes = BitConverter.GetBytes(buffLen);
             buffLenBytes = buffLenBytes.Concat(buffer).ToArray();
             return buffLenBytes;
@@ -146,8 +144,7 @@ namespace IxlaRo
             int sanityCount = 65000;
             while (index < length && count < sanityCount)
             {
-                int start = index > 0 ? index : 0;
-                index += InStream.Read(tempBuff, start, length - index);
+                index += InStream.Read(tempBuff, index, length - index);
                 count += 1;
             }
             if (count >= sanityCount)
@@ -232,9 +229,9 @@ namespace IxlaRo
             Array.Copy(data, index, IPAddress, 0, 4);
 
             var isNull = true;
-            foreach(var bit in IPAddress)
+            foreach(var octet in IPAddress)
             {
-                if(bit != 0)
+                if(octet != 0)
                 {
                     isNull = false;
                     break;

@@ -22,7 +22,7 @@ namespace IxlaRo
 
             Page page = new Page();
             page.Configuration = (int)jsonObject["Configuration"];
-            ((Component)page).DataType = (string)jsonObject["DataType"];
+            page.DataType = (string)jsonObject["DataType"];
             page.Id = (int)jsonObject["Id"];
             page.Locked = (bool)jsonObject["Locked"];
             page.Name = (string)jsonObject["Name"];
@@ -36,10 +36,10 @@ namespace IxlaRo
             page.UpdatePeriod = (int)jsonObject["UpdatePeriod"];
             page.Version = (int)jsonObject["Version"];
 
-            ((Component)page).Images = new List<ComponentImage>();
+            page.Images = new List<ComponentImage>();
             foreach (var img in jsonObject["Images"])
             {
-                ((Component)page).Images.Add(img.ToObject<ComponentImage>(serializer));
+                page.Images.Add(img.ToObject<ComponentImage>(serializer));
             }
 
             page.BaseWidgets = new System.Collections.ObjectModel.ObservableCollection<BaseWidget>();

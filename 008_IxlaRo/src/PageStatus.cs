@@ -26,8 +26,7 @@ namespace IxlaRo
             List<string> tempStrList = new List<string>();
             foreach (ActionCommand command in Commands)
             {
-                string temp = command.Encode();
-                tempStrList.Add(temp);
+                tempStrList.Add(command.Encode());
             }
             return tempStrList.ToArray();
         }

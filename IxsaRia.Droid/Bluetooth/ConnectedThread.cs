@@ -165,9 +165,9 @@ namespace IxsaRia.Droid.Bluetooth
 		{
 			try
 			{
-                // SplitMessage frames the serialized bytes. Write runs on the caller's thread,
+                // AddLengthHeader frames the serialized bytes. Write runs on the caller's thread,
                 // alongside the read loop in Run.
-                var output = serializer.SplitMessage(buffer);
+                var output = serializer.AddLengthHeader(buffer);
                 OutStream.Write(output, 0, output.Length);
             }
 			catch (Exception e) when (e is Java.IO.IOException || e is System.IO.IOException)

@@ -41,8 +41,8 @@ namespace IxsaRia.Tests
         public void AFrameWhoseFirstReadHoldsPartOfThePayloadIsReadWholeAndLeavesTheNextFrame()
         {
             var serializer = new MessageSerializer();
-            var one = serializer.SplitMessage(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.HomePageChanged, 41), false));
-            var two = serializer.SplitMessage(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.HomePageChanged, 42), false));
+            var one = serializer.AddLengthHeader(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.HomePageChanged, 41), false));
+            var two = serializer.AddLengthHeader(MessageSerializer.SerializeObject(new Message(MessagingEnums.MessageTypes.HomePageChanged, 42), false));
             serializer.InStream = new MemoryStream(one.Skip(10).Concat(two).ToArray());
 
             Assert.Equal(41, MessageSerializer.DeserializeObject<int>(serializer.ReadFullMessage(one.Take(10).ToArray()).Data));

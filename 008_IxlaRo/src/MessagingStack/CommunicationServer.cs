@@ -25,8 +25,6 @@ namespace IxlaRo.MessagingStack
 
         #endregion
 
-        public static string ProcessingMessage = "Update in progress.";
-
         /// <summary>
         /// Process-wide flags shared by every server instance. They are static and not
         /// synchronized.
@@ -115,14 +113,12 @@ namespace IxlaRo.MessagingStack
         {
             var processingData = new MessageData.Processing
             {
-                Message = ProcessingMessage,
+                Message = ConfigurationItems.ApplicationMessages.ProcessingMessage,
                 IsDone = isDoneProcessing,
                 Notification = notification
             };
 
-            var bytes = MessageSerializer.SerializeObject(processingData, false);
-
-            return bytes;
+            return MessageSerializer.SerializeObject(processingData, false);
         }
 
         #region Listeners
@@ -164,12 +160,12 @@ namespace IxlaRo.MessagingStack
         /// </summary>
         protected void createStack(List<Layer> stack)
         {
-            Layer child = this;
+            Layer parent = this;
 
             foreach (Layer layer in stack)
             {
-                child.Children.Add(layer);
-                child = layer;
+                parent.Children.Add(layer);
+                parent = layer;
 
                 if (layer is Connection)
                 {

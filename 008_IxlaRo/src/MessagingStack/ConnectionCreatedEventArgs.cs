@@ -1,6 +1,5 @@
 namespace IxlaRo.MessagingStack
 {
-    using IxlaRo.MessagingStack;
     using System;
 
     /// <summary>

@@ -86,13 +86,13 @@ namespace IxlaRo.Serializers
             switch ((flags >> 12) & 15)
             {
                 case 1:
-                    notification.Message = "We are updating your coach." + Environment.NewLine + "This may take a few moments.";
+                    notification.Message = ConfigurationItems.ApplicationMessages.UpdatingCoachMessage;
                     break;
                 case 2:
-                    notification.Message = "Sorry, this coach does not have a mobile UI loaded.";
+                    notification.Message = ConfigurationItems.ApplicationMessages.NoUI;
                     break;
                 case 3:
-                    notification.Message = "We're building the interface for your coach!" + Environment.NewLine + "This will take just a few moments...";
+                    notification.Message = ConfigurationItems.ApplicationMessages.UploadingCoachMessage;
                     break;
                 case 4:
                     notification.Message = "The firmware update failed.";
@@ -143,13 +143,13 @@ namespace IxlaRo.Serializers
 
                 case MessagingEnums.MessageTypes.PageView:
                     Query pv_data = new Query();
-                    pv_data.Id = (int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
+                    pv_data.Id = BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
                     incomingMessage = new Message(MessagingEnums.MessageTypes.PageView, pv_data);                       //Don't log
                     break;
 
                 case MessagingEnums.MessageTypes.FolderStructure:
                     CoachUpdate fs_data = new CoachUpdate();
-                    fs_data.SystemId = (int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
+                    fs_data.SystemId = BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
                     
                     incomingMessage = new Message(MessagingEnums.MessageTypes.FolderStructure, fs_data);
                     break;
@@ -159,8 +159,7 @@ namespace IxlaRo.Serializers
 
                 case MessagingEnums.MessageTypes.ProcessUpdate:
                     ProcessUpdate pu_data = new ProcessUpdate();
-                    int process = (int)serializedMessage[1]; 
-                    pu_data.Process = (ProcessUpdate.ProcessType)process;
+                    pu_data.Process = (ProcessUpdate.ProcessType)serializedMessage[1];
                     pu_data.Success = (serializedMessage[2] != 0);
 
                     incomingMessage = new Message(MessagingEnums.MessageTypes.ProcessUpdate, pu_data);
@@ -168,8 +167,8 @@ namespace IxlaRo.Serializers
 
                 case MessagingEnums.MessageTypes.WidgetStatus:
                     Query wid_data = new Query();
-                    wid_data.Id = (int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
-                    wid_data.ParentId = (int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart + 4);
+                    wid_data.Id = BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
+                    wid_data.ParentId = BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart + 4);
 
                     incomingMessage = new Message(MessagingEnums.MessageTypes.WidgetStatus, wid_data);
                     //Don't log for now
@@ -178,21 +177,19 @@ namespace IxlaRo.Serializers
                 case MessagingEnums.MessageTypes.VersionCheck:
                     if (serializedMessage.Length == (Int32) SerializerIndices.MessageTypeByteSize)
                     {
-                        Message mes = new Message(MessagingEnums.MessageTypes.VersionCheck, null);
-                        incomingMessage = mes;
+                        incomingMessage = new Message(MessagingEnums.MessageTypes.VersionCheck, null);
                     }
                     else if (serializedMessage.Length == (Int32)SerializerIndices.MessageTypeByteSize + 4)
                     {
                         UpdateData old_vc_data = new UpdateData();
                         old_vc_data.UIId = BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart);
 
-                        Message mes = new Message
+                        incomingMessage = new Message
                         {
                             MessageType = MessagingEnums.MessageTypes.VersionCheck,
                             Data = MessageSerializer.SerializeObject(old_vc_data),
                         };
                         Logger.Log( "Passing up: VersionCheck");
-                        incomingMessage = mes;
                     }
                     else if (serializedMessage.Length == (Int32) SerializerIndices.MessageTypeByteSize + 9)
                     {
@@ -206,16 +203,15 @@ namespace IxlaRo.Serializers
                         timeouts.Add(serializedMessage[(Int32)SerializerIndices.DataStart + 7] * 1000);
                         vc_data.TimeoutTimers = timeouts;
                         List<int> lockoutTimers = new List<int>();
-                        lockoutTimers.Add((int) serializedMessage[(Int32)SerializerIndices.DataStart + 8]);
+                        lockoutTimers.Add(serializedMessage[(Int32)SerializerIndices.DataStart + 8]);
                         vc_data.LockoutTimers = lockoutTimers;
 
-                        Message mes = new Message
+                        incomingMessage = new Message
                         {
                             MessageType = MessagingEnums.MessageTypes.VersionCheck,
                             Data = MessageSerializer.SerializeObject(vc_data),
                         };
                         Logger.Log( "Passing up: VersionCheck");
-                        incomingMessage = mes;
                     }
                     else
                     {
@@ -227,7 +223,7 @@ namespace IxlaRo.Serializers
                     Processing p_data = new Processing();
                     if (serializedMessage.Length == 6)
                     {
-                        p_data.IsDone = (serializedMessage[1] == 1) ? true : false;
+                        p_data.IsDone = serializedMessage[1] == 1;
                         switch (serializedMessage[5])
                         {
                             case 1:
@@ -252,7 +248,7 @@ namespace IxlaRo.Serializers
                     }
                     else if (serializedMessage.Length >= 7)
                     {
-                        p_data.IsDone = (serializedMessage[1] == 1) ? true : false;
+                        p_data.IsDone = serializedMessage[1] == 1;
                         p_data.Message = ProcessingMapper.CreateMessage(serializedMessage[5]);
                         p_data.Notification = NotificationMapper.CreateNotification(serializedMessage[6]);
                     }
@@ -268,8 +264,7 @@ namespace IxlaRo.Serializers
                 case MessagingEnums.MessageTypes.AvailableNetworkUpdate:
                     if (serializedMessage.Length == (Int32) SerializerIndices.MessageTypeByteSize)
                     {
-                        Message mes = new Message(MessagingEnums.MessageTypes.AvailableNetworkUpdate, null);
-                        incomingMessage = mes;
+                        incomingMessage = new Message(MessagingEnums.MessageTypes.AvailableNetworkUpdate, null);
                     }
                     else
                     {
@@ -282,12 +277,11 @@ namespace IxlaRo.Serializers
                                 List<NetworkInfo> combinedList = new List<NetworkInfo>();
                                 combinedList.AddRange(AvailableNetworkListPackets[networkPacket.Key].Networks);
                                 AvailableNetworkListPackets.Remove(networkPacket.Key);
-                                Message mes = new Message
+                                incomingMessage = new Message
                                 {
                                     MessageType = MessagingEnums.MessageTypes.AvailableNetworkUpdate,
                                     Data = MessageSerializer.SerializeObject(combinedList),
                                 };
-                                incomingMessage = mes;
                             }
                         }
                         else
@@ -296,12 +290,11 @@ namespace IxlaRo.Serializers
                             if (networkPacket.Networks.Count == networkPacket.TotalItems)
                             {
 
-                                Message mes = new Message
+                                incomingMessage = new Message
                                 {
                                     MessageType = MessagingEnums.MessageTypes.AvailableNetworkUpdate,
                                     Data = MessageSerializer.SerializeObject(networkPacket.Networks),
                                 };
-                                incomingMessage = mes;
                             }
                             //Save this so you can process when the next packet comes in.
                             else
@@ -317,27 +310,24 @@ namespace IxlaRo.Serializers
                     break;
 
                 case MessagingEnums.MessageTypes.ManageNetwork:
-                    Message manageNetwork = new Message(MessagingEnums.MessageTypes.ManageNetwork, ManageNetwork.DecodeBinary(serializedMessage));
-                    incomingMessage = manageNetwork;
+                    incomingMessage = new Message(MessagingEnums.MessageTypes.ManageNetwork, ManageNetwork.DecodeBinary(serializedMessage));
                     break;
 
                 case MessagingEnums.MessageTypes.AvailableNetworks:
                     Notification details = AvailableNetworks.DecodeBinary(serializedMessage);
-                    Message networks = new Message
+                    incomingMessage = new Message
                     {
                         MessageType = MessagingEnums.MessageTypes.AvailableNetworks,
                         Data = details != null ? MessageSerializer.SerializeObject(details) : null,
                     };
-                    incomingMessage = networks;
                     break;
 
                 case MessagingEnums.MessageTypes.MobileDeviceDetails:
-                    Message deviceDetails = new Message(MessagingEnums.MessageTypes.MobileDeviceDetails, Serializers.MobileBinaryMessages.MobileDeviceDetails.DecodeBinary(serializedMessage));
-                    incomingMessage = deviceDetails;
+                    incomingMessage = new Message(MessagingEnums.MessageTypes.MobileDeviceDetails, Serializers.MobileBinaryMessages.MobileDeviceDetails.DecodeBinary(serializedMessage));
                     break;
 
                 case MessagingEnums.MessageTypes.PairingMode:
-                    incomingMessage = new Message(MessagingEnums.MessageTypes.PairingMode, serializedMessage[1] == 0 ? false : true);
+                    incomingMessage = new Message(MessagingEnums.MessageTypes.PairingMode, serializedMessage[1] != 0);
                     break;
 
                 case MessagingEnums.MessageTypes.LinkUpdate:
@@ -369,15 +359,15 @@ namespace IxlaRo.Serializers
                     {
                         CoachLinkInformation link = new CoachLinkInformation();
 
-                        link.coachId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, 1);
+                        link.coachId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, (int)SerializerIndices.LinkUpdate_GuidStart);
                         List<UserProfile> users = new List<UserProfile>();
 
                         //Users start after the guid and the chunk size byte
                         int start = (int) SerializerIndices.LinkUpdate_GuidStart + (int) SerializerIndices.GuidByteLength + 1;
-                        int chunckSize = (int)serializedMessage[(int)SerializerIndices.LinkUpdate_GuidStart + (int)SerializerIndices.GuidByteLength];
+                        int chunkSize = serializedMessage[(int)SerializerIndices.LinkUpdate_GuidStart + (int)SerializerIndices.GuidByteLength];
 
                         //Each user entry must at least reach the coach role byte
-                        while(chunckSize > (int)SerializerIndices.UserNames_CoachRoleStart && start + chunckSize <= serializedMessage.Length)
+                        while(chunkSize > (int)SerializerIndices.UserNames_CoachRoleStart && start + chunkSize <= serializedMessage.Length)
                         {
                             UserProfile user = new UserProfile();
                             user.UserId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, start);
@@ -386,28 +376,27 @@ namespace IxlaRo.Serializers
                             user.UserName = BinaryParserHelper.GetStringFromArray(serializedMessage, start + (int)SerializerIndices.UserNames_UserNameStart, (int)SerializerIndices.UserNames_UserNameStringLength);
                             user.NewPassword = "";
                             user.ConfirmPassword = "";
-                            user.CoachRole = (int)serializedMessage[start + (int)SerializerIndices.UserNames_CoachRoleStart];
+                            user.CoachRole = serializedMessage[start + (int)SerializerIndices.UserNames_CoachRoleStart];
                                 
-                            if(chunckSize >= 146)
+                            if(chunkSize >= 146)
                             {
                                  user.PermissionVideoAccess = ((serializedMessage[start + (int)SerializerIndices.UserNames_VideoPermissionStart] & 0x01) == 0x01);
                             }
 
                             users.Add(user);
-                            start = start + chunckSize;
+                            start = start + chunkSize;
                         }
                         link.Users = users;
-                        Message message = new Message
+                        incomingMessage = new Message
                         {
                             MessageType = MessagingEnums.MessageTypes.LinkUpdate,
                             Data = MessageSerializer.SerializeObject(link),
                         };
                         Logger.Log( "Passing up: LinkUpdate");
-                        incomingMessage = message;
                     }
                     else if (serializedMessage.Length == (int) SerializerIndices.LinkUpdate_GuidStart + (int) SerializerIndices.GuidByteLength)
                     {
-                        coachId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, 1);
+                        coachId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, (int)SerializerIndices.LinkUpdate_GuidStart);
                         Logger.Log( $"LinkUpdate: Got coach id ({coachId}).");
                     }
                     else
@@ -417,13 +406,12 @@ namespace IxlaRo.Serializers
                             coachId = coachId,
                             Users = userProfileList,
                         };
-                       Message message = new Message
+                       incomingMessage = new Message
                         {
                             MessageType = MessagingEnums.MessageTypes.LinkUpdate,
                             Data = MessageSerializer.SerializeObject(link),
                         };
                         Logger.Log( "Passing up: LinkUpdate");
-                        incomingMessage = message;
                         userProfileList = null;
                     }
                     break;
@@ -442,7 +430,7 @@ namespace IxlaRo.Serializers
                     {
                         UserCoachRoleUpdate update = new UserCoachRoleUpdate();
                         update.UserId = BinaryParserHelper.GetGuidFromArrayAsString(serializedMessage, (int) SerializerIndices.UserCoachRole_GuidStart);
-                        update.CoachRole = (int) serializedMessage[(int) SerializerIndices.GuidByteLength + (int) SerializerIndices.UserCoachRole_GuidStart];   // Role goes right after the guid
+                        update.CoachRole = serializedMessage[(int) SerializerIndices.GuidByteLength + (int) SerializerIndices.UserCoachRole_GuidStart];   // Role goes right after the guid
                         incomingMessage = new Message(MessagingEnums.MessageTypes.UpdateUserCoachRole, update);
                     }
                     break;
@@ -466,10 +454,10 @@ namespace IxlaRo.Serializers
                         {
                             SoftwareInfo = new SoftwareInformation()
                         };
-                        sw.SoftwareInfo.Id = (int)(BitConverter.ToInt16(serializedMessage, (int) SerializerIndices.DataStart));
-                        sw.SoftwareInfo.Version = (int)(serializedMessage[(int)SerializerIndices.DataStart + 2]);
-                        sw.SoftwareInfo.Configuration = (int)(serializedMessage[(int)SerializerIndices.DataStart + 3]);
-                        sw.SoftwareInfo.SoftwareUpdateNumber = (int)(serializedMessage[(int)SerializerIndices.DataStart + 4]);
+                        sw.SoftwareInfo.Id = BitConverter.ToInt16(serializedMessage, (int) SerializerIndices.DataStart);
+                        sw.SoftwareInfo.Version = serializedMessage[(int)SerializerIndices.DataStart + 2];
+                        sw.SoftwareInfo.Configuration = serializedMessage[(int)SerializerIndices.DataStart + 3];
+                        sw.SoftwareInfo.SoftwareUpdateNumber = serializedMessage[(int)SerializerIndices.DataStart + 4];
 
                         incomingMessage = new Message(MessagingEnums.MessageTypes.CoachSoftwareUpdate, sw);
                     }
@@ -485,7 +473,7 @@ namespace IxlaRo.Serializers
                     Logger.Log( "Passing up: ChangeBluetoothName");
                     if (serializedMessage.Length == (int)SerializerIndices.MessageTypeByteSize + 1)
                     {
-                        incomingMessage = new Message(MessagingEnums.MessageTypes.ChangeBluetoothName, serializedMessage[1] == 0 ? false : true);
+                        incomingMessage = new Message(MessagingEnums.MessageTypes.ChangeBluetoothName, serializedMessage[1] != 0);
                     }
                     else if (serializedMessage.Length >= (int)SerializerIndices.MessageTypeByteSize + 32)
                     {
@@ -527,13 +515,12 @@ namespace IxlaRo.Serializers
                     if(visibilities.Count > 0)
                     {
                         WidgetVisibilityDetails visibilityDetails = new WidgetVisibilityDetails { VisibilityFlags = visibilities };
-                        Message message = new Message
+                        incomingMessage = new Message
                         {
                             MessageType = MessagingEnums.MessageTypes.WidgetVisibility,
                             Data = MessageSerializer.SerializeObject(visibilityDetails),
                         };
                         Logger.Log( $"Passing up: WidgetVisibility {visibilities.Count}");
-                        incomingMessage = message;
                     }
                     break;
 
@@ -560,10 +547,10 @@ namespace IxlaRo.Serializers
                             command.Id = id;
                             command.Value = val;
                             command.MobileCommand = (ActionCommand.Action)(flags >> 4);
-                            command.IsPressed = ((flags & 0x08) == 0) ? false : true;
-                            command.IsSliding = ((flags & 0x04) == 0) ? false : true;
-                            command.On = ((flags & 0x02) == 0) ? false : true;
-                            command.Fault = ((flags & 0x01) == 0) ? false : true;
+                            command.IsPressed = (flags & 0x08) != 0;
+                            command.IsSliding = (flags & 0x04) != 0;
+                            command.On = (flags & 0x02) != 0;
+                            command.Fault = (flags & 0x01) != 0;
 
                             LogActionCommand(command);
 
@@ -591,7 +578,7 @@ namespace IxlaRo.Serializers
 
                     while (hmstart + hmchunkSize <= serializedMessage.Length)
                     {
-                        pageSet.Add((int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart + (hmstart - 1)));
+                        pageSet.Add(BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart + (hmstart - 1)));
                         hmstart = hmstart + hmchunkSize;
                     }
                     incomingMessage = new Message(MessagingEnums.MessageTypes.Heartbeat, pageSet);
@@ -601,7 +588,7 @@ namespace IxlaRo.Serializers
                     Logger.Log( "Passing up: FileLoadCommand");
                     if (serializedMessage.Length == (Int32) SerializerIndices.MessageTypeByteSize + 4)
                     {
-                        incomingMessage = new Message(MessagingEnums.MessageTypes.FileLoadCommand, (int)BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart));
+                        incomingMessage = new Message(MessagingEnums.MessageTypes.FileLoadCommand, BitConverter.ToInt32(serializedMessage, (Int32)SerializerIndices.DataStart));
                     }
                     else
                     {
@@ -626,12 +613,11 @@ namespace IxlaRo.Serializers
                     break;
 
                 case MessagingEnums.MessageTypes.RequestCoachGuid:
-                    Message requestMessage = new Message
+                    incomingMessage = new Message
                     {
                         MessageType = MessagingEnums.MessageTypes.RequestCoachGuid,
                         Data = null,
                     };
-                    incomingMessage = requestMessage;
                     break;
 
                 case MessagingEnums.MessageTypes.CoachGuid:
@@ -674,10 +660,10 @@ namespace IxlaRo.Serializers
                 case MessagingEnums.MessageTypes.VideoAvailable:
                     VideoInformation videoInfo = new VideoInformation()
                     {
-                        CameraName = BinaryParserHelper.GetStringFromArray(serializedMessage, 1, 32),
-                        Available = (serializedMessage[33] == 1),
-                        CameraNumber = serializedMessage[34],
-                        Url = BinaryParserHelper.GetVariableLengthDecodedString(serializedMessage, 35),
+                        CameraName = BinaryParserHelper.GetStringFromArray(serializedMessage, (int)SerializerIndices.VideoAvailable_StringStart, 32),
+                        Available = (serializedMessage[(int)SerializerIndices.VideoAvailable_BoolIndex] == 1),
+                        CameraNumber = serializedMessage[(int)SerializerIndices.VideoAvailable_NumberIndex],
+                        Url = BinaryParserHelper.GetVariableLengthDecodedString(serializedMessage, (int)SerializerIndices.VideoAvailable_NumberIndex + 1),
                     };
 
                     incomingMessage = new Message(MessagingEnums.MessageTypes.VideoAvailable, videoInfo);
@@ -798,7 +784,7 @@ namespace IxlaRo.Serializers
                 case MessagingEnums.MessageTypes.Command:
                     try
                     {
-                        ActionCommand ac = (ActionCommand)MessageSerializer.DeserializeObject<ActionCommand>(message.Data);
+                        ActionCommand ac = MessageSerializer.DeserializeObject<ActionCommand>(message.Data);
                         serializedMessage = new byte[16];
                         byte[] command = ac.EncodeBinary();
                         command.CopyTo(serializedMessage, (Int32)SerializerIndices.DataStart);
@@ -810,9 +796,9 @@ namespace IxlaRo.Serializers
                     break;
 
                 case MessagingEnums.MessageTypes.Notification:
-                    Notification sample = (Notification)MessageSerializer.DeserializeObject<Notification>(message.Data);
+                    Notification notification = MessageSerializer.DeserializeObject<Notification>(message.Data);
                     serializedMessage = new byte[(Int32) SerializerIndices.MessageTypeByteSize + 4];
-                    serializedMessage[4] = NotificationMapper.MapNotification(sample);
+                    serializedMessage[4] = NotificationMapper.MapNotification(notification);
                     break;
 
                 case MessagingEnums.MessageTypes.PageView:
@@ -836,7 +822,7 @@ namespace IxlaRo.Serializers
                     ProcessUpdate pu_data = MessageSerializer.DeserializeObject<ProcessUpdate>(message.Data);
                     serializedMessage = new byte[(Int32) SerializerIndices.MessageTypeByteSize + 2];
                     serializedMessage[(Int32)SerializerIndices.DataStart] = (byte)pu_data.Process;
-                    serializedMessage[(Int32)SerializerIndices.DataStart + 1] = pu_data.Success == true ? (byte)1 : (byte)0;
+                    serializedMessage[(Int32)SerializerIndices.DataStart + 1] = pu_data.Success ? (byte)1 : (byte)0;
                     break;
 
                 case MessagingEnums.MessageTypes.WidgetStatus:
@@ -954,17 +940,17 @@ namespace IxlaRo.Serializers
                         CoachLinkInformation link = MessageSerializer.DeserializeObject<CoachLinkInformation>(message.Data);
                         serializedMessage = new byte[(int)SerializerIndices.LinkUpdate_UserInfoStart + link.Users.Count() * UserInfoMessageLength];
                         Guid coach = new Guid(link.coachId);
-                        coach.ToByteArray().CopyTo(serializedMessage, 1);
-                        serializedMessage[17] = (byte) UserInfoMessageLength;
+                        coach.ToByteArray().CopyTo(serializedMessage, (int)SerializerIndices.LinkUpdate_GuidStart);
+                        serializedMessage[(int)SerializerIndices.LinkUpdate_GuidStart + (int)SerializerIndices.GuidByteLength] = (byte) UserInfoMessageLength;
                         var start = (int) SerializerIndices.LinkUpdate_UserInfoStart;
 
                         foreach (UserProfile user in link.Users)
                         {
                             Guid userGuid = new Guid(user.UserId);
                             userGuid.ToByteArray().CopyTo(serializedMessage, start);
-                            var first = BinaryParserHelper.GetStringAsserializedMessageWithSize(user.FirstName, 32);
-                            var last = BinaryParserHelper.GetStringAsserializedMessageWithSize(user.LastName, 32);
-                            var username = BinaryParserHelper.GetStringAsserializedMessageWithSize(user.UserName, 64);
+                            var first = BinaryParserHelper.GetStringAsBytesWithSize(user.FirstName, (int)SerializerIndices.UserNames_FirstNameStringLength);
+                            var last = BinaryParserHelper.GetStringAsBytesWithSize(user.LastName, (int)SerializerIndices.UserNames_LastNameStringLength);
+                            var username = BinaryParserHelper.GetStringAsBytesWithSize(user.UserName, (int)SerializerIndices.UserNames_UserNameStringLength);
                             first.CopyTo(serializedMessage, start + (int)SerializerIndices.UserNames_FirstNameStart);
                             last.CopyTo(serializedMessage, start + (int)SerializerIndices.UserNames_LastNameStart);
                             username.CopyTo(serializedMessage, start + (int)SerializerIndices.UserNames_UserNameStart);
@@ -1031,7 +1017,7 @@ namespace IxlaRo.Serializers
                     {
                         string coachName = MessageSerializer.DeserializeString(message.Data);
                         serializedMessage = new byte[(Int32) SerializerIndices.MessageTypeByteSize + 32];
-                        BinaryParserHelper.GetStringAsserializedMessageWithSize(coachName, 32).CopyTo(serializedMessage, (Int32)SerializerIndices.DataStart);
+                        BinaryParserHelper.GetStringAsBytesWithSize(coachName, 32).CopyTo(serializedMessage, (Int32)SerializerIndices.DataStart);
                     }
                     break;
 
@@ -1061,8 +1047,7 @@ namespace IxlaRo.Serializers
                     {
                         BitConverter.GetBytes(command.Id).CopyTo(serializedMessage, offset);
                         BitConverter.GetBytes((Int16) command.Value).CopyTo(serializedMessage, offset + (int)SerializerIndices.ActionCommand_Value);
-                        byte flags = 0x00;
-                        flags = (byte) ((int) command.MobileCommand << 4);
+                        byte flags = (byte) ((int) command.MobileCommand << 4);
                         flags |= (byte) (command.IsPressed ? 0x08 : 0x00);
                         flags |= (byte) (command.IsSliding ? 0x04 : 0x00);
                         flags |= (byte) (command.On ? 0x02 : 0x00);
@@ -1099,7 +1084,7 @@ namespace IxlaRo.Serializers
                     {
                         string filename = MessageSerializer.DeserializeString(message.Data);
                         serializedMessage = new byte[(Int32) SerializerIndices.MessageTypeByteSize + 32];
-                        BinaryParserHelper.GetStringAsserializedMessageWithSize(filename, 32).CopyTo(serializedMessage, (Int32)SerializerIndices.DataStart);
+                        BinaryParserHelper.GetStringAsBytesWithSize(filename, 32).CopyTo(serializedMessage, (Int32)SerializerIndices.DataStart);
                     }
                     else
                     {
@@ -1146,7 +1131,7 @@ namespace IxlaRo.Serializers
                     int urlstart = (int) SerializerIndices.VideoAvailable_NumberIndex + 1;
                     int messageSize = urlstart + url.Length;       /* message type, then 32 byte string, one byte bool, one byte number, then the url */
                     serializedMessage = new byte[messageSize];
-                    BinaryParserHelper.GetStringAsserializedMessageWithSize(videoInfo.CameraName, 32).CopyTo(serializedMessage, (int) SerializerIndices.VideoAvailable_StringStart);
+                    BinaryParserHelper.GetStringAsBytesWithSize(videoInfo.CameraName, 32).CopyTo(serializedMessage, (int) SerializerIndices.VideoAvailable_StringStart);
                     serializedMessage[(int)SerializerIndices.VideoAvailable_BoolIndex] = (byte) (videoInfo.Available ? 0x01 : 0x00);
                     serializedMessage[(int)SerializerIndices.VideoAvailable_NumberIndex] = videoInfo.CameraNumber;
                     url.CopyTo(serializedMessage, urlstart);

@@ -15,7 +15,7 @@ namespace IxlaRo.helpers
         /// Fixed-width ASCII field: the result is always maxLength bytes, zero-padded, and longer
         /// text is cut off. "AB" with maxLength 4 gives 41 42 00 00.
         /// </summary>
-        public static byte[] GetStringAsserializedMessageWithSize(string value, int maxLength)
+        public static byte[] GetStringAsBytesWithSize(string value, int maxLength)
         {
             if (string.IsNullOrEmpty(value))
             {

@@ -44,14 +44,14 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 return null;
             }
 
-            AccessRequest userInfo = new AccessRequest()
+            AccessRequest accessRequest = new AccessRequest()
             {
                 UserId = BinaryParserHelper.GetGuidFromArrayAsString(data, UserIdStart),
                 GroupId = BinaryParserHelper.GetGuidFromArrayAsString(data, GroupIdStart),
                 MobileId = BinaryParserHelper.GetGuidFromArrayAsString(data, MobileIdStart)
             };
 
-            return userInfo;
+            return accessRequest;
         }
     }
 }

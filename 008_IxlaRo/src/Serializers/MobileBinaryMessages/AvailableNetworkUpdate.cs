@@ -64,7 +64,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             if (networks.Count > 0)
             {
                 // For example, 3 networks give 8 + 3 * 37 = 119 bytes.
-                payload = new byte[8 + (networks.Count * NETWORK_INFO_PACKET_SIZE)];
+                payload = new byte[NETWORK_INFO_HEADER_SIZE + (networks.Count * NETWORK_INFO_PACKET_SIZE)];
 
                 payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.AvailableNetworkUpdate;
                 int key = 1;
@@ -79,7 +79,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 
                 foreach (NetworkInfo networkInfo in networks)
                 {   
-                    BinaryParserHelper.GetStringAsserializedMessageWithSize(networkInfo.Name, 
+                    BinaryParserHelper.GetStringAsBytesWithSize(networkInfo.Name, 
                                                                             (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameSize).CopyTo(payload, index);
 
                     //Bitshift NetworkInfo Flags from bool values

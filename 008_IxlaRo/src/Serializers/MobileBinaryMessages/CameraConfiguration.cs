@@ -28,11 +28,11 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
 
             while (cameras.Count < totalInfosExpected)
             {
-                var result2 = DecodeCamera(bytes, decodeStartIndex);
-                if (result2.Item1 != null)
+                var decoded = DecodeCamera(bytes, decodeStartIndex);
+                if (decoded.Item1 != null)
                 {
-                    cameras.Add(result2.Item1);
-                    decodeStartIndex = result2.Item2;
+                    cameras.Add(decoded.Item1);
+                    decodeStartIndex = decoded.Item2;
                 }
                 else
                 {

@@ -77,7 +77,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 int apiType = bytes[(int)Enums.CoachDetailByteOrder.APIIndexStart];
                 // The API is sent as an index and mapped back to a URL through global
                 // configuration.
-                cdi.CoachApi = GlobalConfig.ApiUrl((int)apiType);
+                cdi.CoachApi = GlobalConfig.ApiUrl(apiType);
             }
             if (bytes.Length >= (int)Enums.CoachDetailByteOrder.GroupIDStart + 39)
             {
@@ -118,7 +118,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 System.Guid coachId = new System.Guid(deviceInfo.CoachId);
                 coachId.ToByteArray().CopyTo(lengthPayload, (int)Enums.CoachDetailByteOrder.CoachIdStart);
                 // 17-48 == CoachName
-                byte[] coachName = BinaryParserHelper.GetStringAsserializedMessageWithSize(deviceInfo.CoachName,
+                byte[] coachName = BinaryParserHelper.GetStringAsBytesWithSize(deviceInfo.CoachName,
                                                                                             (int)Enums.StringSizes.SmallString);
                 coachName.CopyTo(lengthPayload, (int)Enums.CoachDetailByteOrder.CoachNameStart);
                 // 49 == ConfigurationState
@@ -132,9 +132,9 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 // 56-57 == Passcode
                 System.BitConverter.GetBytes((short)deviceInfo.Passcode).CopyTo(lengthPayload, (int)Enums.CoachDetailByteOrder.PasscodeStart);
                 // 58-73 and 118-133 == Permission flags
-                byte[] upper = BinaryParserHelper.GetArrayFromVisibilityList(deviceInfo.VisibilityFlags, 32);
-                Array.Copy(upper, 0, lengthPayload, 58, 16);
-                Array.Copy(upper, 16, lengthPayload, 118, 16);
+                byte[] visibilityBytes = BinaryParserHelper.GetArrayFromVisibilityList(deviceInfo.VisibilityFlags, 32);
+                Array.Copy(visibilityBytes, 0, lengthPayload, (int)Enums.CoachDetailByteOrder.PermissionFlagsStart, 16);
+                Array.Copy(visibilityBytes, 16, lengthPayload, 118, 16);
                 // 74-77 Timeout 1 - 4
                 System.Collections.Generic.List<byte> scaledTimeouts = new System.Collections.Generic.List<byte>();
                 foreach (int timeout in deviceInfo.TimeoutTimers)

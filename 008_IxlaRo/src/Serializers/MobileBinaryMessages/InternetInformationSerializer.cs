@@ -25,7 +25,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             }
 
             // Ten fixed bytes: type, flags, four of IP, four of port; the name follows.
-            byte[] result = new byte[10 + nameBytes.Length];
+            byte[] result = new byte[NameStart + nameBytes.Length];
 
             result[(int)Enums.BluetoothByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.InternetInformation;
             // Bit 0 is the internet connection and bit 1 the Azure connection.
@@ -57,8 +57,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 result.InterentConnected = (data[BoolsByte] & 1) == 1;
                 result.AzureConnected = (data[BoolsByte] & 2) == 2;
 
-                byte[] ip = MessageSerializer.DecodeIpAddress(data, IpStart);
-                result.IpAddress = ip;
+                result.IpAddress = MessageSerializer.DecodeIpAddress(data, IpStart);
 
                 result.Port = BitConverter.ToInt32(data, PortStart);
                 result.WifiName = BinaryParserHelper.GetVariableLengthDecodedString(data, NameStart);

@@ -47,7 +47,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             payload[(int)Enums.AvailableNetworkByteOrder.Type] = (byte)MessagingStack.MessagingEnums.MessageTypes.ManageNetwork;
 
             //Encode name
-            byte[] encodedName = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.Name, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameSize);
+            byte[] encodedName = BinaryParserHelper.GetStringAsBytesWithSize(info.Name, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameSize);
             encodedName.CopyTo(payload, (int)Enums.AvailableNetworkByteOrder.NetworkInfoNameStart);
 
             //Encode flags
@@ -68,7 +68,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             // other as Forget.
             payload[UnderAction] = (byte)info.Action == (byte)NetworkInfo.NetworkAction.Connect ? (byte)NetworkInfo.NetworkAction.Connect : (byte)NetworkInfo.NetworkAction.Forget;
 
-            byte[] encodedPass = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.Password, (int)MessageSizes.NetworkPasscode);
+            byte[] encodedPass = BinaryParserHelper.GetStringAsBytesWithSize(info.Password, (int)MessageSizes.NetworkPasscode);
             encodedPass.CopyTo(payload, 39);
 
             return payload;

@@ -22,7 +22,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                                                                  (int)Enums.StringSizes.SmallString),
                 UserName = BinaryParserHelper.GetStringFromArray(bytes, (int)Enums.MobileDetailsByteOrder.UserNameStart, 
                                                                  (int)MobileBinaryMessages.Enums.StringSizes.LargeString), // 81 + 64
-                CoachRole = (int)bytes[(int)Enums.MobileDetailsByteOrder.UserTypeStart],
+                CoachRole = bytes[(int)Enums.MobileDetailsByteOrder.UserTypeStart],
             };
 
             info.Reconnect = bytes[(int)Enums.MobileDetailsByteOrder.ReconnectStart] == (byte)Enums.BoolValue.True;
@@ -46,9 +46,9 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
             System.Guid userId = new System.Guid(info.UserInfo.UserId);
             userId.ToByteArray().CopyTo(payload, (int)Enums.MobileDetailsByteOrder.UserIdStart);
 
-            byte[] first = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.UserInfo.FirstName, (int)Enums.StringSizes.SmallString);
-            byte[] last = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.UserInfo.LastName, (int)Enums.StringSizes.SmallString);
-            byte[] userName = BinaryParserHelper.GetStringAsserializedMessageWithSize(info.UserInfo.UserName, 
+            byte[] first = BinaryParserHelper.GetStringAsBytesWithSize(info.UserInfo.FirstName, (int)Enums.StringSizes.SmallString);
+            byte[] last = BinaryParserHelper.GetStringAsBytesWithSize(info.UserInfo.LastName, (int)Enums.StringSizes.SmallString);
+            byte[] userName = BinaryParserHelper.GetStringAsBytesWithSize(info.UserInfo.UserName, 
                                                                                       (int)Enums.StringSizes.LargeString);
 
             first.CopyTo(payload, (int)Enums.MobileDetailsByteOrder.FirstStart);
@@ -66,7 +66,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
 
             // A fresh random GUID follows the mobile id, so two encodings of the same details
             // never match byte for byte.
-            System.Guid.NewGuid().ToByteArray().CopyTo(payload, (int)Enums.MobileDetailsByteOrder.MobileGUIDStart + 16);
+            System.Guid.NewGuid().ToByteArray().CopyTo(payload, (int)Enums.MobileDetailsByteOrder.MobileGUIDStart + (int)SerializerIndices.GuidByteLength);
             return payload;
         }
     }

@@ -132,7 +132,7 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
         {
             // Null input, or a notification that matches no test, encodes as 0 (None). It decodes
             // back to null, so the notification is lost.
-            byte bytes = 0;
+            byte code = (byte)NotificationMappings.None;
 
             if (notification != null)
             {
@@ -140,28 +140,28 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
                 // CancelText. A custom button label is therefore not sent and comes back as the
                 // default for that code.
                 if (notification.Title == ServerConnectedTitle)
-                    bytes = (byte)NotificationMappings.ServerConnected;
+                    code = (byte)NotificationMappings.ServerConnected;
                 else if (notification.Message == NoInternetMessage)
-                    bytes = (byte)NotificationMappings.NoInternet;
+                    code = (byte)NotificationMappings.NoInternet;
                 else if (notification.NotificationType == Notification.NotificationTypes.NoUIError)
-                    bytes = (byte)NotificationMappings.NoUI;
+                    code = (byte)NotificationMappings.NoUI;
                 else if (notification.Message == MissingBootPage)
-                    bytes = (byte)NotificationMappings.MissingBootPage;
+                    code = (byte)NotificationMappings.MissingBootPage;
                 else if (notification.Message == Notification.CoachComputerLoadUIFailure)
-                    bytes = (byte)NotificationMappings.NoCoachSystem;
+                    code = (byte)NotificationMappings.NoCoachSystem;
                 else if (notification.Message == Notification.UpdateAttemptFailed)
-                    bytes = (byte)NotificationMappings.UpdateAttemptFailed;
+                    code = (byte)NotificationMappings.UpdateAttemptFailed;
                 else if (notification.NotificationType == Notification.NotificationTypes.BridgeBoardError)
-                    bytes = (byte)NotificationMappings.BridgeBoardError;
+                    code = (byte)NotificationMappings.BridgeBoardError;
                 else if (notification.Message == Notification.WifiRequiredMsg)
-                    bytes = (byte)NotificationMappings.NeedWifi;
+                    code = (byte)NotificationMappings.NeedWifi;
                 else if (notification.Message == GeneralUpdateErrorMessage)
-                    bytes = (byte)NotificationMappings.UpdateError;
+                    code = (byte)NotificationMappings.UpdateError;
                 else if (notification.Message == VbusUpdateFailureMessage)
-                    bytes = (byte)NotificationMappings.SystemUpdateFailed;
+                    code = (byte)NotificationMappings.SystemUpdateFailed;
             }
 
-            return bytes;
+            return code;
         }
     }
 }

@@ -55,14 +55,14 @@ namespace IxlaRo.Serializers.MobileBinaryMessages
         {
             // Any text that matches none of the known messages, including null, is sent as
             // Processing (2). Custom text is lost on the wire.
-            byte bytes = (byte)MessageMappings.Processing;
+            byte code = (byte)MessageMappings.Processing;
             if (message == ApplicationMessages.UploadingCoachMessage)
-                bytes = (byte)MessageMappings.UploadingCoach;
+                code = (byte)MessageMappings.UploadingCoach;
             else if (message == ApplicationMessages.UpdatingCoachMessage)
-                bytes = (byte)MessageMappings.UpdatingCoach;
+                code = (byte)MessageMappings.UpdatingCoach;
             else if (message == ApplicationMessages.ProcessingMessage)
-                bytes = (byte)MessageMappings.Processing;
-            return bytes;
+                code = (byte)MessageMappings.Processing;
+            return code;
         }
     }
 }
