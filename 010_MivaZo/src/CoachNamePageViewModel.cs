@@ -12,7 +12,7 @@ using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxsaTec;
 using Settings = IxsaTec.Settings;
-using MivaZo.CustomExceptions;
+using IxsaTec.CustomExceptions;
 using MivaZo.Helpers;
 using MivaZo.Logic;
 using Newtonsoft.Json;

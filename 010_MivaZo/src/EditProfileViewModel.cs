@@ -90,7 +90,7 @@ namespace MivaZo
                 }
                 saved = true;
             }
-            catch (CustomExceptions.ApiException ex)
+            catch (IxsaTec.CustomExceptions.ApiException ex)
             {
                 string errors = string.Join(Environment.NewLine, ex.Errors);
                 MessageLabel = errors.Length > 0 ? errors : "Your profile could not be saved.";

@@ -9,7 +9,7 @@ using IxlaRo;
 using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using IxsaTec;
-using MivaZo.CustomExceptions;
+using IxsaTec.CustomExceptions;
 using IxsaTec.Settings;
 using MivaZo.ComponentViewModels;
 using MivaZo.Helpers;

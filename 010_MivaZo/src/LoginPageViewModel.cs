@@ -44,7 +44,7 @@ namespace MivaZo
             {
                 MessageLabel = "Incorrect email or password.";
             }
-            catch (CustomExceptions.NoInternetException)
+            catch (IxsaTec.CustomExceptions.NoInternetException)
             {
                 MessageLabel = HttpRestService.UnableToConnectMessage;
             }

@@ -113,7 +113,7 @@ namespace MivaZo
                     // message.
                     MessageLabel = "Errors have occurred.";
                 }
-                catch (CustomExceptions.ApiException ex)
+                catch (IxsaTec.CustomExceptions.ApiException ex)
                 {
                     StringBuilder error = new StringBuilder();
                     foreach(string message in ex.Errors)

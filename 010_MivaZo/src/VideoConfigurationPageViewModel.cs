@@ -1,7 +1,6 @@
 using IxlaRo;
 using IxlaRo.MessagingStack;
 using MessageData = IxlaRo.MessagingStack.MessageData;
-using MivaZo.CustomExceptions;
 using MivaZo.ComponentViewModels.Users;
 using Prism.Commands;
 using System;

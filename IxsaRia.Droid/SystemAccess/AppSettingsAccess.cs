@@ -487,7 +487,7 @@ namespace IxsaRia.Droid.SystemAccess
 		{
 			if (OnUserPermissionChange != null)
 			{
-				var userPermissionChangedArgs = new UserPermissionsChangedArgs { HadVideoAccess = HasVideoAccess };
+				var userPermissionChangedArgs = new UserPermissionsChangedArgs { HasVideoAccess = HasVideoAccess };
 				OnUserPermissionChange(this, userPermissionChangedArgs);
 			}
 		}

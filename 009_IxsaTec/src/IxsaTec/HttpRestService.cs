@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using AuthorizationManager;
 using SoldeVo;
 using IxsaTec.Settings;
-using MivaZo.CustomExceptions;
+using IxsaTec.CustomExceptions;
 using Newtonsoft.Json;
 using Plugin.Connectivity;
 
@@ -97,7 +97,6 @@ namespace IxsaTec
 
         public async Task<List<T>> GetDataList<T>(string uri)
         {
-            var data = new List<T>();
             var response = await GetResponse(uri);
 
             //Retrieve the Json response     
@@ -107,26 +106,21 @@ namespace IxsaTec
             {
                 MissingMemberHandling = MissingMemberHandling.Ignore,
             };
-            data = JsonConvert.DeserializeObject<List<T>>(jsonResult, settings);
-            return data;
+            return JsonConvert.DeserializeObject<List<T>>(jsonResult, settings);
         }
 
         public async Task<byte[]> GetDataByte(string uri)
         {
             var response = await GetResponse(uri);
 
-            byte[] byteResponse = response.Content.ReadAsByteArrayAsync().Result;
-
-            return byteResponse;
+            return response.Content.ReadAsByteArrayAsync().Result;
         }
 
         public async Task<string> GetDataString(string uri)
         {
             var response = await GetResponse(uri);
 
-            string stringResponse = await response.Content.ReadAsStringAsync();
-
-            return stringResponse;
+            return await response.Content.ReadAsStringAsync();
         }
         public async Task<HttpResponseMessage> SendDataUnauthorized(string uri, string dataAsJson)
         {
@@ -167,7 +161,7 @@ namespace IxsaTec
         public static ApiException CreateApiException(HttpResponseMessage response)
         {
             var json_string = response.Content.ReadAsStringAsync().Result; //content
-            var default_ = new
+            var errorTemplate = new
             {
                 Message = "",
                 ModelState = new Dictionary<string, string[]>()
@@ -176,7 +170,7 @@ namespace IxsaTec
             // A body that is not such JSON (an HTML error page, nested objects) reads as nothing,
             // so the ApiException still reaches the caller.
             var lenient = new JsonSerializerSettings { Error = (sender, args) => args.ErrorContext.Handled = true };
-            var jsonResult = JsonConvert.DeserializeAnonymousType(json_string, default_, lenient); //result
+            var jsonResult = JsonConvert.DeserializeAnonymousType(json_string, errorTemplate, lenient); //result
             var resultsException = new ApiException(response); //create exception
             // ModelState errors are stored under 0, 1, 2 and so on, each key's messages joined
             // with ". ". For example {"Name":["Required","Too long"]} gives Data[0] = "Required.
@@ -203,8 +197,7 @@ namespace IxsaTec
                     }
                 }
             }
-            var result = resultsException;
-            return result;
+            return resultsException;
         }
 
         // The method generates a Query String from a Dictionary

@@ -5,7 +5,6 @@ using IxsaTec;
 using IxsaTec.Settings;
 using MivaZo;
 using System;
-using MivaZo.CustomExceptions;
 using IxlaRo.MessagingStack;
 using System.IO.Compression;
 using System.IO;

@@ -6,7 +6,7 @@ namespace IxsaTec.Settings
     public static class GlobalConfig
     {
         private static readonly string DebugUrl = "https://dev.app-backend.example";
-        private static readonly string CustomerStatingUrl = "https://staging.app-backend.example";
+        private static readonly string CustomerStagingUrl = "https://staging.app-backend.example";
         private static readonly string ProductionUrl = "https://app-backend.example";
 
         private static string findWebRoot()
@@ -21,7 +21,7 @@ namespace IxsaTec.Settings
                 return ProductionUrl;
             }
             if (SystemSettings.CustomerStagingMode) {
-                return CustomerStatingUrl;
+                return CustomerStagingUrl;
             }
             return DebugUrl;
         }
@@ -47,7 +47,7 @@ namespace IxsaTec.Settings
                 case 0:
                     return ProductionUrl;
                 case 1:
-                    return CustomerStatingUrl;
+                    return CustomerStagingUrl;
                 case 2:
                     return DebugUrl;
             }

@@ -2,6 +2,6 @@ namespace IxsaTec.Settings.EventArguments
 {
     public class UserPermissionsChangedArgs
     {
-        public bool HadVideoAccess { get; set; }
+        public bool HasVideoAccess { get; set; }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 
 
-namespace MivaZo.CustomExceptions
+namespace IxsaTec.CustomExceptions
 {
     public class NoInternetException : Exception
     {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 
-namespace MivaZo.CustomExceptions
+namespace IxsaTec.CustomExceptions
 {
     public class ApiException : Exception
     {
