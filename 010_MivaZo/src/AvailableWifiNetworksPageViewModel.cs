@@ -290,7 +290,7 @@ namespace MivaZo
         {
             // Runs on a timer thread. After the timeout it refreshes the list and returns the page
             // to normal polling.
-            Notification("No Response", "The coach did not respond to your network request.");
+            ShowAlert("No Response", "The coach did not respond to your network request.");
 
             RequestNetworks();
             ManagingNetwork(NetworkOperation.Finished);
@@ -451,7 +451,7 @@ namespace MivaZo
                     if (connectionResult.Remembered)
                     {
                         // Could not remove network for some reason
-                        Notification("Network Removal", "Unable to remove the selected network. Please try again.");
+                        ShowAlert("Network Removal", "Unable to remove the selected network. Please try again.");
                     }
                     else
                     {
@@ -469,7 +469,7 @@ namespace MivaZo
                     // Check existence first.
                     if (!connectionResult.Available)
                     {
-                        Notification("Network unavailable", "The selected network is not available at this time.");
+                        ShowAlert("Network unavailable", "The selected network is not available at this time.");
                     }
                     else if (!connectionResult.Connected)
                     {
@@ -504,7 +504,7 @@ namespace MivaZo
         /// </summary>
         /// <param name="title"></param>
         /// <param name="message"></param>
-        static void Notification(string title, string message)
+        static void ShowAlert(string title, string message)
         {
             // The alert is started and not awaited, so the caller keeps running while the alert is
             // shown.

@@ -41,9 +41,6 @@ namespace MivaZo
     /// </summary>
     public class BaseViewModel : BindableBase, INavigationAware, IPageNavigationAware, IApplicationLifecycleAware
     {
-        // Staic collection of currently displayed error dialogs.  This prevents us from opening multiple error dialogs.
-        private static List<Notification.NotificationTypes> currentlyDisplayedErrors = new List<Notification.NotificationTypes>();
-
         /// <summary>
         /// Method that processes a message received from the coach.
         /// </summary>
@@ -409,7 +406,7 @@ namespace MivaZo
             SoldeVo.Image backgroundImage = page.GetBackgroundImage();
             // The unscaled background size, from origin 0,0, is the reference area every widget is
             // scaled against.
-            Rectangle backgroundBounds = new Rectangle(new Point(0.0f, 0.0f), new Xamarin.Forms.Size(backgroundImage.Width, backgroundImage.Height));
+            Rectangle backgroundBounds = new Rectangle(new Point(0, 0), new Xamarin.Forms.Size(backgroundImage.Width, backgroundImage.Height));
 
             for (int i = 0; i < page.BaseWidgets.Count; i++)
             {

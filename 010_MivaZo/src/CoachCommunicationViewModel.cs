@@ -131,7 +131,7 @@ namespace MivaZo
                 {
                     // This shouldn't really be needed as these values should already be the defaults
                     // but this is where we bail if we can't connect
-                    SettingsAccessor.ConnectedCoachRole = 0;
+                    SettingsAccessor.ConnectedCoachRole = (int)CoachRole.Undefined;
                 }
             }
             else if (e.Status == ConnectionEventArgs.ConnectionStatus.Disconnected)
@@ -179,8 +179,7 @@ namespace MivaZo
         protected void HandleBluetoothError (ConnectionEventArgs connectionInfo)
         {
             var cc = CommunicationCenter.GetInstance ();
-            var canDoInternet = cc.AttemptInternetConnection;
-            if (canDoInternet)
+            if (cc.AttemptInternetConnection)
             {
                 // Initial connect will never have IsReconnectingToCoach set to true 
                 // only attempt a web connection if we already connected once to this coach
@@ -259,7 +258,7 @@ namespace MivaZo
             if(info.UserPermissions != null)
             {
                 // The permissions carry only an owner flag, so any user who is not the owner is
-                // stored as Admin.
+                // stored as Guest.
                 SettingsAccessor.ConnectedCoachRole = (info.UserPermissions.IsOwner) ? (int)CoachRole.Owner : (int)CoachRole.Guest;
                 SettingsAccessor.HasVideoAccess = info.UserPermissions.HasVideoAccess;
             }
@@ -304,10 +303,7 @@ namespace MivaZo
                         Guid newTransactionID = Guid.NewGuid();
                         response.Data = MessageSerializer.SerializeString(newTransactionID.ToString());
                         response.MessageType = MessagingEnums.MessageTypes.GetTransactionID;
-                        Message outMessage = response;
-
-			            // Assign the controller to the server it was just created from.
-			            CommunicationCenter.GetInstance().SendMessage(outMessage);
+                        CommunicationCenter.GetInstance().SendMessage(response);
                         break;
                     }
 				case MessagingEnums.MessageTypes.UpdateData:
@@ -375,7 +371,7 @@ namespace MivaZo
                             if (info.ConfigurationState == CoachConfigState.Configured)
                             {
                                 // The passive update prompt is offered only on Bluetooth and only
-                                // for a coach in the Ready state. An unconfigured coach goes to
+                                // for a coach in the Configured state. An unconfigured coach goes to
                                 // configuration instead and has no owner yet.
                                 if(cc.CanUpdateCoachSoftware() && didUpdate == false)
                                 {
@@ -388,13 +384,12 @@ namespace MivaZo
                             {
                                 cc.NoCoachOwner = true;
 
-                                var configurationStep = info.ConfigurationState;
+                                var coachState = info.ConfigurationState;
                                 var navParams = new NavigationParameters();
-                                navParams.Add(ParameterKeys.ConfigurationStep, configurationStep);
+                                navParams.Add(ParameterKeys.ConfigurationStep, coachState);
                                 await NavigationService.NavigateAsync(NavigationLogic.CoachConfigurationNavigationPage(), navParams);
                             }
                         }
-                        info = null;
                         break;
                     }
 
@@ -441,7 +436,7 @@ namespace MivaZo
                 case MessagingEnums.MessageTypes.CoachChangeUserRole:
                     {
                                 // The user's answer alone decides the role sent to the coach.
-                                // Choosing "No" sends Admin.
+                                // Choosing "No" sends Guest.
                                 var wannaBeOwner = await ShowConfirmationDialog("Coach Role",
                                                             "Are you the owner of this coach?",
 
@@ -452,7 +447,6 @@ namespace MivaZo
 						UserCoachRoleUpdate update = new UserCoachRoleUpdate() { CoachRole = roleId, UserId = SettingsAccessor.GetMyUserId() };
                         Message message = new Message { Data = MessageSerializer.SerializeObject(update, false), MessageType = MessagingEnums.MessageTypes.MobileChangeUserRole };
 
-                        // Assign the controller to the server it was just created from.
                         CommunicationCenter cc = CommunicationCenter.GetInstance ();
                         cc.SendMessage(message);
 
@@ -473,9 +467,9 @@ namespace MivaZo
                     alertAndLogout();
                     break;
                 case MessagingEnums.MessageTypes.SystemRemoveUser:
-                    var rrUserProfile = MessageSerializer.DeserializeObject<UserProfile>(msg.Data, false);
+                    var removedUserProfile = MessageSerializer.DeserializeObject<UserProfile>(msg.Data, false);
                     // Only removal of this user logs out. Removal of other users is ignored.
-                    if (rrUserProfile.UserId.Equals(SettingsAccessor.GetMyUserId()))
+                    if (removedUserProfile.UserId.Equals(SettingsAccessor.GetMyUserId()))
                     {
                         alertAndLogout();
                     }
@@ -522,9 +516,8 @@ namespace MivaZo
                     break;
 
                 case MessagingEnums.MessageTypes.InternetInformation:
-                    var temp = CommunicationCenter.GetInstance();
                     var internetInfo = MessageSerializer.DeserializeObject<InternetInformation>(msg.Data, false);
-                    temp.CoachInternetInformation = internetInfo;
+                    CommunicationCenter.GetInstance().CoachInternetInformation = internetInfo;
 					break;
 
 				case MessagingEnums.MessageTypes.ServiceMode:
@@ -692,7 +685,6 @@ namespace MivaZo
 			if (SettingsAccessor.IsCoachOwner)
 			{
 	            Message netInfoMessage = new Message (MessagingEnums.MessageTypes.InternetInformation, null);
-				// Assign the controller to the server it was just created from.
 				CommunicationCenter.GetInstance().SendMessage(netInfoMessage);
 			}
 		}
@@ -772,11 +764,11 @@ namespace MivaZo
 		/// <param name="linkInfo">Link info.</param>
 		private void UpdateOwnerStatus(CoachLinkInformation linkInfo)
 		{
-			UserProfile UserProfile = SettingsAccessor.GetUserInformation();
-			if (UserProfile != null)
+			UserProfile userProfile = SettingsAccessor.GetUserInformation();
+			if (userProfile != null)
 			{
 			    // We just need to update the coach role.
-			    UserProfile userUpdate = linkInfo.Users.FirstOrDefault (u => u.UserId.Equals (UserProfile.UserId));
+			    UserProfile userUpdate = linkInfo.Users.FirstOrDefault (u => u.UserId.Equals (userProfile.UserId));
 			    if (userUpdate != null)
 			    {
 			        SettingsAccessor.ConnectedCoachRole = userUpdate.CoachRole;
@@ -790,16 +782,14 @@ namespace MivaZo
 			// Check if a user is in link table as an owner.
 			var owner = linkInfo.Users.FirstOrDefault (u => u.CoachRole == (int)CoachRole.Owner);
 			// Null Users would throw here, and with no owner row the coach is marked ownerless.
-			CommunicationCenter.GetInstance().NoCoachOwner = (owner == null) ? true : false;
-
-			return;
+			CommunicationCenter.GetInstance().NoCoachOwner = owner == null;
 		}
 
         private void UpdateUserPermissions(UserPermissions permissionInfo)
         {
-            UserProfile UserProfile = SettingsAccessor.GetUserInformation();
+            UserProfile userProfile = SettingsAccessor.GetUserInformation();
             // Permission changes for other users are ignored.
-            if (UserProfile != null && permissionInfo.UserId.Equals(UserProfile.UserId))
+            if (userProfile != null && permissionInfo.UserId.Equals(userProfile.UserId))
             {
                 SettingsAccessor.HasVideoAccess = permissionInfo.HasVideoAccess;
                 SettingsAccessor.ConnectedCoachRole = permissionInfo.IsOwner ? (int)CoachRole.Owner : (int)CoachRole.Guest;
@@ -810,7 +800,7 @@ namespace MivaZo
         {
             // The default is a shown failure, which is the result when no update exists or the
             // user chooses Wait.
-            StatusResponse didUpdate = new StatusResponse() { Status = false, Message = "A software update could not be found for the coach.", ShowMessage = true };
+            StatusResponse updateStatus = new StatusResponse() { Status = false, Message = "A software update could not be found for the coach.", ShowMessage = true };
 
             var update = await SoftwareUpdatesLogic.GetCurrentSoftwareInfo(SettingsAccessor.ConnectedCoachId, SettingsAccessor.ConnectedCoachType);
             if (update != null)
@@ -827,16 +817,16 @@ namespace MivaZo
                 if (doUpdate)
                 {
                     // if this comes back false even the did update result will also be false and thereby we only need this one result.
-                    didUpdate = await SendSoftwareToCoach(update, (SoftwareUpdateEnums.SoftwareUpdateTypes)SettingsAccessor.ConnectedCoachType);
+                    updateStatus = await SendSoftwareToCoach(update, (SoftwareUpdateEnums.SoftwareUpdateTypes)SettingsAccessor.ConnectedCoachType);
                 }
             }
-            return didUpdate;
+            return updateStatus;
         }
 
         private async Task<StatusResponse> SendSoftwareToCoach(SoftwareInformation update, SoftwareUpdateEnums.SoftwareUpdateTypes coachType)
         {
             // The payload stays null for coach types that fetch the software themselves.
-            byte[] filestream = null;   // Internet update assumes relay has the software so, we don't send it.
+            byte[] softwareZip = null;   // Internet update assumes relay has the software so, we don't send it.
 
             // Only pull the zip for the file when WE can communicate with the coach.
             if (coachType == SoftwareUpdateEnums.SoftwareUpdateTypes.BtomApplication || coachType == SoftwareUpdateEnums.SoftwareUpdateTypes.BtomPlusApplication)
@@ -872,16 +862,15 @@ namespace MivaZo
                 }
 
                 // we want to send the zip.
-                filestream = data.SoftwareUpdateZip;
+                softwareZip = data.SoftwareUpdateZip;
 			}
 
-			SoftwareUpdate info = new SoftwareUpdate() { SoftwareInfo = update, SoftwareUpdateZip = filestream };
+			SoftwareUpdate info = new SoftwareUpdate() { SoftwareInfo = update, SoftwareUpdateZip = softwareZip };
 			var message = new Message() { Data = MessageSerializer.SerializeObject(info, false), MessageType = MessagingEnums.MessageTypes.CoachSoftwareUpdate };
 
             // Sending runs off the UI thread because the payload may be a whole software zip.
             await Task.Run(() =>
             {
-                // Assign the controller to the server it was just created from.
                 CommunicationCenter.GetInstance().SendMessage(message);
             });
 

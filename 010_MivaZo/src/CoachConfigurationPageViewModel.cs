@@ -23,14 +23,13 @@ namespace MivaZo
         public int SystemToInstall { get; protected set; } = -1;
         protected SoftwareInformation SoftwareToInstall;
         protected byte[] SoftwareZipFile;
-        // The serializer's flag (compression); messages to the coach go plain, as elsewhere.
-        private const bool _IsEncrypted = false;
+        private const bool UseCompression = false;
         private const int SOFTWARE_SEND_INTERVAL = 5000;
         protected readonly Timer SoftwareInstallTimer;
         private int ReconnectionAttempts;
         private bool CoachIsRestartingForSoftwareInstall;
         protected bool ShouldTrackProgress = true;
-        protected int ProgressReportInteval = 2000;
+        protected int ProgressReportInterval = 2000;
         private readonly Timer ProgressUpdateTimer;
         protected double ProgressAmount = 1;
         private DateTime? lastTimerRestart;
@@ -49,8 +48,8 @@ namespace MivaZo
             SoftwareInstallTimer.AutoReset = true;
             SoftwareInstallTimer.Enabled = false;
             // The interval is read at construction, so a subclass that changes
-            // ProgressReportInteval after this point does not affect the timer.
-            ProgressUpdateTimer = new Timer(ProgressReportInteval);
+            // ProgressReportInterval after this point does not affect the timer.
+            ProgressUpdateTimer = new Timer(ProgressReportInterval);
             ProgressUpdateTimer.Elapsed += UpdateProgress;
             ProgressUpdateTimer.AutoReset = true;
             ProgressUpdateTimer.Enabled = false;
@@ -77,7 +76,7 @@ namespace MivaZo
                     {
                         SoftwareInfo = this.SoftwareToInstall,
                         SoftwareUpdateZip = this.SoftwareZipFile
-                    }, _IsEncrypted),
+                    }, UseCompression),
                     MessageType = MessagingEnums.MessageTypes.SOFTWARE_VERSION
                 };
                 CommunicationCenter.GetInstance().SendMessage(sw);
@@ -89,7 +88,7 @@ namespace MivaZo
         /// </summary>
         private void UpdateProgress(object sender, ElapsedEventArgs e)
         {
-            // Progress is pushed every ProgressReportInteval ms with a fixed ProgressAmount.
+            // Progress is pushed every ProgressReportInterval ms with a fixed ProgressAmount.
             // Subclasses can switch tracking off or change the amount.
             if (ShouldTrackProgress)
             {
@@ -273,8 +272,7 @@ namespace MivaZo
                 // skipped on arrival.
                 if (info == null)
                 {
-                    ConfigurationStep step = ConfigStep;
-                    ConfigStep = (ConfigurationStep)(step + 1);
+                    ConfigStep++;
                 }
             }
 
@@ -288,7 +286,7 @@ namespace MivaZo
             bool incrementStep = true;
             ErrorLabel = "";
 
-            if (ConfigStep == ConfigurationStep.ConfigureCoach)
+            if (ConfigStep == ConfigurationStep.Name)
             {
                 NavigationParameters parameters = new NavigationParameters();
                 await NavigationService.NavigateAsync(NavigationLogic.CoachNameNavigationPage, parameters);
@@ -301,7 +299,7 @@ namespace MivaZo
                 details.Add(ParameterKeys.PreviousConfigurationStep, ConfigStep);
                 // The Wi-Fi page returns to this screen already on the next step, with the
                 // previous step recorded so that OnNavigatedTo can tell it came back from Wi-Fi.
-                details.Add(ParameterKeys.ConfigurationStep, (ConfigurationStep)(ConfigStep + 1));
+                details.Add(ParameterKeys.ConfigurationStep, ConfigStep + 1);
                 details.Add(ParameterKeys.SystemUpdateId, SystemToInstall);
                 string destination = NavigationLogic.CoachConfigurationNavigationPage();
                 NavigationParameters availableNetworkParameters = new NavigationParameters();
@@ -349,7 +347,7 @@ namespace MivaZo
                     CoachUpdate coachUpdate = new CoachUpdate { SystemId = SystemToInstall };
                     Message message = new Message();
                     message.MessageType = MessagingEnums.MessageTypes.COACH_UPDATE;
-                    message.Data = MessageSerializer.SerializeObject(coachUpdate, _IsEncrypted);
+                    message.Data = MessageSerializer.SerializeObject(coachUpdate, UseCompression);
                     // The system step finishes when a BACKGROUND_PROCESS_STATUS message with
                     // IsDone arrives.
                     CommunicationCenter.GetInstance().PassDown(message);
@@ -370,11 +368,10 @@ namespace MivaZo
 
             if (incrementStep)
             {
-                ConfigurationStep step = ConfigStep;
                 // Steps advance by adding one to the enum value, so ConfigurationStep members must
                 // stay declared in workflow order. The value past InstallSystem is treated as
                 // "complete" by UpdateUI.
-                ConfigStep = (ConfigurationStep)(step + 1);
+                ConfigStep++;
             }
 
             UpdateUI();
@@ -384,7 +381,7 @@ namespace MivaZo
         {
             // Completion flags are only ever set to true here. Going back a step, as the
             // no-internet notification does, has to clear the relevant flag itself.
-            if (ConfigStep != ConfigurationStep.ConfigureCoach)
+            if (ConfigStep != ConfigurationStep.Name)
             {
                 if (ConfigStep == ConfigurationStep.ConnectToWifi)
                 {
@@ -430,14 +427,13 @@ namespace MivaZo
                     // The timeout is stopped before the result is examined, so a late timer tick
                     // cannot overwrite the outcome shown here.
                     CoachDetailsCheckTimer.Stop();
-                    var coachDetails = MessageSerializer.DeserializeObject<CoachDeviceInformation>(e.Message.Data, _IsEncrypted);
+                    var coachDetails = MessageSerializer.DeserializeObject<CoachDeviceInformation>(e.Message.Data, UseCompression);
                     SettingsAccessor.ConnectedCoachState = coachDetails.ConfigurationState;
                     if (coachDetails.SoftwareInformation != null && SoftwareToInstall != null && (coachDetails.SoftwareInformation.Id == SoftwareToInstall.Id || coachDetails.CoachBuild == SoftwareToInstall.Tag))
                     {
                         ErrorLabel = "";
                         MessageLabel = "";
-                        ConfigurationStep step = ConfigStep;
-                        ConfigStep = (ConfigurationStep)(step + 1);
+                        ConfigStep++;
                         UpdateUI();
                         IsReady = true;
                     }
@@ -456,7 +452,7 @@ namespace MivaZo
             {
                 //coach responded to the software version check on the ABTC so it's going to
                 //restart and try to install the new software
-                if (SettingsAccessor.ConnectedCoachType != 1)
+                if (SettingsAccessor.ConnectedCoachType != (int)SoldeVo.Enums.Coach.CoachType.Pi)
                 {
                     CommunicationCenter.GetInstance().RestartReconnectBluetoothTimer(SettingsAccessor.GetCachedDevice(), 30000);
                     CommunicationCenter.GetInstance().BluetoothServer.Disconnect(false);
@@ -469,7 +465,7 @@ namespace MivaZo
                     // For coach type 1 the reply carries a SoftwareUpdate. An Id of 0 is treated
                     // as a refusal and ends the install, and any other Id means the coach is
                     // downloading and will restart. A null reply changes no state here.
-                    SoftwareUpdate update = MessageSerializer.DeserializeObject<SoftwareUpdate>(e.Message.Data, _IsEncrypted);
+                    SoftwareUpdate update = MessageSerializer.DeserializeObject<SoftwareUpdate>(e.Message.Data, UseCompression);
                     if (update != null)
                     {
                         if (update.SoftwareInfo.Id == 0)
@@ -500,7 +496,7 @@ namespace MivaZo
             }
             else if (e.Message.MessageType == MessagingEnums.MessageTypes.Processing)
             {
-                Processing processing = MessageSerializer.DeserializeObject<Processing>(e.Message.Data, _IsEncrypted);
+                Processing processing = MessageSerializer.DeserializeObject<Processing>(e.Message.Data, UseCompression);
                 if (processing.IsDone)
                 {
                     // A null Notification means the background process succeeded; otherwise its
@@ -508,8 +504,7 @@ namespace MivaZo
                     if (processing.Notification == null)
                     {
                         MessageLabel = "";
-                        ConfigurationStep step = ConfigStep;
-                        ConfigStep = (ConfigurationStep)(step + 1);
+                        ConfigStep++;
                         UpdateUI();
                         IsReady = true;
                     }
@@ -524,7 +519,7 @@ namespace MivaZo
             }
             else if (e.Message.MessageType == MessagingEnums.MessageTypes.Notification)
             {
-                Notification notification = MessageSerializer.DeserializeObject<Notification>(e.Message.Data, _IsEncrypted);
+                Notification notification = MessageSerializer.DeserializeObject<Notification>(e.Message.Data, UseCompression);
                 // Losing internet sends the flow back to the Wi-Fi step from wherever it was.
                 if (string.Equals(notification.Title, ApplicationMessages.NoInternetTitle))
                 {
@@ -559,7 +554,7 @@ namespace MivaZo
             }
             else if (e.Message.MessageType == MessagingEnums.MessageTypes.ProgressUpdate)
             {
-                ProgressStatusUpdate update = MessageSerializer.DeserializeObject<ProgressStatusUpdate>(e.Message.Data, _IsEncrypted);
+                ProgressStatusUpdate update = MessageSerializer.DeserializeObject<ProgressStatusUpdate>(e.Message.Data, UseCompression);
                 if (update != null)
                 {
                     if (ShouldTrackProgress)
@@ -609,7 +604,7 @@ namespace MivaZo
             // For coach type 1 the timeout starts once the link is back. If no COACH_DEVICE
             // message arrives within COACH_DETAILS_TIMEOUT, MarkSoftwareInstallFailed fires.
             base.HandleBluetoothReconnect();
-            if (ConfigStep == ConfigurationStep.InstallSoftware && SettingsAccessor.ConnectedCoachType == 1)
+            if (ConfigStep == ConfigurationStep.InstallSoftware && SettingsAccessor.ConnectedCoachType == (int)SoldeVo.Enums.Coach.CoachType.Pi)
             {
                 CoachDetailsCheckTimer.Start();
             }
@@ -630,7 +625,7 @@ namespace MivaZo
 
             // Only coach type 1 uses the staged reconnect schedule below; every other type falls
             // back to the base handling.
-            if (SettingsAccessor.ConnectedCoachType != 1)
+            if (SettingsAccessor.ConnectedCoachType != (int)SoldeVo.Enums.Coach.CoachType.Pi)
             {
                 base.HandleDisconnectDuringSoftwareInstall(deviceToConnectTo);
                 return;

@@ -250,9 +250,9 @@ namespace MivaZo
 
             if (message.MessageType == MessageTypes.CoachName)
             {
-                bool Success = MessageSerializer.DeserializeObject<bool>(message.Data);
+                bool success = MessageSerializer.DeserializeObject<bool>(message.Data);
                 // if success, set also our coach's state and go to the next step
-                if (Success)
+                if (success)
                 {
                     // used in Coach Config Wifi Settings
                     SettingsAccessor.ConnectedCoachName = CoachName;
@@ -381,7 +381,7 @@ namespace MivaZo
             List<Manufacturer> manufacturers = null;
             try
             {
-                string url = $"{Settings.GlobalConfig.APIUrl}{"Manufacturer/"}";
+                string url = $"{Settings.GlobalConfig.APIUrl}Manufacturer/";
                 // A null response gives a null jsonDTO, and Json.NET then throws, which lands in
                 // the general catch and shows the retrieve-data error.
                 string jsonDTO = (await HttpRestService.Instance.GetDataResponse(url))?.Content.ReadAsStringAsync().Result;
@@ -404,13 +404,13 @@ namespace MivaZo
             if (!(manufacturers is null))
             {
                 Manufacturers = manufacturers;
-                List<string> ManufacturerList = new List<string>();
+                List<string> manufacturerNames = new List<string>();
                 foreach (Manufacturer manufacturer in manufacturers)
                 {
-                    ManufacturerList.Add(manufacturer.Name);
+                    manufacturerNames.Add(manufacturer.Name);
                 }
                 ShowManufacturers = true;
-                ManufacturerOptions = ManufacturerList;
+                ManufacturerOptions = manufacturerNames;
             }
         }
 
@@ -453,10 +453,10 @@ namespace MivaZo
             {
                 // The year must be a key that PrepareYear published; an unknown year would throw
                 // KeyNotFoundException.
-                List<string> optionSource = YearsDictionary[year];
+                List<string> modelSource = YearsDictionary[year];
 
                 // An empty model list replaces the earlier models too.
-                ModelOptions = optionSource;
+                ModelOptions = modelSource;
                 ModelEnabled = true;
             }
             BuildName();
@@ -509,13 +509,13 @@ namespace MivaZo
                 if(id != -1)
                 {
                     string queryString = HttpRestService.ToQueryString(new Dictionary<string, string> { { "id", $"{id}" } });
-                    string url = $"{Settings.GlobalConfig.APIUrl}{"Manufacturer/AssociatedSystemsWithFolders/"}{queryString}";
+                    string url = $"{Settings.GlobalConfig.APIUrl}Manufacturer/AssociatedSystemsWithFolders/{queryString}";
                     string jsonDTO = (await HttpRestService.Instance.GetDataResponse(url))?.Content.ReadAsStringAsync().Result;
                     systemsWithFolders = JsonConvert.DeserializeObject<Dictionary<int, string>>(jsonDTO);
                 }
                 else
                 {
-                    string url = $"{Settings.GlobalConfig.APIUrl}{"Manufacturer/SystemsWithFolders/"}";
+                    string url = $"{Settings.GlobalConfig.APIUrl}Manufacturer/SystemsWithFolders/";
                     string jsonDTO = (await HttpRestService.Instance.GetDataResponse(url))?.Content.ReadAsStringAsync().Result;
                     systemsWithFolders = JsonConvert.DeserializeObject<Dictionary<int, string>>(jsonDTO);
                 }

@@ -154,7 +154,7 @@ namespace MivaZo
             else if (args.Message.MessageType == MessageTypes.ProgressUpdate)
             {
                 ProgressStatusUpdate update = MessageSerializer.DeserializeObject<ProgressStatusUpdate>(message.Data);
-                if (update is object)
+                if (update != null)
                 {
                     if (TrackingProgress)
                     {
@@ -190,7 +190,7 @@ namespace MivaZo
                 case ConnectionStatus.LostCommunication:
                     {
                         // our coach has automatically restarted BT server, we should disconnect
-                        NavigationParameters CoachConnectionParameters = new NavigationParameters();
+                        NavigationParameters coachConnectionParameters = new NavigationParameters();
                         // Raised on the connection event's thread, so the UI work is moved to the
                         // UI thread, as on the error path.
                         Device.BeginInvokeOnMainThread(() =>
@@ -200,7 +200,7 @@ namespace MivaZo
                                 DeviceController.HideLoadingOverlay();
                                 ProgressUpdateTimer.Stop();
                             }
-                            NavigationService.NavigateAsync(NavigationLogic.PageViewNavigation, CoachConnectionParameters);
+                            NavigationService.NavigateAsync(NavigationLogic.PageViewNavigation, coachConnectionParameters);
                         });
                         break;
                     }
@@ -213,8 +213,8 @@ namespace MivaZo
         {
             // Old units drop Bluetooth during the update itself. Before completion the device is
             // only remembered; after completion the reconnect to the lost device is scheduled.
-            bool IsOldProduct = SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.CoachApplication || SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.BtomApplication;
-            if (TrackingProgress && IsOldProduct)
+            bool isOldProduct = SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.CoachApplication || SettingsAccessor.ConnectedCoachType == (int)DrataTra.SoftwareUpdateEnums.SoftwareUpdateTypes.BtomApplication;
+            if (TrackingProgress && isOldProduct)
             {
                 if (!UpdateFinished)
                 {

@@ -9,8 +9,6 @@ namespace MivaZo
         ConnectToWifi,
         InstallSoftware,
         InstallSystem,
-        Finished,
-        ConfigureCoach = Name,
-        CoachName = Name
+        Finished
     }
 }

@@ -22,10 +22,6 @@ namespace MivaZo
                         : base(navigationService, dialogService)
         {
             NextStep = new Command(OnNextStepButtonClicked);
-            // The progress polling interval used while installing. Presumably it is in
-            // milliseconds.
-            ProgressReportInteval = 5000;
-            ProgressAmount = 1d;
         }
 
         public ICommand NextStep { get; set; }
@@ -65,7 +61,7 @@ namespace MivaZo
         {
             int incrementAmount = 1;
             ErrorLabel = string.Empty;
-            if (ConfigStep == ConfigurationStep.CoachName)
+            if (ConfigStep == ConfigurationStep.Name)
             {
                 var navParams = new NavigationParameters();
                 await NavigationService.NavigateAsync(NavigationLogic.CoachNameNavigationPage, navParams);
@@ -88,8 +84,8 @@ namespace MivaZo
                     // Only coach types 2 and 3 go through the Bluetooth permission and location
                     // checks and download a zip. For any other type, softwareUpdateOk stays true
                     // and the timer starts without SoftwareZipFile being set.
-                    if (SettingsAccessor.ConnectedCoachType == 2 || 
-                        SettingsAccessor.ConnectedCoachType == 3)
+                    if (SettingsAccessor.ConnectedCoachType == (int)SoldeVo.Enums.Coach.CoachType.Btom || 
+                        SettingsAccessor.ConnectedCoachType == (int)SoldeVo.Enums.Coach.CoachType.BtomPlus)
                     {
                         var commCenter = CommunicationCenter.GetInstance();
 
@@ -180,8 +176,7 @@ namespace MivaZo
                     message.MessageType = MessagingEnums.MessageTypes.CHANGE_ROTATIONS;
                     message.Data = MessageSerializer.SerializeObject(coachUpdate, false);
 
-                    var commCenter = CommunicationCenter.GetInstance();
-                    commCenter.PassDown(message);
+                    CommunicationCenter.GetInstance().PassDown(message);
                     
                 }
                 else
@@ -202,7 +197,7 @@ namespace MivaZo
 
             // Every branch sets incrementAmount, so the step advances by 0, 1 or 2. Zero keeps the
             // wizard on the current step while an install runs in the background or after an
-            // error. For example, leaving CoachName with 2 lands two steps further on.
+            // error. For example, leaving Name with 2 lands two steps further on.
             ConfigStep = ConfigStep + incrementAmount;
             UpdateUI();
         }

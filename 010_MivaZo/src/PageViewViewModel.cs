@@ -213,9 +213,9 @@ namespace MivaZo
                 if (Page != null && backgroundImage != null)
                 {
                     source = ImageSource.FromFile(Path.Combine(FileIO.Root, backgroundImage.FileName));
-                    return (FileImageSource)source;
+                    return source;
                 }
-                return (FileImageSource)source;
+                return source;
             }
         }
 
@@ -245,7 +245,6 @@ namespace MivaZo
 
         private CustomTimer pageTimeoutTimer;
         private CustomTimer FeatureCodeWaitTimer;
-        private IFileIO imageUtil;
 
         public string UserMessage
         {
@@ -322,7 +321,7 @@ namespace MivaZo
                     WidgetViewModel newModel = null;
                     switch (baseWidget.BaseWidgetTypeId)
                     {
-                        case 1: // button
+                        case (int)BaseWidgetType.Types.Button:
                             ButtonWidget model = baseWidget as ButtonWidget;
                             // Buttons whose action falls between KEYPAD_0 and FEATURE_CODE_LOAD
                             // act as keypad inputs. They are collected here so they can be linked
@@ -337,26 +336,26 @@ namespace MivaZo
                                 newModel = new ButtonWidgetViewModel(model);
                             }
                             break;
-                        case 4: // image
+                        case (int)BaseWidgetType.Types.Image:
                             newModel = new ImageWidgetViewModel(baseWidget);
                             break;
                         // The lockout duration is looked up through the graph's timer id before
                         // the view model is built.
-                        case 3: // graph
+                        case (int)BaseWidgetType.Types.Graph:
                             GraphWidget graphWidget = baseWidget as GraphWidget;
                             int lockOutTime = DependencyService.Get<IAppSettingsAccess>().GetLockoutTimer(graphWidget.lockOutTimerId);
                             newModel = new GraphWidgetViewModel(graphWidget, lockOutTime);
                             break;
-                        case 2: // numeric
+                        case (int)BaseWidgetType.Types.Numeric:
                             // If the page holds more than one numeric widget, the last one seen
                             // becomes the input register for every linked button.
                             inputDisplayRegister = new NumericWidgetViewModel(baseWidget);
                             newModel = inputDisplayRegister;
                             break;
-                        case 5: // overlay
+                        case (int)BaseWidgetType.Types.Overlay:
                             newModel = new OverlayWidgetViewModel(baseWidget as OverlayWidget);
                             break;
-                        case 6: // video
+                        case (int)BaseWidgetType.Types.Video:
                             needsTCPClientChecked = true;
                             newModel = new VideoWidgetViewModel(baseWidget);
                             break;
@@ -527,7 +526,7 @@ namespace MivaZo
             bool needsTCPClientChecked = false;
             foreach (BaseWidget baseWidget in Page.BaseWidgets)
             {
-                if (baseWidget.BaseWidgetTypeId == 6)
+                if (baseWidget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Video)
                 {
                     needsTCPClientChecked = true;
                     break;
@@ -537,11 +536,11 @@ namespace MivaZo
             // thread, and its result is marshalled back through HandlePostNetworkCheck.
             if (needsTCPClientChecked)
             {
-                IxlaRo.MessagingStack.MessageData.InternetInformation interentInfo = CommunicationCenter.GetInstance().CoachInternetInformation;
-                if (interentInfo != null && interentInfo.InterentConnected && interentInfo.IpAddress != null)
+                IxlaRo.MessagingStack.MessageData.InternetInformation internetInfo = CommunicationCenter.GetInstance().CoachInternetInformation;
+                if (internetInfo != null && internetInfo.InterentConnected && internetInfo.IpAddress != null)
                 {
                     DeviceController.ShowLoadingOverlay(false);
-                    Task.Run(() => CommunicationCenter.GetInstance().CheckLocalNetwork(interentInfo)).ContinueWith((task) => HandlePostNetworkCheck(task.Result));
+                    Task.Run(() => CommunicationCenter.GetInstance().CheckLocalNetwork(internetInfo)).ContinueWith((task) => HandlePostNetworkCheck(task.Result));
                 }
                 else
                 {
@@ -594,15 +593,15 @@ namespace MivaZo
             bool localConnection = (bool)isConnected;
             HasLocalVideoAccess = localConnection;
             DeviceController.HideLoadingOverlay();
-            IxlaRo.MessagingStack.MessageData.InternetInformation interentInfo = CommunicationCenter.GetInstance().CoachInternetInformation;
+            IxlaRo.MessagingStack.MessageData.InternetInformation internetInfo = CommunicationCenter.GetInstance().CoachInternetInformation;
             if (!localConnection)
             {
                 // If a Wi-Fi name is known, it is spliced into the prompt as a quoted aside;
                 // otherwise the sentence reads without it.
                 string name = string.Empty;
-                if (!string.IsNullOrEmpty(interentInfo.WifiName))
+                if (!string.IsNullOrEmpty(internetInfo.WifiName))
                 {
-                    name = ", \"" + interentInfo.WifiName + "\",";
+                    name = ", \"" + internetInfo.WifiName + "\",";
                 }
                 PromptForMobileWifi("Network Error", "You are not on the same network as the coach. Please connect to the coach's Wifi network" + name + " to access the video feed.", "Connect To network");
             }
@@ -723,7 +722,7 @@ namespace MivaZo
         {
             // Resets graphs to their configured minimum so that they start from the bottom until
             // the first status value arrives.
-            foreach (WidgetViewModel widget in Widgets.Where(bw => bw.Widget.BaseWidgetTypeId == 3))
+            foreach (WidgetViewModel widget in Widgets.Where(bw => bw.Widget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Graph))
             {
                 GraphWidgetViewModel graphWidget = widget as GraphWidgetViewModel;
                 if (graphWidget != null)
@@ -776,7 +775,7 @@ namespace MivaZo
                         // exception from a bad cast or lookup is logged and stops the rest of the
                         // message.
                         foreach (WidgetViewModel widgetViewModel in Widgets.Where(vm => vm.IsVisible)
-                            .Where(w => w.Widget != null && w.Widget.BaseWidgetTypeId != 4)
+                            .Where(w => w.Widget != null && w.Widget.BaseWidgetTypeId != (int)BaseWidgetType.Types.Image)
                             .Where(w => ((NonImageWidget)w.Widget).idMapIndex == moduleNumber))
                         {
                             NonImageWidget nonImageWidget = (NonImageWidget)widgetViewModel.Widget;
@@ -789,7 +788,7 @@ namespace MivaZo
                                 // Buttons and overlays are on or off according to the masked value
                                 // matching valueCompare, so they are sent OnValueChange with a
                                 // value of 0.
-                                if (nonImageWidget.BaseWidgetTypeId == 1 || nonImageWidget.BaseWidgetTypeId == 5)
+                                if (nonImageWidget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Button || nonImageWidget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Overlay)
                                 {
                                     ActionCommand cmd = new ActionCommand { MobileCommand = ActionCommand.Action.SetValue, Id = nonImageWidget.Id, PageId = nonImageWidget.PageId, Value = 0 };
                                     cmd.On = value == nonImageWidget.valueCompare;
@@ -798,11 +797,11 @@ namespace MivaZo
                                 else
                                 {
                                     int previousValue = 0;
-                                    if (nonImageWidget.BaseWidgetTypeId == 3)
+                                    if (nonImageWidget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Graph)
                                     {
                                         previousValue = ((GraphWidgetViewModel)widgetViewModel).Value;
                                     }
-                                    else if (nonImageWidget.BaseWidgetTypeId == 2)
+                                    else if (nonImageWidget.BaseWidgetTypeId == (int)BaseWidgetType.Types.Numeric)
                                     {
                                         previousValue = (int)((NumericWidgetViewModel)widgetViewModel).Value;
                                     }
@@ -949,7 +948,7 @@ namespace MivaZo
 
         private void HandleCommandFromCoach(ActionCommand command)
         {
-            WidgetViewModel viewModel = Widgets.Cast<WidgetViewModel>().FirstOrDefault(w => w.Widget.Id == command.Id);
+            WidgetViewModel viewModel = Widgets.FirstOrDefault(w => w.Widget.Id == command.Id);
             if (viewModel != null)
             {
                 FunctionalWidgetViewModel functionalViewModel = viewModel as FunctionalWidgetViewModel;
@@ -1085,7 +1084,7 @@ namespace MivaZo
             }
 
             //if widget is set to none or service mode overrides editor
-            if (widget.AccessRestriction == 0 ||
+            if (widget.AccessRestriction == (int)PicklistEnums.AccessRestrictionEnum.All ||
                 commCenter.HasServiceModeAccess())
             {
                 return true;
@@ -1095,12 +1094,12 @@ namespace MivaZo
             {
                 return true;
             }//if widget is for owner only and current user is the owner
-            else if (widget.AccessRestriction == 1 &&
+            else if (widget.AccessRestriction == (int)PicklistEnums.AccessRestrictionEnum.Owner &&
                 commCenter.IsOwner())
             {
                 return true;
             }//if widget is require local access and the mobile device has local access
-            else if (widget.AccessRestriction == 2 &&
+            else if (widget.AccessRestriction == (int)PicklistEnums.AccessRestrictionEnum.Video &&
                 commCenter.HasVideoAccess())
             {
                 return true;
@@ -1153,9 +1152,9 @@ namespace MivaZo
             {
                 group.Value.RepositionWidgets();
             }
-            foreach (var group2 in loadWidgetSyncGroups)
+            foreach (var syncGroup in loadWidgetSyncGroups)
             {
-                group2.Value.TurnOnFirst();
+                syncGroup.Value.TurnOnFirst();
             }
             // The collection is replaced in one step so the view sees a single reset.
             Widgets.Reset(newWidgets);

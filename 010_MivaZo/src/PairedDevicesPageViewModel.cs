@@ -109,9 +109,9 @@ namespace MivaZo
             PairedDevices.Clear();
             try
             {
-                IEnumerable<DeviceInformation.AvailableDevice> pd = CommunicationCenter.GetInstance().GetAvailableDevices();
+                IEnumerable<DeviceInformation.AvailableDevice> availableDevices = CommunicationCenter.GetInstance().GetAvailableDevices();
                 
-                foreach (DeviceInformation.AvailableDevice device in pd)
+                foreach (DeviceInformation.AvailableDevice device in availableDevices)
                 {
                     // Debug and internal staging builds show every paired device; otherwise only
                     // names passing ValidDeviceName are listed.

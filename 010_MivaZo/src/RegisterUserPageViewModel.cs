@@ -101,16 +101,8 @@ namespace MivaZo
                         throw HttpRestService.CreateApiException(response);
                     }
                 }
-                catch (AggregateException ex)
+                catch (AggregateException)
                 {
-                    string exceptionMessages = string.Empty;
-                    foreach (Exception err in ex.InnerExceptions)
-                    {
-                        exceptionMessages += err.Message;
-                    }
-
-                    // The collected inner messages are not shown; the user only sees a general
-                    // message.
                     MessageLabel = "Errors have occurred.";
                 }
                 catch (IxsaTec.CustomExceptions.ApiException ex)

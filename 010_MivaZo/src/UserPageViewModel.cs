@@ -119,7 +119,7 @@ namespace MivaZo
                 }, false)
             };
 
-            ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(message);
+            CommunicationCenter.GetInstance().SendMessage(message);
         }
 
         public string Title
@@ -207,7 +207,7 @@ namespace MivaZo
                     Data = MessageSerializer.SerializeObject(UserInfo.UserInfo, false)
                 };
 
-                ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(message);
+                CommunicationCenter.GetInstance().SendMessage(message);
 
                 IsBusy = true;
 
@@ -230,7 +230,7 @@ namespace MivaZo
                 Data = MessageSerializer.SerializeObject(roleUpdate, false)
             };
 
-            ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(message);
+            CommunicationCenter.GetInstance().SendMessage(message);
         }
 
         private async void BackToUsersPage()

@@ -166,7 +166,7 @@ namespace MivaZo
             {
                 MessageType = MessagingEnums.MessageTypes.UsersRequest
             };
-            ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(message);
+            CommunicationCenter.GetInstance().SendMessage(message);
             // If no UsersRequest reply arrives within 8 seconds, clears busy and tells the user. A
             // new request cancels and replaces the earlier timer.
             userRequestTimeout?.Cancel();
@@ -186,7 +186,7 @@ namespace MivaZo
         {
             // Disable the pairing button for some amount of time to prevent pairing spamming
             Message request = new Message(MessagingEnums.MessageTypes.PairingMode, true);
-            ((CommunicationServer)CommunicationCenter.GetInstance()).SendMessage(request);
+            CommunicationCenter.GetInstance().SendMessage(request);
             // Disables the pair button for pairingDuration (60 s). Leaving the page cancels the
             // timer, and coming back starts it again.
             PairingAllowed = false;

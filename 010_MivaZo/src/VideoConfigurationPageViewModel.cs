@@ -260,7 +260,7 @@ namespace MivaZo
                 List<VideoConverter> converters =
                     (await HttpRestService.Instance.GetDataList<VideoConverter>(cameraConfiguration_uri)).OrderBy(s => s.Name)
                         .ThenBy(s => s.Configuration)
-                        .ThenBy(s => s.Version).ToList<VideoConverter>();
+                        .ThenBy(s => s.Version).ToList();
                 // Always appended after sorting, so Custom is the last choice whatever the server
                 // returns.
                 converters.Add(new VideoConverter() { Name = "Custom", IsCustom = true });

@@ -18,7 +18,7 @@ namespace MivaZo.ComponentViewModels
     {
         #region Fields
         protected AvailableWifiNetworksPageViewModel wifiParent;
-        private int mediumSignalStrenth = 30;
+        private int mediumSignalStrength = 30;
         private int highSignalStrength = 50;
         private int maxSignalStrength = 70;
         #endregion
@@ -28,10 +28,9 @@ namespace MivaZo.ComponentViewModels
         {
             Network = network;
             this.wifiParent = wifiPage;
-            SelectCommand = new Command(Selected);
             // Runs once in the constructor, so later changes to Network.Strength do not update the
             // icon or text.
-            DetermineStregthIcon();
+            DetermineStrengthIcon();
         }
         #endregion
 
@@ -82,7 +81,7 @@ namespace MivaZo.ComponentViewModels
         /// <summary>
         /// Whether this wifi network has been connected to before.
         /// </summary>
-        public bool Rememebered {
+        public bool Remembered {
             get
             {
                 return Network.Remembered;
@@ -93,9 +92,9 @@ namespace MivaZo.ComponentViewModels
         #region PrivateMethods
 
         /// <summary>
-        /// Determines the stregth icon to display. The higher the value, the better the signal
+        /// Determines the strength icon to display. The higher the value, the better the signal
         /// </summary>
-        private void DetermineStregthIcon()
+        private void DetermineStrengthIcon()
         {
             int iconNumber;
             // Thresholds are strict: 71 and above is very strong, 51-70 strong, 31-50 normal, 1-30
@@ -110,7 +109,7 @@ namespace MivaZo.ComponentViewModels
                 iconNumber = 3;
                 SignalStrength = "Strong signal";
             }
-            else if (Network.Strength > mediumSignalStrenth)
+            else if (Network.Strength > mediumSignalStrength)
             {
                 iconNumber = 2;
                 SignalStrength = "Normal signal";
@@ -180,8 +179,7 @@ namespace MivaZo.ComponentViewModels
         
         protected async Task<bool> ConfirmAction(NetworkInfo targetNetwork, string confirmText)
         {
-            string message = SignalStrength;
-            return await UserDialogs.Instance.ConfirmAsync(new ConfirmConfig() { Message = message, OkText = confirmText, Title = targetNetwork.Name });
+            return await UserDialogs.Instance.ConfirmAsync(new ConfirmConfig() { Message = SignalStrength, OkText = confirmText, Title = targetNetwork.Name });
         }
 
         protected async void AlertAction(NetworkInfo targetNetwork, string text)

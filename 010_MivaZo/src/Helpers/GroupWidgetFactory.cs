@@ -1,4 +1,5 @@
 using SoldeVo;
+using SoldeVo.Enums;
 using MivaZo.ComponentViewModels.Widgets;
 
 namespace MivaZo.Helpers
@@ -9,14 +10,14 @@ namespace MivaZo.Helpers
         /// Type 0 builds a spread group, type 1 a list group; any other value yields null, so
         /// callers must check.
         /// </summary>
-        public static GroupWidgetViewModel CreateGroup(int groupType, int groupNumber)
+        public static GroupWidgetViewModel CreateGroup(int groupType, int groupId)
         {
             switch (groupType)
             {
-                case 0:
-                    return new SpreadGroupViewModel(groupNumber);
-                case 1:
-                    return new ListGroupViewModel(groupNumber);
+                case (int)WidgetGroupTypes.SPREAD:
+                    return new SpreadGroupViewModel(groupId);
+                case (int)WidgetGroupTypes.LIST:
+                    return new ListGroupViewModel(groupId);
                 default:
                     return null;
             }

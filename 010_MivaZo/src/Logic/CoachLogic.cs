@@ -38,7 +38,7 @@ namespace MivaZo.Logic
         {
             try
             {
-                string api_uri = $"{coachUri}{"UpdateCoachDetails"}";
+                string api_uri = $"{coachUri}UpdateCoachDetails";
                 SoftwareInformation softInfo = new SoftwareInformation
                 {
                     Id = softwareId,
@@ -69,7 +69,7 @@ namespace MivaZo.Logic
         {
             try
             {
-                string api_uri = $"{coachUri}{"UpdateCoachLinks"}";
+                string api_uri = $"{coachUri}UpdateCoachLinks";
                 string sendDataString = JsonConvert.SerializeObject(linkInfo);
                 await HttpRestService.Instance.SendDataAuthorized(api_uri, sendDataString);
             }

@@ -58,9 +58,9 @@ namespace MivaZo.Logic
         {
             // Coach type 1 gets the Wi-Fi configuration page and every other type gets the page
             // without Wi-Fi.
-            var detected = CommunicationCenter.GetInstance().SettingsAccessor.ConnectedCoachType == 1;
+            var isWifiCoach = CommunicationCenter.GetInstance().SettingsAccessor.ConnectedCoachType == (int)SoldeVo.Enums.Coach.CoachType.Pi;
             var navigate = "";
-            if (detected)
+            if (isWifiCoach)
             {
                 navigate = "/MenuPage/NavigatorPage/CoachConfigurationPage";
             }

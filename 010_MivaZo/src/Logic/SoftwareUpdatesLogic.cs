@@ -21,7 +21,7 @@ namespace MivaZo.Logic
         /// </summary>
         public static async Task<SoftwareInformation> GetCurrentSoftwareInfo(string id, int coachType)
         {
-            SoftwareInformation softInfo; ;
+            SoftwareInformation softInfo;
             try
             {
                 string queryString = HttpRestService.ToQueryString(new Dictionary<string, string>
@@ -31,12 +31,11 @@ namespace MivaZo.Logic
                 });
                 // The query string comes after a slash here, unlike the other calls, which append
                 // it directly.
-                string api_uri = $"{softwareUpdateUri}{"ByCoachV2"}/{queryString}";
+                string api_uri = $"{softwareUpdateUri}ByCoachV2/{queryString}";
                 softInfo = await HttpRestService.Instance.GetData<SoftwareInformation>(api_uri);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string SoftwareAPI = e.Message;
                 softInfo = null;
             }
             return softInfo;
@@ -70,10 +69,8 @@ namespace MivaZo.Logic
                     SoftwareUpdateZip = zipResponse
                 };
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string SoftwareAPI = e.Message;
-
                 software = null;
             }
             return software;

@@ -29,7 +29,7 @@ namespace MivaZo.Logic
                 {
                     { "systemId", systemId.ToString() }
                 });
-                string api_uri = $"{GlobalConfig.APIUrl}{"Coach/GetBTOMSystem"}{queryString}";
+                string api_uri = $"{GlobalConfig.APIUrl}Coach/GetBTOMSystem{queryString}";
 
                 sysByte = await HttpRestService.Instance.GetDataByte(api_uri);
             }
@@ -76,7 +76,7 @@ namespace MivaZo.Logic
                 {
                     { "systemId", systemId.ToString() }
                 });
-                string api_uri = $"{GlobalConfig.APIUrl}{"Images/Files"}{queryString}";
+                string api_uri = $"{GlobalConfig.APIUrl}Images/Files{queryString}";
 
                 byte[] byteRes = await HttpRestService.Instance.GetDataByte(api_uri);
                 byte[] fwBytes = null;
@@ -88,12 +88,9 @@ namespace MivaZo.Logic
                         if (entry.Name.EndsWith(".fw"))
                         {
                             using (var stream = entry.Open())
-                            using (var reader = new StreamReader(stream))
                             using (var memoryStream = new MemoryStream())
                             {
-                                // Copies from the raw entry stream; the StreamReader decodes
-                                // nothing here.
-                                reader.BaseStream.CopyTo(memoryStream);
+                                stream.CopyTo(memoryStream);
                                 fwBytes = memoryStream.ToArray();
                             }
                             fw = new BtomFile(entry.Name, fwBytes, 

@@ -95,14 +95,11 @@ namespace MivaZo.Logic
             return HttpRestService.Instance.SendDataAuthorized(GlobalConfig.APIUrl + "Account/EditProfile", jsonStr);
         }
 
-        /// <summary>
-        /// The parameter is named email on the server even though a user id is passed in.
-        /// </summary>
-        public static async Task<bool> RemoveProfile(string userId)
+        public static async Task<bool> RemoveProfile(string email)
         {
             string queryString = HttpRestService.ToQueryString(new Dictionary<string, string>
             {
-                { "email", userId }
+                { "email", email }
             });
             var response = await HttpRestService.Instance.SendDataAuthorized(GlobalConfig.APIUrl + "Account/RemoveProfile" + queryString, string.Empty);
             return response.IsSuccessStatusCode;

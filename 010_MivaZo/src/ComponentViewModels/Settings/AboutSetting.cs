@@ -16,12 +16,12 @@ namespace MivaZo.ComponentViewModels.Settings {
 		private string systemName = "";
 		private string coachVersion = "";
 		private string coachApi = "";
-		private Task<SystemInfo> getsystemInfo = null;
+		private Task<SystemInfo> systemInfoRequest = null;
 
 		/// <summary>
 		/// Placeholder shown for any value that could not be found.
 		/// </summary>
-		private readonly string UNKOWN_VALUE_STRING = "???";
+		private readonly string UNKNOWN_VALUE_STRING = "???";
 
 		public AboutSetting(BaseViewModel parentView) {
 			Parent = parentView;
@@ -40,15 +40,15 @@ namespace MivaZo.ComponentViewModels.Settings {
 			coachApi = shortApiString(parentView.SettingsAccessor.ConnectedCoachApi);
 			// The lookup starts now so it may already be done when the item is selected.
 			if (string.IsNullOrEmpty(systemName)) {
-				getsystemInfo = RequestSystemInfo(parentView.SettingsAccessor.CurrentSystemId);
+				systemInfoRequest = RequestSystemInfo(parentView.SettingsAccessor.CurrentSystemId);
 			}
 
 			if (string.IsNullOrEmpty(coachVersion)) {
-				coachVersion = UNKOWN_VALUE_STRING;
+				coachVersion = UNKNOWN_VALUE_STRING;
 			}
 
 			if (string.IsNullOrEmpty(coachApi)) {
-				coachApi = UNKOWN_VALUE_STRING;
+				coachApi = UNKNOWN_VALUE_STRING;
 			}
 		}
 
@@ -59,8 +59,8 @@ namespace MivaZo.ComponentViewModels.Settings {
 		}
 
 		public async override void Selected() {
-			if (string.IsNullOrEmpty(systemName) && getsystemInfo != null) {
-				var systemInfo = await getsystemInfo;
+			if (string.IsNullOrEmpty(systemName) && systemInfoRequest != null) {
+				var systemInfo = await systemInfoRequest;
 				// A failed request yields Id -1, so any non-positive Id is treated as unknown.
 				if (systemInfo != null && systemInfo.Id > 0) {
 					systemName = systemInfo.DisplayName;
@@ -68,7 +68,7 @@ namespace MivaZo.ComponentViewModels.Settings {
 					// The resolved name is cached so later screens skip the request.
 					Parent.SettingsAccessor.CurrentUIName = systemInfo.DisplayName;
 				} else {
-					systemName = UNKOWN_VALUE_STRING;
+					systemName = UNKNOWN_VALUE_STRING;
 				}
 			}
 

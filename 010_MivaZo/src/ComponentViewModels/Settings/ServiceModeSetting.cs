@@ -43,7 +43,7 @@ namespace MivaZo.ComponentViewModels.Settings
             ServiceModeData data = new ServiceModeData { State = ServiceModeState.Enter };
 
             Message message = new Message(MessageTypes.ServiceMode, data);
-            ((CommunicationServer)SolreDor.CommunicationCenter.GetInstance()).SendMessage(message);
+            SolreDor.CommunicationCenter.GetInstance().SendMessage(message);
         }
     }
 }

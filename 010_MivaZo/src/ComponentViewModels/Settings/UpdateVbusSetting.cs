@@ -47,7 +47,7 @@ namespace MivaZo.ComponentViewModels.Settings
             // The start request carries no data. It is sent before navigating, so the page view
             // opens after the update has been requested.
             Message message = new Message(MessageTypes.VbusUpdateStartRequest, null);
-            ((CommunicationServer)SolreDor.CommunicationCenter.GetInstance()).SendMessage(message);
+            SolreDor.CommunicationCenter.GetInstance().SendMessage(message);
 
             NavigationParameters parameters = new NavigationParameters();
             // The AutoConnect flag tells the destination page to reconnect once it opens.

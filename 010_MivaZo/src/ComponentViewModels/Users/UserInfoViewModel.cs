@@ -118,7 +118,7 @@ namespace MivaZo.ComponentViewModels.Users
         }
 
         /// <summary>
-        /// Roles toggle between Owner and Passenger. Any role other than Owner moves to Owner.
+        /// Roles toggle between Owner and Guest. Any role other than Owner moves to Owner.
         /// </summary>
         public int GetNextRole()
         {

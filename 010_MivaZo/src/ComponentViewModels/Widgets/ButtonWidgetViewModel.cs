@@ -72,7 +72,7 @@ namespace MivaZo.ComponentViewModels.Widgets
             // writing "x <= end".
             isJCmd = (buttonWidget.actionOrPage >= GlobalConfig.JCMDPressedStart) && !(buttonWidget.actionOrPage > GlobalConfig.JCMDPressedEnd);
             IsAcam = (buttonWidget.actionOrPage >= ACAMActionStart) && !(buttonWidget.actionOrPage > ACAMActionEnd);
-            bool isCompass = (buttonWidget.actionOrPage >= 65424) && !(buttonWidget.actionOrPage > 65431);
+            bool isCompass = (buttonWidget.actionOrPage >= SoldeVo.Page.GroupSyncActionStart) && !(buttonWidget.actionOrPage > SoldeVo.Page.GroupSyncActionEnd);
             // A positive actionOrPage counts as a page number only when it is outside the JCMD,
             // ACAM and compass ranges and is not the configuration page id. A value of zero or
             // below is never a page jump.
@@ -125,15 +125,15 @@ namespace MivaZo.ComponentViewModels.Widgets
 
         // Image Properties
 
-        public SoldeVo.Image FaultImage => ((Component)buttonWidget).Images.FirstOrDefault(ci => ci.Fault != null)?.Fault;
+        public SoldeVo.Image FaultImage => buttonWidget.Images.FirstOrDefault(ci => ci.Fault != null)?.Fault;
 
-        public SoldeVo.Image OnImage => ((Component)buttonWidget).Images.FirstOrDefault(ci => ci.On != null)?.On;
+        public SoldeVo.Image OnImage => buttonWidget.Images.FirstOrDefault(ci => ci.On != null)?.On;
 
-        public SoldeVo.Image OffImage => ((Component)buttonWidget).Images.FirstOrDefault(ci => ci.Off != null)?.Off;
+        public SoldeVo.Image OffImage => buttonWidget.Images.FirstOrDefault(ci => ci.Off != null)?.Off;
 
-        public SoldeVo.Image PressedImage => ((Component)buttonWidget).Images.FirstOrDefault(ci => ci.Pressed != null)?.Pressed;
+        public SoldeVo.Image PressedImage => buttonWidget.Images.FirstOrDefault(ci => ci.Pressed != null)?.Pressed;
 
-        public SoldeVo.Image OverlayImage => ((Component)buttonWidget).Images.FirstOrDefault(ci => ci.Overlay != null)?.Overlay;
+        public SoldeVo.Image OverlayImage => buttonWidget.Images.FirstOrDefault(ci => ci.Overlay != null)?.Overlay;
 
         public override void RelocateComponents(double xMovement , double yMovement)
         {
@@ -383,7 +383,7 @@ namespace MivaZo.ComponentViewModels.Widgets
         }
 
         /// <summary>
-        /// Sends one BSwHeart command and then schedules the next one. Each timer run calls
+        /// Sends one HoldSwitchHeartBeat command and then schedules the next one. Each timer run calls
         /// HeartBeat again, so the loop continues until Source is cancelled.
         /// </summary>
         private void HeartBeat()

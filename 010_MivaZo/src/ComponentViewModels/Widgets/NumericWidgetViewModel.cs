@@ -319,8 +319,7 @@ namespace MivaZo.ComponentViewModels.Widgets
 
 			// The command carries a scaled integer; with DecimalPosition 2, a command value of
 			// 1234 becomes 12.34.
-			double value = command.Value / Math.Pow(10, DecimalPosition);
-			Value = value;
+			Value = command.Value / Math.Pow(10, DecimalPosition);
 		}
 
 		List<Image> GetImagesForValue()

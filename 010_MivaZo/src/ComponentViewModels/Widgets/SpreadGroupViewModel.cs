@@ -26,9 +26,9 @@ namespace MivaZo.ComponentViewModels.Widgets
 
 			// The first and last widgets set the span and direction; the larger axis decides the
 			// direction.
-			double xFirstImageDistance = lastWidget.Widget.locationX - firstWidget.Widget.locationX;
-			double yFirstImageDistance = lastWidget.Widget.locationY - firstWidget.Widget.locationY;
-			bool horizontalSpread = Math.Abs(xFirstImageDistance) > Math.Abs(yFirstImageDistance);
+			double xSpan = lastWidget.Widget.locationX - firstWidget.Widget.locationX;
+			double ySpan = lastWidget.Widget.locationY - firstWidget.Widget.locationY;
+			bool horizontalSpread = Math.Abs(xSpan) > Math.Abs(ySpan);
 
 			// get the visible widgets and sort by configured order
 			List<WidgetViewModel> visibleWidgets = widgetList.FindAll(w => w.IsVisible);
@@ -40,8 +40,8 @@ namespace MivaZo.ComponentViewModels.Widgets
 			// The whole span is shared among the visible widgets only, so hidden ones leave no
 			// gap.
 			double spacing = horizontalSpread ?
-							 xFirstImageDistance / (visibleWidgets.Count - 1) :
-							 yFirstImageDistance / (visibleWidgets.Count - 1);
+							 xSpan / (visibleWidgets.Count - 1) :
+							 ySpan / (visibleWidgets.Count - 1);
 
 			// space out the images and calculate new transformation values
 			foreach (WidgetViewModel widget in visibleWidgets)
