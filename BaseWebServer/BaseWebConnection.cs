@@ -57,7 +57,7 @@ namespace BaseWebServer
 		public virtual void ReadData(string data)
 		{
 			var message = MessageSerializer.DeserializeObject<Message>(data);
-			Logger.Log(Logger.LogLevels.DEBUG, string.Format("Web connection just received a {0} message.", message.MessageType));
+			Logger.Log(Logger.LogLevels.Messaging_Debug, string.Format("Web connection just received a {0} message.", message.MessageType));
 			this.PassUp(message);
 
 		}
@@ -110,7 +110,7 @@ namespace BaseWebServer
             try
             {
                 var data = MessageSerializer.SerializeObjectToJson(message);
-                Logger.Log(Logger.LogLevels.DEBUG, string.Format("Web connection is sending a {0} message.", message.MessageType));
+                Logger.Log(Logger.LogLevels.Messaging_Debug, string.Format("Web connection is sending a {0} message.", message.MessageType));
 
                 // The second argument is the RequestLog flag sent as text, so the hub receives
                 // "True" or "False".
@@ -129,7 +129,7 @@ namespace BaseWebServer
 		/// </summary>
 		public void onWebConnectionDispose(string responseText)
 		{
-			Logger.Log(Logger.LogLevels.DEBUG, "Web connection closed with details: " + responseText);
+			Logger.Log(Logger.LogLevels.Messaging_Debug, "Web connection closed with details: " + responseText);
 
 			this.Dispose();
 		}

@@ -10,7 +10,7 @@ namespace Logging
         private static string logFile = "Geni-system-log.txt";
         private static string folderLocation = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         private static string fullPath = System.IO.Path.Combine(folderLocation, logFile);
-        public enum LogLevels { Bluetooth_Debug, Web_Debug, Messaging_Debug, DEBUG = Messaging_Debug };
+        public enum LogLevels { Bluetooth_Debug, Web_Debug, Messaging_Debug };
         private static List<LogLevels> LogTypes = new List<LogLevels>();
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Logging
             {
                 LogTypes.Add(logLevel);
             }
-            PrintLogLevesl();
+            PrintLogLevels();
         }
 
         public static void LogAll()
@@ -35,11 +35,11 @@ namespace Logging
             LogTypes = new List<LogLevels>(){LogLevels.Bluetooth_Debug,
                                              LogLevels.Web_Debug,
                                              LogLevels.Messaging_Debug};
-            PrintLogLevesl();
+            PrintLogLevels();
         }
 
 
-        private static void PrintLogLevesl()
+        private static void PrintLogLevels()
         {
             Log("Logging Levels: " + String.Join(", ", LogTypes.ToArray()));
         }
@@ -54,8 +54,7 @@ namespace Logging
             {
                 if (!System.IO.File.Exists(fullPath))
                 {
-                    var kek = System.IO.File.Create(fullPath);
-                    kek.Close();
+                    System.IO.File.Create(fullPath).Close();
                 }
 
                 // Millisecond timestamp, e.g. "2024-01-05 09:03:07.042 started".
@@ -100,11 +99,11 @@ namespace Logging
         /// </summary>
         public static byte[] GetLogs()
         {
-            var toRet = string.Empty;
+            var logText = string.Empty;
             byte[] compressedBytes = null;
             try
             {
-                toRet = System.IO.File.ReadAllText(fullPath);
+                logText = System.IO.File.ReadAllText(fullPath);
                 using (var outStream = new System.IO.MemoryStream())
                 {
                     // leaveOpen is true so disposing the archive does not close outStream before
@@ -113,7 +112,7 @@ namespace Logging
                     {
                         var entry = archive.CreateEntry("logs.txt", CompressionLevel.Fastest);
                         using (var entryStream = entry.Open())
-                        using (var mStream = new System.IO.MemoryStream(Encoding.ASCII.GetBytes(toRet)))
+                        using (var mStream = new System.IO.MemoryStream(Encoding.ASCII.GetBytes(logText)))
                             mStream.CopyTo(entryStream);
                     }
 

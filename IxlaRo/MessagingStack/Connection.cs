@@ -39,14 +39,14 @@ namespace IxlaRo.MessagingStack
 
         public override void PassDown(Message message)
         {
-            Logger.Log(Logger.LogLevels.DEBUG, $"{DeviceId} - Sending {message.MessageType}");
+            Logger.Log(Logger.LogLevels.Messaging_Debug, $"{DeviceId} - Sending {message.MessageType}");
 
             QueueMessage(message);
         }
 
         public override void PassUp(Message message)
         {
-            Logger.Log(Logger.LogLevels.DEBUG, $"{DeviceId} - Receiving {message.MessageType}");
+            Logger.Log(Logger.LogLevels.Messaging_Debug, $"{DeviceId} - Receiving {message.MessageType}");
 
             base.PassUp(message);
         }
