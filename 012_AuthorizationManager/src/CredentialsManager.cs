@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using AutorizationManager;
 using System.Net;
 using System.Net.Http.Headers;
 
@@ -63,8 +62,7 @@ namespace AuthorizationManager
                 // request.
                 await ApplyAuthorization(webClient);
                 webClient.Timeout = TimeSpan.FromMinutes(10);
-                HttpResponseMessage retVal = await webClient.GetAsync(url);
-                return retVal;
+                return await webClient.GetAsync(url);
             }
         }
         public async Task<HttpResponseMessage> PostContent(string url, HttpContent content,TimeSpan timeOut)

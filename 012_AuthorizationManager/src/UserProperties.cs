@@ -1,4 +1,4 @@
-namespace AutorizationManager
+namespace AuthorizationManager
 {
     /// <summary>
     /// The signed-in user, as the server's user information endpoint describes it.

@@ -34,7 +34,7 @@ namespace MivaZo.Logic
             // stored user unchanged.
             await HttpRestService.Instance.Login(username, password);
 
-            AutorizationManager.UserProperties userInfo = HttpRestService.Instance.CredentialsManager.UserInfo;
+            AuthorizationManager.UserProperties userInfo = HttpRestService.Instance.CredentialsManager.UserInfo;
             UserProfile tempUser = new UserProfile
             {
                 UserId = userInfo.UserId,
@@ -68,7 +68,7 @@ namespace MivaZo.Logic
                 if (credentialsManager != null)
                 {
                     await credentialsManager.GetUserInfo();
-                    AutorizationManager.UserProperties info = credentialsManager.UserInfo;
+                    AuthorizationManager.UserProperties info = credentialsManager.UserInfo;
                     userProfile = new UserProfile
                     {
                         FirstName = info.Firstname,
