@@ -4,6 +4,7 @@ using IxlaRo.MessagingStack.EventArgClasses;
 using static IxsaTec.Util.ThreadRunnerAccess;
 using Microsoft.AspNet.SignalR.Client;
 using System;
+using System.Linq;
 
 namespace MobileWebServer
 {
@@ -67,7 +68,7 @@ namespace MobileWebServer
 
         public void RaiseConnectionOnUI(object controlSocketConnection)
         {
-            RaiseOnConnectionCreated((IxlaRo.MessagingStack.Connection)((BaseWebConnection)controlSocketConnection));
+            RaiseOnConnectionCreated((BaseWebConnection)controlSocketConnection);
         }
 
         /// <summary>
@@ -110,7 +111,7 @@ namespace MobileWebServer
 
         public override void CloseConnection(string deviceId)
         {
-            var connection = System.Linq.Enumerable.FirstOrDefault(Connections, c => deviceId.Equals(c.DeviceId));
+            var connection = Connections.FirstOrDefault(c => deviceId.Equals(c.DeviceId));
             if (connection != null)
             {
                 Connections.Remove(connection);
