@@ -159,7 +159,7 @@ namespace IxsaRia.Tests
                 Tap(wizard.NextStep);
                 var folders = ViewModel<FolderPageViewModel>();
                 FolderViewModel system = null;
-                Assert.True(WaitFor(() => (system = folders.AvailableSystems.FirstOrDefault(s => s.DataModel.Id == type)) != null));
+                Assert.True(WaitFor(() => (system = OnUi(() => folders.AvailableSystems.FirstOrDefault(s => s.DataModel.Id == type))) != null));
                 AlertAnswer = true;
                 Tap(system.SaveFolderCommand);
                 var done = ViewModel<CoachConfigurationPageViewModel>(30000);
