@@ -397,6 +397,11 @@ namespace IxsaRia.Views
             widget.Images.CollectionChanged -= this.ImageCollectionChanged;
             widget.VisibilityChanged -= this.VisibilityChanged;
             widget.ImagesReplaced -= this.ImageReferenceChanged;
+            if (widget is VideoWidgetViewModel videoWidget)
+            {
+                videoWidget.SourceChanged -= this.VideoSourceChanged;
+            }
+
             this.subscribedWidgets.Remove(widget);
             foreach (var image in widget.Images)
             {
@@ -495,6 +500,11 @@ namespace IxsaRia.Views
                     widget.Images.CollectionChanged += this.ImageCollectionChanged;
                     widget.VisibilityChanged += this.VisibilityChanged;
                     widget.ImagesReplaced += this.ImageReferenceChanged;
+                    if (widget is VideoWidgetViewModel videoWidget)
+                    {
+                        videoWidget.SourceChanged += this.VideoSourceChanged;
+                    }
+
                     this.subscribedWidgets.Add(widget);
                 }
             }
@@ -527,6 +537,10 @@ namespace IxsaRia.Views
                         widget.Images.CollectionChanged -= this.ImageCollectionChanged;
                         widget.VisibilityChanged -= this.VisibilityChanged;
                         widget.ImagesReplaced -= this.ImageReferenceChanged;
+                        if (widget is VideoWidgetViewModel videoWidget)
+                        {
+                            videoWidget.SourceChanged -= this.VideoSourceChanged;
+                        }
                     }
                 }
 

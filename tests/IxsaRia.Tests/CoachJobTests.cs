@@ -391,11 +391,23 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => { lock (Alerts) return Alerts.Any(a => a.StartsWith("Software update ready")); }), "no offer");
                 System.Threading.Thread.Sleep(1000);
                 lock (Alerts) Assert.Single(Alerts, a => a.StartsWith("Software update ready"));
-                Press(pages, 102);
-                Assert.True(WaitFor(() => pages.Page?.PageNumber == 2 && pages.HasLocalVideoAccess), "page 2 without video access");
-                Press(pages, 202);
-                Assert.True(WaitFor(() => OnUi(() => Video(AppHarness.Shown())?.MediaPlayer?.State) == LibVLCSharp.Shared.VLCState.Playing, 15000), "the camera does not play");
-                Assert.Equal(url, OnUi(() => Video(AppHarness.Shown()).MediaPlayer.Media.Mrl));
+                void Play()
+                {
+                    Press(pages, 102);
+                    Assert.True(WaitFor(() => pages.Page?.PageNumber == 2 && pages.HasLocalVideoAccess), "page 2 without video access");
+                    Press(pages, 202);
+                    Assert.True(WaitFor(() => OnUi(() => Video(AppHarness.Shown())?.MediaPlayer?.State) == LibVLCSharp.Shared.VLCState.Playing, 15000), "the camera does not play");
+                    Assert.Equal(url, OnUi(() => Video(AppHarness.Shown()).MediaPlayer.Media.Mrl));
+                }
+                Play();
+
+                // Page 1, then Coach Pages again: the new page view shows page 2 from the cached
+                // layout, and the camera plays there too.
+                Press(pages, 201);
+                Assert.True(WaitFor(() => pages.Page?.PageNumber == 1), $"page {pages.Page?.PageNumber}");
+                Menu("Coach Pages");
+                pages = BootPage();
+                Play();
 
                 // Deleting the only camera deletes it on the coach too: its list comes back empty,
                 // which opens a new camera's setup.
