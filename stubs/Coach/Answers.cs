@@ -335,7 +335,7 @@ namespace Coach
 
         private UpdateData VersionCheck()
         {
-            return new UpdateData { System = new DesignStudioSystem { Id = systemId }, TimeoutTimers = Timeouts, LockoutTimers = Lockouts };
+            return new UpdateData { System = new DesignStudioSystem { Id = systemId }, SoftwareInformation = software, TimeoutTimers = Timeouts, LockoutTimers = Lockouts };
         }
 
         private InternetInformation Internet()

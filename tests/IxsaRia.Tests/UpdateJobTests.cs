@@ -11,6 +11,7 @@ using IxlaRo.MessagingStack;
 using IxlaRo.MessagingStack.MessageData;
 using MivaZo;
 using MivaZo.ComponentViewModels;
+using MivaZo.ComponentViewModels.Widgets;
 using MivaZo.Helpers;
 using MivaZo.Logic;
 using Plugin.BLE.Wire;
@@ -140,6 +141,32 @@ namespace IxsaRia.Tests
                 Assert.True(WaitFor(() => page.Page?.PageNumber == 1 && settings.ConnectedCoachBuild == "1.1.1", 15000), settings.ConnectedCoachBuild + string.Join("\n", Alerts));
                 System.Threading.Thread.Sleep(2000);
                 lock (Alerts) Assert.Single(Alerts, a => a.StartsWith("Software update ready to install"));
+            });
+        }
+
+        [Fact]
+        public void ReconfiguringAnUpToDatePiAfterItsUiWasDownloadedAgainSkipsInstallSoftware()
+        {
+            var coach = StartCoach(1, "23-PIRECONF-1", true, 1);
+            Run(coach, () =>
+            {
+                SignInAndConnect("23-PIRECONF-1", true, install: true);
+                ViewModel<CoachSoftwareUpdatingViewModel>();
+                var page = Open<PageViewViewModel>(30000);
+                var settings = CommunicationCenter.GetInstance().SettingsAccessor;
+                Assert.True(WaitFor(() => page.Page?.PageNumber == 1 && settings.ConnectedCoachBuild == "1.1.1", 15000), settings.ConnectedCoachBuild);
+                // The coach sends its UI again: the app downloads it, then tells the cloud the coach's software.
+                ButtonWidgetViewModel Button() => OnUi(() => page.Widgets.OfType<ButtonWidgetViewModel>().FirstOrDefault());
+                var old = Button();
+                Assert.True(coach.ChangeUi(1));
+                Assert.True(WaitFor(() => Button() is var now && now != null && now != old, 15000), "the UI was not downloaded again");
+                var wizard = Wizard<CoachConfigurationPageViewModel>(new NavigationParameters
+                {
+                    { ParameterKeys.ConfigurationStep, ConfigurationStep.InstallSoftware },
+                    { ParameterKeys.PreviousConfigurationStep, ConfigurationStep.ConnectToWifi },
+                    { ParameterKeys.AlreadyConnected, true }
+                });
+                Assert.True(WaitFor(() => wizard.IsReady && wizard.ConfigStep == ConfigurationStep.InstallSystem && wizard.ButtonText == "Install System"), $"{wizard.ConfigStep} {wizard.ErrorLabel}");
             });
         }
 
